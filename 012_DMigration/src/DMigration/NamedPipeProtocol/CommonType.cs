@@ -1,0 +1,197 @@
+using System;
+
+namespace DMigration.NamedPipeProtocol
+{
+    /// <summary>
+    /// These enums carry implicit values counted from zero. Inserting a member shifts the numbers
+    /// of every later member, and both ends of the pipe must use the same order if values are sent
+    /// as numbers.
+    /// </summary>
+    public enum CoreTransferErrorType
+    {
+        Succeed,
+        Unknown,
+        Server_Response_NotFound,
+        Server_Response_BadRequest,
+        Server_Response_Error,
+        Server_Response_Forbidden,
+        Server_Response_WrongState,
+        Timeout,
+        Connection_Closed,
+        Connect_Failure,
+        DISK_FULL,
+        Missing_Content_in_Compression,
+        Transferring_Compression_package_fail,
+        FileOccupied,
+        UserSkipped
+    }
+    public enum TransferMode
+    {
+        None,
+        Push,
+        Pull,
+        BackupToUSB,
+        RestoreFromUSB,
+    }
+
+    public enum CoreCategoryType
+    {
+        Unknown,
+        MyDesktop,
+        MyDocument,
+        MyDownloads,
+        MyMusic,
+        MyPicture,
+        MyVideo,
+        MySetting,
+        MyApplication,
+        SameCategory,
+        ForEdit,
+        MyComputer,
+        MyCompression,
+    }
+
+    public enum CoreContextStatus
+    {
+        Idle,
+        Linking,
+        SecureConnecting,
+        SecuredConnected,
+        Connecting,
+        Connected,
+        LosingConnection,
+        Disconnected,
+        Rejected,
+        Canceled,
+        Failed,
+        ManuallyDisconnected,
+    };
+
+    public enum CoreItemType
+    {
+        File,
+        Directory,
+        SpeedTest,
+        Driver,
+    };
+
+    public enum USBTransferErrorType
+    {
+        // 正常
+        No_Error,
+        // SD卡未检测到
+        SDcard_Not_Found,
+    }
+
+    public enum CurrentPCType
+    {
+        None,
+        NewPC,
+        OldPC,
+    }
+
+    /// <summary>
+    /// Each name pairs two states, each taken from NotInstall, Downloading, Installing, Installed
+    /// and Running. That gives 5 * 5 = 25 combinations, plus Unknown.
+    /// </summary>
+    public enum InstallPhase
+    {
+        Unknown,
+        NotInstall_NotInstall,
+        NotInstall_Downloading,
+        NotInstall_Installing,
+        NotInstall_Installed,
+        NotInstall_Running,
+        Downloading_NotInstall,
+        Downloading_Downloading,
+        Downloading_Installing,
+        Downloading_Installed,
+        Downloading_Running,
+        Installing_NotInstall,
+        Installing_Downloading,
+        Installing_Installing,
+        Installing_Installed,
+        Installing_Running,
+        Installed_NotInstall,
+        Installed_Downloading,
+        Installed_Installing,
+        Installed_Installed,
+        Installed_Running,
+        Running_NotInstall,
+        Running_Downloading,
+        Running_Installing,
+        Running_Installed,
+        Running_Running,
+    }
+
+    /// <summary>
+    /// Bit flags. Each Partial value sets its item's full bit plus the next bit up, for example
+    /// DesktopPartial 0x3 = Desktop 0x1 | 0x2. Test for Partial before testing the full bit.
+    /// </summary>
+    public enum QuickAccessType
+    {
+        None = 0,
+        Desktop = 0x0001,
+        DesktopPartial = 0x0003,
+        Document = 0x0004,
+        DocumentPartial = 0x000C,
+        Pictures = 0x0010,
+        PicturesPartial = 0x0030,
+        Videos = 0x0040,
+        VideosPartial = 0x00C0,
+        Music = 0x0100,
+        MusicPartial = 0x0300,
+        Downloads = 0x0400,
+        DownloadsPartial = 0x0C00,
+        /// <summary>
+        /// All combines only the full bits, 0x555, and no Partial bit.
+        /// </summary>
+        All = Desktop | Document | Pictures | Videos | Music | Downloads
+    }
+
+    /// <summary>
+    /// Bit flags, one bit per setting. All = 0x1FF.
+    /// </summary>
+    public enum SettingsType
+    {
+        None = 0,
+        Wallpaper = 0x001,
+        Accessibility = 0x002,
+        TimeZone = 0x004,
+        MappedDrivers = 0x008,
+        Mouse = 0x010,
+        PowerPlan = 0x020,
+        ScreenSaver = 0x040,
+        Keyboard = 0x80,
+        InternetSettings = 0x100,
+        All = Wallpaper | Accessibility | TimeZone | MappedDrivers | Mouse | PowerPlan | ScreenSaver | Keyboard | InternetSettings,
+    }
+
+    public enum PageProgressStatus
+    {
+        None,
+        Login,
+        PeerTypeChoose,
+        Pairing,
+        Paired,
+        Ready,
+        Prepare,
+        Scanning,
+        FastMigration,
+        CustomizeMigration,
+        Scanned,
+        Transferring,
+        CanRemoved,
+        Transfered,
+        Complete,
+        Report
+    }
+
+    public class GlobalConstant
+    {
+        /// <summary>
+        /// Both pipe ends must use this same name to connect.
+        /// </summary>
+        public const string PipeName = "evritra.dmigration";
+    }
+}

@@ -1,0 +1,16 @@
+namespace DMigration.NamedPipeProtocol
+{
+    /// <summary>
+    /// None = 0 means no error. Other members take implicit values, so only append new ones.
+    /// </summary>
+    public enum USBFileErrorType
+    {
+        None = 0,
+        FileNotFound,//原始文件不存在
+        FileOccupied,//文件被占用
+        UserSkipped,//用户取消
+        FilePathIllegal,//文件名非法
+        Unknown,//未知错误
+        FileMetadataLost//文件元数据丢失
+    }
+}

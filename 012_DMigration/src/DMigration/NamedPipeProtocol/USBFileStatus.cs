@@ -1,0 +1,13 @@
+namespace DMigration.NamedPipeProtocol
+{
+    /// <summary>
+    /// Idle is 0 and is the default before any backup or restore has run.
+    /// </summary>
+    public enum USBFileStatus
+    {
+        Idle,//刚启动的时候
+        BackupComplete,//备份完成
+        Error,//备份出错
+        RestoreComplete//还原成功
+    }
+}

@@ -1,0 +1,21 @@
+namespace DMigration.NamedPipeProtocol
+{
+    /// <summary>
+    /// None = 0 means no error. The later members are numbered by position, so new ones belong at
+    /// the end.
+    /// </summary>
+    public enum USBTransferErrorType
+    {
+        None = 0,
+        Unknown,
+        StartError,
+        InitError,
+        FileOccupiedError,
+        TransferError,
+        Busy,
+        InvalidArguments,
+        DiskFull,
+        USBDisconnect,
+        NewUnknownUSBConnected
+    }
+}

@@ -1,0 +1,12 @@
+namespace DataMigration.NamedPipeProtocol
+{
+    /// <summary>
+    /// Category_Done is 0, so an unset category reads as done.
+    /// </summary>
+    public enum RecoverCategory {
+        Category_Done,
+        PcToPc_migration,
+        OldPcToCloud_migration,
+        CloudToNewPc_migration,
+    }
+}

@@ -1,0 +1,28 @@
+namespace DataMigration
+{
+    public enum App_Mode
+    {
+        Normal,
+        Operation
+    }
+
+    /// <summary>
+    /// Implementations decide whether the current run backs data up or restores it.
+    /// </summary>
+    public interface IStrategyMigrateMode
+    {
+        MIGRATE_MODE GetResult();
+    }
+
+    public enum MIGRATE_MODE
+    {
+        kMigrateModeBackup,
+        kMigrateModeRestore
+    }
+
+    public enum MIGRATE_PEER_TYPE
+    {
+        kMigratePeerPC,
+        kMigratePeerCloud
+    }
+}

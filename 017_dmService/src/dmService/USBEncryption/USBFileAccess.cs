@@ -1,0 +1,8 @@
+namespace dmService.USBEncryption
+{
+    internal enum USBFileAccess
+    {
+        Read,
+        Write
+    }
+}
