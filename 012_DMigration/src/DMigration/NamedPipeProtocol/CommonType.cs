@@ -25,15 +25,6 @@ namespace DMigration.NamedPipeProtocol
         FileOccupied,
         UserSkipped
     }
-    public enum TransferMode
-    {
-        None,
-        Push,
-        Pull,
-        BackupToUSB,
-        RestoreFromUSB,
-    }
-
     public enum CoreCategoryType
     {
         Unknown,
@@ -74,14 +65,6 @@ namespace DMigration.NamedPipeProtocol
         SpeedTest,
         Driver,
     };
-
-    public enum USBTransferErrorType
-    {
-        // 正常
-        No_Error,
-        // SD卡未检测到
-        SDcard_Not_Found,
-    }
 
     public enum CurrentPCType
     {

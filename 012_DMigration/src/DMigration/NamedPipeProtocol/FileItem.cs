@@ -3,18 +3,6 @@ using System.Collections.Generic;
 
 namespace DMigration.NamedPipeProtocol
 {
-    public enum USBFileErrorType
-    {
-        // 正常
-        No_Error,
-        // 传输中
-        Transferring,
-        // 发生错误
-        Error_Occrued,
-        // UUID错误
-        UUID_Error,
-    }
-
     /// <summary>
     /// One file tracked during a USB transfer. SrcPath, DstPath and TmpPath are stored as relative
     /// paths and must be resolved to absolute paths before each use.

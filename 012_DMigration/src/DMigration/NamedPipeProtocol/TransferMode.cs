@@ -7,6 +7,10 @@ namespace DMigration.NamedPipeProtocol
     {
         None = 0,
         Backup = 1,
-        Restore = 2
+        Restore = 2,
+        Push = 3,
+        Pull = 4,
+        BackupToUSB = Backup,
+        RestoreFromUSB = Restore,
     }
 }

@@ -11,6 +11,14 @@ namespace DMigration.NamedPipeProtocol
         UserSkipped,//用户取消
         FilePathIllegal,//文件名非法
         Unknown,//未知错误
-        FileMetadataLost//文件元数据丢失
+        FileMetadataLost,//文件元数据丢失
+        // 正常
+        No_Error = None,
+        // 传输中
+        Transferring = FileMetadataLost + 1,
+        // 发生错误
+        Error_Occrued,
+        // UUID错误
+        UUID_Error,
     }
 }

@@ -16,6 +16,10 @@ namespace DMigration.NamedPipeProtocol
         InvalidArguments,
         DiskFull,
         USBDisconnect,
-        NewUnknownUSBConnected
+        NewUnknownUSBConnected,
+        // 正常
+        No_Error = None,
+        // SD卡未检测到
+        SDcard_Not_Found = NewUnknownUSBConnected + 1,
     }
 }
