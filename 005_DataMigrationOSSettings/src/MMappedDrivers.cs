@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using _MigrationConfigInfo;
 using System.Xml;
 using DataMigration.Utilities;
 using DataMigration.OSSettings;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
 using NLog;
-using DataMigration.MigrationServiceLib;
 using DataMigration.Utilities;
 using MigrationTool.Transfer.Core;
 

@@ -67,7 +67,7 @@ namespace MPrinter
             m_abort = false;
             // OnStatus is invoked without a null check, so a subscriber must be attached before
             // Capture or Apply runs.
-            OnStatus(GetModuleID(), MigrationStatus.STATUS_PROGRESSUPDATED, (uint)0, null, (uint)0);
+            OnStatus(GetModuleID(), MigrationStatus.STATUS_PROGRESSUPDATED, 0, null, 0);
 
             XmlDocument doc = new XmlDocument();
             XmlDeclaration xmlDeclaration = doc.CreateXmlDeclaration("1.0", "utf-8", null);
@@ -107,7 +107,7 @@ namespace MPrinter
             {
                 Logger.Info(GetType().FullName + " :Apply enter.");
                 m_abort = false;
-                OnStatus(GetModuleID(), MigrationStatus.STATUS_PROGRESSUPDATED, (uint)0, null, (uint)0);
+                OnStatus(GetModuleID(), MigrationStatus.STATUS_PROGRESSUPDATED, 0, null, 0);
                 OnProgressUpdated(_moduleID, 0);
 
                 XmlDocument doc = new XmlDocument();

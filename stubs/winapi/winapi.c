@@ -1,0 +1,252 @@
+/*
+ * Stand-in for the Windows host (user32, kernel32, advapi32, powrprof) under Mono.
+ * The project's own P/Invoke declarations stay as they are on Windows; Mono's dllmap
+ * (winapi.dll.config, copied beside each assembly that calls Windows) sends the calls here.
+ * Each setting keeps, in this process, the value it was last given, so capture and apply of
+ * the settings modules run unchanged. Built by build/stubs/WinApi.targets with gcc.
+ */
+#include <stdint.h>
+#include <stdlib.h>
+#include <string.h>
+
+typedef int32_t BOOL;
+typedef uint32_t DWORD;
+typedef uint16_t WCHAR;
+typedef struct { uint8_t b[16]; } GUID;
+
+/* ---- user32: SystemParametersInfo, GetSystemMetrics, caret blink ---- */
+#define SPI_GETKEYBOARDSPEED 0x000A
+#define SPI_SETKEYBOARDSPEED 0x000B
+#define SPI_GETKEYBOARDDELAY 0x0016
+#define SPI_SETKEYBOARDDELAY 0x0017
+#define SPI_SETMOUSEBUTTONSWAP 0x0021
+#define SPI_GETMOUSEKEYS 0x0036
+#define SPI_SETMOUSEKEYS 0x0037
+#define SPI_GETHIGHCONTRAST 0x0042
+#define SPI_SETHIGHCONTRAST 0x0043
+#define SM_SWAPBUTTON 23
+
+static int keyboard_speed = 31, keyboard_delay = 1, mouse_swap = 0;
+static DWORD caret_blink = 530;
+static int32_t mouse_keys[7] = { 28, 0, 0, 0, 0, 0, 0 };
+static struct { uint32_t size; int32_t flags; WCHAR *scheme; } high_contrast;
+/* Windows names a default scheme even while high contrast is off. */
+static WCHAR high_contrast_scheme[256] = u"High Contrast #1";
+
+static size_t wlen(const WCHAR *s) { size_t n = 0; while (s && s[n]) n++; return n; }
+
+BOOL SystemParametersInfo(DWORD action, DWORD param, void *pv, DWORD winIni)
+{
+    switch (action) {
+    case SPI_GETKEYBOARDSPEED: *(int *)pv = keyboard_speed; return 1;
+    case SPI_SETKEYBOARDSPEED: keyboard_speed = (int)param; return 1;
+    case SPI_GETKEYBOARDDELAY: *(int *)pv = keyboard_delay; return 1;
+    case SPI_SETKEYBOARDDELAY: keyboard_delay = (int)param; return 1;
+    case SPI_SETMOUSEBUTTONSWAP: mouse_swap = param != 0; return 1;
+    case SPI_GETMOUSEKEYS: memcpy((char *)pv + 4, &mouse_keys[1], sizeof mouse_keys - 4); return 1;
+    case SPI_SETMOUSEKEYS: memcpy(&mouse_keys[1], (char *)pv + 4, sizeof mouse_keys - 4); return 1;
+    case SPI_GETHIGHCONTRAST:
+        high_contrast.scheme = high_contrast_scheme;
+        memcpy((char *)pv + 4, &high_contrast.flags, 4);
+        memcpy((char *)pv + 8, &high_contrast.scheme, sizeof(WCHAR *));
+        return 1;
+    case SPI_SETHIGHCONTRAST: {
+        WCHAR *scheme;
+        memcpy(&high_contrast.flags, (char *)pv + 4, 4);
+        memcpy(&scheme, (char *)pv + 8, sizeof scheme);
+        size_t n = wlen(scheme);
+        if (n >= sizeof high_contrast_scheme / sizeof(WCHAR)) return 0;
+        memcpy(high_contrast_scheme, scheme, n * sizeof(WCHAR));
+        high_contrast_scheme[n] = 0;
+        return 1;
+    }
+    }
+    return 0;
+}
+
+int GetSystemMetrics(int index) { return index == SM_SWAPBUTTON ? mouse_swap : 0; }
+DWORD GetCaretBlinkTime(void) { return caret_blink; }
+BOOL SetCaretBlinkTime(DWORD ms) { caret_blink = ms; return 1; }
+
+/* ---- kernel32 ---- */
+static WCHAR computer_names[8][64];
+
+/* Drive C: only: the system drive of this machine. */
+DWORD GetLogicalDrives(void) { return 1u << 2; }
+DWORD GetLastError(void) { return 0; }
+void *GetCurrentProcess(void) { return (void *)(intptr_t)-1; }
+BOOL CloseHandle(void *handle) { return 1; }
+void *LocalFree(void *mem) { free(mem); return NULL; }
+
+BOOL SetComputerNameExW(int format, const WCHAR *name)
+{
+    size_t n = wlen(name);
+    if (format < 0 || format >= 8 || n == 0 || n >= 64) return 0;
+    memcpy(computer_names[format], name, (n + 1) * sizeof(WCHAR));
+    return 1;
+}
+
+/* DYNAMIC_TIME_ZONE_INFORMATION: 432 bytes; the time zone starts as UTC. */
+#define DTZI_SIZE 432
+#define DTZI_KEY_OFFSET 172
+static uint8_t time_zone[DTZI_SIZE];
+static int time_zone_set;
+
+DWORD GetDynamicTimeZoneInformation(void *info)
+{
+    if (!time_zone_set) {
+        static const char key[] = "UTC";
+        for (size_t i = 0; i < sizeof key - 1; i++) time_zone[DTZI_KEY_OFFSET + 2 * i] = (uint8_t)key[i];
+        time_zone_set = 1;
+    }
+    memcpy(info, time_zone, DTZI_SIZE);
+    return 0;
+}
+
+BOOL SetDynamicTimeZoneInformation(const void *info)
+{
+    memcpy(time_zone, info, DTZI_SIZE);
+    time_zone_set = 1;
+    return 1;
+}
+
+/* ---- advapi32: token privileges (granted) ---- */
+BOOL OpenProcessToken(void *process, DWORD access, void **token) { *token = (void *)(intptr_t)1; return 1; }
+BOOL LookupPrivilegeValueW(const WCHAR *system, const WCHAR *name, int64_t *luid) { *luid = (int64_t)wlen(name); return name != NULL; }
+BOOL AdjustTokenPrivileges(void *token, BOOL disableAll, void *state, DWORD length, void *previous, DWORD *returned) { return 1; }
+
+/* ---- powrprof: power schemes, each with AC and DC values per setting ---- */
+#define MAX_SCHEMES 16
+#define MAX_VALUES 8
+#define ERROR_SUCCESS 0
+#define ERROR_FILE_NOT_FOUND 2
+#define ERROR_INVALID_PARAMETER 87
+#define ERROR_MORE_DATA 234
+#define ERROR_NO_MORE_ITEMS 259
+
+struct value { GUID setting; DWORD ac, dc; };
+struct scheme { GUID guid; WCHAR name[128]; struct value values[MAX_VALUES]; int count; };
+static struct scheme schemes[MAX_SCHEMES];
+static int scheme_count, active_scheme;
+
+static void init_schemes(void)
+{
+    /* Balanced: 381b4222-f694-41f0-9685-ff5bb260df2e, as a Guid lays it out in memory. */
+    static const GUID balanced = { { 0x22, 0x42, 0x1b, 0x38, 0x94, 0xf6, 0xf0, 0x41, 0x96, 0x85, 0xff, 0x5b, 0xb2, 0x60, 0xdf, 0x2e } };
+    static const char name[] = "Balanced";
+    if (scheme_count) return;
+    schemes[0].guid = balanced;
+    for (size_t i = 0; i < sizeof name; i++) schemes[0].name[i] = (WCHAR)name[i];
+    scheme_count = 1;
+}
+
+static struct scheme *find_scheme(const GUID *guid)
+{
+    init_schemes();
+    for (int i = 0; i < scheme_count; i++)
+        if (!memcmp(&schemes[i].guid, guid, sizeof *guid)) return &schemes[i];
+    return NULL;
+}
+
+static struct value *find_value(struct scheme *s, const GUID *setting, int create)
+{
+    for (int i = 0; i < s->count; i++)
+        if (!memcmp(&s->values[i].setting, setting, sizeof *setting)) return &s->values[i];
+    if (!create || s->count == MAX_VALUES) return NULL;
+    memset(&s->values[s->count], 0, sizeof s->values[0]);
+    s->values[s->count].setting = *setting;
+    return &s->values[s->count++];
+}
+
+static GUID *new_guid_copy(const GUID *guid)
+{
+    GUID *copy = malloc(sizeof *copy);
+    *copy = *guid;
+    return copy;
+}
+
+DWORD PowerGetActiveScheme(void *root, GUID **active)
+{
+    init_schemes();
+    *active = new_guid_copy(&schemes[active_scheme].guid);
+    return ERROR_SUCCESS;
+}
+
+DWORD PowerSetActiveScheme(void *root, const GUID *guid)
+{
+    struct scheme *s = find_scheme(guid);
+    if (!s) return ERROR_FILE_NOT_FOUND;
+    active_scheme = (int)(s - schemes);
+    return ERROR_SUCCESS;
+}
+
+static DWORD read_value(const GUID *scheme, const GUID *setting, DWORD *out, int ac)
+{
+    struct scheme *s = find_scheme(scheme);
+    if (!s) return ERROR_FILE_NOT_FOUND;
+    struct value *v = find_value(s, setting, 0);
+    *out = v ? (ac ? v->ac : v->dc) : 0;
+    return ERROR_SUCCESS;
+}
+
+static DWORD write_value(const GUID *scheme, const GUID *setting, DWORD value, int ac)
+{
+    struct scheme *s = find_scheme(scheme);
+    if (!s) return ERROR_FILE_NOT_FOUND;
+    struct value *v = find_value(s, setting, 1);
+    if (!v) return ERROR_INVALID_PARAMETER;
+    if (ac) v->ac = value; else v->dc = value;
+    return ERROR_SUCCESS;
+}
+
+DWORD PowerReadACValueIndex(void *root, const GUID *scheme, const GUID *subgroup, const GUID *setting, DWORD *value) { return read_value(scheme, setting, value, 1); }
+DWORD PowerReadDCValueIndex(void *root, const GUID *scheme, const GUID *subgroup, const GUID *setting, DWORD *value) { return read_value(scheme, setting, value, 0); }
+DWORD PowerWriteACValueIndex(void *root, const GUID *scheme, const GUID *subgroup, const GUID *setting, DWORD value) { return write_value(scheme, setting, value, 1); }
+DWORD PowerWriteDCValueIndex(void *root, const GUID *scheme, const GUID *subgroup, const GUID *setting, DWORD value) { return write_value(scheme, setting, value, 0); }
+
+/* Lists the schemes (ACCESS_SCHEME) only. */
+DWORD PowerEnumerate(void *root, const GUID *scheme, const GUID *subgroup, DWORD flags, DWORD index, GUID *buffer, DWORD *size)
+{
+    init_schemes();
+    if (index >= (DWORD)scheme_count) return ERROR_NO_MORE_ITEMS;
+    if (*size < sizeof(GUID)) return ERROR_MORE_DATA;
+    *buffer = schemes[index].guid;
+    *size = sizeof(GUID);
+    return ERROR_SUCCESS;
+}
+
+DWORD PowerReadFriendlyName(void *root, const GUID *scheme, const GUID *subgroup, const GUID *setting, uint8_t *buffer, DWORD *size)
+{
+    struct scheme *s = find_scheme(scheme);
+    if (!s) return ERROR_FILE_NOT_FOUND;
+    DWORD needed = (DWORD)((wlen(s->name) + 1) * sizeof(WCHAR));
+    if (buffer && *size < needed) { *size = needed; return ERROR_MORE_DATA; }
+    if (buffer) memcpy(buffer, s->name, needed);
+    *size = needed;
+    return ERROR_SUCCESS;
+}
+
+DWORD PowerWriteFriendlyName(void *root, const GUID *scheme, const GUID *subgroup, const GUID *setting, const uint8_t *buffer, DWORD size)
+{
+    struct scheme *s = find_scheme(scheme);
+    if (!s) return ERROR_FILE_NOT_FOUND;
+    if (size > sizeof s->name - sizeof(WCHAR)) return ERROR_INVALID_PARAMETER;
+    memset(s->name, 0, sizeof s->name);
+    memcpy(s->name, buffer, size);
+    return ERROR_SUCCESS;
+}
+
+/* The copy gets a new id: the source's with its last bytes counting the schemes. */
+DWORD PowerDuplicateScheme(void *root, const GUID *source, GUID **destination)
+{
+    struct scheme *s = find_scheme(source);
+    if (!s) return ERROR_FILE_NOT_FOUND;
+    if (scheme_count == MAX_SCHEMES) return ERROR_INVALID_PARAMETER;
+    struct scheme *copy = &schemes[scheme_count];
+    *copy = *s;
+    copy->guid.b[15] ^= (uint8_t)(0x80 | scheme_count);
+    copy->guid.b[14] ^= 0x5a;
+    scheme_count++;
+    *destination = new_guid_copy(&copy->guid);
+    return ERROR_SUCCESS;
+}
