@@ -92,7 +92,7 @@ namespace MPrinter
             // PrintBrm runs synchronously, so the backup file exists before printer.xml is
             // written; a failed backup is only logged by RunExeHiddenSyn and Capture still saves
             // and encrypts the descriptor.
-            RunExeHiddenSyn("\""+fileName+"\"", "-B -F \"" + backPath + "\"");
+            RunExeHiddenSyn(fileName, "-B -F \"" + backPath + "\"");
 
             string configFilePath = Path.Combine(savePath, "printer.xml");
             doc.Save(configFilePath);
@@ -123,7 +123,7 @@ namespace MPrinter
                 String backPath = Path.Combine(lpszSavePath, PrinterBackupFileRelativePath);
                 // The backup is looked up at the same relative path under lpszSavePath that
                 // Capture used under savePath, so both calls must be given the same save root.
-                RunExeHiddenSyn("\"" + fileName + "\"", "-R -F \"" + backPath + "\"");
+                RunExeHiddenSyn(fileName, "-R -F \"" + backPath + "\"");
 
                 OnProgressUpdated(_moduleID, 100);
                 Logger.Info(GetType().FullName + " :Apply succeed.");

@@ -52,6 +52,7 @@ namespace DataMigration.OSSettings
                 if (CoreLongPathHelper.Instance.FileExists(lpszConfigFilePath))
                 {
                     OnAESCBCDecrypt(lpszConfigFilePath);
+                    OnAESCBCEncrypt(lpszConfigFilePath);
                 }
                 else
                 {
