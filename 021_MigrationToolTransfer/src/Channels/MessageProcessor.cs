@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Utilities;
 using MigrationTool.Transfer.Core;
 using MigrationTool.Transfer.Channels.UnsecureProtocol;
 using MigrationTool.Transfer.Services;
@@ -12,7 +11,6 @@ using DataMigration.NamedPipeProtocol;
 using MigrationTool.Transfer.Servlets;
 using GalaSoft.MvvmLight.Messaging;
 using DMigration.NamedPipeProtocol;
-using MigrationTool.Transfer.Utils;
 using System.Linq;
 
 namespace MigrationTool.Transfer.Channels

@@ -6,7 +6,6 @@ using DMigration.NamedPipeProtocol;
 using DataMigration.Utilities;
 using NLog;
 using GalaSoft.MvvmLight.Messaging;
-using MigrationTool.Transfer.Messages;
 using MigrationTool.Transfer.Helper;
 using System.Diagnostics;
 

@@ -4,7 +4,6 @@ using DMigration.NamedPipeProtocol;
 using DataMigration.Utilities;
 using NLog;
 using GalaSoft.MvvmLight.Messaging;
-using MigrationTool.Transfer.Messages;
 using MigrationTool.Transfer.HttpServer;
 
 

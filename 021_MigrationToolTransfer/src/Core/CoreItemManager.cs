@@ -162,7 +162,7 @@ namespace MigrationTool.Transfer.Core
         internal static FilesMessageContent ToFilesMessageContent(this CoreFileInfo file,
             string sessionID, string senderName)
         {
-            FileInfo fi = file.FileInfo;
+            CoreLongPathFileInfo fi = file.FileInfo;
             return new FilesMessageContent
             {
                 IsAutoOpen = false,

@@ -1117,7 +1117,7 @@ namespace MigrationTool.Transfer.Core
             };
             var cancelMessage = new CancelMessage(context.TargetDevice, cancelMessageContent);
             context.CommandChannel.SendAsync(cancelMessage, null, false);
-            if (item.ShareType == CoreItemShareType.Slave && item.Type == CoreItemType.Folder && item.Session != null && item.Session.Status > CoreItemStatus.Transferring)
+            if (item.ShareType == CoreShareType.Send && item.Type == CoreItemType.Folder && item.Session != null && item.Session.Status > CoreItemStatus.Transferring)
             {
                 item.Context.OutGoingSessionHelper.Remove(item.Session);
             }

@@ -138,7 +138,7 @@ namespace MigrationTool.Transfer.Download
                     {
                         this.CompressionRequestAckDic[portionId] = new CompressionRequestAck(requestItem);
                     }
-                    CoreManager.Instance.SendCmd(this.mContext, CoreCommandEnum.TransferCompressionRequest, JsonHelper.ToJson(requestItem));
+                    CoreManager.Instance.SendCmd(this.mContext, (int)TransferCmd.CompressFileRequest, JsonHelper.ToJson(requestItem), null, null);
                 });
 
                 #endregion
@@ -197,7 +197,7 @@ namespace MigrationTool.Transfer.Download
                                 reSendRequestList.ForEach(requestItem =>
                                 {
                                     LogHelper.LogDebug(LogHelper.Logger, "Send Compression Request--PortionId:{0}", requestItem.PortionId);
-                                    CoreManager.Instance.SendCmd(this.mContext, CoreCommandEnum.TransferCompressionRequest, JsonHelper.ToJson(requestItem));
+                                    CoreManager.Instance.SendCmd(this.mContext, (int)TransferCmd.CompressFileRequest, JsonHelper.ToJson(requestItem), null, null);
                                 });
                             }
                             catch { }

@@ -7,6 +7,7 @@ using System.IO;
 using System.Threading;
 using DataMigration.Utilities;
 using DataMigration.Utilities.Helper;
+using DataMigration.NativeAPI;
 using System.Linq;
 
 namespace MigrationTool.Transfer.Download
@@ -51,7 +52,7 @@ namespace MigrationTool.Transfer.Download
             if (AvailableFolderList.Count == 0)
             {
                 //init compression dir
-                var rootPath = DmKnownFolders.GetProgramData();
+                var rootPath = KnownFolders.GetProgramData();
                 if (!string.IsNullOrEmpty(rootPath))
                 {
                     AvailableFolderList.Add(Path.Combine(rootPath, @"Evritra\MigrationAssistant\temp"));
@@ -212,7 +213,7 @@ namespace MigrationTool.Transfer.Download
                 PortionId = request.PortionId,
                 SessionId = request.SessionId, 
             };
-            SendCmd?.Invoke((int)CoreCommand.C_COMPRESSION_REQUEST_ACK, JsonHelper.ToJson(ackRequest));
+            SendCmd?.Invoke((int)DMigration.NamedPipeProtocol.TransferCmd.CompressFileRequestACK, JsonHelper.ToJson(ackRequest));
 
             var coreSession = mCurrentContext.OutGoingSessionHelper.GetSession(ackRequest.SessionId);
             if (coreSession == null)
@@ -484,7 +485,7 @@ namespace MigrationTool.Transfer.Download
             profile.PortionCount = count;
             //Initial reception flag
             CompressionProfileAckDic[idx] = new CompressionProfileAck() { CompressionProfile = profile };
-            SendCmd?.Invoke((int)CoreCommand.C_COMPRESSION_RESPONSE, JsonHelper.ToJson(profile));
+            SendCmd?.Invoke((int)DMigration.NamedPipeProtocol.TransferCmd.CompressFileResponse, JsonHelper.ToJson(profile));
             idx++;
         }
         /// <summary>
@@ -542,7 +543,7 @@ namespace MigrationTool.Transfer.Download
                                 {
                                     return;
                                 }
-                                SendCmd?.Invoke((int)CoreCommand.C_COMPRESSION_RESPONSE, JsonHelper.ToJson(profile));
+                                SendCmd?.Invoke((int)DMigration.NamedPipeProtocol.TransferCmd.CompressFileResponse, JsonHelper.ToJson(profile));
                             });
                         }
                         catch

@@ -11,7 +11,6 @@ using DataMigration.Utilities;
 using System.Security.Cryptography;
 using System.Linq;
 
-using MigrationTool.Transfer.Packaging;
 namespace MigrationTool.Transfer.HttpServer
 {
     public class HttpContext : EventArgs

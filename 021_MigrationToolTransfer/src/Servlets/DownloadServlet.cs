@@ -602,8 +602,8 @@ namespace MigrationTool.Transfer.Servlets
                     ManageTransferEnded(file, r);
 
                     // After the status update, the whole session is removed from the outgoing
-                    // helper once its status is past PreProcessingSrcWork in enum order.
-                    if (file.Session != null && file.Session.Status > CoreSessionStatus.PreProcessingSrcWork)
+                    // helper once its status is past Running in enum order.
+                    if (file.Session != null && file.Session.Status > CoreItemStatus.Running)
                         file.Context.OutGoingSessionHelper.Remove(file.Session);
                 };
 

@@ -8,7 +8,6 @@
 using DataMigration.Utilities;
 using DataMigration.Utilities.Helper;
 using MigrationTool.Transfer.Core;
-using PCMigrator.Utilities.Helper;
 using System;
 using System.Collections.Generic;
 using System.IO;

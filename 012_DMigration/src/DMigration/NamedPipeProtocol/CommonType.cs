@@ -23,7 +23,26 @@ namespace DMigration.NamedPipeProtocol
         Missing_Content_in_Compression,
         Transferring_Compression_package_fail,
         FileOccupied,
-        UserSkipped
+        UserSkipped,
+        WriteSocketError,
+        ReadSocketError,
+        Decompress_OtherError,
+        Decompress_file_Error,
+        OutOfCompression,
+        FailToDecompress,
+        Other,
+        AuthenticationFailed,
+        OtherHttpError,
+        InternalServerError,
+
+        SUCCESSFUL = Succeed,
+        NotFound = Server_Response_NotFound,
+        BadRequest = Server_Response_BadRequest,
+        Forbidden = Server_Response_Forbidden,
+        TimeOut = Timeout,
+        ConnectionClosed = Connection_Closed,
+        ConnectFail = Connect_Failure,
+        DiskFull = DISK_FULL,
     }
     public enum CoreCategoryType
     {
@@ -40,6 +59,18 @@ namespace DMigration.NamedPipeProtocol
         ForEdit,
         MyComputer,
         MyCompression,
+        CONTACT,
+        RINGTONE,
+        GAME,
+
+        UNKNOWN = Unknown,
+        DOCUMENT = MyDocument,
+        MUSIC = MyMusic,
+        PICTURE = MyPicture,
+        VIDEO = MyVideo,
+        SETTINGS = MySetting,
+        MYCOMPUTER = MyComputer,
+        CompressionProfile = MyCompression,
     }
 
     public enum CoreContextStatus
@@ -56,6 +87,27 @@ namespace DMigration.NamedPipeProtocol
         Canceled,
         Failed,
         ManuallyDisconnected,
+        // The transfer engine's states (021).
+        InitiatingConnection,
+        UnableToConnect,
+        CancelingConnection,
+        DisconnectingConnection,
+        CommandChannelConnected,
+        CommandChannelDisconnected,
+        CommandChannelRefused,
+        CommandChannelRequiredCompare,
+        CommandChannelRequiredDisconnect,
+        TransferChannelConnecting,
+        TransferChannelConnectFailed,
+        Connection_Completed,
+        TransferringData,
+        DataTransfering,
+        CanceledTransferring,
+        Disconnection_Integrated,
+        Capturing,
+
+        // The old PC has accepted the new PC and serves its downloads.
+        CONNECTED = TransferringData,
     };
 
     public enum CoreItemType
@@ -64,6 +116,11 @@ namespace DMigration.NamedPipeProtocol
         Directory,
         SpeedTest,
         Driver,
+        MetaData,
+
+        FILE = File,
+        FOLDER = Directory,
+        Folder = Directory,
     };
 
     public enum CurrentPCType

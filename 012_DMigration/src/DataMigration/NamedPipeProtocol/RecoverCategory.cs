@@ -8,5 +8,9 @@ namespace DataMigration.NamedPipeProtocol
         PcToPc_migration,
         OldPcToCloud_migration,
         CloudToNewPc_migration,
+
+        // The LAN transfer's own names for the sessions it keeps: PC to PC.
+        SYSTEM_TRANSFER = PcToPc_migration,
+        transferStepBackup = PcToPc_migration,
     }
 }

@@ -38,6 +38,14 @@ namespace DataMigration.NativeAPI
         [DllImport("Shell32.dll")]
         private static extern int SHGetKnownFolderPath( [MarshalAs(UnmanagedType.LPStruct)] Guid rfid, uint dwFlags, IntPtr hToken, out IntPtr ppszPath );
 
+        /// <summary>
+        /// The folder of all users' program data.
+        /// </summary>
+        public static string GetProgramData()
+        {
+            return Environment.GetFolderPath( Environment.SpecialFolder.CommonApplicationData );
+        }
+
         public static string GetPath( KnownFolder knownFolder )
         {
             return GetPath( knownFolder, false );
@@ -94,9 +102,18 @@ namespace DataMigration.NativeAPI
 
         public static void ProtectFolder( string appDataSessionFoler )
         {
+            ProtectFolderWithOption( appDataSessionFoler, true );
+        }
+
+        /// <summary>
+        /// As ProtectFolder; an existing folder with the wrong owner or rules is emptied and made
+        /// anew only when cleanInvalidFolder is set.
+        /// </summary>
+        public static void ProtectFolderWithOption( string appDataSessionFoler, bool cleanInvalidFolder )
+        {
             try
             {
-                if (Directory.Exists( appDataSessionFoler ) && !ValidateDirPermission( appDataSessionFoler ))
+                if (cleanInvalidFolder && Directory.Exists( appDataSessionFoler ) && !ValidateDirPermission( appDataSessionFoler ))
                 { //restore dir protection and cleanup child files
                     DeleteFolder( appDataSessionFoler );
                     Directory.Delete( appDataSessionFoler, true );
@@ -153,7 +170,7 @@ namespace DataMigration.NativeAPI
             return false;
         }
 
-        private static bool ValidateDirPermission( string strDir )
+        public static bool ValidateDirPermission( string strDir )
         {
             System.Security.Principal.IdentityReference owner = Directory.GetAccessControl( strDir ).GetOwner( typeof( System.Security.Principal.SecurityIdentifier ) );
 

@@ -6,6 +6,7 @@ namespace MigrationTool.Transfer.Channels.UnsecureProtocol
     using System.Text;
     using DataMigration.Utilities;
     using DMigration;
+    using NamedPipeProtocol = DMigration.NamedPipeProtocol;
     using MigrationTool.Transfer.Core;
 
     using Newtonsoft.Json;

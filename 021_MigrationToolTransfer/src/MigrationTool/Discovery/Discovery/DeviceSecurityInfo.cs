@@ -1,6 +1,6 @@
 using System;
 using Newtonsoft.Json;
-using Evritra.Tool.CommonModel.DataMigration.Utilities;
+using DataMigration.Utilities;
 
 namespace MigrationTool.Discovery.Discovery
 {

@@ -2,7 +2,7 @@ using System;
 using MigrationTool.Transfer.Core;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
-using Evritra.Tool.CommonModel.DataMigration.Utilities;
+using DataMigration.Utilities;
 
 namespace MigrationTool.Discovery.Discovery
 {

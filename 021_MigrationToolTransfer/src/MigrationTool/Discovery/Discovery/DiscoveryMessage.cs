@@ -1,7 +1,7 @@
 using System;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
-using Evritra.Tool.CommonModel.DataMigration.Utilities;
+using DataMigration.Utilities;
 
 namespace MigrationTool.Discovery.Discovery
 {

@@ -8,7 +8,6 @@
  */
 using DataMigration.Utilities;
 using MigrationTool.Discovery.Interface;
-using MigrationTool.Discovery.Message;
 using MigrationTool.Transfer.Core;
 using MigrationTool.Transfer.Helper;
 using MigrationTool.Transfer.Security;

@@ -1,0 +1,12 @@
+namespace DataMigration.NamedPipeProtocol
+{
+    /// <summary>
+    /// How a background task of the session database ended.
+    /// </summary>
+    public enum ResultStatus
+    {
+        success,
+        error,
+        cancel,
+    }
+}

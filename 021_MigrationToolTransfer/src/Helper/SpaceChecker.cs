@@ -1,0 +1,65 @@
+namespace MigrationTool.Transfer.Helper
+{
+    using System.Collections.Generic;
+    using System.IO;
+    using System.Linq;
+    using MigrationTool.Transfer.Native;
+    using NamedPipeProtocol = DMigration.NamedPipeProtocol;
+
+    /// <summary>
+    /// The drives of this PC with their free space, and where each kind of file goes on it.
+    /// </summary>
+    public class SpaceChecker
+    {
+        private static readonly SpaceChecker instance = new SpaceChecker();
+
+        public static SpaceChecker Instance
+        {
+            get { return instance; }
+        }
+
+        /// <summary>
+        /// The fixed drives that are ready, with their free space.
+        /// </summary>
+        public IEnumerable<RootDriveInfo> GetCurrDrivesInfo()
+        {
+            return DriveInfo.GetDrives()
+                .Where(drive => drive.DriveType == DriveType.Fixed && drive.IsReady)
+                .Select((drive, index) => new RootDriveInfo(index, drive.Name, drive.AvailableFreeSpace))
+                .ToList();
+        }
+
+        /// <summary>
+        /// The folder of this PC that takes files of the category; for "my computer" files, the
+        /// same drive as on the old PC (driveRoot, such as "D"), when this PC has it. Null when
+        /// there is none.
+        /// </summary>
+        public PathMapping GetMappingPath(NamedPipeProtocol.CoreCategoryType type, string driveRoot = null)
+        {
+            string path = null;
+            switch (type)
+            {
+                case NamedPipeProtocol.CoreCategoryType.MUSIC:
+                    path = NativeMethods.GetKnownFolderPath(NativeMethods.KnownFolder.Music);
+                    break;
+                case NamedPipeProtocol.CoreCategoryType.DOCUMENT:
+                    path = NativeMethods.GetKnownFolderPath(NativeMethods.KnownFolder.Documents);
+                    break;
+                case NamedPipeProtocol.CoreCategoryType.PICTURE:
+                    path = NativeMethods.GetKnownFolderPath(NativeMethods.KnownFolder.Pictures);
+                    break;
+                case NamedPipeProtocol.CoreCategoryType.VIDEO:
+                    path = NativeMethods.GetKnownFolderPath(NativeMethods.KnownFolder.Videos);
+                    break;
+                case NamedPipeProtocol.CoreCategoryType.MYCOMPUTER:
+                    string root = driveRoot + ":\\";
+                    if (driveRoot != null && GetCurrDrivesInfo().Any(drive => string.Equals(drive.DriverLetter, root, System.StringComparison.OrdinalIgnoreCase)))
+                    {
+                        path = root;
+                    }
+                    break;
+            }
+            return path == null ? null : new PathMapping { OriginalPathRoot = driveRoot ?? string.Empty, NewPath = path };
+        }
+    }
+}
