@@ -1,13 +1,15 @@
 /*
- * Stand-in for the Windows host (user32, kernel32, advapi32, powrprof) under Mono.
+ * Stand-in for the Windows host (user32, kernel32, advapi32, powrprof, shell32) under Mono.
  * The project's own P/Invoke declarations stay as they are on Windows; Mono's dllmap
  * (winapi.dll.config, copied beside each assembly that calls Windows) sends the calls here.
  * Each setting keeps, in this process, the value it was last given, so capture and apply of
  * the settings modules run unchanged. Built by build/stubs/WinApi.targets with gcc.
  */
 #include <stdint.h>
+#include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <sys/sysinfo.h>
 
 typedef int32_t BOOL;
 typedef uint32_t DWORD;
@@ -108,6 +110,54 @@ BOOL SetDynamicTimeZoneInformation(const void *info)
     memcpy(time_zone, info, DTZI_SIZE);
     time_zone_set = 1;
     return 1;
+}
+
+/* MEMORYSTATUSEX from sysinfo(2). */
+typedef struct { DWORD length, load; uint64_t totalPhys, availPhys, totalPage, availPage, totalVirtual, availVirtual, availExtended; } MEMORYSTATUSEX;
+
+BOOL GlobalMemoryStatusEx(MEMORYSTATUSEX *status)
+{
+    struct sysinfo info;
+    if (sysinfo(&info) != 0) return 0;
+    status->totalPhys = (uint64_t)info.totalram * info.mem_unit;
+    status->availPhys = (uint64_t)(info.freeram + info.bufferram) * info.mem_unit;
+    status->totalPage = status->totalPhys + (uint64_t)info.totalswap * info.mem_unit;
+    status->availPage = status->availPhys + (uint64_t)info.freeswap * info.mem_unit;
+    status->totalVirtual = status->totalPage;
+    status->availVirtual = status->availPage;
+    status->availExtended = 0;
+    status->load = status->totalPhys ? (DWORD)(100 - status->availPhys * 100 / status->totalPhys) : 0;
+    return 1;
+}
+
+/* ---- shell32: the known folders of the user, under $HOME ---- */
+static const struct { uint8_t id[16]; const char *folder; } known_folders[] = {
+    { { 0x90, 0xE2, 0x4D, 0x37, 0x3F, 0x12, 0x65, 0x45, 0x91, 0x64, 0x39, 0xC4, 0x92, 0x5E, 0x46, 0x7B }, "Downloads" },
+    { { 0x8F, 0x85, 0x6C, 0x5E, 0x22, 0x0E, 0x60, 0x47, 0x9A, 0xFE, 0xEA, 0x33, 0x17, 0xB6, 0x71, 0x73 }, "" },
+    { { 0x3A, 0xCC, 0xBF, 0xB4, 0x2C, 0xDB, 0x4C, 0x42, 0xB0, 0x29, 0x7F, 0xE9, 0x9A, 0x87, 0xC6, 0x41 }, "Desktop" },
+    { { 0xD0, 0x9A, 0xD3, 0xFD, 0x8F, 0x23, 0xAF, 0x46, 0xAD, 0xB4, 0x6C, 0x85, 0x48, 0x03, 0x69, 0xC7 }, "Documents" },
+    { { 0x71, 0xD5, 0xD8, 0x4B, 0x19, 0x6D, 0xD3, 0x48, 0xBE, 0x97, 0x42, 0x22, 0x20, 0x08, 0x0E, 0x43 }, "Music" },
+    { { 0x30, 0x81, 0xE2, 0x33, 0x1E, 0x4E, 0x76, 0x46, 0x83, 0x5A, 0x98, 0x39, 0x5C, 0x3B, 0xC3, 0xBB }, "Pictures" },
+    { { 0x1D, 0x9B, 0x98, 0x18, 0xB5, 0x99, 0x5B, 0x45, 0x84, 0x1C, 0xAB, 0x7C, 0x74, 0xE4, 0xDD, 0xFC }, "Videos" },
+    { { 0x54, 0x48, 0x78, 0x56, 0xCB, 0xC6, 0x2B, 0x46, 0x81, 0x69, 0x88, 0xE3, 0x50, 0xAC, 0xB8, 0x82 }, "Contacts" },
+    { { 0x61, 0xF7, 0x77, 0x17, 0xAD, 0x68, 0x8A, 0x4D, 0x87, 0xBD, 0x30, 0xB7, 0x59, 0xFA, 0x33, 0xDD }, "Favorites" },
+};
+
+/* The folder as a UTF-16 string the caller frees with CoTaskMemFree; E_FAIL for other ids. */
+int32_t SHGetKnownFolderPath(const GUID *id, DWORD flags, void *token, WCHAR **path)
+{
+    const char *home = getenv("HOME");
+    char buffer[1024];
+    for (size_t i = 0; i < sizeof known_folders / sizeof known_folders[0]; i++) {
+        if (memcmp(known_folders[i].id, id, 16)) continue;
+        int n = snprintf(buffer, sizeof buffer, "%s%s%s", home ? home : "", *known_folders[i].folder ? "/" : "", known_folders[i].folder);
+        if (n < 0 || (size_t)n >= sizeof buffer) break;
+        *path = malloc((n + 1) * sizeof(WCHAR));
+        for (int c = 0; c <= n; c++) (*path)[c] = (uint8_t)buffer[c];
+        return 0;
+    }
+    *path = NULL;
+    return (int32_t)0x80004005;
 }
 
 /* ---- advapi32: token privileges (granted) ---- */

@@ -47,8 +47,8 @@ namespace MigrationTool.Transfer.Core
 
         private static void LoadDefault(Configuration config)
         {
-            // Throws if ALLUSERSPROFILE is unset, since Path.Combine rejects a null part.
-            config.SavePath = Path.Combine(Environment.GetEnvironmentVariable("ALLUSERSPROFILE"), @"Fabrikam\MigrationAssistant\Migration\NewPC\MigrationDocs\");
+            // Where ALLUSERSPROFILE is unset, the folder it names on Windows (ProgramData).
+            config.SavePath = Path.Combine(Environment.GetEnvironmentVariable("ALLUSERSPROFILE") ?? Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Fabrikam\MigrationAssistant\Migration\NewPC\MigrationDocs\");
         }
 
         /// <summary>

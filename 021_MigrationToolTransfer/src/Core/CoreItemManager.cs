@@ -264,7 +264,7 @@ namespace MigrationTool.Transfer.Core
                 {
                     if (item.IsCollection)
                     {
-                        item.Path = item.Path.TrimEnd('\\');
+                        item.Path = item.Path.TrimEnd('\\', '/');
                         if (itemDic.ContainsKey(item.Path))
                         {
                             item.Children = itemDic[item.Path].Children;
@@ -281,7 +281,7 @@ namespace MigrationTool.Transfer.Core
                     }
                     else   //file
                     {
-                        string parentPath = item.Path.Substring(0, item.Path.LastIndexOf("\\"));
+                        string parentPath = item.Path.Substring(0, item.Path.LastIndexOfAny(new[] { '\\', '/' }));
                         ItemContent parent;
                         if (!itemDic.ContainsKey(parentPath))
                         {
@@ -302,7 +302,7 @@ namespace MigrationTool.Transfer.Core
 
                 itemDic.ToList().ForEach(item =>
                 {
-                    int index = item.Value.Path.LastIndexOf("\\");
+                    int index = item.Value.Path.LastIndexOfAny(new[] { '\\', '/' });
                     if (index > 0)
                     {
                         string parentPath = item.Value.Path.Substring(0, index);

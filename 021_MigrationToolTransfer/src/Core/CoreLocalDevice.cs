@@ -107,6 +107,9 @@ namespace MigrationTool.Transfer.Core
         private static CoreDeviceType GetDeviceType()
         {
             ChassisType chType = ChassisType.Unknown;
+            // Where WMI is missing (Mono) the chassis stays unknown.
+            try
+            {
             using (ManagementClass mgmtClass = new ManagementClass("Win32_SystemEnclosure"))
             {
                 foreach (ManagementObject mgmtObj in mgmtClass.GetInstances())
@@ -120,6 +123,10 @@ namespace MigrationTool.Transfer.Core
                         break;// we are only intertest in the first type, ignoring the rest
                     }
                 }
+            }
+            }
+            catch (NotImplementedException)
+            {
             }
             switch (chType)
             {
@@ -144,6 +151,8 @@ namespace MigrationTool.Transfer.Core
         private static string GetDeviceModel()
         {
             string result = string.Empty;
+            try
+            {
             using (ManagementClass mgmtClass = new ManagementClass("Win32_ComputerSystemProduct"))
             {
                 foreach (ManagementObject mgmtObj in mgmtClass.GetInstances())
@@ -153,6 +162,10 @@ namespace MigrationTool.Transfer.Core
                     result = mgmtObj["Version"].ToString();
                     break;
                 }
+            }
+            }
+            catch (NotImplementedException)
+            {
             }
             return result;
         }

@@ -1,0 +1,148 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace DataMigration.Tests
+{
+    /// <summary>
+    /// Two engine processes (TransferPeer), an old PC and a new PC, each in its own network
+    /// namespace joined by a veth pair, as two PCs on one LAN. Needs root, as CI has.
+    /// </summary>
+    public class TransferTests : IDisposable
+    {
+        private const string Pin = "482913";
+        private static readonly string Peer = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TransferPeer.exe");
+        private readonly string id = Process.GetCurrentProcess().Id.ToString();
+        private readonly string work = Path.Combine(Path.GetTempPath(), "dm-transfer-" + Guid.NewGuid().ToString("N"));
+        private readonly string source;
+        private readonly string target;
+        private Process oldPc;
+
+        public TransferTests()
+        {
+            source = Path.Combine(work, "source");
+            target = Path.Combine(work, "target");
+            Directory.CreateDirectory(Path.Combine(source, "sub", "deeper"));
+            Directory.CreateDirectory(target);
+            var random = new Random(7);
+            WriteRandom(Path.Combine(source, "big.bin"), 6 * 1024 * 1024 + 123, random);
+            for (int i = 1; i <= 5; i++)
+            {
+                WriteRandom(Path.Combine(source, "sub", "small" + i + ".txt"), i * 1000, random);
+            }
+            File.WriteAllText(Path.Combine(source, "sub", "deeper", "tiny.txt"), "tiny");
+            Ip("netns add dmold" + id);
+            Ip("netns add dmnew" + id);
+            Ip("link add dmo" + id + " type veth peer name dmn" + id);
+            Ip("link set dmo" + id + " netns dmold" + id);
+            Ip("link set dmn" + id + " netns dmnew" + id);
+            Ip("-n dmold" + id + " addr add 10.77.0.1/24 dev dmo" + id);
+            Ip("-n dmnew" + id + " addr add 10.77.0.2/24 dev dmn" + id);
+            Ip("-n dmold" + id + " link set dmo" + id + " up");
+            Ip("-n dmnew" + id + " link set dmn" + id + " up");
+        }
+
+        public void Dispose()
+        {
+            if (oldPc != null && !oldPc.HasExited)
+            {
+                oldPc.Kill();
+            }
+            Ip("netns delete dmold" + id);
+            Ip("netns delete dmnew" + id);
+            Directory.Delete(work, true);
+        }
+
+        private static void WriteRandom(string path, int length, Random random)
+        {
+            var bytes = new byte[length];
+            random.NextBytes(bytes);
+            File.WriteAllBytes(path, bytes);
+        }
+
+        private static void Ip(string arguments)
+        {
+            using (var ip = Process.Start(new ProcessStartInfo("ip", arguments) { UseShellExecute = false }))
+            {
+                ip.WaitForExit();
+            }
+        }
+
+        private static Process StartPeer(string netns, string arguments)
+        {
+            var start = new ProcessStartInfo("ip", "netns exec " + netns + " mono " + Peer + " " + arguments)
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+            };
+            start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            return Process.Start(start);
+        }
+
+        /// <summary>
+        /// Starts the old PC, runs the new PC with pin to its end and returns the lines it printed.
+        /// </summary>
+        private List<string> Transfer(string pin)
+        {
+            oldPc = StartPeer("dmold" + id, "old " + Pin + " " + source);
+            Assert.Equal("ADVERTISING", oldPc.StandardOutput.ReadLine());
+            using (var newPc = StartPeer("dmnew" + id, "new " + pin + " " + target + " " + work))
+            {
+                var lines = new List<string>();
+                for (string line; (line = newPc.StandardOutput.ReadLine()) != null;)
+                {
+                    lines.Add(line);
+                }
+                newPc.WaitForExit();
+                return lines;
+            }
+        }
+
+        private void AssertSameTree(Func<string, byte[]> expected)
+        {
+            var files = Directory.GetFiles(source, "*", SearchOption.AllDirectories).Select(f => f.Substring(source.Length)).ToList();
+            Assert.Equal(files.OrderBy(f => f), Directory.GetFiles(target, "*", SearchOption.AllDirectories).Select(f => f.Substring(target.Length)).OrderBy(f => f));
+            foreach (var file in files)
+            {
+                Assert.True(expected(file).SequenceEqual(File.ReadAllBytes(target + file)), file);
+            }
+        }
+
+        [Fact]
+        public void NewPcFindsOldPcWithThePinAndDownloadsTheFolder()
+        {
+            List<string> lines = Transfer(Pin);
+
+            Assert.Contains("FOUND 10.77.0.1", lines);
+            Assert.Contains("LIST 1", lines);
+            Assert.Equal("DONE", lines.Last());
+            AssertSameTree(file => File.ReadAllBytes(source + file));
+        }
+
+        [Fact]
+        public void WrongPinRaisesThePinError()
+        {
+            List<string> lines = Transfer("111111");
+
+            Assert.Contains("PINERROR", lines);
+            Assert.DoesNotContain(lines, line => line.StartsWith("FOUND"));
+        }
+
+        [Fact]
+        public void InterruptedDownloadResumesFromItsTempFile()
+        {
+            const int done = 1024 * 1024;
+            File.WriteAllBytes(Path.Combine(target, "big.bin.$tmp"), new byte[done]);
+
+            List<string> lines = Transfer(Pin);
+
+            Assert.Equal("DONE", lines.Last());
+            AssertSameTree(file => file.EndsWith("big.bin")
+                ? new byte[done].Concat(File.ReadAllBytes(source + file).Skip(done)).ToArray()
+                : File.ReadAllBytes(source + file));
+        }
+    }
+}
