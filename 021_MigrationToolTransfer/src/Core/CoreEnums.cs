@@ -32,6 +32,10 @@ namespace MigrationTool.Transfer.Core
     {
         Online,
         Offline,
+
+        // The service's names of a peer that is there.
+        Available = Online,
+        Broadcast = Online,
     }
 
     /// <summary>
