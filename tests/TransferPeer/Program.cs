@@ -26,7 +26,10 @@ namespace DataMigration.Tests
         {
             LogHelper.InitiateLogger(LogHelper.Logger, "TransferPeer-" + args[0]);
             CoreManager.Instance.SecureShareKeyForDiscovery = args[1].ToSecureString();
-            return args[0] == "old" ? OldPC(args[2]) : NewPC(args[2], args[3]);
+            int code = args[0] == "old" ? OldPC(args[2]) : NewPC(args[2], args[3]);
+            // The engine's own threads would keep the process.
+            Environment.Exit(code);
+            return code;
         }
 
         private static void Say(string line)
