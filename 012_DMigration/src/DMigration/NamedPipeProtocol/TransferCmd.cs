@@ -145,13 +145,13 @@ namespace DMigration.NamedPipeProtocol
         LoadInfoResult = GetLoadInfo_Response,
         NewPCGetLoadInfoResponse = GetLoadInfo_Response,
 
-        // Sent by the service to its client over the pipe, apart from the numbers of the pipe's
-        // own commands (TransDataType).
-        NotEnouchSpace = 5000,
-        Speedtest,
-        Customized_Error,
-        NewPCGetDocsOccupiedStatus,
-        NewPCResponseLoadInfo,
-        CheckBackupFinished,
+        // Sent by the service to its client over the pipe: the numbers of the TransDataType
+        // messages they are.
+        NotEnouchSpace = TransDataType.DiskFullEvent,
+        Speedtest = TransDataType.SpeedTestResponse,
+        Customized_Error = TransDataType.SecureConnectFailed,
+        NewPCGetDocsOccupiedStatus = TransDataType.CheckFileOccupiedFinish,
+        NewPCResponseLoadInfo = TransDataType.GetLoadInfoResponse,
+        CheckBackupFinished = TransDataType.CheckSpaceResponse,
     }
 }
