@@ -10,6 +10,7 @@ using MigrationTool.Transfer.Core;
 using System.Text;
 using System.Threading;
 using System.ComponentModel;
+using System.Linq;
 
 namespace DataMigration.AutoUpdate
 {
@@ -19,6 +20,12 @@ namespace DataMigration.AutoUpdate
         NewVersionDownloaded,               //there is a new version on the server and all the updated packages has beed downloaded.
         NewVersionDownloading,              //the app is downloading the updated packages.
         NewVersionDownloadError,            //catch some errors during downloading, e.g. network issues or server issues, etc..
+
+        // The service's (AppUpdate) names of the same states.
+        ReadyForUpdateNotExisted = NewVersionNotDownloaded,
+        ReadyForUpdateExisted = NewVersionDownloaded,
+        UpdatingInBackground = NewVersionDownloading,
+        UpdateFailed = NewVersionDownloadError,
     }
 
     //the UpdateStateInfo class internally holds the current state and the path of the downloaded packages.
@@ -204,7 +211,9 @@ namespace DataMigration.AutoUpdate
             int fIndex = fullPath.IndexOf(@":\");
             if (fIndex == -1)
             {
-                throw new ArgumentException();
+                // No drive letter (a Unix path): the free space of the mount that holds it.
+                return allDrives.Where(d => fullPath.StartsWith(d.Name, StringComparison.Ordinal))
+                    .OrderByDescending(d => d.Name.Length).Select(d => d.AvailableFreeSpace).FirstOrDefault();
             }
             string volumn = fullPath.Substring(0, fIndex + 2);
             if (string.IsNullOrEmpty(volumn))

@@ -1,5 +1,5 @@
 /*
- * Stand-in for the Windows host (user32, kernel32, advapi32, powrprof, shell32) under Mono.
+ * Stand-in for the Windows host (user32, kernel32, advapi32, powrprof, shell32, wininet) under Mono.
  * The project's own P/Invoke declarations stay as they are on Windows; Mono's dllmap
  * (winapi.dll.config, copied beside each assembly that calls Windows) sends the calls here.
  * Each setting keeps, in this process, the value it was last given, so capture and apply of
@@ -10,6 +10,8 @@
 #include <stdlib.h>
 #include <string.h>
 #include <sys/sysinfo.h>
+#include <ifaddrs.h>
+#include <net/if.h>
 
 typedef int32_t BOOL;
 typedef uint32_t DWORD;
@@ -299,4 +301,21 @@ DWORD PowerDuplicateScheme(void *root, const GUID *source, GUID **destination)
     scheme_count++;
     *destination = new_guid_copy(&copy->guid);
     return ERROR_SUCCESS;
+}
+
+/* ---- wininet: connected while a network interface other than loopback is up ---- */
+#define INTERNET_CONNECTION_LAN 0x02
+#define INTERNET_CONNECTION_OFFLINE 0x20
+
+BOOL InternetGetConnectedState(DWORD *flags, DWORD reserved)
+{
+    struct ifaddrs *list, *i;
+    int up = 0;
+    if (getifaddrs(&list) == 0) {
+        for (i = list; i; i = i->ifa_next)
+            if ((i->ifa_flags & IFF_UP) && (i->ifa_flags & IFF_RUNNING) && !(i->ifa_flags & IFF_LOOPBACK)) up = 1;
+        freeifaddrs(list);
+    }
+    *flags = up ? INTERNET_CONNECTION_LAN : INTERNET_CONNECTION_OFFLINE;
+    return up;
 }
