@@ -23,6 +23,10 @@ namespace DataMigration
     public enum MIGRATE_PEER_TYPE
     {
         kMigratePeerPC,
-        kMigratePeerCloud
+        kMigratePeerCloud,
+
+        // The service's other names: a PC peer, as the old PC connects to; any other.
+        PEER_OLD = kMigratePeerPC,
+        kMigratePeerMobile = kMigratePeerCloud,
     }
 }

@@ -236,6 +236,22 @@ namespace DMigration.NamedPipeProtocol
         Keyboard = 0x80,
         InternetSettings = 0x100,
         All = Wallpaper | Accessibility | TimeZone | MappedDrivers | Mouse | PowerPlan | ScreenSaver | Keyboard | InternetSettings,
+
+        // The service's and the client's names of the same bits.
+        NonSet = None,
+        NONE = None,
+        Null = None,
+        DesktopBackground = Wallpaper,
+        WALLPAPER = Wallpaper,
+        Accessibillity = Accessibility,
+        TIMEZONE = TimeZone,
+        MappedDrives = MappedDrivers,
+        DRIVEMAP = MappedDrivers,
+        MOUSE = Mouse,
+        SCREENSAVE = ScreenSaver,
+        KeyBoard = Keyboard,
+        SharedFavorites = InternetSettings,
+        Browser_Favorites = InternetSettings,
     }
 
     public enum PageProgressStatus

@@ -1,4 +1,3 @@
-using DataMigration.Model.UserNotification;
 
 namespace dmService.Model
 {
