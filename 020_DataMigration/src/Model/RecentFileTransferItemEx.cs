@@ -1,4 +1,3 @@
-using DataMigration.Properties;
 using DMigration.NamedPipeProtocol;
 using MigrationTool.Transfer.Core;
 using System.Collections.Generic;

@@ -16,6 +16,25 @@ namespace MigrationTool.Transfer.Core
         Paused,
         Canceled,
         Error,
+
+        // The service's and the client's names of the same states.
+        NONE = Idle,
+        NotStarted = Idle,
+        Waiting = Pending,
+        IN_PROGRESS = Transferring,
+        TRANSFERING = Transferring,
+        Skip = Transferred,
+        Exists = Transferred,
+        Ok = Transferred,
+        Success = Transferred,
+        SUCCESSFULL = Transferred,
+        SUCCESSFULL_WITHSKIP = Transferred,
+        SUCCESSFULL_WITHSKIPEX = Transferred,
+        Complete = Transferred,
+        TransferSuccessful = Transferred,
+        CANCELED = Canceled,
+        Fail = Error,
+        DOWNLOAD_FAILED = Error,
     }
 
     /// <summary>

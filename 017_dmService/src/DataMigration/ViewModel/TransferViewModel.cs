@@ -1,6 +1,4 @@
 using DataMigration.Model;
-using DataMigration.Resources;
-using DataMigration.Service;
 using DataMigration.Utilities;
 using DataMigration.ViewModel.Module;
 using DMigration.NamedPipeProtocol;

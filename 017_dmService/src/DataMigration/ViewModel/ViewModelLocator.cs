@@ -1,4 +1,3 @@
-using DataMigration.Service;
 using DataMigration.Utilities;
 using GalaSoft.MvvmLight.Messaging;
 using MigrationTool.Transfer.Interface;
