@@ -4,6 +4,8 @@ using DMigration.NamedPipeProtocol;
 
 namespace DataMigration.Model.CmdParam
 {
+    // Each travels as its JSON (JsonHelper's ToJson and FromJson).
+
     /// <summary>
     /// Code of an answer to a file-list or file-selection request.
     /// </summary>
@@ -24,11 +26,6 @@ namespace DataMigration.Model.CmdParam
 
         public CoreCategoryType Category { get; set; }
 
-        public string ToJson()
-        {
-            return JsonHelper.ToJson(this);
-        }
-
         public static FileListRequest FromJson(string json)
         {
             return JsonHelper.FromJson<FileListRequest>(json);
@@ -44,11 +41,6 @@ namespace DataMigration.Model.CmdParam
         public CoreCategoryType Category { get; set; }
 
         public IEnumerable<FileList_Item> Children { get; set; }
-
-        public string ToJson()
-        {
-            return JsonHelper.ToJson(this);
-        }
 
         public static FileListResponse FromJson(string json)
         {
@@ -66,11 +58,6 @@ namespace DataMigration.Model.CmdParam
         public CoreCategoryType Category { get; set; }
 
         public bool Checked { get; set; }
-
-        public string ToJson()
-        {
-            return JsonHelper.ToJson(this);
-        }
 
         public static FileSelectRequest FromJson(string json)
         {
@@ -102,11 +89,6 @@ namespace DataMigration.Model.CmdParam
         public long SystemSettingsSize { get; set; }
 
         public string CheckSpaceInfo { get; set; }
-
-        public string ToJson()
-        {
-            return JsonHelper.ToJson(this);
-        }
 
         public static FileSelectResponse FromJson(string json)
         {
