@@ -1,7 +1,5 @@
 using DMigration.NamedPipeProtocol;
 using DataMigration.Utilities;
-using DataMigration.ViewModel.Command.Common;
-using DataMigration.ViewModel.Command.NewPC;
 using GalaSoft.MvvmLight.Messaging;
 using MigrationTool.Transfer;
 using MigrationTool.Transfer.Core;

@@ -12,7 +12,6 @@ using MigrationTool.Transfer.Helper;
 using DataMigration.Model;
 using DataMigration.Utilities;
 using DataMigration.Utilities.Helper;
-using DataMigration.ViewModel.Base;
 
 
 namespace DataMigration.ViewModel.Module

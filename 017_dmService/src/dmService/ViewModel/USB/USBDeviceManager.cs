@@ -6,7 +6,6 @@ using System.IO;
 using CommonModel.Models;
 using DMigration.NamedPipeProtocol;
 using DataMigration.Utilities.Helper;
-using DataMigration.Utilities.Log;
 using MigrationTool.Transfer.Helper;
 
 namespace dmService.ViewModel.USB

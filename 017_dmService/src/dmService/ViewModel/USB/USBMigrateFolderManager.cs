@@ -5,7 +5,6 @@ using System.Management;
 using CommonModel.Models;
 using DMigration.NamedPipeProtocol;
 using DataMigration.Utilities.Helper;
-using DataMigration.Utilities.Log;
 namespace dmService.ViewModel.USB
 {
     public class USBMigrateFolderManager
