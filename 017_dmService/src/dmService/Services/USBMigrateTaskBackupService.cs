@@ -1,7 +1,5 @@
-using DMigration.Core.EventParameter;
 using DMigration.NamedPipeProtocol;
 using MigrationTool.Transfer.Core;
-using MigrationTool.MessageProtocol;
 using NLog;
 using System;
 using System.Collections;
