@@ -10,6 +10,8 @@ namespace DMigration.NamedPipeProtocol
         Restore = 2,
         Push = 3,
         Pull = 4,
+        // The old PC's data carried to the new PC on a USB drive.
+        PortableMigration = 5,
         BackupToUSB = Backup,
         RestoreFromUSB = Restore,
     }

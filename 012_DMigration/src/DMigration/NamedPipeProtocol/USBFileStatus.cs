@@ -8,6 +8,14 @@ namespace DMigration.NamedPipeProtocol
         Idle,//刚启动的时候
         BackupComplete,//备份完成
         Error,//备份出错
-        RestoreComplete//还原成功
+        RestoreComplete,//还原成功
+
+        // The USB transfer's names of the same states.
+        Normal = Idle,
+        WAITING = Idle,
+        Ok = BackupComplete,
+        Completed = BackupComplete,
+        Failed = Error,
+        ENCYPT_FAILED = Error,
     }
 }

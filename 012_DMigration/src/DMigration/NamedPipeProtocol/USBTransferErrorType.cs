@@ -21,5 +21,17 @@ namespace DMigration.NamedPipeProtocol
         No_Error = None,
         // SD卡未检测到
         SDcard_Not_Found = NewUnknownUSBConnected + 1,
+        DriveOffline,
+        WHITELIST_CHANGED,
+
+        // Other names of the same errors.
+        FileOccupied = FileOccupiedError,
+        NOT_ENOUGH_SPACE = DiskFull,
+        USBFull = DiskFull,
+        USBDisconnected = USBDisconnect,
+        DriveRemoved = USBDisconnect,
+        REMOVED = USBDisconnect,
+        USBSwitched = NewUnknownUSBConnected,
+        WrongUSB = NewUnknownUSBConnected,
     }
 }

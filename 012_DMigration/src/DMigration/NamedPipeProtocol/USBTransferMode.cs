@@ -10,5 +10,15 @@ namespace DMigration.NamedPipeProtocol
         BackupRecover,
         Restore,
         RestoreRecover,
+        // Portable migration: the old PC's data carried to the new PC on the USB drive.
+        Transfer,
+        TransferBackup,
+        TransferRestore,
+
+        PortableMigration = Transfer,
+        PortableMigrationPCToUSB = TransferBackup,
+        BackupFromOldPC = TransferBackup,
+        PortableMigrationUSBToPC = TransferRestore,
+        MigrateFromOldPC = TransferRestore,
     }
 }

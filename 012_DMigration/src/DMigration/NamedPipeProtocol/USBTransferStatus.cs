@@ -10,6 +10,18 @@ namespace DMigration.NamedPipeProtocol
         Pause,
         Disconnect,
         Cancel,
-        Complete
+        Complete,
+
+        // The client's names of the same states.
+        Idle = Init,
+        uninit = Init,
+        Transferring = Transfer,
+        started = Transfer,
+        Paused = Pause,
+        paused = Pause,
+        Canceled = Cancel,
+        canceled = Cancel,
+        Completed = Complete,
+        finished = Complete,
     }
 }
