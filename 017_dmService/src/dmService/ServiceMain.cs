@@ -24,7 +24,6 @@ using DMigration.NamedPipeProtocol;
 using DataMigration.ViewModel;
 using System.IO;
 using DataMigration.Model;
-using DataMigration.Utilities.ETW;
 using MigrationTool.Transfer;
 using MigrationTool.Transfer.Helper;
 using DataMigration.Utilities.Helper;
@@ -45,7 +44,6 @@ using dmService.Pages.Old;
 using dmService.Services;
 using dmService.Update;
 using dmService.UserAccount;
-using MigrationTool.Transfer.Transfer;
 
 namespace dmService
 {

@@ -8,5 +8,14 @@ namespace DataMigration.NamedPipeProtocol
         success,
         error,
         cancel,
+        // Loaded in part.
+        PartialCompleted,
+
+        // The service's names of the same results.
+        Success = success,
+        OK = success,
+        Error = error,
+        Fail = error,
+        Cancel = cancel,
     }
 }
