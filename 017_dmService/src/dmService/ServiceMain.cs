@@ -39,7 +39,6 @@ using dmService.Pages.New;
 using dmService.ViewModel.USB;
 using MigrationTool.Discovery.Discovery;
 using MigrationPipe;
-using Evritra.DropboxAPI.Models;
 using dmService.Pages.Old;
 using dmService.Services;
 using dmService.Update;

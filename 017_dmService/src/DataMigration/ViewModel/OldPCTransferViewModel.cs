@@ -1,6 +1,5 @@
 namespace DataMigration.ViewModel
 {
-    using DataMigration.Helper.Properties;
     using DataMigration.Model;
     using DataMigration.Utilities;
     using DataMigration.Utilities.Helper;
@@ -22,7 +21,6 @@ namespace DataMigration.ViewModel
     using System.Linq;
     using System.Threading;
     using System.Windows;
-    using System.Windows.Controls;
     using dmService.Model;
     using Evritra.DropboxAPI;
     using DataMigration.Helper;

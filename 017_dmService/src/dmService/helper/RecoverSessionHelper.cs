@@ -1,8 +1,6 @@
-using DataMigration.Core.Controller;
 using DataMigration.NamedPipeProtocol;
 using DataMigration.Model;
 using MigrationTool.Transfer;
-using MigrationTool.Transfer.Channels.ChannelInterface;
 using MigrationTool.Transfer.Core;
 using MigrationTool.Transfer.Helper;
 using MigrationTool.Transfer.Channels.UnsecureProtocol;

@@ -10,14 +10,9 @@ using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.Windows.Threading;
 using DataMigration.Model;
-using DataMigration.Model.Contexts;
 using DataMigration.Model.Converters;
-using DataMigration.Model.Medias;
 using DataMigration.ViewModel;
 using DataMigration.Utilities;
-using MigrationTool.Transfer.Model;
-using DataMigration.Model.Providers;
-using DataMigration.Model.Vender.NewPC;
 using CommonModel.Models;
 using DataMigration.Utilities.Helper;
 using System.Windows;
@@ -26,12 +21,7 @@ using DMigration.NamedPipeProtocol;
 using DataMigration.NamedPipeProtocol;
 using MigrationTool.Transfer.Core;
 using MigrationTool.Transfer.Services;
-using MigrationTool.Transfer.Utils;
-using MigrationTool.Migrator.Helper;
-using Utilities.Helper;
 using MigrationTool.Transfer.Helper;
-using Utilities.TransferUtils;
-using DropboxHelper;
 using GalaSoft.MvvmLight.Messaging;
 
 namespace dmService.Pages.New

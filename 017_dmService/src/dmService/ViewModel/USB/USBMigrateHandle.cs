@@ -8,8 +8,6 @@ using DataMigration.Utilities.Helper;
 using DMigration.NamedPipeProtocol;
 using NLog;
 using DataMigration.Utilities;
-using DataMigration.Utilities.Entities.Auth;
-using PersonalFilesMigrator.MigrationManager;
 using MigrationTool.Transfer;
 using DataMigration;
 using MigrationTool.Transfer.Core;

@@ -7,8 +7,6 @@ using DataMigration.Utilities.Helper;
 using DMigration.NamedPipeProtocol;
 using NLog;
 using DataMigration.Utilities;
-using DataMigration.Utilities.Entities.Auth;
-using PersonalFilesMigrator.MigrationManager;
 
 namespace dmService.ViewModel.USB
 {

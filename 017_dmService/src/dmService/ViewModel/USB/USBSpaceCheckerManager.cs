@@ -7,8 +7,6 @@ using CommonModel.Models;
 using DataMigration.Utilities;
 using DataMigration.Utilities.Helper;
 using DMigration.NamedPipeProtocol;
-using DMigration.NamedPipeProtocol.Model;
-using dmService.Helper;
 using NLog;
 using System;
 

@@ -11,7 +11,6 @@ using DataMigration.Utilities;
 using DMigration.NamedPipeProtocol;
 using dmService.USBEncryption;
 using dmService.USBEncryption.Interface;
-using Evritra.DropboxAPI.CustomExceptions;
 using MigrationTool.Transfer.Core;
 using MigrationTool.Transfer.Helper;
 using Newtonsoft.Json;
