@@ -10,6 +10,7 @@ using MigrationTool.Transfer.Helper;
 using System.Text;
 using MRecentDocuments;
 using dmService.helper;
+using DataMigration.NativeAPI;
 
 namespace dmService.ViewModel.USB
 {
@@ -110,8 +111,8 @@ namespace dmService.ViewModel.USB
                 // Videos and Downloads are taken from the known-folder helper rather than
                 // Environment.SpecialFolder; their variable numbers do not follow the order in
                 // which they are added.
-                string rootPath5 = DmKnownFolders.GetPath(DmKnownFolderName.Videos);   //videos
-                string rootPath4 = DmKnownFolders.GetPath(DmKnownFolderName.Downloads);
+                string rootPath5 = KnownFolders.GetPath(KnownFolder.Videos);   //videos
+                string rootPath4 = KnownFolders.GetPath(KnownFolder.Downloads);
 
                 AddSpecialPath(rootPath0, CoreCategoryType.Desktop);
                 AddSpecialPath(rootPath1, CoreCategoryType.Documents);
