@@ -132,6 +132,20 @@ BOOL GlobalMemoryStatusEx(MEMORYSTATUSEX *status)
     return 1;
 }
 
+/* SYSTEM_POWER_STATUS of a desktop on mains power without a battery. */
+typedef struct { uint8_t acLineStatus, batteryFlag, batteryLifePercent, reserved; int32_t batteryLifeTime, batteryFullLifeTime; } SYSTEM_POWER_STATUS;
+
+BOOL GetSystemPowerStatus(SYSTEM_POWER_STATUS *status)
+{
+    status->acLineStatus = 1;
+    status->batteryFlag = 128;
+    status->batteryLifePercent = 255;
+    status->reserved = 0;
+    status->batteryLifeTime = -1;
+    status->batteryFullLifeTime = -1;
+    return 1;
+}
+
 /* ---- shell32: the known folders of the user, under $HOME ---- */
 static const struct { uint8_t id[16]; const char *folder; } known_folders[] = {
     { { 0x90, 0xE2, 0x4D, 0x37, 0x3F, 0x12, 0x65, 0x45, 0x91, 0x64, 0x39, 0xC4, 0x92, 0x5E, 0x46, 0x7B }, "Downloads" },

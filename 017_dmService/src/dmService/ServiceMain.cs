@@ -39,6 +39,8 @@ using dmService.Pages.New;
 using dmService.ViewModel.USB;
 using MigrationTool.Discovery.Discovery;
 using MigrationPipe;
+using ProcessHelper = MigrationPipe.ProcessHelper;
+using DataMigration.NativeAPI;
 using dmService.Pages.Old;
 using dmService.Services;
 using dmService.Update;

@@ -141,8 +141,12 @@ namespace DataMigration.Model
             if (IsTransferred())
             {
                 Status = CoreItemStatus.Ok;
-                IsAllSuccessful = m_Files.Values.All(item => item.IsAllSuccessful());
+                CheckSuccessfull();
             }
+        }
+        public void CheckSuccessfull()
+        {
+            IsAllSuccessful = m_Files.Values.All(item => item.IsAllSuccessful());
         }
         #endregion
     }

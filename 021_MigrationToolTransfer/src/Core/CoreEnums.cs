@@ -115,6 +115,7 @@ namespace MigrationTool.Transfer.Core
         Disk,
 
         Memory = Outgoing_CompressToMemory,
+        COMPRESS_BY_MEMORY_STREAM = Outgoing_CompressToMemory,
     }
 
     /// <summary>

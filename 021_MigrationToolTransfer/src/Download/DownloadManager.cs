@@ -595,7 +595,7 @@ namespace MigrationTool.Transfer.Download
             }
         }
 
-        public double DoSpeedTest(Action<string> cb)
+        public double DoSpeedTest(Action<string> cb = null)
         {
             return Instance.DownloadSpeedTestFile(mDownloadManagerState,cb);
         }

@@ -30,6 +30,29 @@ namespace MigrationTool.Transfer.Helper
         }
 
         /// <summary>
+        /// Whether each drive of this PC has room for the selected items that would land on it
+        /// (the folder of their category, or the save folder).
+        /// </summary>
+        public SpaceCheckResult PerformCheck(List<RootDrivesSelectedFilesInfo> items)
+        {
+            List<RootDriveInfo> drives = GetCurrDrivesInfo().ToList();
+            var needed = new Dictionary<RootDriveInfo, long>();
+            foreach (RootDrivesSelectedFilesInfo item in items)
+            {
+                int colon = item.FullName == null ? -1 : item.FullName.IndexOf(":\\");
+                PathMapping mapping = GetMappingPath(item.CategoryType, colon > 0 ? item.FullName.Substring(0, colon) : null);
+                string target = mapping != null ? mapping.NewPath : Core.ConfigurationManager.CurrentConfiguration.SavePath;
+                RootDriveInfo drive = drives.Where(d => target.StartsWith(d.DriverLetter, System.StringComparison.OrdinalIgnoreCase))
+                    .OrderByDescending(d => d.DriverLetter.Length).FirstOrDefault();
+                if (drive != null)
+                {
+                    needed[drive] = (needed.ContainsKey(drive) ? needed[drive] : 0) + item.Size;
+                }
+            }
+            return needed.All(pair => pair.Value <= pair.Key.TotalFreeSize) ? SpaceCheckResult.Sufficient : SpaceCheckResult.Insufficient;
+        }
+
+        /// <summary>
         /// The folder of this PC that takes files of the category; for "my computer" files, the
         /// same drive as on the old PC (driveRoot, such as "D"), when this PC has it. Null when
         /// there is none.
@@ -61,5 +84,13 @@ namespace MigrationTool.Transfer.Helper
             }
             return path == null ? null : new PathMapping { OriginalPathRoot = driveRoot ?? string.Empty, NewPath = path };
         }
+    }
+
+    public enum SpaceCheckResult
+    {
+        Sufficient,
+        Insufficient,
+
+        SpaceEnough = Sufficient,
     }
 }

@@ -302,7 +302,20 @@ namespace DMigration.NamedPipeProtocol
         CanRemoved,
         Transfered,
         Complete,
-        Report
+        Report,
+        Failed,
+        LostConnection,
+        BackupConflictFile,
+
+        // The service's names: the old PC's states while it sends, and the new PC's result page.
+        SOURCE_READY = Ready,
+        SearchingSourcePCForConnection = Paired,
+        TARGET_TRANSFER = Transferring,
+        COMPLETED = Complete,
+        Completed = Complete,
+        BackupSuccess = Complete,
+        FAILED = Failed,
+        BackupFailed = Failed,
     }
 
     public class GlobalConstant

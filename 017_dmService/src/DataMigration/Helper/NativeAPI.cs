@@ -56,5 +56,15 @@ namespace DataMigration.Helper
             /// </summary>
             public int BatteryFullLifeTime;
         }
+
+        /// <summary>
+        /// Values of SYSTEM_POWER_STATUS.ACLineStatus.
+        /// </summary>
+        public enum ACLineStatus : byte
+        {
+            Offline = 0,
+            Online = 1,
+            Unknown = 255,
+        }
     }
 }

@@ -110,7 +110,7 @@ namespace DataMigration.Model
             return true;
         }
 
-        public static void CompressDirectory(string sInDir, string sOutFile, ProgressDelegate progress)
+        public static void CompressDirectory(string sInDir, string sOutFile, ProgressDelegate progress = null)
         {
             try
             {

@@ -373,7 +373,7 @@ namespace DataMigration.ViewModel
 
         private bool HasAnyErrorDuringFileTransfer()
         {
-            foreach (TransferItemEx item in RecentFilesMgr.RecentFiles)
+            foreach (RecentFileTransferItemEx item in RecentFilesMgr.RecentFiles)
             {
                 if (!item.IsAllSuccessful)
                 {

@@ -16,6 +16,7 @@ namespace MigrationTool.Transfer.Channels.UnsecureProtocol
     {
         None,
         DownloadError,
+        Skipped,
     }
 
     public enum PresenceStatus

@@ -2,10 +2,8 @@ using System.Collections.Generic;
 using DataMigration.Utilities.Helper;
 using DMigration.NamedPipeProtocol;
 
-namespace DataMigration.Model.CmdParam
+namespace DataMigration.Model
 {
-    // Each travels as its JSON (JsonHelper's ToJson and FromJson).
-
     /// <summary>
     /// Code of an answer to a file-list or file-selection request.
     /// </summary>
@@ -15,6 +13,11 @@ namespace DataMigration.Model.CmdParam
         PENDING = 1,
         PARM_ERROR = 2,
     }
+}
+
+namespace DataMigration.Model.CmdParam
+{
+    // Each travels as its JSON (JsonHelper's ToJson and FromJson).
 
     /// <summary>
     /// The new PC asks for the children of one item of the old PC's file tree (none: the

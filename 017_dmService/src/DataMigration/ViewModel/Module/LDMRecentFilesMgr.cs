@@ -168,7 +168,7 @@ namespace DataMigration.ViewModel.Module
             // ItemCount is the number of recent-file categories, not the number of files. It is
             // sent before Scanned so the count is in place when the view handles the scan-finished
             // event.
-            ItemCount = (long)m_RecentFiles.Count;
+            ItemCount = m_RecentFiles.Count;
             m_Messenger.Send<LDMModule>(this, "Token_NewPCTransferViewModel_ItemCount");
             Scanned = true;
             m_Messenger.Send<LDMModule>(this, "Token_NewPCTransferViewModel_Scanned");
@@ -513,7 +513,7 @@ namespace DataMigration.ViewModel.Module
                 if (coreItem is CoreDirectoryInfo)
                 {
                     cateItem = m_RecentFiles.First(c => c.Category == coreItem.Category);
-                    cateItem.UpdateTransferStatus(coreItem);
+                    cateItem.UpdateStatus(coreItem);
 
                     if (cateItem.Status == CoreItemStatus.Transferring)
                     {

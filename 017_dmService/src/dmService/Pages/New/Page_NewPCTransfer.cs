@@ -406,7 +406,7 @@ namespace dmService.Pages.New
 
         private void NewPCTransferViewModel_MappedDriversFinish(string arg)
         {
-            this.ServiceMain.namedPipeServerPort.SendMessage(NamedPipeMessages.Req_MappedDrivers, string.Empty);
+            ServiceMain.namedPipeServerPort.SendMessage(NamedPipeMessages.Req_MappedDrivers, string.Empty);
         }
 
         public override void HidePage()
@@ -714,7 +714,7 @@ namespace dmService.Pages.New
                 // for example "500|1000|5|100|0.5". The order is part of the message format the UI
                 // side reads.
                 var progressStr = string.Format("{0}|{1}|{2}|{3}|{4}", totalTransferredSize, totalSize, estimatedLeftSeconds, aveRate, count);
-                this.ServiceMain.namedPipeServerPort.SendMessage(NamedPipeMessages.Req_TransferInfo, progressStr);
+                ServiceMain.namedPipeServerPort.SendMessage(NamedPipeMessages.Req_TransferInfo, progressStr);
                 sendTransferingFileName();
 
             } while (!worker.CancellationPending && percentage < 1);
@@ -782,7 +782,7 @@ namespace dmService.Pages.New
                     systemPercentage = (systemTotalSize == 0) ? 0 : (double)systemTransferredSize / systemTotalSize;
                     var systemTransInfo = string.Format("{0}|{1}", systemTransferredSize, systemTotalSize);
 
-                    this.ServiceMain.namedPipeServerPort.SendMessage(NamedPipeMessages.Req_SysFilesTransProcess, systemTransInfo);
+                    ServiceMain.namedPipeServerPort.SendMessage(NamedPipeMessages.Req_SysFilesTransProcess, systemTransInfo);
                 }
 
                 if (PublicData.Instance.RecentFilesChosenInFastMigration)
@@ -790,7 +790,7 @@ namespace dmService.Pages.New
                     recentPercentage = (recentTotalSize == 0) ? 0 : recentTransferSize / recentTotalSize;
                     var recentTransInfo = string.Format("{0}|{1}", recentTransferSize, recentTotalSize);
 
-                    this.ServiceMain.namedPipeServerPort.SendMessage(NamedPipeMessages.Req_RecentFilesTransProcess, recentTransInfo);
+                    ServiceMain.namedPipeServerPort.SendMessage(NamedPipeMessages.Req_RecentFilesTransProcess, recentTransInfo);
                 }
                 sendTransferingFileName();
 
@@ -834,7 +834,7 @@ namespace dmService.Pages.New
                 newPcTransferViewModel.RecentFilesMgr.TransferringItem.TransferringItem != null)
             {
                 var name = newPcTransferViewModel.RecentFilesMgr.TransferringItem.TransferringItem.Name;
-                this.ServiceMain.namedPipeServerPort.SendMessage(NamedPipeMessages.Req_TransferCoreTransferingFilePath, name);
+                ServiceMain.namedPipeServerPort.SendMessage(NamedPipeMessages.Req_TransferCoreTransferingFilePath, name);
             }
         }
 
@@ -900,12 +900,12 @@ namespace dmService.Pages.New
                 var returnValue =JsonHelper.ToJson<BackupSessionInfo>(backupSessionInfo);
                 // The UI receives the session as JSON, or an empty string if serialization yields
                 // null.
-                this.ServiceMain.namedPipeServerPort.SendMessage(NamedPipeMessages.RequestBackupSessionHeaderResult, returnValue ?? "");
+                ServiceMain.namedPipeServerPort.SendMessage(NamedPipeMessages.RequestBackupSessionHeaderResult, returnValue ?? "");
             }
             else
             {
                 LogHelper.LogInfo("Search backup session feed backup with failed result");
-                this.ServiceMain.namedPipeServerPort.SendMessage(NamedPipeMessages.RequestBackupSessionHeaderResult, "");
+                ServiceMain.namedPipeServerPort.SendMessage(NamedPipeMessages.RequestBackupSessionHeaderResult, "");
             }
         }
 

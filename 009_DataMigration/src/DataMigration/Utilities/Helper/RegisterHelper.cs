@@ -1,0 +1,23 @@
+using Microsoft.Win32;
+
+namespace DataMigration.Utilities.Helper
+{
+    /// <summary>
+    /// The program's own values in the current user's registry (Software\Evritra\MigrationAssistant),
+    /// such as the user's consent to send usage information ("canSendInfo").
+    /// </summary>
+    public class RegisterHelper
+    {
+        private const string KeyPath = @"Software\Evritra\MigrationAssistant";
+
+        public static RegisterHelper Instance { get; } = new RegisterHelper();
+
+        public string ReadKey(string name, string defaultValue = null)
+        {
+            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(KeyPath))
+            {
+                return key?.GetValue(name, defaultValue)?.ToString() ?? defaultValue;
+            }
+        }
+    }
+}
