@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Threading;
+using Newtonsoft.Json.Linq;
 using DataMigration.Utilities;
 using DMigration.NamedPipeProtocol;
 using MigrationTool.Discovery.Discovery;
@@ -15,7 +16,9 @@ namespace DataMigration.Tests
     /// <summary>
     /// One PC of the LAN transfer, joined as the service joins the engine:
     ///   old PIN FOLDER          advertises itself, accepts the new PC and sends FOLDER;
-    ///   new PIN SAVEPATH DBPATH finds the old PC with PIN, connects and downloads into SAVEPATH.
+    ///   new PIN SAVEPATH DBPATH finds the old PC with PIN, connects and downloads into SAVEPATH;
+    ///   new PIN SAVEPATH DBPATH ask  the same, but first asks the old PC for its categories, as the
+    ///                                new PC's view model does, and chooses its documents.
     /// It prints what happens, one event a line, and the new PC ends after "DONE".
     /// </summary>
     internal static class Program
@@ -26,7 +29,7 @@ namespace DataMigration.Tests
         {
             LogHelper.InitiateLogger(LogHelper.Logger, "TransferPeer-" + args[0]);
             CoreManager.Instance.SecureShareKeyForDiscovery = args[1].ToSecureString();
-            int code = args[0] == "old" ? OldPC(args[2]) : NewPC(args[2], args[3]);
+            int code = args[0] == "old" ? OldPC(args[2]) : NewPC(args[2], args[3], args.Length > 4);
             // The engine's own threads would keep the process.
             Environment.Exit(code);
             return code;
@@ -68,7 +71,7 @@ namespace DataMigration.Tests
             return 0;
         }
 
-        private static int NewPC(string savePath, string dbPath)
+        private static int NewPC(string savePath, string dbPath, bool ask)
         {
             ConfigurationManager.CurrentConfiguration.SavePath = savePath;
             TransferSessionBackupService.Instance.InitHelper("peer", AppId);
@@ -90,6 +93,11 @@ namespace DataMigration.Tests
                 {
                     if (cmd == (int)TransferCmd.CompressFileRequestACK) c.DownloadManager.OnReceivedCompressionRequestAck(param);
                     if (cmd == (int)TransferCmd.CompressFileResponse) c.DownloadManager.OnReceivedCompressionResponse(param);
+                    if (ask) Ask(c, cmd, param);
+                };
+                context.ContextStatusChanged += (c, s) =>
+                {
+                    if (ask && s == CoreContextStatus.CONNECTED) Send(c, TransferCmd.NewPCScanFiles, null);
                 };
                 context.ItemListReceived += (c, sessionId, items) =>
                 {
@@ -104,6 +112,39 @@ namespace DataMigration.Tests
             LANDiscovery.Instance.StartSearch();
             Say("SEARCHING");
             return done.WaitOne(TimeSpan.FromMinutes(3)) ? 0 : 1;
+        }
+
+        private static void Send(CoreContext context, TransferCmd cmd, string param)
+        {
+            CoreManager.Instance.SendCmd(context, (int)cmd, param, null, null);
+        }
+
+        /// <summary>
+        /// The categories come; the documents are chosen; once the settings are captured too, the
+        /// transfer starts, without settings.
+        /// </summary>
+        private static void Ask(CoreContext context, int cmd, string param)
+        {
+            switch ((TransferCmd)cmd)
+            {
+                case TransferCmd.GetRecentFilesInfo:
+                    Say("INFO " + param);
+                    var documents = JArray.Parse(param).FirstOrDefault(c => (CoreCategoryType)Enum.Parse(typeof(CoreCategoryType), (string)c["type"]) == CoreCategoryType.MyDocument);
+                    if (documents != null && (long)documents["childcount"] == 0)
+                    {
+                        var select = new JObject { ["ID"] = documents["id"], ["Category"] = (int)CoreCategoryType.MyDocument, ["Checked"] = true };
+                        Send(context, TransferCmd.FileSelect_Request, select.ToString());
+                    }
+                    break;
+                case TransferCmd.FileSelect_Response:
+                    Say("SELECTED " + param);
+                    Send(context, TransferCmd.GetSystemSettingsInfo, null);
+                    break;
+                case TransferCmd.GetSystemSettingsInfoResult:
+                    Say("SETTINGS " + param);
+                    Send(context, TransferCmd.StartTransfer, "0");
+                    break;
+            }
         }
     }
 }
