@@ -244,6 +244,44 @@ namespace MigrationTool.Transfer.Core
                 loadItemCount?.Invoke(1);
             }
         }
+
+        /// <summary>
+        /// Adds the folder's own files and subfolders to folder, without reading the subfolders,
+        /// leaving out what EnumerateDir leaves out and links (reparse points), whose targets are
+        /// listed where they are. Children stays null when nothing is added.
+        /// </summary>
+        public void ListDir(CoreDirectoryInfo folder, List<string> excluded)
+        {
+            foreach (var entry in new DirectoryInfo(folder.FullName).EnumerateFileSystemInfos())
+            {
+                if (((int)entry.Attributes & (CoreItemInfo.ExcludedAttributes | (int)FileAttributes.ReparsePoint)) != 0
+                    || (excluded != null && excluded.Any(path => string.Equals(path.TrimEnd('\\', '/'), entry.FullName, StringComparison.OrdinalIgnoreCase))))
+                {
+                    continue;
+                }
+                if (entry is DirectoryInfo)
+                {
+                    folder.addChild(new CoreDirectoryInfo(entry.FullName) { LastWriteTime = entry.LastWriteTime });
+                }
+                else
+                {
+                    folder.addChild(new CoreFileInfo(entry.FullName, folder) { Length = ((FileInfo)entry).Length, LastWriteTime = entry.LastWriteTime });
+                }
+            }
+        }
+
+        public string GetPathRoot(string path)
+        {
+            return Path.GetPathRoot(path);
+        }
+
+        /// <summary>
+        /// A FILETIME (UTC, as FindFile gives it) as local time.
+        /// </summary>
+        public static DateTime FileTimeToDateTime(FILETIME time)
+        {
+            return DateTime.FromFileTime(MakeLong(time.dwHighDateTime, time.dwLowDateTime));
+        }
     }
 
     public static class StringConverterToCoreItemInfo

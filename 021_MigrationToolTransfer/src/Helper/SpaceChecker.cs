@@ -61,5 +61,64 @@ namespace MigrationTool.Transfer.Helper
             }
             return path == null ? null : new PathMapping { OriginalPathRoot = driveRoot ?? string.Empty, NewPath = path };
         }
+
+        /// <summary>
+        /// The drives of the disks on the USB bus, without the trailing separator ("E:").
+        /// </summary>
+        public List<string> GetListDisk()
+        {
+            return RemovableDrives.UsbDisks.GetLogicalDisks();
+        }
+
+        /// <summary>
+        /// Whether the drive ("E:\") lies on a disk on the USB bus.
+        /// </summary>
+        public bool IsExternalDisk(string drive)
+        {
+            return GetListDisk().Contains(drive.TrimEnd('\\'));
+        }
+
+        /// <summary>
+        /// The folder of this PC's user that takes files of the category (the user's own Desktop,
+        /// Documents, Downloads, Music, Pictures or Videos); null for other categories. The callers
+        /// give no driveRoot.
+        /// </summary>
+        public string GetCategoryPath(NamedPipeProtocol.CoreCategoryType type, string driveRoot)
+        {
+            NativeMethods.KnownFolder folder;
+            switch (type)
+            {
+                case NamedPipeProtocol.CoreCategoryType.Desktop:
+                    folder = NativeMethods.KnownFolder.Desktop;
+                    break;
+                case NamedPipeProtocol.CoreCategoryType.Documents:
+                    folder = NativeMethods.KnownFolder.Documents;
+                    break;
+                case NamedPipeProtocol.CoreCategoryType.Downloads:
+                    folder = NativeMethods.KnownFolder.Downloads;
+                    break;
+                case NamedPipeProtocol.CoreCategoryType.Music:
+                    folder = NativeMethods.KnownFolder.Music;
+                    break;
+                case NamedPipeProtocol.CoreCategoryType.Pictures:
+                    folder = NativeMethods.KnownFolder.Pictures;
+                    break;
+                case NamedPipeProtocol.CoreCategoryType.Videos:
+                    folder = NativeMethods.KnownFolder.Videos;
+                    break;
+                default:
+                    return null;
+            }
+            return NativeMethods.GetKnownFolderPath(folder);
+        }
+
+        /// <summary>
+        /// The drive ("C:\") of the category's folder; for a category without one, the drive of
+        /// the user's profile.
+        /// </summary>
+        public string GetSystemFolderRootDrive(NamedPipeProtocol.CoreCategoryType type)
+        {
+            return Path.GetPathRoot(GetCategoryPath(type, null) ?? NativeMethods.GetKnownFolderPath(NativeMethods.KnownFolder.Profile));
+        }
     }
 }
