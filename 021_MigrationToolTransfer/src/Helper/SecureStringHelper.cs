@@ -8,9 +8,9 @@ using DataMigration.Utilities;
 
 namespace MigrationTool.Transfer.Helper
 {
-    public class SecureStringHelper
+    public static class SecureStringHelper
     {
-        public static string GetPlainStringFromSecureString(SecureString secureString)
+        public static string GetPlainStringFromSecureString(this SecureString secureString)
         {
             string plaintString = null;
             IntPtr unmanagedString = IntPtr.Zero;
@@ -33,7 +33,7 @@ namespace MigrationTool.Transfer.Helper
             return plaintString;
         }
 
-        public static SecureString GetSecureStringFromPlaintring(string plainString, bool toMakeReadOnly = true, bool toZeroPlainStringAfterUsing = false)
+        public static SecureString GetSecureStringFromPlaintring(this string plainString, bool toMakeReadOnly = true, bool toZeroPlainStringAfterUsing = false)
         {
             SecureString ss = null;
             // Null or empty input creates no SecureString, so the method returns null and logs the
@@ -61,7 +61,7 @@ namespace MigrationTool.Transfer.Helper
             return ss;
         }
 
-        public static unsafe string DestroyPlainString(string plainString)
+        public static unsafe string DestroyPlainString(this string plainString)
         {
             if (plainString != null)
             {

@@ -183,6 +183,7 @@ namespace DMigration.NamedPipeProtocol
         FILE = File,
         FOLDER = Directory,
         Folder = Directory,
+        Drive = Driver,
     };
 
     public enum CurrentPCType

@@ -123,7 +123,7 @@ namespace DataMigration.Model
 
         public bool IsEncryptedUSBMigration { get; set; }
 
-        public string USBEncryptKey { get; set; }
+        public System.Security.SecureString USBEncryptKey { get; set; }
 
         public string Salt { get; set; }
     }

@@ -26,9 +26,9 @@ namespace dmService.helper
                 case CoreCategoryType.AppSetting:
                 case CoreCategoryType.MachineSetting:
                     // Removes the parent directory of the capture settings path from path before
-                    // combining the rest with Settings. Replace removes every occurrence and is
-                    // case-sensitive.
-                    relativePath = Path.Combine("Settings", path.Replace(CoreLongPathHelper.Instance.GetDirectoryName(DataMigration.Model.PublicData.Instance.CaptureSettingsPath), ""));
+                    // combining the rest, without its leading separator, with Settings. Replace
+                    // removes every occurrence and is case-sensitive.
+                    relativePath = Path.Combine("Settings", path.Replace(CoreLongPathHelper.Instance.GetDirectoryName(DataMigration.Model.PublicData.Instance.CaptureSettingsPath), "").TrimStart('\\', '/'));
                     break;
                 case CoreCategoryType.Desktop:
                 case CoreCategoryType.Documents:

@@ -21,7 +21,7 @@ namespace dmService.ViewModel.USB
         {
         }
 
-        protected void SendMsgToHandle(string toHandleID, object[] obj)
+        protected void SendMsgToHandle(string toHandleID, params object[] obj)
         {
             USBRouter.Instance.TransferMsg(ID, toHandleID, obj);
         }

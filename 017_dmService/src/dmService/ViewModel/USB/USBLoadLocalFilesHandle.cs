@@ -129,7 +129,7 @@ namespace dmService.ViewModel.USB
         {
             List<CoreItemInfo> m_singleSettingsList = new List<CoreItemInfo>();
             List<long> result = new List<long>();
-            MigrationManagerCaller.Instance().GetSingleSettingsSize(DMigration.NamedPipeProtocol.SettingsType.All, out result);
+            MigrationManagerCaller.Instance().GetSingleSettingsSize(DMigration.NamedPipeProtocol.SettingsType.All, ref result);
 
             return result;
         }
