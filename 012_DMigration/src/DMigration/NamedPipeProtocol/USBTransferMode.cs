@@ -15,9 +15,11 @@ namespace DMigration.NamedPipeProtocol
         TransferBackup,
         TransferRestore,
 
-        PortableMigration = Transfer,
+        // The task services' name of a backup to the drive, which begins a new task record on
+        // the drive: the record a restore reads its files from.
+        PortableMigration = Backup,
+        BackupFromOldPC = Backup,
         PortableMigrationPCToUSB = TransferBackup,
-        BackupFromOldPC = TransferBackup,
         PortableMigrationUSBToPC = TransferRestore,
         MigrateFromOldPC = TransferRestore,
     }
