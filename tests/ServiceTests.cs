@@ -138,7 +138,7 @@ namespace DataMigration.Tests
                 lines.Add(line);
             }
 
-            Assert.Contains(lines, line => line.StartsWith("INFO") && line.Contains("\"childcount\": 0"));
+            Assert.Contains(lines, line => line.StartsWith("INFO") && line.Contains("\"childcount\":0"));
             Assert.Contains(lines, line => line.StartsWith("SELECTED") && line.Contains("\"Code\":0"));
             Assert.Equal("DONE", lines.Last());
             foreach (string file in new[] { Path.Combine("letters", "to-ann.txt"), "report.bin" })

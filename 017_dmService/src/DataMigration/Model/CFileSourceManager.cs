@@ -11,6 +11,7 @@ using DMigration.NamedPipeProtocol;
 using MigrationTool.Transfer.Core;
 using MigrationTool.Transfer.Helper;
 using MRecentDocuments;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace DataMigration.Model
@@ -38,7 +39,11 @@ namespace DataMigration.Model
         };
 
         private List<FileCategoryInfo> m_Categories = new List<FileCategoryInfo>();
-        private readonly Dictionary<string, string> m_CategoryRoots = new Dictionary<string, string>();
+        /// <summary>
+        /// A folder category's folder by the category's ID: the root of what is sent, so that the
+        /// new PC puts its contents into its own folder of the category.
+        /// </summary>
+        private readonly Dictionary<string, CoreDirectoryInfo> m_CategoryFolders = new Dictionary<string, CoreDirectoryInfo>();
         private volatile bool m_Aborted;
 
         /// <summary>
@@ -97,16 +102,15 @@ namespace DataMigration.Model
                     {
                         continue;
                     }
-                    var items = new DirectoryInfo(root).EnumerateFileSystemInfos()
-                        .Where(entry => !IsExcluded(entry, excluded))
-                        .Select(entry => LoadItem(entry, type, excluded)).ToList();
-                    AddCategory(categories, type, root, items, Directory.GetLastWriteTime(root));
+                    var folder = new CoreDirectoryInfo(root, true) { Category = type, LastWriteTime = Directory.GetLastWriteTime(root) };
+                    folder.loadDirectoryTree(excluded, count => Interlocked.Add(ref m_LoadItemCount, count));
+                    AddCategory(categories, type, folder, folder.Children, folder.LastWriteTime);
                 }
                 if (types.Contains(CoreCategoryType.LastModified) && !m_Aborted)
                 {
                     var recentFiles = new List<CoreItemInfo>();
                     FindRecentFiles(new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)), excluded, DateTime.Now.AddDays(-RecentDays), recentFiles);
-                    AddCategory(categories, CoreCategoryType.LastModified, string.Empty, recentFiles, DateTime.Now);
+                    AddCategory(categories, CoreCategoryType.LastModified, null, recentFiles, DateTime.Now);
                 }
             }
             catch (Exception ex)
@@ -120,10 +124,10 @@ namespace DataMigration.Model
             }
         }
 
-        private void AddCategory(List<FileCategoryInfo> categories, CoreCategoryType type, string root, List<CoreItemInfo> items, DateTime lastWriteTime)
+        private void AddCategory(List<FileCategoryInfo> categories, CoreCategoryType type, CoreDirectoryInfo folder, IEnumerable<CoreItemInfo> items, DateTime lastWriteTime)
         {
             var category = new FileCategoryInfo(type) { FileList = items, LastWriteTime = lastWriteTime };
-            m_CategoryRoots[category.ID] = root;
+            m_CategoryFolders[category.ID] = folder;
             categories.Add(category);
         }
 
@@ -131,21 +135,6 @@ namespace DataMigration.Model
         {
             return ((int)entry.Attributes & CoreItemInfo.ExcludedAttributes) != 0
                 || excluded.Any(path => string.Equals(path.TrimEnd('\\', '/'), entry.FullName, StringComparison.OrdinalIgnoreCase));
-        }
-
-        /// <summary>
-        /// A top item of a category: a file, or a folder tree of its own that is sent whole.
-        /// </summary>
-        private CoreItemInfo LoadItem(FileSystemInfo entry, CoreCategoryType type, List<string> excluded)
-        {
-            Interlocked.Increment(ref m_LoadItemCount);
-            if (entry is FileInfo)
-            {
-                return new CoreFileInfo(entry.FullName) { Length = ((FileInfo)entry).Length, LastWriteTime = entry.LastWriteTime, Category = type };
-            }
-            var folder = new CoreDirectoryInfo(entry.FullName, true) { Category = type, LastWriteTime = entry.LastWriteTime };
-            folder.loadDirectoryTree(excluded, count => Interlocked.Add(ref m_LoadItemCount, count));
-            return folder;
         }
 
         private void FindRecentFiles(DirectoryInfo folder, List<string> excluded, DateTime since, List<CoreItemInfo> found)
@@ -164,7 +153,8 @@ namespace DataMigration.Model
                     }
                     else if (entry.LastWriteTime >= since)
                     {
-                        found.Add(LoadItem(entry, CoreCategoryType.LastModified, excluded));
+                        Interlocked.Increment(ref m_LoadItemCount);
+                        found.Add(new CoreFileInfo(entry.FullName) { Length = ((FileInfo)entry).Length, LastWriteTime = entry.LastWriteTime, Category = CoreCategoryType.LastModified });
                     }
                 }
             }
@@ -184,7 +174,7 @@ namespace DataMigration.Model
         {
             AbortCapture();
             m_Categories = new List<FileCategoryInfo>();
-            m_CategoryRoots.Clear();
+            m_CategoryFolders.Clear();
         }
         #endregion
 
@@ -225,8 +215,8 @@ namespace DataMigration.Model
             if (PublicData.Instance.RecentFilesChosenInFastMigration && recent != null)
             {
                 DateTime since = DateTime.Now.AddDays(-days);
-                List<string> systemFolders = m_CategoryRoots.Values.Where(root => root.Length > 0)
-                    .Select(root => root.TrimEnd('\\', '/') + Path.DirectorySeparatorChar).ToList();
+                List<string> systemFolders = m_CategoryFolders.Values.Where(folder => folder != null)
+                    .Select(folder => folder.FullName.TrimEnd('\\', '/') + Path.DirectorySeparatorChar).ToList();
                 CheckFiles(recent.FileList, file => file.LastWriteTime >= since
                     && !systemFolders.Any(root => file.FullName.StartsWith(root, StringComparison.OrdinalIgnoreCase)));
             }
@@ -356,7 +346,7 @@ namespace DataMigration.Model
                     new JProperty("id", category.ID),
                     new JProperty("size", category.FileList.Sum(item => item.SelectedLength)),
                     new JProperty("type", category.Category.ToString()),
-                    new JProperty("childcount", category.FileList.Sum(item => item.SelectedCount))))).ToString();
+                    new JProperty("childcount", category.FileList.Sum(item => item.SelectedCount))))).ToString(Formatting.None);
             }
         }
 
@@ -374,27 +364,27 @@ namespace DataMigration.Model
                         new JProperty("id", item.ID),
                         new JProperty("size", item.SelectedLength),
                         new JProperty("type", category.Category.ToString()),
-                        new JProperty("category_path_len", m_CategoryRoots[category.ID].Length),
-                        new JProperty("fullname", item.FullName))))).ToString();
+                        new JProperty("category_path_len", m_CategoryFolders[category.ID]?.FullName.Length ?? 0),
+                        new JProperty("fullname", item.FullName))))).ToString(Formatting.None);
             }
         }
 
         /// <summary>
-        /// The chosen files to send: whole top items, or a partly chosen folder cut down to its
-        /// chosen contents.
+        /// The chosen files to send: a folder category's folder, whole or cut down to its chosen
+        /// contents, and the chosen recent files.
         /// </summary>
         public void GetFilesInfo(ref List<CoreItemInfo> items)
         {
-            foreach (CoreItemInfo item in m_Categories.SelectMany(category => category.FileList))
+            foreach (FileCategoryInfo category in m_Categories)
             {
-                bool? isChecked = item.Checked;
-                if (isChecked == true)
+                CoreDirectoryInfo folder = m_CategoryFolders[category.ID];
+                if (folder == null)
                 {
-                    items.Add(item);
+                    items.AddRange(category.FileList.Where(item => item.Checked == true));
                 }
-                else if (isChecked == null)
+                else if (folder.Checked != false)
                 {
-                    items.Add(item.Clone(null));
+                    items.Add(folder.Checked == true ? folder : folder.Clone(null));
                 }
             }
         }

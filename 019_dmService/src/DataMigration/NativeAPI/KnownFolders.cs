@@ -111,6 +111,11 @@ namespace DataMigration.NativeAPI
         /// </summary>
         public static void ProtectFolderWithOption( string appDataSessionFoler, bool cleanInvalidFolder )
         {
+            if (!HostHasFileAcls())
+            {
+                Directory.CreateDirectory( appDataSessionFoler );
+                return;
+            }
             try
             {
                 if (cleanInvalidFolder && Directory.Exists( appDataSessionFoler ) && !ValidateDirPermission( appDataSessionFoler ))
@@ -170,8 +175,21 @@ namespace DataMigration.NativeAPI
             return false;
         }
 
+        /// <summary>
+        /// Off Windows (Mono) folders have no Windows owner and access rules: a folder is only
+        /// made, and none counts as one the service protected.
+        /// </summary>
+        private static bool HostHasFileAcls()
+        {
+            return Environment.OSVersion.Platform == PlatformID.Win32NT;
+        }
+
         public static bool ValidateDirPermission( string strDir )
         {
+            if (!HostHasFileAcls())
+            {
+                return false;
+            }
             System.Security.Principal.IdentityReference owner = Directory.GetAccessControl( strDir ).GetOwner( typeof( System.Security.Principal.SecurityIdentifier ) );
 
             bool isInvalid = true;
