@@ -105,6 +105,30 @@ namespace DataMigration.Tests
             Assert.Equal((before + 1).ToString(), Ask(TransDataType.Data_GetUseCount, "someone", TransDataType.Data_UseCount));
             // A page's push: the old PC's ready page tells the client what it knows of the new PC.
             Ask(TransDataType.Data_PageStateChanged, "OldPCReadyPage_Show", (TransDataType)eNamedMessage.NewPCInfoReceived);
+
+            // A second start is refused while the first runs.
+            Process second = Start("dmsold" + id, "mono-service --debug --no-daemon -l:" + Path.Combine(work, "lock") + " " + Path.Combine(Bin, "dmService.exe"), Path.Combine(work, "oldhome"));
+            Assert.True(second.WaitForExit(30000));
+            Assert.NotEqual(0, second.ExitCode);
+        }
+
+        [Fact]
+        public void InstallRegistersTheStartTaskOnce()
+        {
+            Ip("netns add dmsold" + id);
+            string home = Path.Combine(work, "home");
+            Func<string[]> install = () =>
+            {
+                Process run = Start("dmsold" + id, "mono " + Path.Combine(Bin, "dmService.exe") + " Install", home);
+                run.WaitForExit();
+                return Directory.GetFiles(home, "*.xml", SearchOption.AllDirectories);
+            };
+
+            string task = install().Single();
+            DateTime written = File.GetLastWriteTimeUtc(task);
+            Assert.Contains("EvritraMigrationAssistant", File.ReadAllText(task));
+            Assert.Equal(new[] { task }, install());
+            Assert.Equal(written, File.GetLastWriteTimeUtc(task));
         }
 
         [Fact]
