@@ -1,19 +1,17 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using DMigration.NamedPipeProtocol;
-using MigrationPipe;
 using Xunit;
 
 namespace DataMigration.Tests
 {
     /// <summary>
-    /// The service started as the README starts it (mono-service), and the client's end of its
-    /// pipe. The old PC's job runs the service in a network namespace, with a TransferPeer new PC
-    /// in another. Needs root, as CI has.
+    /// The service started as the README starts it, asked through its pipe. The old PC's job runs
+    /// the service in a network namespace, with a TransferPeer new PC in another. Needs root, as
+    /// CI has.
     /// </summary>
     public class ServiceTests : IDisposable
     {
@@ -21,23 +19,17 @@ namespace DataMigration.Tests
         private static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
         private readonly string id = Process.GetCurrentProcess().Id.ToString();
         private readonly string work = Path.Combine(Path.GetTempPath(), "dm-service-" + Guid.NewGuid().ToString("N"));
-        private readonly List<Process> processes = new List<Process>();
-        private readonly BlockingCollection<Tuple<int, object>> pushed = new BlockingCollection<Tuple<int, object>>();
-        private readonly NamedPipeByteClient client = new NamedPipeByteClient(GlobalConstant.PipeName);
+        private readonly List<IDisposable> started = new List<IDisposable>();
 
         public ServiceTests()
         {
-            Directory.CreateDirectory(work);
-            client.OnReceiveMessage += (type, args) => pushed.Add(Tuple.Create(type, args));
+            Ip("netns add dmsold" + id);
+            Ip("netns add dmsnew" + id);
         }
 
         public void Dispose()
         {
-            foreach (Process process in processes.Where(process => !process.HasExited))
-            {
-                process.Kill();
-                process.WaitForExit();
-            }
+            started.ForEach(process => process.Dispose());
             Ip("netns delete dmsold" + id);
             Ip("netns delete dmsnew" + id);
             Directory.Delete(work, true);
@@ -51,63 +43,72 @@ namespace DataMigration.Tests
             }
         }
 
-        private Process Start(string netns, string command, string home)
+        private ServiceProcess StartService(string name, string netns)
         {
-            Directory.CreateDirectory(home);
-            var start = new ProcessStartInfo("ip", "netns exec " + netns + " " + command) { UseShellExecute = false, RedirectStandardOutput = true };
-            start.EnvironmentVariables["HOME"] = home;
-            start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(home, "registry");
-            start.EnvironmentVariables["MONO_IOMAP"] = "all";
-            Process process = Process.Start(start);
-            processes.Add(process);
-            return process;
+            var service = new ServiceProcess(Path.Combine(work, name)).Start(netns);
+            started.Add(service);
+            return service;
         }
 
         /// <summary>
-        /// The README's start, kept in the foreground so that the test can end it.
+        /// The two namespaces joined as two PCs on one LAN, 10.78.0.1 (old) and 10.78.0.2 (new).
         /// </summary>
-        private void StartService(string netns)
+        private void Link()
         {
-            Start(netns, "mono-service --debug --no-daemon -l:" + Path.Combine(work, "lock") + " " + Path.Combine(Bin, "dmService.exe"), Path.Combine(work, "oldhome"));
+            Ip("link add dmso" + id + " type veth peer name dmsn" + id);
+            Ip("link set dmso" + id + " netns dmsold" + id);
+            Ip("link set dmsn" + id + " netns dmsnew" + id);
+            Ip("-n dmsold" + id + " addr add 10.78.0.1/24 dev dmso" + id);
+            Ip("-n dmsnew" + id + " addr add 10.78.0.2/24 dev dmsn" + id);
+            Ip("-n dmsold" + id + " link set dmso" + id + " up");
+            Ip("-n dmsnew" + id + " link set dmsn" + id + " up");
         }
 
         /// <summary>
-        /// Sends until the service answers with replyType (it may still be starting).
+        /// As the client does on the old PC: the key, the PIN it shows, then its discovery page.
         /// </summary>
-        private string Ask(TransDataType type, string args, TransDataType replyType)
+        private ServiceProcess StartOldPc(string documents)
         {
-            for (int attempt = 0; attempt < 60; attempt++)
+            ServiceProcess oldPc = StartService("old", "dmsold" + id);
+            Directory.CreateDirectory(Path.Combine(oldPc.Home, "Documents"));
+            foreach (string file in Directory.GetFiles(documents, "*", SearchOption.AllDirectories))
             {
-                client.SendMessage(type, args);
-                Tuple<int, object> reply;
-                while (pushed.TryTake(out reply, 1000))
-                {
-                    if (reply.Item1 == (int)replyType)
-                    {
-                        return reply.Item2?.ToString();
-                    }
-                }
+                string copy = Path.Combine(oldPc.Home, "Documents", file.Substring(documents.Length + 1));
+                Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                File.Copy(file, copy);
             }
-            throw new TimeoutException(type + " got no " + replyType);
+            oldPc.Ask(TransDataType.Data_RequestUserName, string.Empty, TransDataType.Data_RequestUserName);
+            oldPc.Client.SendMessage(TransDataType.Data_Auth, "shared-key");
+            oldPc.Client.SendMessage(TransDataType.Data_Discovery_PinCode, Pin);
+            oldPc.Client.SendMessage(TransDataType.Data_PageStateChanged, "OldPCDiscoveryPage_Show");
+            return oldPc;
+        }
+
+        private string MakeDocuments()
+        {
+            string documents = Path.Combine(work, "documents");
+            Directory.CreateDirectory(Path.Combine(documents, "letters"));
+            File.WriteAllText(Path.Combine(documents, "letters", "to-ann.txt"), "Dear Ann");
+            File.WriteAllBytes(Path.Combine(documents, "report.bin"), Enumerable.Range(0, 300000).Select(i => (byte)(i * 7)).ToArray());
+            return documents;
         }
 
         [Fact]
         public void ServiceAnswersItsClient()
         {
-            Ip("netns add dmsold" + id);
-            StartService("dmsold" + id);
+            ServiceProcess service = StartService("one", "dmsold" + id);
 
-            string user = Ask(TransDataType.Data_RequestUserName, string.Empty, TransDataType.Data_RequestUserName);
+            string user = service.Ask(TransDataType.Data_RequestUserName, string.Empty, TransDataType.Data_RequestUserName);
             Assert.Equal(Environment.UserName, user);
-            Assert.StartsWith(user + "|", Ask(TransDataType.Data_RequestPCInfo, string.Empty, TransDataType.Data_SendPCInfo));
-            int before = int.Parse(Ask(TransDataType.Data_GetUseCount, "someone", TransDataType.Data_UseCount));
-            client.SendMessage(TransDataType.Data_AddUseCount, "someone");
-            Assert.Equal((before + 1).ToString(), Ask(TransDataType.Data_GetUseCount, "someone", TransDataType.Data_UseCount));
+            Assert.StartsWith(user + "|", service.Ask(TransDataType.Data_RequestPCInfo, string.Empty, TransDataType.Data_SendPCInfo));
+            int before = int.Parse(service.Ask(TransDataType.Data_GetUseCount, "someone", TransDataType.Data_UseCount));
+            service.Client.SendMessage(TransDataType.Data_AddUseCount, "someone");
+            Assert.Equal((before + 1).ToString(), service.Ask(TransDataType.Data_GetUseCount, "someone", TransDataType.Data_UseCount));
             // A page's push: the old PC's ready page tells the client what it knows of the new PC.
-            Ask(TransDataType.Data_PageStateChanged, "OldPCReadyPage_Show", (TransDataType)eNamedMessage.NewPCInfoReceived);
+            service.Ask(TransDataType.Data_PageStateChanged, "OldPCReadyPage_Show", (TransDataType)eNamedMessage.NewPCInfoReceived);
 
             // A second start is refused while the first runs.
-            Process second = Start("dmsold" + id, "mono-service --debug --no-daemon -l:" + Path.Combine(work, "lock") + " " + Path.Combine(Bin, "dmService.exe"), Path.Combine(work, "oldhome"));
+            Process second = service.Run(null, string.Format(ServiceProcess.StartCommand, Path.Combine(service.Folder, "lock")));
             Assert.True(second.WaitForExit(30000));
             Assert.NotEqual(0, second.ExitCode);
         }
@@ -115,13 +116,11 @@ namespace DataMigration.Tests
         [Fact]
         public void InstallRegistersTheStartTaskOnce()
         {
-            Ip("netns add dmsold" + id);
-            string home = Path.Combine(work, "home");
+            var service = new ServiceProcess(Path.Combine(work, "install"));
             Func<string[]> install = () =>
             {
-                Process run = Start("dmsold" + id, "mono " + Path.Combine(Bin, "dmService.exe") + " Install", home);
-                run.WaitForExit();
-                return Directory.GetFiles(home, "*.xml", SearchOption.AllDirectories);
+                service.Run(null, "mono " + Path.Combine(Bin, "dmService.exe") + " Install").WaitForExit();
+                return Directory.GetFiles(service.Home, "*.xml", SearchOption.AllDirectories);
             };
 
             string task = install().Single();
@@ -134,32 +133,25 @@ namespace DataMigration.Tests
         [Fact]
         public void OldPcOffersItsDocumentsAndSendsTheChosenOnes()
         {
-            string documents = Path.Combine(work, "oldhome", "Documents");
-            Directory.CreateDirectory(Path.Combine(documents, "letters"));
-            File.WriteAllText(Path.Combine(documents, "letters", "to-ann.txt"), "Dear Ann");
-            File.WriteAllBytes(Path.Combine(documents, "report.bin"), Enumerable.Range(0, 300000).Select(i => (byte)(i * 7)).ToArray());
-            Ip("netns add dmsold" + id);
-            Ip("netns add dmsnew" + id);
-            Ip("link add dmso" + id + " type veth peer name dmsn" + id);
-            Ip("link set dmso" + id + " netns dmsold" + id);
-            Ip("link set dmsn" + id + " netns dmsnew" + id);
-            Ip("-n dmsold" + id + " addr add 10.78.0.1/24 dev dmso" + id);
-            Ip("-n dmsnew" + id + " addr add 10.78.0.2/24 dev dmsn" + id);
-            Ip("-n dmsold" + id + " link set dmso" + id + " up");
-            Ip("-n dmsnew" + id + " link set dmsn" + id + " up");
-            StartService("dmsold" + id);
-            Ask(TransDataType.Data_RequestUserName, string.Empty, TransDataType.Data_RequestUserName);
-
-            // As the client does on the old PC: the key, the PIN it shows, then its discovery page.
-            client.SendMessage(TransDataType.Data_Auth, "shared-key");
-            client.SendMessage(TransDataType.Data_Discovery_PinCode, Pin);
-            client.SendMessage(TransDataType.Data_PageStateChanged, "OldPCDiscoveryPage_Show");
+            string documents = MakeDocuments();
+            Link();
+            ServiceProcess oldPc = StartOldPc(documents);
             string newHome = Path.Combine(work, "newhome");
-            Process newPc = Start("dmsnew" + id, "mono " + Path.Combine(Bin, "TransferPeer.exe") + " new " + Pin + " " + Path.Combine(work, "save") + " " + work + " ask", newHome);
-            var lines = new List<string>();
-            for (string line; (line = newPc.StandardOutput.ReadLine()) != null;)
+            Directory.CreateDirectory(newHome);
+            var start = new ProcessStartInfo("ip", "netns exec dmsnew" + id + " mono " + Path.Combine(Bin, "TransferPeer.exe") + " new " + Pin + " " + Path.Combine(work, "save") + " " + work + " ask")
             {
-                lines.Add(line);
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+            };
+            start.EnvironmentVariables["HOME"] = newHome;
+            start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            var lines = new List<string>();
+            using (Process newPc = Process.Start(start))
+            {
+                for (string line; (line = newPc.StandardOutput.ReadLine()) != null;)
+                {
+                    lines.Add(line);
+                }
             }
 
             Assert.Contains(lines, line => line.StartsWith("INFO") && line.Contains("\"childcount\":0"));

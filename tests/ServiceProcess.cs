@@ -1,0 +1,110 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using DMigration.NamedPipeProtocol;
+using MigrationPipe;
+
+namespace DataMigration.Tests
+{
+    /// <summary>
+    /// One run of the service as the README starts it (mono-service, in the foreground), with a
+    /// home, registry, temp folder and lock file of its own, so that its pipe (a socket in its temp
+    /// folder) is its own; and the client's end of that pipe.
+    /// </summary>
+    internal sealed class ServiceProcess : IDisposable
+    {
+        private static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
+        private readonly BlockingCollection<Tuple<int, object>> pushed = new BlockingCollection<Tuple<int, object>>();
+
+        public ServiceProcess(string folder)
+        {
+            Folder = folder;
+            Home = Path.Combine(folder, "home");
+            string temp = Path.Combine(folder, "tmp");
+            Directory.CreateDirectory(temp);
+            Client = new NamedPipeByteClient(Path.Combine(temp, "CoreFxPipe_" + GlobalConstant.PipeName));
+            Client.OnReceiveMessage += (type, args) => pushed.Add(Tuple.Create(type, args));
+        }
+
+        public static readonly string StartCommand = "mono-service --debug --no-daemon -l:{0} " + Path.Combine(Bin, "dmService.exe");
+
+        public ServiceProcess Start(string netns = null)
+        {
+            Process = Run(netns, string.Format(StartCommand, Path.Combine(Folder, "lock")));
+            return this;
+        }
+
+        public string Folder { get; }
+
+        public string Home { get; }
+
+        public Process Process { get; private set; }
+
+        public NamedPipeByteClient Client { get; }
+
+        /// <summary>
+        /// A process with this service's environment (in netns when given).
+        /// </summary>
+        public Process Run(string netns, string command)
+        {
+            Directory.CreateDirectory(Home);
+            var start = new ProcessStartInfo(netns == null ? "sh" : "ip", (netns == null ? "-c \"exec " : "netns exec " + netns + " ") + command + (netns == null ? "\"" : ""))
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+            };
+            start.EnvironmentVariables["HOME"] = Home;
+            start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Folder, "registry");
+            start.EnvironmentVariables["TMPDIR"] = Path.Combine(Folder, "tmp");
+            start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            return Process.Start(start);
+        }
+
+        /// <summary>
+        /// Sends until the service pushes replyType (it may still be starting); its argument.
+        /// </summary>
+        public string Ask(TransDataType type, string args, TransDataType replyType)
+        {
+            for (int attempt = 0; attempt < 60; attempt++)
+            {
+                Client.SendMessage(type, args);
+                Tuple<int, object> reply;
+                while (pushed.TryTake(out reply, 1000))
+                {
+                    if (reply.Item1 == (int)replyType)
+                    {
+                        return reply.Item2?.ToString();
+                    }
+                }
+            }
+            throw new TimeoutException(type + " got no " + replyType);
+        }
+
+        /// <summary>
+        /// The argument of the next push of replyType within the timeout.
+        /// </summary>
+        public string WaitFor(TransDataType replyType, int seconds = 60)
+        {
+            Tuple<int, object> reply;
+            DateTime end = DateTime.Now.AddSeconds(seconds);
+            while (pushed.TryTake(out reply, Math.Max(0, (int)(end - DateTime.Now).TotalMilliseconds)))
+            {
+                if (reply.Item1 == (int)replyType)
+                {
+                    return reply.Item2?.ToString();
+                }
+            }
+            throw new TimeoutException("no " + replyType);
+        }
+
+        public void Dispose()
+        {
+            if (Process != null && !Process.HasExited)
+            {
+                Process.Kill();
+                Process.WaitForExit();
+            }
+        }
+    }
+}
