@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using DMigration.NamedPipeProtocol;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace DataMigration.Tests
@@ -161,6 +162,49 @@ namespace DataMigration.Tests
             {
                 Assert.Equal(File.ReadAllBytes(Path.Combine(documents, file)), File.ReadAllBytes(Path.Combine(newHome, "Documents", file)));
             }
+        }
+        /// <summary>
+        /// The new PC's view model and the old PC's, each in a service of its own, through the
+        /// engine: the new PC finds the old one with the PIN, lists its files, chooses the
+        /// documents and gets their size and the free-space check.
+        /// </summary>
+        [Fact]
+        public void NewPcListsChoosesAndChecksTheOldPcsFiles()
+        {
+            string documents = MakeDocuments();
+            Link();
+            StartOldPc(documents);
+            ServiceProcess newPc = StartService("new", "dmsnew" + id);
+            newPc.Ask(TransDataType.Data_RequestUserName, string.Empty, TransDataType.Data_RequestUserName);
+
+            newPc.Client.SendMessage(TransDataType.Data_PageStateChanged, "NewPCDiscoveryPage_Show");
+            newPc.Client.SendMessage(TransDataType.Data_Discovery_PinCode, Pin);
+            newPc.Client.SendMessage(TransDataType.Data_StartSearch, string.Empty);
+            while (!newPc.WaitFor((TransDataType)(NDCommand.CMD_NameSpace_ConnectStatus + 1)).StartsWith("Connected, "))
+            {
+            }
+
+            newPc.Client.SendMessage(TransDataType.Data_PageStateChanged, "NewPCFileChoose_Show");
+            newPc.Client.SendMessage(TransDataType.Data_StartScan, string.Empty);
+            JObject category;
+            do
+            {
+                category = JObject.Parse(newPc.WaitFor((TransDataType)NamedPipeMessage.Server_ResponseFileList));
+            }
+            while (!((string)category["Data_Children"] ?? string.Empty).Contains("report.bin"));
+            JArray children = JArray.Parse((string)category["Data_Children"]);
+            Assert.Equal(new[] { "letters", "report.bin" }, children.Select(child => (string)child["Name"]).OrderBy(name => name));
+
+            newPc.Client.SendMessage(TransDataType.Data_SelectedFilesSizeRequest, string.Empty);
+            var select = new JObject { ["ID"] = category["ID"], ["Category"] = (int)CoreCategoryType.MyDocument, ["Checked"] = true };
+            newPc.Client.SendMessage(TransDataType.Data_SelectFile, select.ToString());
+            string[] estimate = newPc.WaitFor((TransDataType)NamedPipeMessage.Server_SelectedFilesTransferTime).Split('|');
+            Assert.Equal("300008", estimate[1]);
+            Assert.Equal("2", estimate[2]);
+            Assert.Equal("yes", estimate[8]);
+
+            newPc.Client.SendMessage(TransDataType.Data_NewPC_RequestCheckSpace, string.Empty);
+            Assert.Equal("yes", newPc.WaitFor((TransDataType)NamedPipeMessage.Server_ResponseCheckSpace));
         }
     }
 }

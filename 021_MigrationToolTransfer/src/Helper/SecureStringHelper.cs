@@ -27,7 +27,11 @@ namespace MigrationTool.Transfer.Helper
             }
             finally
             {
-                Marshal.ZeroFreeGlobalAllocUnicode(unmanagedString);
+                // Mono reads the buffer even when none was made (a null SecureString).
+                if (unmanagedString != IntPtr.Zero)
+                {
+                    Marshal.ZeroFreeGlobalAllocUnicode(unmanagedString);
+                }
             }
 
             return plaintString;

@@ -57,12 +57,13 @@ namespace DataMigration.Model
 
         #region Capture
         /// <summary>
-        /// Captures every settings module in the background; SystemSettingsReady or
-        /// SystemSettingsFailed tells the end.
+        /// Captures every settings module into the settings folder in the background;
+        /// SystemSettingsReady, or SystemSettingsFailed when nothing was captured, tells the end.
         /// </summary>
         public void CaptureSystemSettings(bool bEncrypt)
         {
             m_Aborted = false;
+            Directory.CreateDirectory(PublicData.Instance.CaptureSettingsPath);
             MigrationManagerCaller.Instance().StatusChanged -= OnSettingsStatusChanged;
             MigrationManagerCaller.Instance().StatusChanged += OnSettingsStatusChanged;
             MigrationManagerCaller.Instance().Capture(PublicData.Instance.CaptureSettingsPath, new List<MigrationType>(), 0, bEncrypt);
@@ -75,7 +76,7 @@ namespace DataMigration.Model
                 return;
             }
             MigrationManagerCaller.Instance().StatusChanged -= OnSettingsStatusChanged;
-            bool captured = Directory.Exists(PublicData.Instance.CaptureSettingsPath);
+            bool captured = Directory.EnumerateFileSystemEntries(PublicData.Instance.CaptureSettingsPath).Any();
             (captured ? SystemSettingsReady : SystemSettingsFailed)?.Invoke(this, EventArgs.Empty);
         }
 
