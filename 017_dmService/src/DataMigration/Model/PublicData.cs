@@ -121,7 +121,13 @@ namespace DataMigration.Model
 
         public bool SystemFolderFilesChosenInFastMigration { get; set; }
 
-        public bool IsEncryptedUSBMigration { get; set; }
+        /// <summary>
+        /// A USB transfer is encrypted when the client gave a key (Data_USBEncryptKeyAndSalt).
+        /// </summary>
+        public bool IsEncryptedUSBMigration
+        {
+            get { return USBEncryptKey != null; }
+        }
 
         public System.Security.SecureString USBEncryptKey { get; set; }
 
