@@ -82,9 +82,10 @@ namespace DataMigration.Tests
         }
 
         /// <summary>
-        /// The argument of the next push of replyType within the timeout.
+        /// The argument of the next push of replyType within the timeout; passed tells of the
+        /// pushes before it.
         /// </summary>
-        public string WaitFor(TransDataType replyType, int seconds = 60)
+        public string WaitFor(TransDataType replyType, int seconds = 60, Action<int> passed = null)
         {
             Tuple<int, object> reply;
             DateTime end = DateTime.Now.AddSeconds(seconds);
@@ -94,6 +95,7 @@ namespace DataMigration.Tests
                 {
                     return reply.Item2?.ToString();
                 }
+                passed?.Invoke(reply.Item1);
             }
             throw new TimeoutException("no " + replyType);
         }

@@ -3,78 +3,46 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using CommonModel.Models;
-using DataMigration.Model;
 using DMigration.NamedPipeProtocol;
-using dmService.helper;
-using dmService.Services;
-using dmService.USBEncryption;
-using dmService.ViewModel.USB;
-using MigrationTool.Transfer.Helper;
-using MigrationTool.Transfer.Native;
 using Evritra.Security.KeyAgreement;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace DataMigration.Tests
 {
     /// <summary>
-    /// USB backup and restore: the drive (a folder bind-mounted under /media, which the
-    /// removable-drive stand-in counts as a USB drive; root needed, as CI has), the local files, a
-    /// backup into a new task folder on it, and a restore into another folder. The USB router and
-    /// its handlers wait, out of the build, for ServiceMain (their way to the pipe); the test takes
-    /// their steps with the classes they call.
+    /// USB backup and restore through the pipe of a running service, as its client asks: the drive
+    /// is a folder bind-mounted under /media, which the removable-drive stand-in counts as a USB
+    /// drive (root needed, as CI has); the old PC's service backs up a folder of its documents to
+    /// it, and a new PC's service restores it into its own documents. Each service runs in a
+    /// network namespace of its own (one per PC: each listens on the LAN transfer port).
     /// </summary>
     public class USBTests : IDisposable
     {
-        private readonly string stick = Path.Combine(Path.GetTempPath(), "dm-usb-" + Guid.NewGuid().ToString("N"));
+        private readonly string work = Path.Combine(Path.GetTempPath(), "dm-usb-" + Guid.NewGuid().ToString("N"));
         private readonly string mount = "/media/dm-usb-" + Guid.NewGuid().ToString("N");
-        private readonly string source = Path.Combine(NativeMethods.GetKnownFolderPath(NativeMethods.KnownFolder.Documents), "dm-usb-" + Guid.NewGuid().ToString("N"));
-        private readonly string newPc = Path.Combine(Path.GetTempPath(), "dm-usb-newpc-" + Guid.NewGuid().ToString("N"));
-        private readonly USBTransferManager manager = USBTransferManager.GetInstance();
+        private readonly string id = Process.GetCurrentProcess().Id.ToString();
+        private readonly List<ServiceProcess> started = new List<ServiceProcess>();
 
         public USBTests()
         {
-            // The task services' BackgroundWorker runs for the life of the process. Made on a
-            // thread under xunit's synchronization context (the service's threads have none), it
-            // counts there as an async operation that the test waits for, and the test never ends.
-            var services = new Thread(() => { var plain = USBMigrateTaskBackupService.Instance; var encrypted = USBEncryptedMigrateTaskBackupService.Instance; });
-            services.Start();
-            services.Join();
-            Directory.CreateDirectory(stick);
+            Directory.CreateDirectory(Path.Combine(work, "stick"));
             Directory.CreateDirectory(mount);
-            Run("mount", "--bind " + stick + " " + mount);
-            Directory.CreateDirectory(PublicData.Instance.PCMProgramDataPath);
-            Directory.CreateDirectory(Path.Combine(source, "sub", "empty"));
-            var bytes = new byte[2 * 1024 * 1024 + 4321];
-            new Random(7).NextBytes(bytes);
-            File.WriteAllBytes(Path.Combine(source, "big.bin"), bytes);
-            File.WriteAllText(Path.Combine(source, "sub", "note.txt"), "a note");
-            File.WriteAllBytes(Path.Combine(source, "sub", "zero.bin"), new byte[0]);
+            Run("mount", "--bind " + Path.Combine(work, "stick") + " " + mount);
+            Run("ip", "netns add dmuold" + id);
+            Run("ip", "netns add dmunew" + id);
         }
 
         public void Dispose()
         {
+            started.ForEach(service => service.Dispose());
+            Run("ip", "netns delete dmuold" + id);
+            Run("ip", "netns delete dmunew" + id);
             Run("umount", mount);
             Directory.Delete(mount);
-            Directory.Delete(stick, true);
-            Directory.Delete(source, true);
-            if (Directory.Exists(newPc))
-            {
-                Directory.Delete(newPc, true);
-            }
-            USBMigrateTaskBackupService.Instance.RemoveMachineDB(null);
-            USBEncryptedMigrateTaskBackupService.Instance.RemoveMachineDB(null);
-            foreach (var folder in new[] { Path.GetDirectoryName(source), PublicData.Instance.PCMProgramDataPath, Path.GetDirectoryName(PublicData.Instance.PCMProgramDataPath) })
-            {
-                if (!Directory.EnumerateFileSystemEntries(folder).Any())
-                {
-                    Directory.Delete(folder);
-                }
-            }
-            PublicData.Instance.IsEncryptedUSBMigration = false;
-            PublicData.Instance.USBEncryptKey = null;
-            PublicData.Instance.Salt = null;
+            Directory.Delete(work, true);
         }
 
         private static void Run(string command, string arguments)
@@ -84,180 +52,149 @@ namespace DataMigration.Tests
             Assert.Equal(0, process.ExitCode);
         }
 
-        /// <summary>
-        /// Update_USB_Info and Select_USB_Device: the drives USBDeviceManager lists, and the run
-        /// told of the chosen one.
-        /// </summary>
-        private void SelectDrive()
+        private ServiceProcess StartService(string name)
         {
-            var disks = SpaceChecker.Instance.GetListDisk();
-            var drive = DriveInfo.GetDrives().Single(d => d.IsReady && d.DriveType == DriveType.Fixed && disks.Contains(d.Name.TrimEnd('\\')));
-            var device = USBDeviceInfo.FromDriveInfo(drive, Guid.NewGuid().ToString());
-            Assert.Equal(mount, device.Name);
-            Assert.False(SpaceChecker.Instance.IsExternalDisk("/"));
-            manager.UpdateUSB(device.Name, "", device.VolumeLabel);
+            var service = new ServiceProcess(Path.Combine(work, name));
+            started.Add(service);
+            return service.Start("dmu" + name + id);
+        }
+
+        private static string Folder(ServiceProcess service)
+        {
+            return Path.Combine(service.Home, "Documents", "chosen");
         }
 
         /// <summary>
-        /// USBLoadLocalFiles and USBBeginMigrate: the test folder's items of the local file tree,
-        /// each with its place in the task folder.
+        /// The old PC: a folder of its documents the backup takes.
         /// </summary>
-        private List<FileItem> ChooseFiles()
+        private ServiceProcess StartOldPc()
         {
-            var loader = new LocalFileLoader();
-            loader.LoadData();
-            var files = loader.FileItemMap.Values.Where(f => f.CategoryType == CoreCategoryType.Documents && f.SrcPath.StartsWith(source + "/")).ToList();
-            Assert.Equal(5, files.Count);
-            foreach (var file in files)
-            {
-                file.DstPath = USBPathHelper.GetRelativePath(file.CategoryType, file.SrcPath);
-            }
-            return files;
+            ServiceProcess oldPc = StartService("old");
+            string folder = Folder(oldPc);
+            Directory.CreateDirectory(Path.Combine(folder, "sub", "empty"));
+            var bytes = new byte[2 * 1024 * 1024 + 4321];
+            new Random(7).NextBytes(bytes);
+            File.WriteAllBytes(Path.Combine(folder, "big.bin"), bytes);
+            File.WriteAllText(Path.Combine(folder, "sub", "note.txt"), "a note");
+            File.WriteAllBytes(Path.Combine(folder, "sub", "zero.bin"), new byte[0]);
+            oldPc.Ask(TransDataType.Data_RequestUserName, string.Empty, TransDataType.Data_RequestUserName);
+            return oldPc;
         }
 
         /// <summary>
-        /// One run of the transfer manager; the end report's files, the progress seen, and
-        /// whether it ended with OnSyncDBToUSBFailed.
+        /// Data_Update_USB_Info_Async lists the drives; the test's is chosen (Data_Select_USB_Device).
         /// </summary>
-        private Tuple<List<FileItem>, List<long>, bool> Transfer(USBTransferMode mode, List<FileItem> files, Func<List<FileItem>, long, long, bool> init)
+        private void SelectDrive(ServiceProcess service)
         {
-            var progress = new List<long>();
-            List<FileItem> report = null;
-            bool syncFailed = false;
-            var ended = new ManualResetEventSlim();
-            Action<USBTransferProgressInfo> onProgress = p => { lock (progress) progress.Add(p.TransferredSize); };
-            Action<List<FileItem>> onComplete = list => { report = list; ended.Set(); };
-            Action<List<FileItem>> onSyncFailed = list => { report = list; syncFailed = true; ended.Set(); };
-            manager.OnProgressUpdate += onProgress;
-            manager.OnComplete += onComplete;
-            manager.OnSyncDBToUSBFailed += onSyncFailed;
-            if (init != null)
-            {
-                manager.OnInit += init;
-            }
-            manager.UpdateMode(mode);
-            manager.SelectedFiles = files;
-            manager.Start();
-            Assert.True(ended.Wait(60000));
-            Assert.True(SpinWait.SpinUntil(() => !manager.IsBusy, 5000));
-            manager.OnProgressUpdate -= onProgress;
-            manager.OnComplete -= onComplete;
-            manager.OnSyncDBToUSBFailed -= onSyncFailed;
-            if (init != null)
-            {
-                manager.OnInit -= init;
-            }
-            Assert.All(report, f => Assert.Equal(USBFileStatus.Ok, f.FileStatus));
-            Assert.Equal(files.Where(f => f.Type == CoreItemType.File).Sum(f => f.Size), progress.Last());
-            return Tuple.Create(report, progress, syncFailed);
+            var drives = JsonConvert.DeserializeObject<List<JObject>>(service.Ask(TransDataType.Data_Update_USB_Info_Async, string.Empty, TransDataType.UpdateUSBList));
+            string guid = (string)drives.Single(d => (string)d["Name"] == mount)["Guid"];
+            Assert.Contains(mount, service.Ask(TransDataType.Data_Select_USB_Device, guid, TransDataType.USB_DEVICES_SELECT_EVENT));
         }
 
         /// <summary>
-        /// The progress handle's start of a backup: a new task folder with its config, and the
-        /// task record saved (true when it was).
+        /// The local files loaded (USBLoadLocalFiles), the drive chosen, and a backup of the test's
+        /// folder begun (USBBeginMigrate); the first progress and the end report.
         /// </summary>
-        private bool BeginBackup(Action<string, Action<bool>> saveTask)
+        private USBTransferReport Backup(ServiceProcess oldPc, Action beforeBegin = null)
         {
-            manager.RootFolderName = "Evritra_migration_" + DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss");
-            var config = new USBConfigManager(manager.UsbDriver, manager.RootFolderName);
-            Assert.True(config.CreateConfigRootFolder());
-            config.CreateJsonConfig().BackupInfomation.isEncrypted = PublicData.Instance.IsEncryptedUSBMigration;
-            Assert.True(config.SaveUSBJsonConfig());
-            manager.SessionId = config.usbJsonConfig.BackupInfomation.TaskName;
-            bool saved = false;
-            var done = new ManualResetEventSlim();
-            saveTask(manager.SessionId, result => { saved = result; done.Set(); });
-            Assert.True(done.Wait(30000));
-            return saved;
+            oldPc.Client.SendMessage(TransDataType.USBLoadLocalFiles, string.Empty);
+            var roots = JsonConvert.DeserializeObject<List<HierarchicalFileItem>>(oldPc.WaitFor(TransDataType.USBGetLocalFilesResponse));
+            Func<IEnumerable<HierarchicalFileItem>, IEnumerable<HierarchicalFileItem>> all = null;
+            all = items => items.SelectMany(item => new[] { item }.Concat(all(item.Children)));
+            var chosen = all(roots).Where(f => f.CategoryType == CoreCategoryType.Documents && f.SrcPath.StartsWith(Folder(oldPc) + "/")).ToList();
+            Assert.Equal(5, chosen.Count);
+            SelectDrive(oldPc);
+            oldPc.Client.SendMessage(TransDataType.Transfer_Usb_Mode_Change, (int)USBTransferMode.Backup);
+            beforeBegin?.Invoke();
+            oldPc.Client.SendMessage(TransDataType.USBBeginMigrate, chosen.Select(f => f.ID).ToList());
+            var progress = JsonConvert.DeserializeObject<USBTransferProgressInfo>(oldPc.WaitFor(TransDataType.Trans_Update_Progress));
+            Assert.Equal(chosen.Sum(f => f.Type == CoreItemType.File ? f.Size : 0), progress.TotalSize);
+            return JsonConvert.DeserializeObject<USBTransferReport>(oldPc.WaitFor(TransDataType.TransferProgress));
         }
 
         /// <summary>
-        /// What USBToPCSpaceChecker makes of a backed-up item: read from the task folder, written
-        /// to the new PC's folder.
+        /// The new PC lists the task folders on its drives (Data_Update_Folders_List_Async); the
+        /// test's, its guid.
         /// </summary>
-        private FileItem ToNewPc(FileItem item)
+        private string FindTaskFolder(ServiceProcess newPc)
         {
-            return new FileItem(item.ID)
-            {
-                Name = item.Name, Size = item.Size, Type = item.Type, CategoryType = item.CategoryType, LastWriteTime = item.LastWriteTime,
-                SrcPath = item.DstPath, DstPath = Path.Combine(newPc, item.DstPath),
-            };
-        }
-
-        private void AssertRestored(List<FileItem> restored)
-        {
-            foreach (var file in restored.Where(f => f.Type == CoreItemType.File))
-            {
-                Assert.Equal(File.ReadAllBytes(Path.Combine(source, file.Name == "big.bin" ? "" : "sub", file.Name)), File.ReadAllBytes(file.DstPath));
-            }
-            Assert.Contains(restored, f => f.Name == "empty" && Directory.Exists(f.DstPath));
+            SelectDrive(newPc);
+            var folders = JsonConvert.DeserializeObject<List<MigrateFolder>>(newPc.Ask(TransDataType.Data_Update_Folders_List_Async, string.Empty, TransDataType.MannuallyUpdateMigrateFolderList));
+            return folders.Single(f => f.DriveName == mount).Guid;
         }
 
         [Fact]
-        public void FolderIsBackedUpToTheDriveAndRestoredByteForByte()
+        public void FolderIsBackedUpThroughThePipeRetriedAndRestoredOnANewPc()
         {
-            SelectDrive();
-            var files = ChooseFiles();
-            var backup = Transfer(USBTransferMode.Backup, files, (list, count, size) =>
-                BeginBackup((session, done) => USBMigrateTaskBackupService.Instance.SaveTaskAsync(list, manager.RootFolderPath, session, manager.TransferMode, manager.UsbDisplayName, NativeMethods.GetKnownFolderPath(NativeMethods.KnownFolder.Profile), done)));
-            Assert.False(backup.Item3);
-            Assert.True(backup.Item2.Count >= files.Count);
-            var big = files.Single(f => f.Name == "big.bin");
-            Assert.Equal(File.ReadAllBytes(big.SrcPath), File.ReadAllBytes(Path.Combine(stick, manager.RootFolderName, big.DstPath)));
+            ServiceProcess oldPc = StartOldPc();
+            string note = Path.Combine(Folder(oldPc), "sub", "note.txt");
+            // The note is gone when the backup reaches it: that item fails.
+            USBTransferReport report = Backup(oldPc, () => File.Move(note, note + ".away"));
+            Assert.True(report.IsBackup);
+            Assert.Equal(new[] { "note.txt" }, report.Files.Where(f => f.FileStatus != USBFileStatus.Ok).Select(f => f.Name));
+            oldPc.WaitFor(TransDataType.Transfer_Com_Handle);
 
-            // Check_Backup_Task and the restore's space check read the task record on the drive.
-            List<FileItem> recorded = null;
-            var loaded = new ManualResetEventSlim();
-            USBMigrateTaskBackupService.Instance.LoadSessionContentByTaskFolderAsync(manager.RootFolderPath, (list, userFolder) => { recorded = list; loaded.Set(); });
-            Assert.True(loaded.Wait(30000));
-            Assert.Equal(files.Select(f => f.ID).OrderBy(id => id), recorded.Select(f => f.ID).OrderBy(id => id));
+            // A retry of the failed items (USBRetry) sends only them.
+            File.Move(note + ".away", note);
+            var begun = new List<int>();
+            oldPc.Client.SendMessage(TransDataType.USBRetry, report.Files.Where(f => f.FileStatus != USBFileStatus.Ok).Select(f => f.ID).ToList());
+            report = JsonConvert.DeserializeObject<USBTransferReport>(oldPc.WaitFor(TransDataType.TransferProgress, 60, type => begun.Add(type)));
+            Assert.Single(begun, (int)TransDataType.Trans_Begin_File);
+            Assert.All(report.Files, f => Assert.Equal(USBFileStatus.Ok, f.FileStatus));
 
-            var restore = Transfer(USBTransferMode.Restore, recorded.Select(ToNewPc).ToList(), null);
-            AssertRestored(restore.Item1);
+            // The new PC checks its space for the backup (Data_CheckSpaceBackup), which maps each
+            // item into its own documents, and restores the chosen task folder (Data_Select_User_Folder).
+            ServiceProcess newPc = StartService("new");
+            string guid = FindTaskFolder(newPc);
+            newPc.Client.SendMessage(TransDataType.Transfer_Usb_Mode_Change, (int)USBTransferMode.Restore);
+            newPc.Client.SendMessage(TransDataType.Data_CheckSpaceBackup, guid);
+            Assert.True((bool)JObject.Parse(newPc.WaitFor(TransDataType.USB_BACKUP_SPACE_CHECK_END))["SpaceEnough"]);
+            newPc.Client.SendMessage(TransDataType.Data_Select_User_Folder, guid);
+            report = JsonConvert.DeserializeObject<USBTransferReport>(newPc.WaitFor(TransDataType.TransferProgress));
+            Assert.All(report.Files, f => Assert.Equal(USBFileStatus.Ok, f.FileStatus));
+            foreach (string file in new[] { "big.bin", Path.Combine("sub", "note.txt"), Path.Combine("sub", "zero.bin") })
+            {
+                Assert.Equal(File.ReadAllBytes(Path.Combine(Folder(oldPc), file)), File.ReadAllBytes(Path.Combine(Folder(newPc), file)));
+            }
+            Assert.True(Directory.Exists(Path.Combine(Folder(newPc), "sub", "empty")));
         }
 
         [Fact]
-        public void EncryptedBackupHoldsCiphertextAndStopsAtTheTaskDatabase()
+        public void EncryptedBackupIsCiphertextAndItsRestoreStopsAtThePasswordDatabase()
         {
             var key = new byte[32];
             new Random(11).NextBytes(key);
-            PublicData.Instance.USBEncryptKey = SecureStringHelper.GetSecureStringFromPlaintring(Convert.ToBase64String(key));
-            PublicData.Instance.Salt = "salt";
-            PublicData.Instance.IsEncryptedUSBMigration = true;
-            Assert.True(USBEncryptedMigrateTaskBackupService.Instance.Init(PublicData.Instance.USBEncryptKey));
+            string keyAndSalt = JsonConvert.SerializeObject(new EncryptKeyInfo { Key = Convert.ToBase64String(key), Salt = "salt" });
+            ServiceProcess oldPc = StartOldPc();
+            oldPc.Client.SendMessage(TransDataType.Data_USBEncryptKeyAndSalt, keyAndSalt);
+            USBTransferReport report = Backup(oldPc);
+            Assert.All(report.Files, f => Assert.Equal(USBFileStatus.Ok, f.FileStatus));
 
-            SelectDrive();
-            var files = ChooseFiles();
-            bool saved = true;
-            var backup = Transfer(USBTransferMode.Backup, files, (list, count, size) =>
-            {
-                saved = BeginBackup((session, done) => USBEncryptedMigrateTaskBackupService.Instance.SaveTaskAsync(EncryptedFileGroup.Current.FileList, manager.RootFolderPath, session, manager.TransferMode, manager.UsbDisplayName, NativeMethods.GetKnownFolderPath(NativeMethods.KnownFolder.Profile), done));
-                return true;
-            });
-            // The task database takes a password, which the SQLite package cannot apply: opening it
-            // fails and leaves an empty file, and that is what goes to the drive.
-            Assert.False(saved);
-            Assert.False(backup.Item3);
-            Assert.Equal(0, new FileInfo(Path.Combine(manager.RootFolderPath, ".lma", "USBEncryptedMigrateTaskSessionContent")).Length);
-
-            var big = files.Single(f => f.Name == "big.bin");
-            byte[] plain = File.ReadAllBytes(big.SrcPath);
-            byte[] cipher = File.ReadAllBytes(Path.Combine(stick, manager.RootFolderName, big.DstPath));
-            Assert.Equal(plain.Length, cipher.Length);
+            // Each 1 MiB piece of a file is AES-CTR ciphertext of its own (a new counter).
+            string task = report.RootFolderPath;
+            byte[] plain = File.ReadAllBytes(Path.Combine(Folder(oldPc), "big.bin"));
+            byte[] cipher = File.ReadAllBytes(Path.Combine(task, "Documents", "chosen", "big.bin"));
             Assert.NotEqual(plain, cipher);
-            var segments = EncryptedFileGroup.Current.FindFileByID(big.ID).Segments;
-            Assert.True(segments.Count > 1);
-            var second = new byte[segments[1].Size];
-            new AESCTR(key).Decrypt(cipher, (int)segments[1].SourceFileOffset, second.Length, second, 0);
-            Assert.Equal(plain.Skip((int)segments[1].SourceFileOffset).Take(second.Length), second);
+            var decrypted = new byte[cipher.Length];
+            for (int at = 0; at < cipher.Length; at += 1 << 20)
+            {
+                new AESCTR(key).Decrypt(cipher, at, Math.Min(1 << 20, cipher.Length - at), decrypted, at);
+            }
+            Assert.Equal(plain, decrypted);
+            // The task records go into a database opened with Password=, which the SQLite package
+            // cannot apply: the drive gets the empty file its open leaves.
+            Assert.Equal(0, new FileInfo(Path.Combine(task, ".lma", "USBEncryptedMigrateTaskSessionContent")).Length);
 
-            // The restore's space check gets no answer from that database; with the segments the
-            // backup left, the files come back.
-            var loaded = new ManualResetEventSlim();
-            USBEncryptedMigrateTaskBackupService.Instance.LoadSessionContentByTaskFolderAsync(manager.RootFolderPath, (list, userFolder) => loaded.Set());
-            Assert.False(loaded.Wait(2000));
-            var restore = Transfer(USBTransferMode.Restore, files.Select(ToNewPc).ToList(), null);
-            AssertRestored(restore.Item1);
+            // The new PC: the password check opens that database with the key, its password, and
+            // answers false; the space check reads it too and never answers, so the restore goes
+            // no further.
+            ServiceProcess newPc = StartService("new");
+            string guid = FindTaskFolder(newPc);
+            newPc.Client.SendMessage(TransDataType.Data_USBEncryptKeyAndSalt, keyAndSalt);
+            Assert.Equal("false", newPc.Ask(TransDataType.Data_CheckPassword, Convert.ToBase64String(key) + "|" + task, TransDataType.Data_CheckPassword_Return));
+            newPc.Client.SendMessage(TransDataType.Transfer_Usb_Mode_Change, (int)USBTransferMode.Restore);
+            newPc.Client.SendMessage(TransDataType.Data_CheckSpaceBackup, guid);
+            Assert.Throws<TimeoutException>(() => newPc.WaitFor(TransDataType.USB_BACKUP_SPACE_CHECK_END, 10));
         }
     }
 }
