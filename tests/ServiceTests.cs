@@ -191,7 +191,7 @@ namespace DataMigration.Tests
             {
                 category = JObject.Parse(newPc.WaitFor((TransDataType)NamedPipeMessage.Server_ResponseFileList));
             }
-            while (!((string)category["Data_Children"] ?? string.Empty).Contains("report.bin"));
+            while (!((string)category["Data_Children"] ?? string.Empty).Contains("letters"));
             JArray children = JArray.Parse((string)category["Data_Children"]);
             Assert.Equal(new[] { "letters", "report.bin" }, children.Select(child => (string)child["Name"]).OrderBy(name => name));
 
