@@ -21,6 +21,7 @@ namespace DataMigration.Tests
         {
             Folder = folder;
             Home = Path.Combine(folder, "home");
+            RegistryPath = Path.Combine(folder, "registry");
             string temp = Path.Combine(folder, "tmp");
             Directory.CreateDirectory(temp);
             Client = new NamedPipeByteClient(Path.Combine(temp, "CoreFxPipe_" + GlobalConstant.PipeName));
@@ -39,6 +40,11 @@ namespace DataMigration.Tests
 
         public string Home { get; }
 
+        /// <summary>
+        /// Mono's registry folder (MONO_REGISTRY_PATH) of the runs.
+        /// </summary>
+        public string RegistryPath { get; set; }
+
         public Process Process { get; private set; }
 
         public NamedPipeByteClient Client { get; }
@@ -55,7 +61,7 @@ namespace DataMigration.Tests
                 RedirectStandardOutput = true,
             };
             start.EnvironmentVariables["HOME"] = Home;
-            start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Folder, "registry");
+            start.EnvironmentVariables["MONO_REGISTRY_PATH"] = RegistryPath;
             start.EnvironmentVariables["TMPDIR"] = Path.Combine(Folder, "tmp");
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
             return Process.Start(start);

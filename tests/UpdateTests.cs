@@ -6,6 +6,7 @@ using System.Security.Cryptography.Xml;
 using System.Threading;
 using System.Xml;
 using DataMigration.AutoUpdate;
+using DMigration.NamedPipeProtocol;
 using Microsoft.Win32;
 using Mono.Security.Authenticode;
 using Mono.Security.X509;
@@ -131,6 +132,58 @@ namespace DataMigration.Tests
             }
             Assert.Equal(kept ? target : null, succeeded);
             Assert.Equal(kept, File.Exists(target));
+        }
+        /// <summary>
+        /// The update jobs through the service's pipe, the service and the update server in a
+        /// network namespace of their own: the server's update is found, downloaded and launched,
+        /// and then found in the local update folder.
+        /// </summary>
+        [Fact]
+        public void ServiceFindsDownloadsAndLaunchesTheUpdate()
+        {
+            ServeInfo("2.0.0.0", true);
+            string package = ServePackage(true, false);
+            string netns = "dmsupd" + Process.GetCurrentProcess().Id;
+            string update = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Evritra", "MigrationAssistant", "Update", "setup.exe");
+            var service = new ServiceProcess(Path.Combine(served, "service")) { RegistryPath = Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH") };
+            using (RegistryKey installed = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Evritra\Evritra Migration Assistant"))
+            {
+                installed.SetValue("DisplayVersion", "0.0.0.1");
+                installed.Flush();
+            }
+            Run("ip", "netns add " + netns);
+            Run("ip", "-n " + netns + " link set lo up");
+            // A network for the host's InternetGetConnectedState: an interface besides loopback.
+            Run("ip", "-n " + netns + " link add dmlan type veth peer name dmpeer");
+            Run("ip", "-n " + netns + " link set dmlan up");
+            Run("ip", "-n " + netns + " link set dmpeer up");
+            Process inNetns = service.Run(netns, "mono " + Path.Combine(Bin, "UpdateServer.exe") + " " + served);
+            try
+            {
+                Assert.Equal("LISTENING", inNetns.StandardOutput.ReadLine());
+                service.Start(netns);
+
+                Assert.Contains("\"IsUpdationRequired\":true", service.Ask(TransDataType.Data_UpgradeByDownload, string.Empty, (TransDataType)eNamedMessage.CheckUpdateFromServerResponse));
+                service.Client.SendMessage(TransDataType.Data_DowngradeWithAppDownload, string.Empty);
+                service.WaitFor((TransDataType)eNamedMessage.DisplayUpdatingStatus);
+                Assert.Equal(File.ReadAllBytes(package), File.ReadAllBytes(update));
+                Assert.EndsWith("setup.exe", service.Ask(TransDataType.Data_UpgradeWithoutDownload, string.Empty, (TransDataType)eNamedMessage.CheckLocalUpdateResponse));
+            }
+            finally
+            {
+                service.Dispose();
+                inNetns.Kill();
+                Run("ip", "netns delete " + netns);
+                File.Delete(update);
+            }
+        }
+
+        private static void Run(string program, string arguments)
+        {
+            using (var process = Process.Start(new ProcessStartInfo(program, arguments) { UseShellExecute = false }))
+            {
+                process.WaitForExit();
+            }
         }
     }
 }
