@@ -115,6 +115,21 @@ namespace DataMigration.Tests
         }
 
         [Fact]
+        public void ServiceRecordsTheClientsEvents()
+        {
+            ServiceProcess service = StartService("metrics", "dmsold" + id);
+            string eventName = "Test" + Guid.NewGuid().ToString("N");
+            string events = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Evritra", "MigrationAssistant", "QualityStats", "events.log");
+            service.Ask(TransDataType.Data_RequestUserName, string.Empty, TransDataType.Data_RequestUserName);
+
+            // The account is sent in Base64 and recorded as text; a pair that is not Key:Value is left out.
+            service.Client.SendMessage(TransDataType.Data_CollectMetricEvents, eventName + "|EventValue:1|AccountInfo:QUJD|odd");
+            service.Ask(TransDataType.Data_RequestUserName, string.Empty, TransDataType.Data_RequestUserName);
+
+            Assert.Contains(eventName + "|EventValue:1|AccountInfo:ABC", File.ReadAllLines(events));
+        }
+
+        [Fact]
         public void InstallRegistersTheStartTaskOnce()
         {
             var service = new ServiceProcess(Path.Combine(work, "install"));
