@@ -180,7 +180,18 @@ namespace DataMigration.Model
         #endregion
 
         #region Selection
+        /// <summary>
+        /// The category as it was sent, for a recovery: a folder category's one top item is its
+        /// folder, the recent files are each their own.
+        /// </summary>
         public FileCategoryInfo GetCategoryInfoByType(CoreCategoryType type)
+        {
+            FileCategoryInfo category = FindCategory(type);
+            CoreDirectoryInfo folder = category == null ? null : m_CategoryFolders[category.ID];
+            return folder == null ? category : new FileCategoryInfo(type) { ID = category.ID, LastWriteTime = category.LastWriteTime, FileList = new[] { folder } };
+        }
+
+        private FileCategoryInfo FindCategory(CoreCategoryType type)
         {
             return m_Categories.FirstOrDefault(category => category.Category == type);
         }
@@ -212,7 +223,7 @@ namespace DataMigration.Model
         /// </summary>
         public void SelectRecentFilesExceptThoseInSysFolders(int days)
         {
-            FileCategoryInfo recent = GetCategoryInfoByType(CoreCategoryType.LastModified);
+            FileCategoryInfo recent = FindCategory(CoreCategoryType.LastModified);
             if (PublicData.Instance.RecentFilesChosenInFastMigration && recent != null)
             {
                 DateTime since = DateTime.Now.AddDays(-days);
@@ -241,7 +252,7 @@ namespace DataMigration.Model
 
         public void SelectFile(CoreCategoryType category, string id, bool isChecked, FileSelectResponse response)
         {
-            FileCategoryInfo info = GetCategoryInfoByType(category);
+            FileCategoryInfo info = FindCategory(category);
             if (info != null && info.ID == id)
             {
                 foreach (CoreItemInfo item in info.FileList)
@@ -289,7 +300,7 @@ namespace DataMigration.Model
                 response.Children = m_Categories.Select(ToListItem).ToList();
                 return;
             }
-            FileCategoryInfo info = GetCategoryInfoByType(category);
+            FileCategoryInfo info = FindCategory(category);
             IEnumerable<CoreItemInfo> children = info == null ? null
                 : info.ID == id ? info.FileList
                 : (FindItem(info.FileList, id) as CoreDirectoryInfo)?.Children;
