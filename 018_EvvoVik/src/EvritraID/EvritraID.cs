@@ -9,6 +9,7 @@ namespace EvvoVik.EvritraID
         /// 成功
         /// </summary>
         E_ErrorType_NoError = 0,
+        ERROR_NONE = E_ErrorType_NoError,
 
         /// <summary>
         /// 返回null

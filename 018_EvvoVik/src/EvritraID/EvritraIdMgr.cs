@@ -9,6 +9,7 @@ using EvvoVik.WebRequest;
 using WebSearch;
 using NLog;
 using EvvoVik.View.Container;
+using DataMigration.EvritraId;
 using System.Globalization;
 using System.Xml.Linq;
 using System.Security;

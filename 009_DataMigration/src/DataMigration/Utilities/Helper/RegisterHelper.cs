@@ -19,5 +19,13 @@ namespace DataMigration.Utilities.Helper
                 return key?.GetValue(name, defaultValue)?.ToString() ?? defaultValue;
             }
         }
+
+        public void WriteKey(string name, string value)
+        {
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(KeyPath))
+            {
+                key.SetValue(name, value);
+            }
+        }
     }
 }
