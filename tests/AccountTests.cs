@@ -155,5 +155,15 @@ namespace DataMigration.Tests
             Assert.True(wrongPin.WaitOne(30000));
             oldPC.Cancel();
         }
+
+        [Fact]
+        public void TheCredentialStoreGivesTheTokenBackOnlyForItsUser()
+        {
+            CredentialMgr.SetValueByKey(Account, "TGT|stored");
+            Assert.Equal("TGT|stored", CredentialMgr.GetValueByKey("USER@example.com"));
+            Assert.Equal(string.Empty, CredentialMgr.GetValueByKey("nobody@example.com"));
+            CredentialMgr.SetValueByKey("nobody@example.com", "TGT|other");
+            Assert.Equal(string.Empty, CredentialMgr.GetValueByKey(Account));
+        }
     }
 }

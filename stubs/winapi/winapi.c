@@ -1,5 +1,5 @@
 /*
- * Stand-in for the Windows host (user32, kernel32, advapi32, powrprof, shell32, wininet) under Mono.
+ * Stand-in for the Windows host (user32, kernel32, advapi32 incl. the credential store, powrprof, shell32, wininet) under Mono.
  * The project's own P/Invoke declarations stay as they are on Windows; Mono's dllmap
  * (winapi.dll.config, copied beside each assembly that calls Windows) sends the calls here.
  * Each setting keeps, in this process, the value it was last given, so capture and apply of
@@ -333,3 +333,90 @@ BOOL InternetGetConnectedState(DWORD *flags, DWORD reserved)
     *flags = up ? INTERNET_CONNECTION_LAN : INTERNET_CONNECTION_OFFLINE;
     return up;
 }
+
+/* ---- advapi32: the credential store, kept in this process (CredWriteW, CredReadW, CredDelete,
+   CredEnumerate, CredFree); each answer is one block that CredFree releases ---- */
+typedef struct {
+    DWORD Flags, Type;
+    WCHAR *TargetName, *Comment;
+    DWORD LastWritten[2];
+    DWORD CredentialBlobSize;
+    uint8_t *CredentialBlob;
+    DWORD Persist, AttributeCount;
+    void *Attributes;
+    WCHAR *TargetAlias, *UserName;
+} CREDENTIALW;
+
+#define MAX_CREDENTIALS 64
+static CREDENTIALW *credentials[MAX_CREDENTIALS];
+
+static int wequal(const WCHAR *a, const WCHAR *b) { return wlen(a) == wlen(b) && memcmp(a, b, wlen(a) * 2) == 0; }
+
+static size_t cred_size(const CREDENTIALW *c) { return sizeof(CREDENTIALW) + (wlen(c->TargetName) + wlen(c->UserName) + 2) * 2 + c->CredentialBlobSize; }
+
+/* Copies c into the block at to; returns the end of what it wrote. */
+static uint8_t *cred_copy(const CREDENTIALW *c, uint8_t *to)
+{
+    CREDENTIALW *copy = (CREDENTIALW *)to;
+    uint8_t *p = to + sizeof(CREDENTIALW);
+    *copy = *c;
+    copy->Comment = NULL; copy->Attributes = NULL; copy->AttributeCount = 0; copy->TargetAlias = NULL;
+    copy->TargetName = (WCHAR *)p; memcpy(p, c->TargetName, (wlen(c->TargetName) + 1) * 2); p += (wlen(c->TargetName) + 1) * 2;
+    copy->UserName = (WCHAR *)p; memcpy(p, c->UserName ? c->UserName : u"", (wlen(c->UserName) + 1) * 2); p += (wlen(c->UserName) + 1) * 2;
+    copy->CredentialBlob = c->CredentialBlobSize ? p : NULL; memcpy(p, c->CredentialBlob, c->CredentialBlobSize);
+    return p + c->CredentialBlobSize;
+}
+
+static int cred_find(const WCHAR *target, DWORD type)
+{
+    for (int i = 0; i < MAX_CREDENTIALS; i++)
+        if (credentials[i] && credentials[i]->Type == type && wequal(credentials[i]->TargetName, target)) return i;
+    return -1;
+}
+
+BOOL CredWriteW(const CREDENTIALW *c, DWORD flags)
+{
+    int i = cred_find(c->TargetName, c->Type);
+    for (int j = 0; i < 0 && j < MAX_CREDENTIALS; j++) if (!credentials[j]) i = j;
+    if (i < 0) return 0;
+    free(credentials[i]);
+    credentials[i] = malloc(cred_size(c));
+    cred_copy(c, (uint8_t *)credentials[i]);
+    return 1;
+}
+
+BOOL CredReadW(const WCHAR *target, DWORD type, DWORD flags, CREDENTIALW **out)
+{
+    int i = cred_find(target, type);
+    if (i < 0) return 0;
+    *out = malloc(cred_size(credentials[i]));
+    cred_copy(credentials[i], (uint8_t *)*out);
+    return 1;
+}
+
+BOOL CredDelete(const WCHAR *target, DWORD type, DWORD flags)
+{
+    int i = cred_find(target, type);
+    if (i < 0) return 0;
+    free(credentials[i]);
+    credentials[i] = NULL;
+    return 1;
+}
+
+BOOL CredEnumerate(const WCHAR *filter, DWORD flags, DWORD *count, CREDENTIALW ***out)
+{
+    size_t size = 0;
+    DWORD n = 0;
+    for (int i = 0; i < MAX_CREDENTIALS; i++) if (credentials[i]) { size += sizeof(void *) + cred_size(credentials[i]) + 8; n++; }
+    if (n == 0) return 0;
+    CREDENTIALW **list = malloc(size);
+    uint8_t *p = (uint8_t *)(list + n);
+    n = 0;
+    for (int i = 0; i < MAX_CREDENTIALS; i++)
+        if (credentials[i]) { list[n++] = (CREDENTIALW *)p; p = cred_copy(credentials[i], p); p += (8 - (uintptr_t)p % 8) % 8; }
+    *count = n;
+    *out = list;
+    return 1;
+}
+
+void CredFree(void *buffer) { free(buffer); }
