@@ -10,6 +10,7 @@ using System.Net.Sockets;
 using System.Security;
 using System.Threading;
 using CommonModel.Models;
+using DataMigration.Utilities.Helper;
 using EvvoVik.EvritraAccountUKI;
 using EvvoVik.EvritraID;
 using EvvoVik.Utils;
@@ -164,6 +165,16 @@ namespace DataMigration.Tests
             Assert.Equal(string.Empty, CredentialMgr.GetValueByKey("nobody@example.com"));
             CredentialMgr.SetValueByKey("nobody@example.com", "TGT|other");
             Assert.Equal(string.Empty, CredentialMgr.GetValueByKey(Account));
+        }
+
+        [Fact]
+        public void AKeyStoredProtectedIsReadBackOnlyWhole()
+        {
+            RegisterHelper.Instance.WriteKey("BackupSessionKey", ProtectedDataManager.Protect("session-key"));
+            byte[] stored = RegisterHelper.Instance.ReadKeyEx("BackupSessionKey", null) as byte[];
+            Assert.Equal("session-key", ProtectedDataManager.Unprotect(stored));
+            stored[stored.Length - 1] ^= 0xFF;
+            Assert.Equal(string.Empty, ProtectedDataManager.Unprotect(stored));
         }
     }
 }

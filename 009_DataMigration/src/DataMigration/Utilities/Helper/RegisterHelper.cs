@@ -20,6 +20,25 @@ namespace DataMigration.Utilities.Helper
             }
         }
 
+        /// <summary>
+        /// The value as stored (a byte[] for a binary value), or defaultValue.
+        /// </summary>
+        public object ReadKeyEx(string name, object defaultValue)
+        {
+            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(KeyPath))
+            {
+                return key?.GetValue(name, defaultValue) ?? defaultValue;
+            }
+        }
+
+        public void WriteKey(string name, byte[] value)
+        {
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(KeyPath))
+            {
+                key.SetValue(name, value);
+            }
+        }
+
         public void WriteKey(string name, string value)
         {
             using (RegistryKey key = Registry.CurrentUser.CreateSubKey(KeyPath))
