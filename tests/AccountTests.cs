@@ -124,6 +124,27 @@ namespace DataMigration.Tests
         }
 
         [Fact]
+        public void ATicketSignedOutIsRefused()
+        {
+            LoginResult signedIn = SignIn(Account, Password);
+            var finished = new BlockingCollection<EErrorType>();
+            Action<EErrorType> handler = finished.Add;
+            EvritraIdMgr.GetInstance().LogoutFinished += handler;
+            try
+            {
+                EvritraIdMgr.GetInstance().LogoutAsync(signedIn.SecureToken);
+                EErrorType result;
+                Assert.True(finished.TryTake(out result, 30000));
+                Assert.Equal(EErrorType.E_ErrorType_NoError, result);
+            }
+            finally
+            {
+                EvritraIdMgr.GetInstance().LogoutFinished -= handler;
+            }
+            Assert.Null(UKIHelper.GetUKI(LoginType.EvritraID, Plain(signedIn.SecureToken)).GetUKIData());
+        }
+
+        [Fact]
         public void TheNewPCReadsTheAddressesTheOldPCPostsUnderTheSamePinCode()
         {
             LoginResult signedIn = SignIn(Account, Password);

@@ -6,7 +6,7 @@
  *   /authen/1.2/tgt/user/get   sign-in of an account listed in the data file (else USS-0103 / USS-0101)
  *   /authen/1.2/st/get         service ticket for a ticket it gave out (else USS-0120)
  *   /ukiinter/1.0/get          the user's id and profile for a service ticket (else USS-0540)
- *   /authen/1.2/clientlogout   forgets the ticket
+ *   [/interserver]/authen/1.2/clientlogout   forgets the ticket (else USS-0540)
  *   /userkeyinfo/1.1/get|set, /userAppdata/1.1/set   the user's app data (HTTP 401 for an unknown ticket)
  * State is kept in memory until it is stopped.
  *   mono IDServer.exe ACCOUNTS-FILE [PREFIX]   (PREFIX defaults to http://127.0.0.1:39992/)
@@ -107,8 +107,8 @@ namespace IDServer
                     }
                     return "<userkeyinfo><uid>" + UserId(account) + "</uid><oneuser><firstname></firstname><lastname></lastname></oneuser></userkeyinfo>";
                 case "/authen/1.2/clientlogout":
-                    tickets.Remove(form["lpsust"] ?? form["lpsutgt"] ?? "");
-                    return "<Logout/>";
+                case "/interserver/authen/1.2/clientlogout":
+                    return tickets.Remove(form["lpsust"] ?? form["lpsutgt"] ?? "") ? "" : Error("USS-0540");
             }
             if (!tickets.TryGetValue(form["lpsust"] ?? "", out account))
             {
