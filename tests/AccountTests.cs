@@ -175,6 +175,7 @@ namespace DataMigration.Tests
             otherPC.PinErrorEvent += () => wrongPin.Set();
             otherPC.Start();
             Assert.True(wrongPin.WaitOne(30000));
+            otherPC.Cancel();
             oldPC.Cancel();
         }
 

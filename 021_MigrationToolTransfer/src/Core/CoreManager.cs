@@ -360,7 +360,19 @@ namespace MigrationTool.Transfer.Core
         /// <summary>
         /// Instance of CoreManager, and there should be only one instance during the application life.
         /// </summary>
-        public static CoreManager Instance => instance ?? (instance = new CoreManager());
+        public static CoreManager Instance
+        {
+            get
+            {
+                // The service's start and its first pipe command reach it from two threads.
+                lock (InstanceLock)
+                {
+                    return instance ?? (instance = new CoreManager());
+                }
+            }
+        }
+
+        private static readonly object InstanceLock = new object();
 
         public bool IsPortOccupied { get; private set; }
 
