@@ -1,8 +1,9 @@
 /*
  * Stand-in for the maker's update server. It serves the files of one folder (the update
  * information XML and the packages it names) at the address the updater's Updater resource
- * names on this machine, answering GET and HEAD, until it is stopped.
- *   mono UpdateServer.exe FOLDER [PREFIX]   (PREFIX defaults to http://127.0.0.1:39990/update/)
+ * names on this machine, answering GET and HEAD, until it is stopped. Given a TOKEN, it is the
+ * Dropbox download server's stand-in too: it refuses (403) a request whose query's "token" is not it.
+ *   mono UpdateServer.exe FOLDER [PREFIX [TOKEN]]   (PREFIX defaults to http://127.0.0.1:39990/update/)
  */
 using System;
 using System.IO;
@@ -26,6 +27,11 @@ namespace UpdateServer
                 string path = Path.Combine(folder, Path.GetFileName(context.Request.Url.AbsolutePath));
                 using (HttpListenerResponse response = context.Response)
                 {
+                    if (args.Length > 2 && context.Request.QueryString["token"] != args[2])
+                    {
+                        response.StatusCode = 403;
+                        continue;
+                    }
                     if (!File.Exists(path))
                     {
                         response.StatusCode = 404;
