@@ -68,13 +68,20 @@ namespace DataMigration.ViewModel
         {
             get
             {
-                if (ViewModel_NewPCTransfer == null)
+                // The service's start (PreLoadDll) and its first pipe commands reach it from two
+                // threads.
+                lock (NewPCTransferLock)
                 {
-                    ViewModel_NewPCTransfer = new NewPCTransferExViewModel(DefaultMessenger);
+                    if (ViewModel_NewPCTransfer == null)
+                    {
+                        ViewModel_NewPCTransfer = new NewPCTransferExViewModel(DefaultMessenger);
+                    }
+                    return ViewModel_NewPCTransfer;
                 }
-                return ViewModel_NewPCTransfer;
             }
         }
+
+        private static readonly object NewPCTransferLock = new object();
 
         /// <summary>
         /// Gets old pc transfer view model
