@@ -106,6 +106,55 @@ namespace DataMigration.Tests
             throw new TimeoutException("no " + replyType);
         }
 
+        /// <summary>
+        /// As the client does on the old PC: the key, the PIN it shows, then its discovery page.
+        /// </summary>
+        public ServiceProcess OfferPin(string pin)
+        {
+            Ask(TransDataType.Data_RequestUserName, string.Empty, TransDataType.Data_RequestUserName);
+            Client.SendMessage(TransDataType.Data_Auth, "shared-key");
+            Client.SendMessage(TransDataType.Data_Discovery_PinCode, pin);
+            Client.SendMessage(TransDataType.Data_PageStateChanged, "OldPCDiscoveryPage_Show");
+            return this;
+        }
+
+        /// <summary>
+        /// As the client does on the new PC: finds the old PC with the PIN and waits until connected.
+        /// </summary>
+        public void ConnectWithPin(string pin)
+        {
+            Ask(TransDataType.Data_RequestUserName, string.Empty, TransDataType.Data_RequestUserName);
+            Client.SendMessage(TransDataType.Data_PageStateChanged, "NewPCDiscoveryPage_Show");
+            Client.SendMessage(TransDataType.Data_Discovery_PinCode, pin);
+            Client.SendMessage(TransDataType.Data_StartSearch, string.Empty);
+            while (!WaitFor((TransDataType)(NDCommand.CMD_NameSpace_ConnectStatus + 1)).StartsWith("Connected, "))
+            {
+            }
+        }
+
+        public static void Ip(string arguments)
+        {
+            using (var ip = Process.Start(new ProcessStartInfo("ip", arguments) { UseShellExecute = false, RedirectStandardError = true }))
+            {
+                ip.WaitForExit();
+            }
+        }
+
+        /// <summary>
+        /// The namespaces dmsold+id and dmsnew+id joined as two PCs on one LAN, 10.78.0.1 (old) and
+        /// 10.78.0.2 (new).
+        /// </summary>
+        public static void Link(string id)
+        {
+            Ip("link add dmso" + id + " type veth peer name dmsn" + id);
+            Ip("link set dmso" + id + " netns dmsold" + id);
+            Ip("link set dmsn" + id + " netns dmsnew" + id);
+            Ip("-n dmsold" + id + " addr add 10.78.0.1/24 dev dmso" + id);
+            Ip("-n dmsnew" + id + " addr add 10.78.0.2/24 dev dmsn" + id);
+            Ip("-n dmsold" + id + " link set dmso" + id + " up");
+            Ip("-n dmsnew" + id + " link set dmsn" + id + " up");
+        }
+
         public void Dispose()
         {
             if (Process != null && !Process.HasExited)

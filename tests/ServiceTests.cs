@@ -14,6 +14,7 @@ namespace DataMigration.Tests
     /// the service in a network namespace, with a TransferPeer new PC in another. Needs root, as
     /// CI has.
     /// </summary>
+    [Collection("Services")]
     public class ServiceTests : IDisposable
     {
         private const string Pin = "365120";
@@ -24,24 +25,16 @@ namespace DataMigration.Tests
 
         public ServiceTests()
         {
-            Ip("netns add dmsold" + id);
-            Ip("netns add dmsnew" + id);
+            ServiceProcess.Ip("netns add dmsold" + id);
+            ServiceProcess.Ip("netns add dmsnew" + id);
         }
 
         public void Dispose()
         {
             started.ForEach(process => process.Dispose());
-            Ip("netns delete dmsold" + id);
-            Ip("netns delete dmsnew" + id);
+            ServiceProcess.Ip("netns delete dmsold" + id);
+            ServiceProcess.Ip("netns delete dmsnew" + id);
             Directory.Delete(work, true);
-        }
-
-        private static void Ip(string arguments)
-        {
-            using (var ip = Process.Start(new ProcessStartInfo("ip", arguments) { UseShellExecute = false, RedirectStandardError = true }))
-            {
-                ip.WaitForExit();
-            }
         }
 
         private ServiceProcess StartService(string name, string netns)
@@ -49,20 +42,6 @@ namespace DataMigration.Tests
             var service = new ServiceProcess(Path.Combine(work, name)).Start(netns);
             started.Add(service);
             return service;
-        }
-
-        /// <summary>
-        /// The two namespaces joined as two PCs on one LAN, 10.78.0.1 (old) and 10.78.0.2 (new).
-        /// </summary>
-        private void Link()
-        {
-            Ip("link add dmso" + id + " type veth peer name dmsn" + id);
-            Ip("link set dmso" + id + " netns dmsold" + id);
-            Ip("link set dmsn" + id + " netns dmsnew" + id);
-            Ip("-n dmsold" + id + " addr add 10.78.0.1/24 dev dmso" + id);
-            Ip("-n dmsnew" + id + " addr add 10.78.0.2/24 dev dmsn" + id);
-            Ip("-n dmsold" + id + " link set dmso" + id + " up");
-            Ip("-n dmsnew" + id + " link set dmsn" + id + " up");
         }
 
         /// <summary>
@@ -78,11 +57,7 @@ namespace DataMigration.Tests
                 Directory.CreateDirectory(Path.GetDirectoryName(copy));
                 File.Copy(file, copy);
             }
-            oldPc.Ask(TransDataType.Data_RequestUserName, string.Empty, TransDataType.Data_RequestUserName);
-            oldPc.Client.SendMessage(TransDataType.Data_Auth, "shared-key");
-            oldPc.Client.SendMessage(TransDataType.Data_Discovery_PinCode, Pin);
-            oldPc.Client.SendMessage(TransDataType.Data_PageStateChanged, "OldPCDiscoveryPage_Show");
-            return oldPc;
+            return oldPc.OfferPin(Pin);
         }
 
         private string MakeDocuments()
@@ -150,7 +125,7 @@ namespace DataMigration.Tests
         public void OldPcOffersItsDocumentsAndSendsTheChosenOnes()
         {
             string documents = MakeDocuments();
-            Link();
+            ServiceProcess.Link(id);
             ServiceProcess oldPc = StartOldPc(documents);
             string newHome = Path.Combine(work, "newhome");
             Directory.CreateDirectory(newHome);
@@ -187,17 +162,10 @@ namespace DataMigration.Tests
         public void NewPcListsChoosesAndChecksTheOldPcsFiles()
         {
             string documents = MakeDocuments();
-            Link();
+            ServiceProcess.Link(id);
             StartOldPc(documents);
             ServiceProcess newPc = StartService("new", "dmsnew" + id);
-            newPc.Ask(TransDataType.Data_RequestUserName, string.Empty, TransDataType.Data_RequestUserName);
-
-            newPc.Client.SendMessage(TransDataType.Data_PageStateChanged, "NewPCDiscoveryPage_Show");
-            newPc.Client.SendMessage(TransDataType.Data_Discovery_PinCode, Pin);
-            newPc.Client.SendMessage(TransDataType.Data_StartSearch, string.Empty);
-            while (!newPc.WaitFor((TransDataType)(NDCommand.CMD_NameSpace_ConnectStatus + 1)).StartsWith("Connected, "))
-            {
-            }
+            newPc.ConnectWithPin(Pin);
 
             newPc.Client.SendMessage(TransDataType.Data_PageStateChanged, "NewPCFileChoose_Show");
             newPc.Client.SendMessage(TransDataType.Data_StartScan, string.Empty);
