@@ -101,7 +101,18 @@ namespace DataMigration.Tests
             service.Client.SendMessage(TransDataType.Data_CollectMetricEvents, eventName + "|EventValue:1|AccountInfo:QUJD|odd");
             service.Ask(TransDataType.Data_RequestUserName, string.Empty, TransDataType.Data_RequestUserName);
 
-            Assert.Contains(eventName + "|EventValue:1|AccountInfo:ABC", File.ReadAllLines(events));
+            Assert.Contains(eventName + "|EventValue:1|AccountInfo:ABC", ReadShared(events));
+        }
+
+        /// <summary>
+        /// The lines of a file other services may be appending to.
+        /// </summary>
+        private static string[] ReadShared(string path)
+        {
+            using (var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            {
+                return reader.ReadToEnd().Split('\n').Select(line => line.TrimEnd('\r')).ToArray();
+            }
         }
 
         [Fact]
