@@ -98,7 +98,7 @@ namespace DataMigration.Tests
         [Fact]
         public void BothPcsInstallWithTheNewPcsToken()
         {
-            ServiceProcess.Link(id);
+            ServiceProcess.Link("dms", id, "10.78.0");
             var oldPc = new ServiceProcess(Path.Combine(work, "old"));
             var newPc = new ServiceProcess(Path.Combine(work, "new"));
             string served = Serve(oldPc, "http://10.78.0.1:39993/dropbox/");

@@ -141,18 +141,19 @@ namespace DataMigration.Tests
         }
 
         /// <summary>
-        /// The namespaces dmsold+id and dmsnew+id joined as two PCs on one LAN, 10.78.0.1 (old) and
-        /// 10.78.0.2 (new).
+        /// The namespaces prefix+"old"+id and prefix+"new"+id joined as two PCs on one LAN,
+        /// net.1 (old) and net.2 (new).
         /// </summary>
-        public static void Link(string id)
+        public static void Link(string prefix, string id, string net)
         {
-            Ip("link add dmso" + id + " type veth peer name dmsn" + id);
-            Ip("link set dmso" + id + " netns dmsold" + id);
-            Ip("link set dmsn" + id + " netns dmsnew" + id);
-            Ip("-n dmsold" + id + " addr add 10.78.0.1/24 dev dmso" + id);
-            Ip("-n dmsnew" + id + " addr add 10.78.0.2/24 dev dmsn" + id);
-            Ip("-n dmsold" + id + " link set dmso" + id + " up");
-            Ip("-n dmsnew" + id + " link set dmsn" + id + " up");
+            string oldNs = prefix + "old" + id, newNs = prefix + "new" + id, oldIf = prefix + "o" + id, newIf = prefix + "n" + id;
+            Ip("link add " + oldIf + " type veth peer name " + newIf);
+            Ip("link set " + oldIf + " netns " + oldNs);
+            Ip("link set " + newIf + " netns " + newNs);
+            Ip("-n " + oldNs + " addr add " + net + ".1/24 dev " + oldIf);
+            Ip("-n " + newNs + " addr add " + net + ".2/24 dev " + newIf);
+            Ip("-n " + oldNs + " link set " + oldIf + " up");
+            Ip("-n " + newNs + " link set " + newIf + " up");
         }
 
         public void Dispose()

@@ -136,7 +136,7 @@ namespace DataMigration.Tests
         public void OldPcOffersItsDocumentsAndSendsTheChosenOnes()
         {
             string documents = MakeDocuments();
-            ServiceProcess.Link(id);
+            ServiceProcess.Link("dms", id, "10.78.0");
             ServiceProcess oldPc = StartOldPc(documents);
             string newHome = Path.Combine(work, "newhome");
             Directory.CreateDirectory(newHome);
@@ -173,7 +173,7 @@ namespace DataMigration.Tests
         public void NewPcListsChoosesAndChecksTheOldPcsFiles()
         {
             string documents = MakeDocuments();
-            ServiceProcess.Link(id);
+            ServiceProcess.Link("dms", id, "10.78.0");
             StartOldPc(documents);
             ServiceProcess newPc = StartService("new", "dmsnew" + id);
             newPc.ConnectWithPin(Pin);

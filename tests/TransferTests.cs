@@ -34,15 +34,9 @@ namespace DataMigration.Tests
                 WriteRandom(Path.Combine(source, "sub", "small" + i + ".txt"), i * 1000, random);
             }
             File.WriteAllText(Path.Combine(source, "sub", "deeper", "tiny.txt"), "tiny");
-            Ip("netns add dmold" + id);
-            Ip("netns add dmnew" + id);
-            Ip("link add dmo" + id + " type veth peer name dmn" + id);
-            Ip("link set dmo" + id + " netns dmold" + id);
-            Ip("link set dmn" + id + " netns dmnew" + id);
-            Ip("-n dmold" + id + " addr add 10.77.0.1/24 dev dmo" + id);
-            Ip("-n dmnew" + id + " addr add 10.77.0.2/24 dev dmn" + id);
-            Ip("-n dmold" + id + " link set dmo" + id + " up");
-            Ip("-n dmnew" + id + " link set dmn" + id + " up");
+            ServiceProcess.Ip("netns add dmold" + id);
+            ServiceProcess.Ip("netns add dmnew" + id);
+            ServiceProcess.Link("dm", id, "10.77.0");
         }
 
         public void Dispose()
@@ -51,8 +45,8 @@ namespace DataMigration.Tests
             {
                 oldPc.Kill();
             }
-            Ip("netns delete dmold" + id);
-            Ip("netns delete dmnew" + id);
+            ServiceProcess.Ip("netns delete dmold" + id);
+            ServiceProcess.Ip("netns delete dmnew" + id);
             Directory.Delete(work, true);
         }
 
@@ -61,14 +55,6 @@ namespace DataMigration.Tests
             var bytes = new byte[length];
             random.NextBytes(bytes);
             File.WriteAllBytes(path, bytes);
-        }
-
-        private static void Ip(string arguments)
-        {
-            using (var ip = Process.Start(new ProcessStartInfo("ip", arguments) { UseShellExecute = false }))
-            {
-                ip.WaitForExit();
-            }
         }
 
         private static Process StartPeer(string netns, string arguments)

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using DataMigration.Model.CmdParam;
-using DataMigration.NativeAPI;
 using DataMigration.OSSettings;
 using DataMigration.Utilities;
 using DMigration.NamedPipeProtocol;
@@ -27,16 +26,6 @@ namespace DataMigration.Model
         /// The recent-files category holds the profile's files changed within these days.
         /// </summary>
         private const int RecentDays = 30;
-
-        private static readonly Dictionary<CoreCategoryType, KnownFolder> CategoryFolders = new Dictionary<CoreCategoryType, KnownFolder>
-        {
-            { CoreCategoryType.Desktop, KnownFolder.Desktop },
-            { CoreCategoryType.Documents, KnownFolder.Documents },
-            { CoreCategoryType.Downloads, KnownFolder.Downloads },
-            { CoreCategoryType.Music, KnownFolder.Music },
-            { CoreCategoryType.Pictures, KnownFolder.Pictures },
-            { CoreCategoryType.Videos, KnownFolder.Videos },
-        };
 
         private List<FileCategoryInfo> m_Categories = new List<FileCategoryInfo>();
         /// <summary>
@@ -96,9 +85,10 @@ namespace DataMigration.Model
             try
             {
                 List<string> excluded = RecentDocuments.GetExcludedScanList(RecentDocuments.GetHomeDrive());
-                foreach (CoreCategoryType type in types.Where(type => CategoryFolders.ContainsKey(type)))
+                foreach (CoreCategoryType type in types)
                 {
-                    string root = KnownFolders.GetPath(CategoryFolders[type]);
+                    // The user's own folder of the category; none for the recent files.
+                    string root = SpaceChecker.Instance.GetCategoryPath(type, null);
                     if (string.IsNullOrEmpty(root) || !Directory.Exists(root) || m_Aborted)
                     {
                         continue;
