@@ -18,7 +18,7 @@ using System.Windows.Input;
 using System.Windows.Automation;
 using Evritra.DropboxAPI;
 using System.Windows.Markup;
-using dreamstudio.WpfControls.TextBox;
+using norrevex.WpfControls.TextBox;
 
 
 namespace Evritra.DropboxUI

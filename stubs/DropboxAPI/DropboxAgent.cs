@@ -9,6 +9,9 @@
  * argument and installs the client there as Dropbox.exe, which LaunchClient starts.
  * A download that is refused or fails leaves the status NotStart, as the callers read a failed
  * install; an installer that cannot run or exits with an error leaves it Failed.
+ * Sign-in and sign-up go to the Dropbox account service's stand-in (stubs/IDServer) at the address
+ * the setting "DropboxAccountAddress" names (such as http://127.0.0.1:39992/dropbox/); it answers
+ * "token|uid" for an account it accepts. With no such setting the network counts as failed.
  */
 using System;
 using System.Diagnostics;
@@ -30,6 +33,40 @@ namespace Evritra.DropboxAPI
             NotAvailable,
             Install_Successed = InstallFinished,
             Install_Failed = Failed,
+        }
+
+        public enum SignInErrorType
+        {
+            Ok = 0,
+            NetFailed,
+            PasswordError,
+            Success = Ok,
+            NetError = NetFailed,
+        }
+
+        public enum SignUpErrorType
+        {
+            SignUpSuccess = 0,
+            NetFailed,
+            AccountExists,
+            Success = SignUpSuccess,
+            NetError = NetFailed,
+        }
+
+        public class SignInResult
+        {
+            public SignInErrorType Type;
+            public string AccessToken;
+            public string UserID;
+            public string ErrorMessage;
+        }
+
+        public class SignUpResult
+        {
+            public SignUpErrorType Type;
+            public string AccessToken;
+            public string UserID;
+            public string ErrorMessage;
         }
 
         private static readonly DropboxAgent instance = new DropboxAgent();
@@ -77,6 +114,70 @@ namespace Evritra.DropboxAPI
             catch (System.ComponentModel.Win32Exception)
             {
                 status = DropboxInstallStatus.Failed;
+            }
+        }
+
+        /// <summary>Signs the account in on a thread of its own and hands the result to the callback.</summary>
+        public void SignInAsync(string email, string password, string appKeyAndSecret, Action<SignInResult> callback)
+        {
+            System.Threading.ThreadPool.QueueUserWorkItem(_ =>
+            {
+                var result = new SignInResult { Type = SignInErrorType.NetFailed };
+                string answer = PostAccount("signin", email, password, appKeyAndSecret, out HttpStatusCode code, out result.ErrorMessage);
+                if (answer != null)
+                    SplitToken(answer, out result.AccessToken, out result.UserID);
+                result.Type = answer != null ? SignInErrorType.Ok : code == HttpStatusCode.Forbidden ? SignInErrorType.PasswordError : SignInErrorType.NetFailed;
+                callback(result);
+            });
+        }
+
+        /// <summary>Makes the account on a thread of its own and hands the result (signed in) to the callback.</summary>
+        public void SignUpAsync(string email, string password, string appKeyAndSecret, Action<SignUpResult> callback)
+        {
+            System.Threading.ThreadPool.QueueUserWorkItem(_ =>
+            {
+                var result = new SignUpResult();
+                string answer = PostAccount("signup", email, password, appKeyAndSecret, out HttpStatusCode code, out result.ErrorMessage);
+                if (answer != null)
+                    SplitToken(answer, out result.AccessToken, out result.UserID);
+                result.Type = answer != null ? SignUpErrorType.SignUpSuccess : code == HttpStatusCode.Conflict ? SignUpErrorType.AccountExists : SignUpErrorType.NetFailed;
+                callback(result);
+            });
+        }
+
+        private static void SplitToken(string answer, out string token, out string uid)
+        {
+            string[] parts = answer.Split('|');
+            token = parts[0];
+            uid = parts.Length > 1 ? parts[1] : "";
+        }
+
+        /// <summary>The service's "token|uid", or null with its status code (0 when it cannot be reached).</summary>
+        private static string PostAccount(string action, string email, string password, string appKeyAndSecret, out HttpStatusCode code, out string error)
+        {
+            code = 0;
+            error = null;
+            string address = RegisterHelper.Instance.ReadKey("DropboxAccountAddress", "");
+            if (address == "")
+                return null;
+            try
+            {
+                using (var web = new WebClient())
+                {
+                    var form = new System.Collections.Specialized.NameValueCollection { { "email", email }, { "password", password }, { "app", appKeyAndSecret ?? "" } };
+                    return System.Text.Encoding.UTF8.GetString(web.UploadValues(address + action, form));
+                }
+            }
+            catch (WebException e)
+            {
+                var response = e.Response as HttpWebResponse;
+                if (response != null)
+                {
+                    code = response.StatusCode;
+                    using (var reader = new StreamReader(response.GetResponseStream()))
+                        error = reader.ReadToEnd();
+                }
+                return null;
             }
         }
 

@@ -8,7 +8,7 @@ using System.Windows.Shapes;
 using DMigration.NamedPipeProtocol;
 using DataMigration.Model;
 using MigrationPipe;
-using dreamstudio.WpfControls.ImageButton;
+using norrevex.WpfControls.ImageButton;
 using NLog;
 using DataMigration.Debug;
 using DataMigration.Configuration;
