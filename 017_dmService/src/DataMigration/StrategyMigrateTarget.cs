@@ -18,6 +18,10 @@ namespace DataMigration
     {
         kMigrateModeBackup,
         kMigrateModeRestore
+        ,
+
+        // The client's state before the user chooses the old or the new PC.
+        kMigrateModeFirstRun,
     }
 
     public enum MIGRATE_PEER_TYPE
@@ -28,5 +32,8 @@ namespace DataMigration
         // The service's other names: a PC peer, as the old PC connects to; any other.
         PEER_OLD = kMigratePeerPC,
         kMigratePeerMobile = kMigratePeerCloud,
+
+        // The client's state before a peer is chosen.
+        Unknown,
     }
 }

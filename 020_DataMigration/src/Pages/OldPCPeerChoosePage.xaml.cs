@@ -282,13 +282,13 @@ namespace DataMigration.Pages
             string channelValue = string.Empty;
             if (cloudChecked.Visibility == Visibility.Visible || cloudInstallingChecked.Visibility == Visibility.Visible) {
                 string eventContent = MetricsData.Instance.GetEventContent("Features.Peer.OldPC.CloudButton", "Pages.OldPCPeerChoosePage", "");
-                PublicData.Instance.namedPipeClient.SendMessage(DMigration.NamedPipeProtocol.CM_ACTION, eventContent, null);
+                PublicData.Instance.namedPipeClient.SendMessage((int)DMigration.NamedPipeProtocol.TransDataType.CM_ACTION, eventContent, null);
                 PublicData.Instance.PeerType = MIGRATE_PEER_TYPE.kMigratePeerCloud;
                 channelValue = "cloud";
             }
             else if (newPcChecked.Visibility == Visibility.Visible) {
                 string eventContent = MetricsData.Instance.GetEventContent("Features.Peer.OldPC.NewPCButton", "Pages.OldPCPeerChoosePage", "");
-                PublicData.Instance.namedPipeClient.SendMessage(DMigration.NamedPipeProtocol.CM_ACTION, eventContent, null);
+                PublicData.Instance.namedPipeClient.SendMessage((int)DMigration.NamedPipeProtocol.TransDataType.CM_ACTION, eventContent, null);
                 PublicData.Instance.PeerType = MIGRATE_PEER_TYPE.kMigratePeerPC;
                 channelValue = "pc";
             }

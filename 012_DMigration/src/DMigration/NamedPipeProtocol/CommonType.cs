@@ -184,6 +184,9 @@ namespace DMigration.NamedPipeProtocol
         FOLDER = Directory,
         Folder = Directory,
         Drive = Driver,
+
+        // A category node of the client's USB file tree; no item of the service has it.
+        Catogory,
     };
 
     public enum CurrentPCType
@@ -191,6 +194,11 @@ namespace DMigration.NamedPipeProtocol
         None,
         NewPC,
         OldPC,
+
+        // The client's names.
+        none = None,
+        new_pc = NewPC,
+        old_pc = OldPC,
     }
 
     /// <summary>
@@ -225,6 +233,93 @@ namespace DMigration.NamedPipeProtocol
         Running_Installing,
         Running_Installed,
         Running_Running,
+
+        // The client's names of the same states (the service sends the old PC's and the new PC's
+        // states as one name, old_new). Each page's names cover every state once.
+        // The new PC's peer page (NewPCPeerChoosePage), by the new PC's state: not installed.
+        kPhaseDownload5ErrHash = NotInstall_NotInstall,
+        kPhaseUnzip6ErrOpen = Downloading_NotInstall,
+        kPhaseUnzip6ErrExtract = Installing_NotInstall,
+        kPhaseInstallRunExe7ErrExitCode = Installed_NotInstall,
+        kPhaseInstallRunExe7Err = Running_NotInstall,
+        // Installing (downloading, then installing).
+        kPhaseParaError1 = NotInstall_Downloading,
+        kPahseWaitOnline2 = Downloading_Downloading,
+        kPhaseDownload5 = Installing_Downloading,
+        kPhaseUnzip6 = Installed_Downloading,
+        kPhaseInstallRunExe7 = Running_Downloading,
+        kPhaseInstallationComplete9WatchdogTimout = NotInstall_Installing,
+        kPhaseRunDropbox8 = Downloading_Installing,
+        kPhaseCreateAccount11 = Installing_Installing,
+        kPhaseGetHostInfo12 = Installed_Installing,
+        kPhaseExtendTokenTimeNotify14 = Running_Installing,
+        // Installed.
+        kPahseToken3 = NotInstall_Installed,
+        kPhaseInstallationComplete9 = Downloading_Installed,
+        kPhaseTransCommand10 = Installing_Installed,
+        kPhaseCreateAccount11Err = Installed_Installed,
+        kPhaseGetHostInfo12Err = Running_Installed,
+        // Running.
+        kPhaseWatchdogExists8 = NotInstall_Running,
+        kPhaseDownload5Exists = Downloading_Running,
+        kPhaseRestart13 = Installing_Running,
+        kPhaseTransCommand10Err = Installed_Running,
+        kPhaseExtendTokenTimeNotify14Err = Running_Running,
+        // The new PC's cloud guide page (NewPCCloudGuidePage): both PCs installed or running.
+        AllConfigureDone = Installed_Installed,
+        SetDropboxHardLinkMarkFailed = Installed_Running,
+        DropboxInstallInterruptedFromOldPC = Running_Installed,
+        DropboxInstallInterruptedFromNewPC = Running_Running,
+        // The new PC not yet started (the old PC's steps).
+        OldPCDropboxUploadingLogInfoDone = NotInstall_NotInstall,
+        OldPCDropboxUnzipDone = Downloading_NotInstall,
+        OldPCDropboxSetupDone = Installing_NotInstall,
+        OldPCDropboxRegConfigureDone = Installed_NotInstall,
+        OldPCDropboxRunningShortCutDone = Running_NotInstall,
+        OldPCDropboxAutoRUNDone = Running_Downloading,
+        // The new PC's steps.
+        NewPCDropboxUnzipDone = NotInstall_Downloading,
+        NewPCDropboxSetupDone = NotInstall_Installing,
+        NewPCDropboxRegConfigureDone = NotInstall_Installed,
+        NewPCDropboxRunningShortCutDone = NotInstall_Running,
+        NewPCDropboxAutoRUNDone = Downloading_Downloading,
+        NewPCDropboxSetupOutTimeFailed = Downloading_Installing,
+        NewPCDropboxRegConfigTimeoutFailed = Downloading_Installed,
+        NewPCDropboxRunningShortCutFailed = Downloading_Running,
+        NewPCDropboxAutoRUNFailed = Installing_Downloading,
+        NewPCDropboxSetupFailed = Installing_Installing,
+        NewPCDropboxUnzipFailed = Installing_Installed,
+        NewPCDropboxRegConfigureFailed = Installing_Running,
+        NewPCDropboxRunningShortCutTimeoutFailed = Installed_Downloading,
+        NewPCDropboxAutoRUNTimeoutFailed = Installed_Installing,
+        NewPCDropboxSetupTimeoutFailed = Running_Installing,
+        // The new PC's cloud sign-in page (NewPCCloudSignInPage): an install under way on both PCs.
+        BackupSettingRestoreSucceed = Downloading_Downloading,
+        RegistryRestoreSucceed = Downloading_Installing,
+        MenuSnapshootDeleteSucceed = Downloading_Installed,
+        RestoreDisableSucceed = Downloading_Running,
+        SelectMigrationSucceed = Installing_Downloading,
+        SettingRestored = Installing_Installing,
+        SettingSucceed = Installing_Installed,
+        StartTransferFiles = Installing_Running,
+        TransferDesktopFileDone = Installed_Downloading,
+        TransferDesktopFileDoneV = Installed_Installing,
+        TransferEasyToReadFileDone = Installed_Installed,
+        TransferFilesSucceed = Installed_Running,
+        TransferFirewallSettingSucceed = Running_Downloading,
+        TransferScanThemesSucceed = Running_Installing,
+        TransferStickyNotesSucceed = Running_Installed,
+        TransferSucceed = Running_Running,
+        // Not started on one of them.
+        CreateTransferPackFailed = NotInstall_NotInstall,
+        CreateTransferPackSucceed = NotInstall_Downloading,
+        ReadPackFailed = NotInstall_Installing,
+        RequestTokenReady = NotInstall_Installed,
+        TransferCleanupFilesSucceed = NotInstall_Running,
+        TransferFilesDone = Downloading_NotInstall,
+        TransferProfileSucceedV = Installing_NotInstall,
+        TransferSafeListSucceed = Installed_NotInstall,
+        TransferWindowsThemesSucceed = Running_NotInstall,
     }
 
     /// <summary>
@@ -317,6 +412,15 @@ namespace DMigration.NamedPipeProtocol
         BackupSuccess = Complete,
         FAILED = Failed,
         BackupFailed = Failed,
+
+        // The client's names: the new PC chooses its peer, the old PC waits for it and is paired,
+        // the cloud pages go on or do nothing.
+        kMigrationAssistantMainWinDisplayed = None,
+        DoNotingProcess = None,
+        SelectNewPC = PeerTypeChoose,
+        WaitingForConnection = Pairing,
+        Connected = Paired,
+        Continue = Prepare,
     }
 
     public class GlobalConstant

@@ -153,5 +153,15 @@ namespace DMigration.NamedPipeProtocol
         NewPCGetDocsOccupiedStatus = TransDataType.CheckFileOccupiedFinish,
         NewPCResponseLoadInfo = TransDataType.GetLoadInfoResponse,
         CheckBackupFinished = TransDataType.CheckSpaceResponse,
+
+        // The client's names of the commands in the old PC's interaction log (OldPCReadyPage).
+        Packet_CmdStartTransfer = StartTransfer,
+        Packet_CmdProgressDataSuccess = CompressFileResponse,
+        Packet_CmdTransferOldAppPathsListSuccess = GetAppList,
+        Packet_CmdPauseSuccess = TransferPaused,
+        Packet_CmdResumeSuccess = TransferResumed,
+        Packet_CmdComplete = TransferFinished,
+        Packet_CmdUserCancel = TransferCanceled,
+        Packet_CmdCancelSuccess = TransferCanceled,
     }
 }

@@ -8,5 +8,8 @@ namespace DMigration.NamedPipeProtocol
         None = 0,
         WiFi,
         USB,
+
+        // The client's name.
+        WLAN = WiFi,
     }
 }

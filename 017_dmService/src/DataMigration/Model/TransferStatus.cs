@@ -16,5 +16,15 @@ namespace DataMigration.Model
         Paused = 7,
         Canceled = 8,
         ToResume = 9
+        ,
+
+        // The client's names (its transfer pages' states); the link lost and being
+        // re-established have no state of the service.
+        Init = UnKnown,
+        Transfering = Transferring,
+        Pause = Paused,
+        Complete = Finished,
+        Disconnect = 10,
+        Reconnect = 11,
     }
 }

@@ -66,7 +66,7 @@ namespace DataMigration.Pages.Comm
         private void btnYes_Click(object sender, RoutedEventArgs e)
         {
             string eventContent = MetricsData.Instance.GetEventContent(ActionType.Welcome.ToString());
-            PublicData.Instance.namedPipeClient.SendMessage(DMigration.NamedPipeProtocol.CM_ACTION , eventContent, null);
+            PublicData.Instance.namedPipeClient.SendMessage((int)DMigration.NamedPipeProtocol.TransDataType.CM_ACTION, eventContent, null);
 
             RegisterHelper.Instance.WriteKey("canSendInfo", "1");
             this.Close();
