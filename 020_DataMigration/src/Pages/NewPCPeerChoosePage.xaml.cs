@@ -27,6 +27,7 @@ namespace DataMigration.Pages
         private DateTime cloud_lastClickDateTime;
         private DateTime oldPc_lastClickDateTime;
         public event Action End;
+        private new MainWindow MainWindow { get { return (MainWindow)base.MainWindow; } }
 
         public NewPCPeerChoosePage()
         {

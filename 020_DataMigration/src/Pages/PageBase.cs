@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
@@ -99,6 +100,12 @@ namespace DataMigration.Model
 
         public PageBase Current { get; private set; }
 
+        /// <summary>Raised before Next, Back or First reads Flow, so the host can bring it up to date.</summary>
+        public event Action Moving;
+
+        /// <summary>Raised when a page has been shown.</summary>
+        public event Action<PageBase> PageShown;
+
         public void GoToPage(PageBase page)
         {
             if (page == null || page == Current)
@@ -108,10 +115,12 @@ namespace DataMigration.Model
             if (previous != null)
                 previous.HidePage();
             page.ShowPage();
+            PageShown?.Invoke(page);
         }
 
         public void Next()
         {
+            Moving?.Invoke();
             int index = Flow.IndexOf(Current);
             if (index + 1 < Flow.Count)
                 GoToPage(Flow[index + 1]);
@@ -119,6 +128,7 @@ namespace DataMigration.Model
 
         public void Back(int steps = 1)
         {
+            Moving?.Invoke();
             int index = Flow.IndexOf(Current);
             if (index - steps >= 0)
                 GoToPage(Flow[index - steps]);
@@ -126,6 +136,7 @@ namespace DataMigration.Model
 
         public void First()
         {
+            Moving?.Invoke();
             if (Flow.Count > 0)
                 GoToPage(Flow[0]);
         }
