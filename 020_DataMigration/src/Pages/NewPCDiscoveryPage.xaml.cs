@@ -136,6 +136,7 @@ namespace DataMigration.Pages
         public NewPCDiscoveryPage()
         {
             InitializeComponent();
+            PinCode.inputFinish += PinCode_inputFinish;
 
             networkCheckTimer = new DispatcherTimer();
             networkCheckTimer.Interval = TimeSpan.FromMilliseconds(500);
