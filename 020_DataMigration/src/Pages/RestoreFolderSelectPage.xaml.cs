@@ -24,21 +24,10 @@ using System.Windows.Threading;
 
 namespace DataMigration.Pages
 {
-    public class RestoreFolderSelectPage : PageBase, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
+    public partial class RestoreFolderSelectPage : PageBase, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
     {
         private bool _folders_inited = false;
         private LoadingDlg waitingDlg;
-        internal DataMigration.Pages.UserControls.NavigationBar NavigateBar;
-        internal System.Windows.Shapes.Path CircleForFirstDisplay;
-        internal System.Windows.Shapes.Path arc0;
-        internal System.Windows.Shapes.Path arc1;
-        internal System.Windows.Shapes.Path arc2;
-        internal System.Windows.Shapes.Path arc3;
-        internal System.Windows.Shapes.Path circleDiskFull;
-        internal System.Windows.Controls.TextBlock RestoreFolderSizeText;
-        internal System.Windows.Controls.ItemsControl FolderListView;
-        internal System.Windows.Controls.Button StartRestoreButton;
-        private bool _contentLoaded;
         private RestoreFoldersSelectViewModel restoreSelectVM = RestoreFoldersSelectViewModel.GetInstance();
         private CheckRestoreSpaceViewModel checkRestoreSpaceVM = CheckRestoreSpaceViewModel.GetInstance();
 
@@ -401,132 +390,5 @@ namespace DataMigration.Pages
                 }
             });
         }
-
-        #region Initialize components
-
-        /// <summary>
-        /// InitializeComponent
-        /// </summary>
-        [DebuggerNonUserCode()]
-        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        public void InitializeComponent()
-        {
-            if (_contentLoaded)
-            {
-                return;
-            }
-            _contentLoaded = true;
-            System.Uri resourceLocater = new System.Uri("/MigrationAssistant;component/pages/usb/restorefolderselectpage.xaml", System.UriKind.Relative);
-
-#line 1 "..\..\Pages\USB\RestoreFolderSelectPage.xaml"
-            System.Windows.Application.LoadComponent(this, resourceLocater);
-
-#line default
-#line hidden
-        }
-
-        /// <summary>
-        /// _CreateDelegate
-        /// </summary>
-        [DebuggerNonUserCode()]
-        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        internal System.Delegate _CreateDelegate(System.Type delegateType, string handler)
-        {
-            return System.Delegate.CreateDelegate(delegateType, this, handler);
-        }
-
-        /// <summary>
-        /// Connect
-        /// </summary>
-        [DebuggerNonUserCode()]
-        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        [EditorBrowsable(EditorBrowsableState.Never)]
-        void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target)
-        {
-            switch (connectionId)
-            {
-                case 1:
-                    this.NavigateBar =
-                        ((DataMigration.Pages.UserControls.NavigationBar)(target));
-                    return;
-                case 2:
-                    this.CircleForFirstDisplay =
-                        ((System.Windows.Shapes.Path)(target));
-                    return;
-                case 3:
-                    this.arc0 =
-                        ((System.Windows.Shapes.Path)(target));
-                    return;
-                case 4:
-                    this.arc1 =
-                        ((System.Windows.Shapes.Path)(target));
-                    return;
-                case 5:
-                    this.arc2 =
-                        ((System.Windows.Shapes.Path)(target));
-                    return;
-                case 6:
-                    this.arc3 =
-                        ((System.Windows.Shapes.Path)(target));
-                    return;
-                case 7:
-                    this.circleDiskFull =
-                        ((System.Windows.Shapes.Path)(target));
-                    return;
-                case 8:
-                    this.RestoreFolderSizeText =
-                        ((System.Windows.Controls.TextBlock)(target));
-                    return;
-                case 9:
-                    this.FolderListView =
-                        ((System.Windows.Controls.ItemsControl)(target));
-                    return;
-                case 11:
-                    this.StartRestoreButton =
-                        ((System.Windows.Controls.Button)(target));
-
-#line 391 "..\..\Pages\USB\RestoreFolderSelectPage.xaml"
-                    this.StartRestoreButton.Click +=
-                        new System.Windows.RoutedEventHandler(this.MigrateButtonClick);
-
-#line default
-#line hidden
-                    return;
-                case 12:
-
-#line 420 "..\..\Pages\USB\RestoreFolderSelectPage.xaml"
-                    ((System.Windows.Controls.Button)(target)).Click +=
-                        new System.Windows.RoutedEventHandler(this.BackButtonClick);
-
-#line default
-#line hidden
-                    return;
-            }
-            this._contentLoaded = true;
-        }
-
-        /// <summary>
-        /// Connect
-        /// </summary>
-        [DebuggerNonUserCode()]
-        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        [EditorBrowsable(EditorBrowsableState.Never)]
-        void System.Windows.Markup.IStyleConnector.Connect(int connectionId, object target)
-        {
-            switch (connectionId)
-            {
-                case 10:
-
-#line 281 "..\..\Pages\USB\RestoreFolderSelectPage.xaml"
-                    ((System.Windows.Controls.ListBox)(target)).SelectionChanged +=
-                        new System.Windows.Controls.SelectionChangedEventHandler(this.OnSelectionChanged);
-
-#line default
-#line hidden
-                    break;
-            }
-        }
-
-        #endregion Initialize components
     }
 }
