@@ -1,0 +1,190 @@
+/*
+ * The new PC's custom choice of what to take from the old PC, between the scan page and the
+ * transfer progress page. The service (Page_NewPCFileChoose) is told the page is shown, answers
+ * Data_DataFilesList {ID,Category} (empty ID: the top-level categories) with the item and its
+ * children, takes every tick as Data_SelectFile {ID,Category,Checked} and the settings choice as
+ * Data_NewPC_SettingsChanged. Migrate asks for a space check (Data_NewPC_RequestCheckSpace); on
+ * "yes" the transfer page follows.
+ */
+using DataMigration.Model;
+using DataMigration.Utilities.Helper;
+using DataMigration.ViewModel;
+using DMigration.NamedPipeProtocol;
+using MigrationPipe;
+using Newtonsoft.Json;
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Threading;
+
+namespace DataMigration.Pages
+{
+    /// <summary>
+    /// NewPCFileChoosePage.xaml 的交互逻辑
+    /// </summary>
+    public partial class NewPCFileChoosePage : PageBase
+    {
+        /// <summary>The top-level items as the service sent them; children are filled in on expand.</summary>
+        private readonly ObservableCollection<FileList_Item> roots = new ObservableCollection<FileList_Item>();
+
+        public NewPCFileChoosePage()
+        {
+            InitializeComponent();
+            FileTree.ItemsSource = roots;
+        }
+
+        public override void ShowPage()
+        {
+            MetricsData.Instance.Send("Pages.NewPCFileChoosePage", "Pages.MainWindow");
+            PublicData.Instance.namedPipeClient.OnReceiveMessage += namedPipeClient_CallBackTOUI;
+            PublicData.Instance.namedPipeClient.SendMessage((int)TransDataType.Data_PageStateChanged, "NewPCFileChoose_Show");
+
+            roots.Clear();
+            NotEnoughSpaceText.Visibility = Visibility.Collapsed;
+            btnMigrate.IsEnabled = true;
+            SettingsCheckBox.IsChecked = NewPCFileChooseViewModel.GetInstance().Settings != SettingsType.None;
+            RequestFileList(new FileList_Item() { ID = string.Empty });
+            base.ShowPage();
+        }
+
+        public override void HidePage()
+        {
+            PublicData.Instance.namedPipeClient.SendMessage((int)TransDataType.Data_PageStateChanged, "NewPCFileChoose_Hide");
+            PublicData.Instance.namedPipeClient.OnReceiveMessage -= namedPipeClient_CallBackTOUI;
+            base.HidePage();
+        }
+
+        public override void ClosePage()
+        {
+            MetricsData.Instance.Send("Features.MainWindow.CloseButton", "Pages.NewPCFileChoosePage", "NewPC");
+            base.ClosePage();
+        }
+
+        private void RequestFileList(FileList_Item item)
+        {
+            string request = JsonConvert.SerializeObject(new FileList_Item() { ID = item.ID, Category = item.Category });
+            PublicData.Instance.namedPipeClient.SendMessage((int)TransDataType.Data_DataFilesList, request);
+        }
+
+        private void namedPipeClient_CallBackTOUI(int type, object args)
+        {
+            switch ((TransDataType)type)
+            {
+                case TransDataType.Server_ResponseFileList:
+                    Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => OnFileList(args?.ToString())));
+                    break;
+                case TransDataType.TRANSDATA_CHECK_SPACE_REPLY:
+                    Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => OnCheckSpace(args?.ToString())));
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// A reply for the empty ID lists the top-level items; a reply for a known item gives its
+        /// children.
+        /// </summary>
+        private void OnFileList(string json)
+        {
+            FileList_Item reply;
+            try
+            {
+                reply = JsonConvert.DeserializeObject<FileList_Item>(json ?? string.Empty);
+            }
+            catch (Exception ex)
+            {
+                Logger.Error("NewPCFileChoosePage: bad file list: {0}", ex.Message);
+                return;
+            }
+            if (reply == null)
+                return;
+
+            if (string.IsNullOrEmpty(reply.ID))
+            {
+                roots.Clear();
+                foreach (FileList_Item child in reply.Children ?? Enumerable.Empty<FileList_Item>())
+                    roots.Add(child);
+                return;
+            }
+
+            FileList_Item target = Find(roots, reply.ID);
+            if (target != null)
+            {
+                target.Children = (reply.Children ?? Enumerable.Empty<FileList_Item>()).ToList();
+                FileTree.Items.Refresh();
+            }
+        }
+
+        private static FileList_Item Find(IEnumerable<FileList_Item> items, string id)
+        {
+            if (items == null)
+                return null;
+            foreach (FileList_Item item in items)
+            {
+                if (item.ID == id)
+                    return item;
+                FileList_Item found = Find(item.Children, id);
+                if (found != null)
+                    return found;
+            }
+            return null;
+        }
+
+        private void FileTree_Expanded(object sender, RoutedEventArgs e)
+        {
+            FileList_Item item = (e.OriginalSource as TreeViewItem)?.DataContext as FileList_Item;
+            if (item != null && item.Type == CoreItemType.Folder && (item.Children == null || !item.Children.Any()))
+            {
+                RequestFileList(item);
+            }
+        }
+
+        private void ItemCheckBox_Click(object sender, RoutedEventArgs e)
+        {
+            CheckBox box = (CheckBox)sender;
+            FileList_Item item = box.DataContext as FileList_Item;
+            if (item == null)
+                return;
+
+            item.Checked = box.IsChecked == true;
+            string select = JsonConvert.SerializeObject(new FileList_Item() { ID = item.ID, Category = item.Category, Checked = item.Checked });
+            PublicData.Instance.namedPipeClient.SendMessage((int)TransDataType.Data_SelectFile, select);
+        }
+
+        private void SettingsCheckBox_Click(object sender, RoutedEventArgs e)
+        {
+            SettingsType settings = SettingsCheckBox.IsChecked == true ? SettingsType.All : SettingsType.None;
+            NewPCFileChooseViewModel.GetInstance().Settings = settings;
+            PublicData.Instance.namedPipeClient.SendMessage((int)TransDataType.Data_NewPC_SettingsChanged, (int)settings);
+        }
+
+        private void btnMigrate_Click(object sender, RoutedEventArgs e)
+        {
+            MetricsData.Instance.Send("Features.NewPCFileChoosePage.MigrationButton", "Pages.NewPCFileChoosePage", "NewPC");
+            btnMigrate.IsEnabled = false;
+            NotEnoughSpaceText.Visibility = Visibility.Collapsed;
+            PublicData.Instance.namedPipeClient.SendMessage((int)TransDataType.Data_NewPC_RequestCheckSpace);
+        }
+
+        private void OnCheckSpace(string answer)
+        {
+            btnMigrate.IsEnabled = true;
+            if (string.Equals(answer, "yes", StringComparison.OrdinalIgnoreCase))
+            {
+                PublicData.Instance.CurrentSession.IsCustomizeMigration = true;
+                NextPage();
+            }
+            else
+            {
+                NotEnoughSpaceText.Visibility = Visibility.Visible;
+            }
+        }
+
+        private void btnBack_Click(object sender, RoutedEventArgs e)
+        {
+            PrePage();
+        }
+    }
+}
