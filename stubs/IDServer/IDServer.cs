@@ -8,6 +8,12 @@
  *   /ukiinter/1.0/get          the user's id and profile for a service ticket (else USS-0540)
  *   [/interserver]/authen/1.2/clientlogout   forgets the ticket (else USS-0540)
  *   /userkeyinfo/1.1/get|set, /userAppdata/1.1/set   the user's app data (HTTP 401 for an unknown ticket)
+ * and, for the Dropbox agent stand-in (stubs/DropboxAPI, its "DropboxAccountAddress" setting being
+ * PREFIX + "dropbox/"), the Dropbox account service's sign-in and sign-up (form email, password, app):
+ *   /dropbox/signin   an account of the data file (or signed up since) with its password: a fresh
+ *                     token and the account's uid as "token|uid"; else HTTP 403
+ *   /dropbox/signup   a new e-mail becomes an account (in memory) and is signed in ("token|uid"); a
+ *                     known one HTTP 409, none HTTP 400
  * State is kept in memory until it is stopped.
  *   mono IDServer.exe ACCOUNTS-FILE [PREFIX]   (PREFIX defaults to http://127.0.0.1:39992/)
  */
@@ -27,6 +33,7 @@ namespace IDServer
     internal static class Program
     {
         private static readonly Dictionary<string, string> passwords = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        private static readonly Dictionary<string, string> dropboxPasswords = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         private static readonly Dictionary<string, string> tickets = new Dictionary<string, string>();
         private static readonly Dictionary<string, List<JObject>> appData = new Dictionary<string, List<JObject>>(StringComparer.OrdinalIgnoreCase);
         private static long sourceAppId;
@@ -37,6 +44,7 @@ namespace IDServer
             {
                 string[] parts = line.Split(new[] { ' ' }, 2);
                 passwords[parts[0]] = parts[1];
+                dropboxPasswords[parts[0]] = parts[1];
             }
             var listener = new HttpListener();
             listener.Prefixes.Add(args.Length > 1 ? args[1] : "http://127.0.0.1:39992/");
@@ -106,6 +114,27 @@ namespace IDServer
                         return Error("USS-0540");
                     }
                     return "<userkeyinfo><uid>" + UserId(account) + "</uid><oneuser><firstname></firstname><lastname></lastname></oneuser></userkeyinfo>";
+                case "/dropbox/signin":
+                    string dropboxPassword;
+                    if (!dropboxPasswords.TryGetValue(form["email"] ?? "", out dropboxPassword) || dropboxPassword != form["password"])
+                    {
+                        status = 403;
+                        return "Wrong e-mail or password.";
+                    }
+                    return Guid.NewGuid().ToString("N") + "|" + UserId(form["email"]);
+                case "/dropbox/signup":
+                    if (string.IsNullOrEmpty(form["email"]))
+                    {
+                        status = 400;
+                        return "No e-mail.";
+                    }
+                    if (dropboxPasswords.ContainsKey(form["email"]))
+                    {
+                        status = 409;
+                        return "This e-mail already has an account.";
+                    }
+                    dropboxPasswords[form["email"]] = form["password"] ?? "";
+                    return Guid.NewGuid().ToString("N") + "|" + UserId(form["email"]);
                 case "/authen/1.2/clientlogout":
                 case "/interserver/authen/1.2/clientlogout":
                     return tickets.Remove(form["lpsust"] ?? form["lpsutgt"] ?? "") ? "" : Error("USS-0540");
