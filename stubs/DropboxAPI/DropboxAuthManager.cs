@@ -4,7 +4,8 @@
  * the setting "DropboxAppKeyAndSecret" (RegisterHelper, such as "key|secret") holds them, and with
  * no such setting they are empty.
  * Also declares the agent's namespaces Evritra.DropboxAPI.Log and .Utilitiy, which the client
- * names in usings but takes nothing from.
+ * names in usings but takes nothing from; a namespace with no type is not in the assembly, so each
+ * holds one internal class with nothing in it.
  */
 using DataMigration.Utilities.Helper;
 
@@ -25,8 +26,14 @@ namespace Evritra.DropboxAPI
 
 namespace Evritra.DropboxAPI.Log
 {
+    internal static class NamespaceMarker
+    {
+    }
 }
 
 namespace Evritra.DropboxAPI.Utilitiy
 {
+    internal static class NamespaceMarker
+    {
+    }
 }
