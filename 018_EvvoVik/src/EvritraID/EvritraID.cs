@@ -197,6 +197,13 @@ namespace EvvoVik.EvritraID
         /// 非SSO状态,包括 公司需要登录 未安装SSO
         /// </summary>
         NonSSO,
+
+        /// <summary>
+        /// SSOToken存在, 但无法取得用户信息 (登录未完成), 需先登出再登录
+        /// </summary>
+        SSO_InSigning,
+
+        NoError = SSO_TokenExists,
     }
 }
 

@@ -22,6 +22,8 @@ namespace EvvoVik.EvritraID.SSO
         {
             //not happen
             No_Error = 0,
+            NoError = No_Error,
+            None = No_Error,
 
             //when evritra id laucher not installed
             InitFailed,

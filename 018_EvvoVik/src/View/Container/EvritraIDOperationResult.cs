@@ -9,6 +9,7 @@ namespace EvvoVik.View.Container
         /// 常规登录成功
         /// </summary>
         LidSigninSuccessful,
+        Successful = LidSigninSuccessful,
 
         /// <summary>
         /// SSO登录成功

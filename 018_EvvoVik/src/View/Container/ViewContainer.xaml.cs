@@ -114,7 +114,7 @@ namespace EvvoVik.View.Container
 
             // Auto sign-in starts only when IsUsingSSO holds and the entry check initialises with
             // NoError; otherwise false tells the caller that no attempt was started.
-            if (IsUsingSSO() && EvritraIDEntryCheck.GetInstance().Init() == EvritraIDStatus.NoError)
+            if (IsUsingSSO() && EvritraIDEntryCheck.GetInstance().Init() == EvritraIDEntry.NoError)
             {
                 // The profile lookup runs off the UI thread, but SetResult touches the popup and
                 // raises events, so both branches return to the UI thread through
