@@ -40,6 +40,45 @@ namespace EvvoVik.View.Controls.SSO
           int dwBufferLength);
 
         /// <summary>
+        /// Builds the page and starts the SSO check when it is shown; a page that does not load
+        /// within the timer's interval gives the retry page.
+        /// </summary>
+        public EvritraIDSSOSignin()
+        {
+            InitializeComponent();
+            pageLoadTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
+            pageLoadTimer.Tick += Page_TimeOut;
+            SuppressWininetBehavior();
+            Loaded += (sender, e) => CheckSSO();
+        }
+
+        /// <summary>
+        /// Each loaded page is checked for the SSO result fields: with them the SSO user is read and
+        /// reported to the container (SSOSigninSuccessful, or SSOSigninFailed when no user comes);
+        /// without them the page is a sign-in step and is shown.
+        /// </summary>
+        private void EvritraIDWB_OnDocumentCompleted(object sender, System.Windows.Forms.WebBrowserDocumentCompletedEventArgs e)
+        {
+            if (bStopAndRetry)
+            {
+                return;
+            }
+            pageLoadTimer.Stop();
+            if (!EvritraIDSSOEx.GetInstance().FindTokenOrErrorPage(evritraIDWB.Document?.DomDocument))
+            {
+                ShowPage(Showing_Item.Browser);
+                return;
+            }
+            ShowPage(Showing_Item.Progress);
+            EvritraIDSSOEx.SSO_Error_Type error;
+            System.Security.SecureString userName, ukiData, token;
+            EvritraIDEntryCheck.GetInstance().GetSSOUserProfile(out error, out userName, out ukiData, out token);
+            LoginPopupWindow.vContainer.SetResult(error == EvritraIDSSOEx.SSO_Error_Type.NoError
+                ? new LoginResult { Result = EvritraIDOperationResult.SSOSigninSuccessful, SecureUserName = userName, SecureUkiData = ukiData, SecureToken = token, LoginType = EvritraAccountUKI.LoginType.EvritraSSO }
+                : new LoginResult { Result = EvritraIDOperationResult.SSOSigninFailed, LoginType = EvritraAccountUKI.LoginType.EvritraSSO });
+        }
+
+        /// <summary>
         /// Init results other than the three handled here do nothing, so the page keeps whatever it
         /// was showing.
         /// </summary>
