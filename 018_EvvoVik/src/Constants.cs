@@ -11,6 +11,13 @@ namespace EvvoVik
         public const string RETURN_RESULT = "result";
         public const string RETURN_UST = "ust";
 
+        // Query keys of the social sign-in's callback address (EvritraIDSocialSSO): the service
+        // marker, the token, the user id and the user name.
+        public const string CALLBACK_ITEAM_S3O_SRVC = "s3o_srvc";
+        public const string CALLBACK_ITEAM_WUST = "wust";
+        public const string CALLBACK_ITEAM_LIDID = "lidid";
+        public const string CALLBACK_ITEAM_LIDUNAM = "lidunam";
+
         public const string PROFILE_FIRST_NAME = "firstname";
         public const string PROFILE_LAST_NAME = "lastname";
         public const string PROFILE_LANGUAGE = "language";
