@@ -10,8 +10,6 @@ using DataMigration.Model;
 using MigrationPipe;
 using norrevex.WpfControls.ImageButton;
 using NLog;
-using DataMigration.Debug;
-using DataMigration.Configuration;
 using System.IO;
 using System.Windows.Threading;
 

@@ -7,7 +7,6 @@
  */
 using DataMigration.Model;
 using DataMigration.Properties;
-using DataMigration.Util.Utils;
 using DataMigration.ViewModel;
 using DMigration.NamedPipeProtocol;
 using Evritra.DropboxAPI;

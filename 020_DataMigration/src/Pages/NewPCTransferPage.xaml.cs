@@ -5,15 +5,12 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using DataMigration.Model;
 using DMigration.NamedPipeProtocol;
-using DataMigration.Protocol;
 using System.Windows.Threading;
-using DataMigration.DataAccess.Entities;
 using DataMigration.ViewModel;
 using CommonModel.Models;
 using DataMigration.Utilities.Helper;
 using DataMigration.Utilities;
 using DataMigration.Helper;
-using DataMigration.WindowsHelper.Predef;
 
 namespace DataMigration.Pages
 {

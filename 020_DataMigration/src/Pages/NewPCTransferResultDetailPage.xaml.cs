@@ -97,7 +97,7 @@ namespace DataMigration.Pages
                 }
             }
             var resultFormat = new { Count = allList.Count, ListFile = allList };
-            return MetricCollection.Instance.ConvertStringToBase64String(JsonConvert.SerializeObject(resultFormat));
+            return Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(resultFormat)));
         }
 
         private void ViewModel_loadFinish()
@@ -208,7 +208,7 @@ namespace DataMigration.Pages
                 SuccessRate = Math.Round((double)viewModel.SuccessFileReports.Count / totalFiles, 4),
                 ConnectType = "WiFi"
             };
-            var metricsBusinessResult = MetricCollection.Instance.ConvertStringToBase64String(JsonConvert.SerializeObject(data));
+            var metricsBusinessResult = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(data)));
             MetricsData.Instance.Send("MigrationSuccessRate", "1", metricsBusinessResult, string.Empty);
         }
 

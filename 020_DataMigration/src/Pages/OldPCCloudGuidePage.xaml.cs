@@ -14,13 +14,11 @@ using System.Windows.Input;
 using System.Windows.Media;
 using DataMigration.Model;
 using DataMigration.ViewModel;
-using DataMigration.Controls;
 using GalaSoft.MvvmLight.Command;
 using DMigration.NamedPipeProtocol;
 using MigrationPipe;
 using System.Windows.Threading;
 using Evritra.DropboxAPI.Log;
-using DMigration.Utils;
 
 namespace DataMigration.Pages
 {

@@ -8,7 +8,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 
-using DataMigration.Utilities.Helper.MetricCollection;
 namespace DataMigration.Pages
 {
     /// <summary>

@@ -10,7 +10,6 @@ using DataMigration.Utilities.Helper;
 using DataMigration.ViewModel;
 using DMigration.NamedPipeProtocol;
 using MigrationPipe;
-using MigrationTool.Transfer.View;
 
 namespace DataMigration.Pages
 {

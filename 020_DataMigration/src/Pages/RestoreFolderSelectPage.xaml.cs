@@ -193,7 +193,7 @@ namespace DataMigration.Pages
                 FreeSpace = checkRestoreSpaceVM.TotalLocalFreeSize + "B"
 
             };
-            string data2 = MetricCollection.Instance.ConvertStringToBase64String(JsonConvert.SerializeObject(data));
+            string data2 = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(data)));
             MetricsData.Instance.Send("RestoreInfo", "1", data2, "success");
 
             bool? decryptSuccess = true; //Every time recreate the decrtypt connection

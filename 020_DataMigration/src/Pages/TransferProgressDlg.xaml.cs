@@ -22,7 +22,6 @@ using DataMigration.Helper;
 using DMigration.NamedPipeProtocol;
 using MigrationTool.Transfer.Helper;
 using DataMigration.Model;
-using Utilities.Helper;
 using DataMigration.Utilities.Helper;
 using DataMigration.Utilities;
 using DataMigration.Properties;

@@ -2,13 +2,11 @@ using DataMigration.Helper;
 using DataMigration.Model;
 using DataMigration.Pages.Comm;
 using DataMigration.Properties;
-using DataMigration.Transfer.Helper;
 using DataMigration.Utilities;
 using DataMigration.Utilities.Helper;
 using DataMigration.ViewModel;
 using DMigration.NamedPipeProtocol;
 using MigrationTool.Transfer.Helper;
-using MigrationTool.Transfer.Helper.Json;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -18,7 +16,6 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using Utilities;
 using static DataMigration.Helper.TaskbarProgressHelper;
 
 namespace DataMigration.Pages

@@ -19,7 +19,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Controls;
-using DataMigration.ViewModel.Priviews;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -214,7 +213,7 @@ namespace DataMigration.Pages
                     suceessSize = VM.Report.SuccessFiles.Sum(p => p.Size),
                     failedSize = VM.Report.FailedFiles.Sum(p => p.Size)
                 };
-                var transcode = MetricCollection.Instance.ConvertStringToBase64String(JsonConvert.SerializeObject(obj));
+                var transcode = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(obj)));
                 if (VM.Report.IsBackup)
                 {
                     MetricsData.Instance.Send("USBBackupSpeed", "1", transcode, "");
@@ -270,7 +269,7 @@ namespace DataMigration.Pages
                 migrationType = VM.Report.IsBackup ? "Backup" : "Restore"
             };
 
-            var content = MetricCollection.Instance.ConvertStringToBase64String(JsonConvert.SerializeObject(obj));
+            var content = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(obj)));
             MetricsData.Instance.Send("FailedUSBMigrationReport", "1", content, string.Empty);
         }
 
@@ -285,7 +284,7 @@ namespace DataMigration.Pages
                 migrationType = VM.Report.IsBackup ? "USB_Backup" : "USB_Restore"
             };
 
-            var content = MetricCollection.Instance.ConvertStringToBase64String(JsonConvert.SerializeObject(obj));
+            var content = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(obj)));
             MetricsData.Instance.Send("MigrationSuccessRate", "1", content, string.Empty);
         }
 

@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Input;
 
-using DataMigration.Utilities.Helper.MetricCollection;
 using DataMigration.Model;
 using DataMigration.Utilities.Helper;
 using DataMigration.Properties;

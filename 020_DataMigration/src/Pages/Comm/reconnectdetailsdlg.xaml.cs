@@ -1,6 +1,5 @@
 using norrevex.WpfControls.ImageButton;
 using System;
-using DataMigration.ViewModels;
 using System.Windows.Threading;
 using System.Windows;
 using System.Windows.Controls;

@@ -1,5 +1,4 @@
 using CommonModel.Models;
-using DataMigration.Framework;
 using DataMigration.Model;
 using DataMigration.Utilities;
 using DataMigration.Utilities.Helper;

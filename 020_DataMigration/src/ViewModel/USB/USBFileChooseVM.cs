@@ -14,7 +14,6 @@ using System.Text;
 using System.Security.Cryptography;
 using DMigration.NamedPipeProtocol;
 using System.Threading;
-using DataMigration.ViewModel.CloudAccount;
 
 namespace DataMigration.ViewModel.USB
 {
