@@ -126,7 +126,7 @@ namespace DataMigration.Utilities.UI.Controls.Common
                 return content;
             }
             string narrator;
-            string time = Helper.TimeHelper.Int64ToRemainingTime(estimatedSeconds, out narrator);
+            string time = DataMigration.Helper.TimeHelper.Int64ToRemainingTime(estimatedSeconds, out narrator);
             try
             {
                 return string.Format(content, time);
