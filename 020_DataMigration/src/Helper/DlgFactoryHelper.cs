@@ -107,8 +107,8 @@ namespace DataMigration.Helper
             // Hosts a custom control instead of plain text, with fixed margins, and offers migrate
             // or sign out as the two actions.
             return new PCMsgDlg(luc, new System.Windows.Thickness() { Left = 32, Top = 40, Right = 32, Bottom = 56 }, 
-                Properties.Resources.LoginOutWnd_StartMigration, Properties.Resources.ButtonText_SignOut, title: null,
-                showTitleBar: true, type: MsgDialogType.MigrateOrSignOut);
+                Properties.Resources.LoginOutWnd_StartMigration, Properties.Resources.ButtonText_SignOut, caption: null,
+                showCloseBtn: true, type: MsgDialogType.MigrateOrSignOut);
         }
     }
 }

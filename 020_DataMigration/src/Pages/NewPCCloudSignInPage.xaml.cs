@@ -55,7 +55,7 @@ namespace DataMigration.Pages
 
                         if (result.Type == SignInErrorType.NetFailed)
                         {
-                            PublicData.MessageBox(Resources.NetFailedNotify, MsgDialogType.Ok, MainWindow, null, dialogCollection);
+                            PublicData.MessageBox(Properties.Resources.NetFailedNotify, MsgDialogType.Ok, MainWindow, null, dialogCollection);
                             return;
                         }
 
@@ -87,7 +87,7 @@ namespace DataMigration.Pages
                                 PublicData.MessageBox(result.ErrorMessage, MsgDialogType.Ok, MainWindow, null, dialogCollection);
                                 return;
                             }
-                            PublicData.MessageBox(Resources.UnKnownError, MsgDialogType.Ok, MainWindow, null, dialogCollection);
+                            PublicData.MessageBox(Properties.Resources.UnKnownError, MsgDialogType.Ok, MainWindow, null, dialogCollection);
                         }
                     }));
         }
@@ -163,7 +163,7 @@ namespace DataMigration.Pages
             SignInCtl.SignUpEvent += SignUpEventHandler;
             SignInCtl.SignInStartEvent += SignInCtl_SignInStartEvent;
             SignInCtl.SignInClickEvent += SignInCtl_SignInClickEvent;
-            SignInCtl.DropboxSpaceDesc = String.Format(Resources.DropboxSpaceDesc, Resources.Cloud);
+            SignInCtl.DropboxSpaceDesc = String.Format(Properties.Resources.DropboxSpaceDesc, Properties.Resources.Cloud);
             // The value is pushed to the control only while the page is visible and is cleared
             // again in HidePage.
             SignInCtl.SecurityText = DropboxAuthManager.Instance.GetAppKeyAndSecret();

@@ -59,7 +59,7 @@ namespace DataMigration.Pages
                 {
                     // Network failures get a fixed notice. Other failures show the control's own
                     // message, or a generic one when that message is null or empty.
-                    PublicData.MessageBox(Resources.NetFailedNotify, MsgDialogType.Ok, MainWindow, null, dialogCollection, null, true);
+                    PublicData.MessageBox(Properties.Resources.NetFailedNotify, MsgDialogType.Ok, MainWindow, null, dialogCollection, null, true);
                 }
                 else
                 {
@@ -69,7 +69,7 @@ namespace DataMigration.Pages
                     }
                     else
                     {
-                        PublicData.MessageBox(Resources.UnKnownError, MsgDialogType.Ok, MainWindow, null, dialogCollection, null, true);
+                        PublicData.MessageBox(Properties.Resources.UnKnownError, MsgDialogType.Ok, MainWindow, null, dialogCollection, null, true);
                     }
                 }
             }));
@@ -100,7 +100,7 @@ namespace DataMigration.Pages
             // The space description is formatted with the cloud name. The email comes from the
             // current account, and SecurityText comes from DropboxAuthManager; HidePage blanks
             // both.
-            SignUpCtl.DropboxSpaceDesc = string.Format(Resources.DropboxSpaceDesc, Resources.Cloud);
+            SignUpCtl.DropboxSpaceDesc = string.Format(Properties.Resources.DropboxSpaceDesc, Properties.Resources.Cloud);
             SignUpCtl.Email = LoginOutDlgViewModel.Instance.EvritraIDAccountPlainText;
             SignUpCtl.SecurityText = DropboxAuthManager.Instance.GetAppKeyAndSecret();
 

@@ -73,7 +73,7 @@ namespace DataMigration.Pages
         {
             switch ((TransDataType)type)
             {
-                case TransDataType.Server_ResponseFileList:
+                case TransDataType.ChooseFileList:
                     Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => OnFileList(args?.ToString())));
                     break;
                 case TransDataType.TRANSDATA_CHECK_SPACE_REPLY:

@@ -464,7 +464,7 @@ namespace DataMigration.Pages
             RetryViewModel.GetInstance().RetryItemsID = listID;
             if (list.Count == 0)
             {
-                PublicData.MessageBox(Resources.No_Item_Selected, MsgDialogType.Ok, this.MainWindow);
+                PublicData.MessageBox(Properties.Resources.No_Item_Selected, MsgDialogType.Ok, this.MainWindow);
                 return;
             }
             InitCycles();
@@ -539,7 +539,7 @@ namespace DataMigration.Pages
                 // progress page.
                 if (args.ToString() == "unknown")
                 {
-                    PublicData.MessageBox(Resources.UnKnownError, this.MainWindow);
+                    PublicData.MessageBox(Properties.Resources.UnKnownError, this.MainWindow);
                     CloseTransferDialog();
                 }
             }));

@@ -100,7 +100,7 @@ namespace DataMigration.Pages
 
         private void lmaLink_Click(object sender, RoutedEventArgs e)
         {
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(string.Format(Resources.LmaURL)));
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(string.Format(Properties.Resources.LmaURL)));
         }
     }
 }

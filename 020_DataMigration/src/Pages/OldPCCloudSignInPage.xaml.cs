@@ -24,7 +24,7 @@ namespace DataMigration.Pages
         {
             InitializeComponent();
             this.CanGoBack = true;
-            pageTitle.Text = string.Format(Resources.CloudPageTitle, Resources.Cloud);
+            pageTitle.Text = string.Format(Properties.Resources.CloudPageTitle, Properties.Resources.Cloud);
         }
 
         private void SignInEventHandler(DropboxAgent.SignInResult result)
@@ -55,12 +55,12 @@ namespace DataMigration.Pages
                     // Error text is chosen in this order: a network error always gets the fixed
                     // network message, then the control's own message if it is not empty, and
                     // otherwise the generic unknown-error text.
-                    PublicData.MessageBox(Resources.NetFailedNotify, MsgDialogType.Ok, MainWindow);
+                    PublicData.MessageBox(Properties.Resources.NetFailedNotify, MsgDialogType.Ok, MainWindow);
                 }
                 else if (!string.IsNullOrEmpty(result.ErrorMessage))
                     PublicData.MessageBox(result.ErrorMessage, MsgDialogType.Ok, MainWindow);
                 else
-                    PublicData.MessageBox(Resources.UnKnownError, MsgDialogType.Ok, MainWindow);                
+                    PublicData.MessageBox(Properties.Resources.UnKnownError, MsgDialogType.Ok, MainWindow);                
             }));
         }
 
@@ -93,7 +93,7 @@ namespace DataMigration.Pages
             SignInCtl.SignUpEvent += new SignInUserControl.EventHandler(SignUpEventHandler);
             SignInCtl.SignInClickEvent += new SignInUserControl.SignInClickEventhandler(SignInCtl_SignInClickEvent);
             SignInCtl.SignInStartEvent += new SignInUserControl.EventHandler(SignInCtl_SignInStartEvent);
-            SignInCtl.DropboxSpaceDesc = string.Format(Resources.DropboxSpaceDesc, Resources.Cloud);
+            SignInCtl.DropboxSpaceDesc = string.Format(Properties.Resources.DropboxSpaceDesc, Properties.Resources.Cloud);
             // The app key and secret are handed to the control on every show, and HidePage sets
             // them back to null.
             SignInCtl.SecurityText = DropboxAuthManager.Instance.GetAppKeyAndSecret();

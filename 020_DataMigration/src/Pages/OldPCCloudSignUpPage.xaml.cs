@@ -25,7 +25,7 @@ namespace DataMigration.Pages
         {
             InitializeComponent();
             this.CanGoBack = true;
-            pageTitle.Text = string.Format(Resources.CloudPageTitle, Resources.Cloud);
+            pageTitle.Text = string.Format(Properties.Resources.CloudPageTitle, Properties.Resources.Cloud);
         }
 
         private void SignUpEventHandler(DropboxAgent.SignUpResult result)
@@ -56,12 +56,12 @@ namespace DataMigration.Pages
                     // Failure text is chosen in this order: the fixed network message for
                     // NetError, then the control's message if it is not empty, and otherwise the
                     // generic unknown-error text.
-                    PublicData.MessageBox(Resources.NetFailedNotify, MsgDialogType.Ok, MainWindow);
+                    PublicData.MessageBox(Properties.Resources.NetFailedNotify, MsgDialogType.Ok, MainWindow);
                 }
                 else if (!string.IsNullOrEmpty(result.ErrorMessage))
                     PublicData.MessageBox(result.ErrorMessage, MsgDialogType.Ok, MainWindow);
                 else
-                    PublicData.MessageBox(Resources.UnKnownError, MsgDialogType.Ok, MainWindow);
+                    PublicData.MessageBox(Properties.Resources.UnKnownError, MsgDialogType.Ok, MainWindow);
             }));
         }
 
@@ -94,7 +94,7 @@ namespace DataMigration.Pages
             SignUpCtl.SignInEvent += new SignUpUserControl.EventHandler(SignInEventHandler);
             SignUpCtl.SignUpClickEvent += new SignUpUserControl.SignUpClickEventHandler(SignUpCtl_SignUpClickEvent);
             SignUpCtl.SignUpStartEvent += new SignUpUserControl.EventHandler(SignUpCtl_SignUpStartEvent);
-            SignUpCtl.DropboxSpaceDesc = string.Format(Resources.DropboxSpaceDesc, Resources.Cloud);
+            SignUpCtl.DropboxSpaceDesc = string.Format(Properties.Resources.DropboxSpaceDesc, Properties.Resources.Cloud);
             // The account email is prefilled on each show; HidePage empties it, so it does not
             // stay in the control while the page is hidden.
             SignUpCtl.Email = ViewModel.LoginOutDlgViewModel.Instance.EvritraIDAccountPlainText;

@@ -283,7 +283,7 @@ namespace DataMigration.Pages
                                     // When the disk is full the transfer is shown as paused, and
                                     // the message box lets the user free space.
                                     transferViewModel.Status = USBTransferStatus.Paused;
-                                    PublicData.MessageBox(string.Format(Resources.TransferStopWithNoEnoughSpace, error.errMsg), this.MainWindow, null, dialogCollection, null, true);
+                                    PublicData.MessageBox(string.Format(Properties.Resources.TransferStopWithNoEnoughSpace, error.errMsg), this.MainWindow, null, dialogCollection, null, true);
                                     break;
                                 case USBTransferErrorType.REMOVED:
                                     // If the disconnect dialog is already open, a repeated removal

@@ -123,7 +123,7 @@ namespace DataMigration.Pages
                                 this.tbTriedTimes.Visibility = Visibility.Hidden;
                             }
                             // The "hh" format gives a 12-hour clock with no AM/PM marker.
-                            var appendText = $"{DateTime.Now.ToString("hh:mm:ss")}   {Resources.ReconnectLogsContent1}\n";
+                            var appendText = $"{DateTime.Now.ToString("hh:mm:ss")}   {Properties.Resources.ReconnectLogsContent1}\n";
                             reconnectInfo.Logs += appendText;
 
                             TriedTimes.Text =reconnectInfo.ReconnectTimes.ToString();
@@ -131,11 +131,11 @@ namespace DataMigration.Pages
                             // and 1 both use the singular text.
                             if(reconnectInfo.ReconnectTimes>1)
                             {
-                                Time.Text = $"{Resources.TriedTimesPart2}{Resources.Exclamation}";
+                                Time.Text = $"{Properties.Resources.TriedTimesPart2}{Properties.Resources.Exclamation}";
                             }
                             else
                             {
-                                Time.Text = $"{Resources.TriedTimesPart2Singular}{Resources.Exclamation}";
+                                Time.Text = $"{Properties.Resources.TriedTimesPart2Singular}{Properties.Resources.Exclamation}";
                             }
 
                             // The details dialog is non-null only while it is open, so new log
@@ -267,7 +267,7 @@ namespace DataMigration.Pages
                 var transferItemName = "Settings";
                 transferViewModel.TransferItemName = transferItemName;
 
-                transferViewModel.TimeRemaining = Resources.RemainingTime_Min;
+                transferViewModel.TimeRemaining = Properties.Resources.RemainingTime_Min;
                 transferViewModel.TransferSize = transferSize;
                 var narrator = transferViewModel.TimeRemaining;
                 transferViewModel.TimeRemainingNarrator = narrator;
@@ -375,11 +375,11 @@ namespace DataMigration.Pages
 
                                     if (this.reconnectInfo.ReconnectTimes > 1)
                                     {
-                                        Time.Text = $"{Resources.TriedTimesPart2}{Resources.Exclamation}";
+                                        Time.Text = $"{Properties.Resources.TriedTimesPart2}{Properties.Resources.Exclamation}";
                                     }
                                     else
                                     {
-                                        Time.Text = $"{Resources.TriedTimesPart2Singular}{Resources.Exclamation}";
+                                        Time.Text = $"{Properties.Resources.TriedTimesPart2Singular}{Properties.Resources.Exclamation}";
                                     }
 
                                     if (reconnectDetailsdlg != null)
@@ -454,11 +454,11 @@ namespace DataMigration.Pages
 
                                         if (this.reconnectInfo.ReconnectTimes > 1)
                                         {
-                                            Time.Text = $"{Resources.TriedTimesPart2}{Resources.Exclamation}";
+                                            Time.Text = $"{Properties.Resources.TriedTimesPart2}{Properties.Resources.Exclamation}";
                                         }
                                         else
                                         {
-                                            Time.Text = $"{Resources.TriedTimesPart2Singular}{Resources.Exclamation}";
+                                            Time.Text = $"{Properties.Resources.TriedTimesPart2Singular}{Properties.Resources.Exclamation}";
                                         }
 
 
@@ -553,7 +553,7 @@ namespace DataMigration.Pages
                     {
                         if (NetworkAvailable == true)
                         {
-                            var appendText = $"{DateTime.Now.ToString("hh:mm:ss")}   {Resources.ReconnectLogsContent2}\n";
+                            var appendText = $"{DateTime.Now.ToString("hh:mm:ss")}   {Properties.Resources.ReconnectLogsContent2}\n";
                             reconnectInfo.Logs += appendText;
 
 
@@ -667,7 +667,7 @@ namespace DataMigration.Pages
         void OnLoadBackupSessionError(object args)
         {
             // A null result means the box gave no answer, and the page stays where it is.
-            bool? result = PublicData.MessageBox(Resources.RecoverSessionFailed, MainWindow, null, DialogCollection);
+            bool? result = PublicData.MessageBox(Properties.Resources.RecoverSessionFailed, MainWindow, null, DialogCollection);
             if (!result.HasValue)
             {
                 return;
@@ -770,16 +770,16 @@ namespace DataMigration.Pages
                         transferViewModel.PreStatus = transferViewModel.Status;
                         transferViewModel.Status = TransferStatus.Reconnect;
 
-                        var appendText = $"{DateTime.Now.ToString("hh:mm:ss")}   {Resources.ReconnectLogsContent1}\n";
+                        var appendText = $"{DateTime.Now.ToString("hh:mm:ss")}   {Properties.Resources.ReconnectLogsContent1}\n";
                         reconnectInfo.Logs += appendText;
                         TriedTimes.Text = reconnectInfo.ReconnectTimes.ToString();
                         if (reconnectInfo.ReconnectTimes > 1)
                         {
-                            Time.Text = $"{Resources.TriedTimesPart2}{Resources.Exclamation}";
+                            Time.Text = $"{Properties.Resources.TriedTimesPart2}{Properties.Resources.Exclamation}";
                         }
                         else
                         {
-                            Time.Text = $"{Resources.TriedTimesPart2Singular}{Resources.Exclamation}";
+                            Time.Text = $"{Properties.Resources.TriedTimesPart2Singular}{Properties.Resources.Exclamation}";
                         }
                         if (reconnectDetailsdlg != null)
                         {
@@ -812,7 +812,7 @@ namespace DataMigration.Pages
                     // This restores whatever status was saved by the last "LosingConnection" or
                     // network loss.
                     transferViewModel.Status = transferViewModel.PreStatus;
-                    var appendText = $"{DateTime.Now.ToString("hh:mm:ss")}   {Resources.ReconnectLogsContent3}\n";
+                    var appendText = $"{DateTime.Now.ToString("hh:mm:ss")}   {Properties.Resources.ReconnectLogsContent3}\n";
                     reconnectInfo.Logs += appendText;
                     if (reconnectDetailsdlg != null)
                     {
@@ -841,7 +841,7 @@ namespace DataMigration.Pages
             Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() =>
             {
                 transferViewModel.Status = TransferStatus.Pause;
-                PublicData.MessageBox(string.Format(Resources.TransferStopWithNoEnoughSpace, args.ToString()), MainWindow, null, DialogCollection);
+                PublicData.MessageBox(string.Format(Properties.Resources.TransferStopWithNoEnoughSpace, args.ToString()), MainWindow, null, DialogCollection);
             }));
         }
         void OnCheckFileOccupiedFinish(object args)

@@ -46,5 +46,17 @@ namespace DataMigration.Utilities.Helper
                 key.SetValue(name, value);
             }
         }
+
+        /// <summary>Whether the user's region (Windows' location setting) is China.</summary>
+        public static bool IsChinaGeo()
+        {
+            return System.Globalization.RegionInfo.CurrentRegion.TwoLetterISORegionName == "CN";
+        }
+
+        /// <summary>Whether the feedback form asks for an e-mail address: everywhere but China.</summary>
+        public static bool IsShowEmail()
+        {
+            return !IsChinaGeo();
+        }
     }
 }
