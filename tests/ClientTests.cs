@@ -3,7 +3,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Reflection;
 using System.Runtime.Serialization;
-using System.Text;
 using client::DataMigration.Helper;
 using PublicData = client::DataMigration.Model.PublicData;
 using DataMigration.NamedPipeProtocol;
@@ -63,10 +62,8 @@ namespace DataMigration.Tests
             Assert.Equal(32, Convert.FromBase64String(key).Length);
 
             // The restore's password dialog derives the key again from the folder's salt.
-            byte[] again = new WebRfc2898DeriveBytes(Encoding.UTF8.GetBytes("Secret-123"), Convert.FromBase64String(salt), 2 << 16).GetBytes(32);
-            Assert.Equal(key, Convert.ToBase64String(again));
-            byte[] wrong = new WebRfc2898DeriveBytes(Encoding.UTF8.GetBytes("Secret-124"), Convert.FromBase64String(salt), 2 << 16).GetBytes(32);
-            Assert.NotEqual(key, Convert.ToBase64String(wrong));
+            Assert.Equal(key, WebRfc2898DeriveBytes.DeriveKey("Secret-123", Convert.FromBase64String(salt)));
+            Assert.NotEqual(key, WebRfc2898DeriveBytes.DeriveKey("Secret-124", Convert.FromBase64String(salt)));
 
             // Each backup gets a salt of its own, so the same password gives another key.
             var second = new object[] { "Secret-123", null, null };

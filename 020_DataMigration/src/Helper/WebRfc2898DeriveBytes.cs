@@ -1,4 +1,6 @@
+using System;
 using System.Security.Cryptography;
+using System.Text;
 
 namespace DataMigration.Helper
 {
@@ -14,6 +16,17 @@ namespace DataMigration.Helper
         public WebRfc2898DeriveBytes(byte[] password, byte[] salt, int iterations)
             : base(password, salt, iterations)
         {
+        }
+
+        /// <summary>The backup's key for a password and salt, as the backup makes it and the restore rebuilds it.</summary>
+        public static string DeriveKey(string password, byte[] salt)
+        {
+            // 2 << 16 = 131072 PBKDF2 iterations.
+            int iterations = 2 << 16;
+            // The password is hashed as UTF-8 bytes. 32 bytes are taken as the key.
+            byte[] bKey = new WebRfc2898DeriveBytes(Encoding.UTF8.GetBytes(password), salt, iterations).GetBytes(32);
+            // Base64 of 32 bytes is 44 characters.
+            return Convert.ToBase64String(bKey);
         }
     }
 }

@@ -16,7 +16,6 @@ using DMigration.NamedPipeProtocol;
 using MigrationPipe;
 using System;
 using System.IO;
-using System.Text;
 using System.Threading;
 using System.Windows;
 using System.Windows.Input;
@@ -152,17 +151,14 @@ namespace DataMigration.Pages.Comm
         }
 
         /// <summary>
-        /// The backup's key for this password: Base64 of 32 PBKDF2 bytes over the UTF-8 password and
-        /// the Base64-decoded salt, 131072 rounds, as USBFileChooseVM derives it. Empty on a bad salt.
+        /// The backup's key for this password and the Base64 salt the backup keeps, as
+        /// USBFileChooseVM derives it. Empty on a bad salt.
         /// </summary>
         private static string DeriveKey(string password, string salt)
         {
             try
             {
-                byte[] bSalt = Convert.FromBase64String(salt ?? string.Empty);
-                int iterations = 2 << 16;
-                byte[] bKey = new WebRfc2898DeriveBytes(Encoding.UTF8.GetBytes(password), bSalt, iterations).GetBytes(32);
-                return Convert.ToBase64String(bKey);
+                return WebRfc2898DeriveBytes.DeriveKey(password, Convert.FromBase64String(salt ?? string.Empty));
             }
             catch (Exception ex)
             {

@@ -114,12 +114,8 @@ namespace DataMigration.ViewModel.USB
                 RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider();
                 rng.GetBytes(bSalt);
 
-                // 2 << 16 = 131072 PBKDF2 iterations.
-                int iterations = 2 << 16;
-                // The password is hashed as UTF-8 bytes. 32 bytes are taken as the key.
-                byte[] bKey = new WebRfc2898DeriveBytes(UTF8Encoding.UTF8.GetBytes(srcKey), bSalt, iterations).GetBytes(32);
-                // Base64 of 32 bytes is 44 characters. The 16-byte salt becomes 24 characters.
-                key = Convert.ToBase64String(bKey);
+                key = WebRfc2898DeriveBytes.DeriveKey(srcKey, bSalt);
+                // The 16-byte salt becomes 24 characters.
                 salt = Convert.ToBase64String(bSalt);
                 bRet = true;
             }
