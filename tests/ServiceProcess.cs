@@ -9,8 +9,9 @@ namespace DataMigration.Tests
 {
     /// <summary>
     /// One run of the service as the README starts it (mono-service, in the foreground), with a
-    /// home, registry, temp folder and lock file of its own, so that its pipe (a socket in its temp
-    /// folder) is its own; and the client's end of that pipe.
+    /// home, registry, temp folder, lock file and transfer save folder (ALLUSERSPROFILE) of its
+    /// own, so that its pipe (a socket in its temp folder) is its own; and the client's end of
+    /// that pipe.
     /// </summary>
     internal sealed class ServiceProcess : IDisposable
     {
@@ -64,6 +65,7 @@ namespace DataMigration.Tests
             start.EnvironmentVariables["MONO_REGISTRY_PATH"] = RegistryPath;
             start.EnvironmentVariables["TMPDIR"] = Path.Combine(Folder, "tmp");
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            start.EnvironmentVariables["ALLUSERSPROFILE"] = Path.Combine(Folder, "programdata");
             return Process.Start(start);
         }
 
@@ -119,14 +121,16 @@ namespace DataMigration.Tests
         }
 
         /// <summary>
-        /// As the client does on the new PC: finds the old PC with the PIN and waits until connected.
+        /// As the client does on the new PC: the PIN and the key (as the old PC's), then the search
+        /// (no argument); waits until connected.
         /// </summary>
         public void ConnectWithPin(string pin)
         {
             Ask(TransDataType.Data_RequestUserName, string.Empty, TransDataType.Data_RequestUserName);
             Client.SendMessage(TransDataType.Data_PageStateChanged, "NewPCDiscoveryPage_Show");
             Client.SendMessage(TransDataType.Data_Discovery_PinCode, pin);
-            Client.SendMessage(TransDataType.Data_StartSearch, string.Empty);
+            Client.SendMessage(TransDataType.Data_Auth, "shared-key");
+            Client.SendMessage(TransDataType.Data_StartSearch);
             while (!WaitFor((TransDataType)(NDCommand.CMD_NameSpace_ConnectStatus + 1)).StartsWith("Connected, "))
             {
             }

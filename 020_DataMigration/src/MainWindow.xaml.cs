@@ -159,9 +159,8 @@ namespace DataMigration
                     flow.Add(newPCScanPage);
                     ClientSession session = PublicData.Instance.CurrentSession;
                     if (session != null && session.IsCustomizeMigration)
-                        flow.AddRange(new PageBase[] { newPCFileChoose, TransferProgressPage });
-                    else
-                        flow.Add(newPCTransferPage);
+                        flow.Add(newPCFileChoose);
+                    flow.Add(TransferProgressPage);
                     flow.Add(newPCTransferResultDetailPage);
                 }
                 flow.Add(newPCDropboxFeedbackSelectionPage);

@@ -11,7 +11,7 @@ namespace MigrationPipe
 
     /// <summary>
     /// One command on the pipe. Args is the sent string itself, or the JSON of a non-string
-    /// argument, or null when none was sent.
+    /// argument, or an empty string when none was sent (the handlers read every argument).
     /// </summary>
     public class CommandMessage
     {
@@ -26,7 +26,7 @@ namespace MigrationPipe
         public CommandMessage(int type, object args)
         {
             Type = type;
-            Args = args == null ? null : args as string ?? JsonConvert.SerializeObject(args);
+            Args = args == null ? string.Empty : args as string ?? JsonConvert.SerializeObject(args);
         }
 
         internal static int ToType(Enum type)

@@ -537,9 +537,9 @@ namespace DataMigration
 
                 // Deletes the previous extraction folder before unpacking, so only the archive's
                 // contents are present.
-                CoreLongPathHelper.Instance.DelectDir(Path.Combine(PublicData.Instance.ApplyFilePath, @"settings\"));
+                CoreLongPathHelper.Instance.DelectDir(Path.Combine(PublicData.Instance.ApplyFilePath, @"Settings\"));
 
-                CompressFileModel.DecompressToDirectory(path, Path.Combine(PublicData.Instance.ApplyFilePath, @"settings\"), null);
+                CompressFileModel.DecompressToDirectory(path, Path.Combine(PublicData.Instance.ApplyFilePath, @"Settings\"), null);
             }
             else
             {

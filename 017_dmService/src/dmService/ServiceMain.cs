@@ -223,8 +223,8 @@ namespace dmService
 
         /// <summary>
         /// Single dispatcher for every pipe command. type is cast to TransDataType; args is usually
-        /// a string and many cases call args.ToString() or cast it to string, so a null args throws
-        /// for those cases. Types without a case fall to USBRouter in the default branch.
+        /// a string and many cases call args.ToString() or cast it to string; the pipe hands a
+        /// missing argument on as an empty string. Types without a case fall to USBRouter in the default branch.
         /// </summary>
         private void NamedPipeServerPort_callbackToService(int type, object args)
         {

@@ -1,10 +1,11 @@
 /*
  * The new PC's custom choice of what to take from the old PC, between the scan page and the
- * transfer progress page. The service (Page_NewPCFileChoose) is told the page is shown, answers
- * Data_DataFilesList {ID,Category} (empty ID: the top-level categories) with the item and its
- * children, takes every tick as Data_SelectFile {ID,Category,Checked} and the settings choice as
- * Data_NewPC_SettingsChanged. Migrate asks for a space check (Data_NewPC_RequestCheckSpace); on
- * "yes" the transfer page follows.
+ * transfer progress page. The service (Page_NewPCFileChoose) is told the page is shown and to scan
+ * (Data_StartScan); it sends the top-level items (Server_ResponseRemoteSystemFileRoot, a JSON
+ * array) and answers Data_DataFilesList {ID,Category} with {ID, Data_Children: the children's
+ * JSON} (ChooseFileList), takes every tick as Data_SelectFile {ID,Category,Checked} and the
+ * settings choice as Data_NewPC_SettingsChanged. Migrate asks for a space check
+ * (Data_NewPC_RequestCheckSpace); on "yes" the transfer page follows.
  */
 using DataMigration.Model;
 using DataMigration.Utilities.Helper;
@@ -46,7 +47,7 @@ namespace DataMigration.Pages
             NotEnoughSpaceText.Visibility = Visibility.Collapsed;
             btnMigrate.IsEnabled = true;
             SettingsCheckBox.IsChecked = NewPCFileChooseViewModel.GetInstance().Settings != SettingsType.None;
-            RequestFileList(new FileList_Item() { ID = string.Empty });
+            PublicData.Instance.namedPipeClient.SendMessage((int)TransDataType.Data_StartScan);
             base.ShowPage();
         }
 
@@ -73,6 +74,9 @@ namespace DataMigration.Pages
         {
             switch ((TransDataType)type)
             {
+                case (TransDataType)NamedPipeMessage.Server_ResponseRemoteSystemFileRoot:
+                    Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => OnFileList(JsonConvert.SerializeObject(new FileList_ItemEx() { Data_Children = args?.ToString() }))));
+                    break;
                 case TransDataType.ChooseFileList:
                     Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => OnFileList(args?.ToString())));
                     break;
@@ -83,15 +87,16 @@ namespace DataMigration.Pages
         }
 
         /// <summary>
-        /// A reply for the empty ID lists the top-level items; a reply for a known item gives its
-        /// children.
+        /// The top-level items come with no ID; a reply for a known item gives its children.
         /// </summary>
         private void OnFileList(string json)
         {
-            FileList_Item reply;
+            FileList_ItemEx reply;
+            List<FileList_Item> children;
             try
             {
-                reply = JsonConvert.DeserializeObject<FileList_Item>(json ?? string.Empty);
+                reply = JsonConvert.DeserializeObject<FileList_ItemEx>(json ?? string.Empty);
+                children = JsonConvert.DeserializeObject<List<FileList_Item>>(reply?.Data_Children ?? string.Empty) ?? new List<FileList_Item>();
             }
             catch (Exception ex)
             {
@@ -104,7 +109,7 @@ namespace DataMigration.Pages
             if (string.IsNullOrEmpty(reply.ID))
             {
                 roots.Clear();
-                foreach (FileList_Item child in reply.Children ?? Enumerable.Empty<FileList_Item>())
+                foreach (FileList_Item child in children)
                     roots.Add(child);
                 return;
             }
@@ -112,7 +117,7 @@ namespace DataMigration.Pages
             FileList_Item target = Find(roots, reply.ID);
             if (target != null)
             {
-                target.Children = (reply.Children ?? Enumerable.Empty<FileList_Item>()).ToList();
+                target.Children = children;
                 FileTree.Items.Refresh();
             }
         }

@@ -13,7 +13,8 @@ namespace DataMigration.ViewModel
 {
     /// <summary>
     /// The LAN transfer report on the new PC (DataContext of NewPCTransferResultDetailPage).
-    /// ShowPage asks the service for the report (TRANSDATA_GET_TRANSFERREPORT_DETAIL_REQUEST); the
+    /// ShowPage tells the service the result page is shown (it builds the report then) and asks
+    /// for the report (TRANSDATA_GET_TRANSFERREPORT_DETAIL_REQUEST); the
     /// service answers with TransferReportFragment blocks of at most 5000 items, successes first,
     /// then failures, and a last empty block with IsEndPackage (and IsFromRetrySession). The items
     /// are added to SuccessFileReports / FailedFileReports on the UI thread, and loadFinish is
@@ -98,11 +99,13 @@ namespace DataMigration.ViewModel
                 PublicData.Instance.namedPipeClient.OnReceiveMessage += OnReceiveMessage;
                 _listening = true;
             }
+            PublicData.Instance.namedPipeClient.SendMessage((int)TransDataType.Data_PageStateChanged, "NewPCTransferResultPage_Show");
             PublicData.Instance.namedPipeClient.SendMessage((int)TransDataType.TRANSDATA_GET_TRANSFERREPORT_DETAIL_REQUEST, string.Empty);
         }
 
         public void HidePage()
         {
+            PublicData.Instance.namedPipeClient.SendMessage((int)TransDataType.Data_PageStateChanged, "NewPCTransferResultPage_Hide");
             PublicData.Instance.namedPipeClient.OnReceiveMessage -= OnReceiveMessage;
             _listening = false;
         }

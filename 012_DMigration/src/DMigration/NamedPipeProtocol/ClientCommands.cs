@@ -11,7 +11,7 @@ namespace DMigration.NamedPipeProtocol
         VIEW = TransDataType.PageChange,
         DISCONNECT = TransDataType.DisconnectOldPC,
         FAST_MIGRATION = TransDataType.FastMigrationChosen,
-        TRANSFER_START = TransDataType.StartDownload,
+        TRANSFER_START = TransDataType.ChooseFile_ChooseFinish,
         PREPARE_SCAN = TransDataType.ScanBegin,
     }
 

@@ -440,7 +440,7 @@ namespace DMigration.NamedPipeProtocol
         AbortResult = AbortRetryTaskResponse,
         UI_CREATE_RETRY_SESSION_RESULT = RetryFailedTransferItemResponse,
         // Transfer control (new PC).
-        SETUP_TRANSFER_ENVIRONMENT = StartDownload,
+        SETUP_TRANSFER_ENVIRONMENT = ChooseFile_ChooseFinish,
         PAUSETRANS = PauseTransfer,
         TRANSFER_PAUSE = PauseTransfer,
         PauseAll = PauseTransfer,
@@ -455,9 +455,9 @@ namespace DMigration.NamedPipeProtocol
         SYNC_TASK_LIST = RetryFailedTransferItem,
         NETWORK_CHANGE = NetworkConnectionAvailable,
         CLOSE_OCCUPIED_APP = CheckFileOccupied,
-        SKIP_OCCUPIED_FILE = CheckFileOccupied,
+        SKIP_OCCUPIED_FILE = StartDownload,
         CheckFileOccupiedAgain = CheckFileOccupied,
-        SkipOccupiedFile = CheckFileOccupied,
+        SkipOccupiedFile = StartDownload,
         // Account.
         SAVET_LENOVOID_FOR_AUTOLOGIN = AddUserMigrationCount,
         Frame_LoginOut = LoginOut,

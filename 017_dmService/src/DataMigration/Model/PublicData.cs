@@ -75,11 +75,12 @@ namespace DataMigration.Model
         }
 
         /// <summary>
-        /// Where the new PC receives what it applies; ends with a separator.
+        /// Where the new PC receives what it applies: the transfer engine's save folder, where the
+        /// settings package arrives; ends with a separator.
         /// </summary>
         public string ApplyFilePath
         {
-            get { return Path.Combine(PCMProgramDataPath, "Migration", "NewPC") + Path.DirectorySeparatorChar; }
+            get { return MigrationTool.Transfer.Core.ConfigurationManager.CurrentConfiguration.SavePath; }
         }
 
         public string ApplySettingsPath

@@ -155,8 +155,8 @@ namespace DataMigration.ViewModel.Module
                 string sSettingPackPath = Path.Combine(PublicData.Instance.ApplyFilePath, "settings.gz");
                 if (CoreLongPathHelper.Instance.FileExists(sSettingPackPath) && new CoreLongPathFileInfo(sSettingPackPath).Length > 0)
                 {
-                    CoreLongPathHelper.Instance.DelectDir(Path.Combine(PublicData.Instance.ApplyFilePath, "settings\\"));
-                    CompressFileModel.DecompressToDirectory(sSettingPackPath, Path.Combine(PublicData.Instance.ApplyFilePath, "settings\\"), null);
+                    CoreLongPathHelper.Instance.DelectDir(Path.Combine(PublicData.Instance.ApplyFilePath, "Settings\\"));
+                    CompressFileModel.DecompressToDirectory(sSettingPackPath, Path.Combine(PublicData.Instance.ApplyFilePath, "Settings\\"), null);
                     NewPCTransferExViewModel viewModel = ViewModelLocator.NewPCTransferEx;
                     { // Count Settings size
                         viewModel.SettingsSize.Clear();
