@@ -82,28 +82,29 @@ namespace DataMigration.Tests
         }
 
         /// <summary>
-        /// Data_Update_USB_Info_Async lists the drives; the test's is chosen (Data_Select_USB_Device).
+        /// Data_Update_USB_Info_Async lists the drives; the test's guid.
         /// </summary>
-        private void SelectDrive(ServiceProcess service)
+        private string Drive(ServiceProcess service)
         {
             var drives = JsonConvert.DeserializeObject<List<JObject>>(service.Ask(TransDataType.Data_Update_USB_Info_Async, string.Empty, TransDataType.UpdateUSBList));
-            string guid = (string)drives.Single(d => (string)d["Name"] == mount)["Guid"];
-            Assert.Contains(mount, service.Ask(TransDataType.Data_Select_USB_Device, guid, TransDataType.USB_DEVICES_SELECT_EVENT));
+            return (string)drives.Single(d => (string)d["Name"] == mount)["Guid"];
         }
 
         /// <summary>
-        /// The local files loaded (USBLoadLocalFiles), the drive chosen, and a backup of the test's
-        /// folder begun (USBBeginMigrate); the first progress and the end report.
+        /// In the client's order: the drive chosen (Data_Select_USB_Device, the first USB message
+        /// on a fresh service), the local files loaded (USBLoadLocalFiles), and a backup of the
+        /// test's folder begun by its mode and the items' ids (USBBeginMigrate); the first progress
+        /// and the end report.
         /// </summary>
         private USBTransferReport Backup(ServiceProcess oldPc, Action beforeBegin = null)
         {
+            Assert.Contains(mount, oldPc.Ask(TransDataType.Data_Select_USB_Device, Drive(oldPc), TransDataType.USB_DEVICES_SELECT_EVENT));
             oldPc.Client.SendMessage(TransDataType.USBLoadLocalFiles, string.Empty);
             var roots = JsonConvert.DeserializeObject<List<HierarchicalFileItem>>(oldPc.WaitFor(TransDataType.USBGetLocalFilesResponse));
             Func<IEnumerable<HierarchicalFileItem>, IEnumerable<HierarchicalFileItem>> all = null;
             all = items => items.SelectMany(item => new[] { item }.Concat(all(item.Children)));
             var chosen = all(roots).Where(f => f.CategoryType == CoreCategoryType.Documents && f.SrcPath.StartsWith(Folder(oldPc) + "/")).ToList();
             Assert.Equal(5, chosen.Count);
-            SelectDrive(oldPc);
             oldPc.Client.SendMessage(TransDataType.Transfer_Usb_Mode_Change, (int)USBTransferMode.Backup);
             beforeBegin?.Invoke();
             oldPc.Client.SendMessage(TransDataType.USBBeginMigrate, chosen.Select(f => f.ID).ToList());
@@ -113,12 +114,12 @@ namespace DataMigration.Tests
         }
 
         /// <summary>
-        /// The new PC lists the task folders on its drives (Data_Update_Folders_List_Async); the
-        /// test's, its guid.
+        /// The new PC lists its drives and the task folders on them (Data_Update_Folders_List_Async);
+        /// the test's, its guid.
         /// </summary>
         private string FindTaskFolder(ServiceProcess newPc)
         {
-            SelectDrive(newPc);
+            Drive(newPc);
             var folders = JsonConvert.DeserializeObject<List<MigrateFolder>>(newPc.Ask(TransDataType.Data_Update_Folders_List_Async, string.Empty, TransDataType.MannuallyUpdateMigrateFolderList));
             return folders.Single(f => f.DriveName == mount).Guid;
         }
@@ -131,6 +132,7 @@ namespace DataMigration.Tests
             // The note is gone when the backup reaches it: that item fails.
             USBTransferReport report = Backup(oldPc, () => File.Move(note, note + ".away"));
             Assert.True(report.IsBackup);
+            Assert.StartsWith(Path.Combine(mount, "Evritra_migration_"), report.RootFolderPath);
             Assert.Equal(new[] { "note.txt" }, report.Files.Where(f => f.FileStatus != USBFileStatus.Ok).Select(f => f.Name));
             oldPc.WaitFor(TransDataType.Transfer_Com_Handle);
 
@@ -143,14 +145,16 @@ namespace DataMigration.Tests
             Assert.All(report.Files, f => Assert.Equal(USBFileStatus.Ok, f.FileStatus));
 
             // The new PC checks its space for the backup (Data_CheckSpaceBackup), which maps each
-            // item into its own documents, and restores the chosen task folder (Data_Select_User_Folder).
+            // item into its own documents, and restores the chosen task folder: its mode, then the
+            // folder (Data_Select_User_Folder), as the client sends them.
             ServiceProcess newPc = StartService("new");
             string guid = FindTaskFolder(newPc);
-            newPc.Client.SendMessage(TransDataType.Transfer_Usb_Mode_Change, (int)USBTransferMode.Restore);
             newPc.Client.SendMessage(TransDataType.Data_CheckSpaceBackup, guid);
             Assert.True((bool)JObject.Parse(newPc.WaitFor(TransDataType.USB_BACKUP_SPACE_CHECK_END))["SpaceEnough"]);
+            newPc.Client.SendMessage(TransDataType.Transfer_Usb_Mode_Change, (int)USBTransferMode.Restore);
             newPc.Client.SendMessage(TransDataType.Data_Select_User_Folder, guid);
             report = JsonConvert.DeserializeObject<USBTransferReport>(newPc.WaitFor(TransDataType.TransferProgress));
+            Assert.False(report.IsBackup);
             Assert.All(report.Files, f => Assert.Equal(USBFileStatus.Ok, f.FileStatus));
             foreach (string file in new[] { "big.bin", Path.Combine("sub", "note.txt"), Path.Combine("sub", "zero.bin") })
             {

@@ -1034,7 +1034,9 @@ namespace dmService
         {
             // Loads SQLite ahead of time and builds throwaway instances; reading
             // ViewModelLocator.NewPCTransferEx creates that view model now rather than on the
-            // first transfer or disconnect.
+            // first transfer or disconnect, and USBRouter.Instance makes the USB handlers now, so
+            // they hear the client's first drive or folder choice (each a case of its own here).
+            var router = USBRouter.Instance;
             TransferSessionBackupService.Instance.PreloadSQLite();
             MigrationManager mgr = new MigrationManager(); //Add this line to slove the sensordll load very slow problem.
             var vm = ViewModelLocator.NewPCTransferEx;

@@ -418,7 +418,7 @@ namespace dmService.ViewModel.USB
                     !usbTransManager.StartTime.HasValue ? 0 : (long)end.Subtract(usbTransManager.StartTime.Value).TotalSeconds,
                 RootFolderPath = usbTransManager.RootFolderPath,
                 IsBackup = usbTransManager.TransferMode == USBTransferMode.Backup ||
-                           usbTransManager.TransferMode == USBTransferMode.Restore
+                           usbTransManager.TransferMode == USBTransferMode.BackupRecover
             };
 
             SendMsgToHandle("USBReportHandle", report);
@@ -469,7 +469,7 @@ namespace dmService.ViewModel.USB
                     !usbTransManager.StartTime.HasValue ? 0 : (long)end.Subtract(usbTransManager.StartTime.Value).TotalSeconds,
                 RootFolderPath = usbTransManager.RootFolderPath,
                 IsBackup = usbTransManager.TransferMode == USBTransferMode.Backup ||
-                           usbTransManager.TransferMode == USBTransferMode.Restore
+                           usbTransManager.TransferMode == USBTransferMode.BackupRecover
             };
 
             SendMsgToHandle("USBReportHandle", report);
