@@ -110,6 +110,8 @@ namespace DataMigration
         private void OnTransferMethodSelected(TransferMethod method)
         {
             transferMethod = method;
+            if (method == TransferMethod.USB)
+                ViewModel.USB.USBDeviceMonitor.Instance.Init();
             UpdateFlow();
             Navigator.Next();
         }
@@ -137,6 +139,7 @@ namespace DataMigration
             bool cloud = PublicData.Instance.PeerType == MIGRATE_PEER_TYPE.kMigratePeerCloud;
             if (transferMethod == TransferMethod.USB)
             {
+                usbFileReportPage.IsUSBRestore = !oldPC;
                 if (oldPC)
                     flow.AddRange(new PageBase[] { backupDeviceSelectPage, usbFileChoosePage, backupProgressPage });
                 else

@@ -146,7 +146,7 @@ namespace DataMigration.Pages
                     //resume success, set button status
                     transferViewModel.Status = USBTransferStatus.started;
                     break;
-                case (int)TransDataType.TransferProgress:
+                case (int)TransDataType.USB_SendTransferProgress:
                     try
                     {
                         var progressInfo = JsonHelper.FromJson<USBTransferProgressInfo>(args.ToString());

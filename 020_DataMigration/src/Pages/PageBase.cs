@@ -53,10 +53,14 @@ namespace DataMigration.Model
         {
         }
 
-        /// <summary>The host's back button.</summary>
+        /// <summary>
+        /// The host's back button: a page without an override goes back one page. The pages'
+        /// overrides move the navigator themselves, so base.GoBack from one of them moves nothing.
+        /// </summary>
         public virtual void GoBack()
         {
-            PrePage();
+            if (GetType().GetMethod(nameof(GoBack)).DeclaringType == typeof(PageBase))
+                PrePage();
         }
 
         public virtual void DisableControls(bool disable)

@@ -1,8 +1,8 @@
 /*
  * USB backup: the user ticks the local folders and files to back up (TreeSelectVM loads the tree
- * from the service) and may set a password with confirmation. Migrate runs USBFileChooseVM's
- * USBMigrateCmd, which derives the key and sends key, settings and selected ids, then the page
- * moves on to the backup progress.
+ * from the service) and may set a password with confirmation. Migrate sends the mode (Backup) and
+ * runs USBFileChooseVM's USBMigrateCmd, which derives the key and sends key, settings and selected
+ * ids, then the page moves on to the backup progress.
  */
 using DataMigration.Model;
 using DataMigration.ViewModel.USB;
@@ -91,6 +91,7 @@ namespace DataMigration.Pages
 
             PublicData.Instance.IsEncryptedUSBTransfer = vm.TreeVM.IsShowSetPassword;
             MetricsData.Instance.Send("Features.USBFileChoosePage.MigrateButton", "Pages.USBFileChoosePage", "Backup");
+            PublicData.Instance.namedPipeClient.SendMessage((int)TransDataType.StartUSBTransfer, (int)USBTransferMode.Backup);
             vm.USBMigrateCmd.Execute(null);
             NextPage();
         }

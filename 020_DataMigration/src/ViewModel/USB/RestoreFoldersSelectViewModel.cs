@@ -87,7 +87,7 @@ namespace DataMigration.ViewModel.USB
             }
         }
 
-        /// <summary>Sends the chosen folder's Guid (Data_Select_User_Folder).</summary>
+        /// <summary>Sends the mode (Restore), then the chosen folder's Guid (Data_Select_User_Folder).</summary>
         public RelayCommand<MigrateFolder> SelectFolderCommand
         {
             get
@@ -99,6 +99,7 @@ namespace DataMigration.ViewModel.USB
                         return;
                     }
                     SelectedFolder = folder;
+                    PublicData.Instance.namedPipeClient.SendMessage((int)TransDataType.USB_GetRestoreSession, TransferKind.WholeSession);
                     PublicData.Instance.namedPipeClient.SendMessage((int)TransDataType.Data_Select_User_Folder, folder.Guid);
                 }));
             }
