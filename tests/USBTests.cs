@@ -17,8 +17,11 @@ namespace DataMigration.Tests
     /// is a folder bind-mounted under /media, which the removable-drive stand-in counts as a USB
     /// drive (root needed, as CI has); the old PC's service backs up a folder of its documents to
     /// it, and a new PC's service restores it into its own documents. Each service runs in a
-    /// network namespace of its own (one per PC: each listens on the LAN transfer port).
+    /// network namespace of its own (one per PC: each listens on the LAN transfer port). With the
+    /// other services' tests one at a time: an old PC captures its settings into the machine's
+    /// common application data.
     /// </summary>
+    [Collection("Services")]
     public class USBTests : IDisposable
     {
         private readonly string work = Path.Combine(Path.GetTempPath(), "dm-usb-" + Guid.NewGuid().ToString("N"));
