@@ -75,10 +75,10 @@ namespace DataMigration.Pages
             switch ((TransDataType)type)
             {
                 case (TransDataType)NamedPipeMessage.Server_ResponseRemoteSystemFileRoot:
-                    Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => OnFileList(JsonConvert.SerializeObject(new FileList_ItemEx() { Data_Children = args?.ToString() }))));
+                    Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => OnFileList(args?.ToString(), true)));
                     break;
                 case TransDataType.ChooseFileList:
-                    Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => OnFileList(args?.ToString())));
+                    Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => OnFileList(args?.ToString(), false)));
                     break;
                 case TransDataType.TRANSDATA_CHECK_SPACE_REPLY:
                     Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => OnCheckSpace(args?.ToString())));
@@ -87,15 +87,16 @@ namespace DataMigration.Pages
         }
 
         /// <summary>
-        /// The top-level items come with no ID; a reply for a known item gives its children.
+        /// The top-level items (json: their array) come with no ID; a reply for a known item
+        /// (json: {ID, Data_Children}) gives its children.
         /// </summary>
-        private void OnFileList(string json)
+        private void OnFileList(string json, bool isRoots)
         {
             FileList_ItemEx reply;
             List<FileList_Item> children;
             try
             {
-                reply = JsonConvert.DeserializeObject<FileList_ItemEx>(json ?? string.Empty);
+                reply = isRoots ? new FileList_ItemEx() { Data_Children = json } : JsonConvert.DeserializeObject<FileList_ItemEx>(json ?? string.Empty);
                 children = JsonConvert.DeserializeObject<List<FileList_Item>>(reply?.Data_Children ?? string.Empty) ?? new List<FileList_Item>();
             }
             catch (Exception ex)

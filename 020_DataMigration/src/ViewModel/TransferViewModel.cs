@@ -1,7 +1,5 @@
 using DataMigration.Model;
-using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
-using System;
 
 namespace DataMigration.ViewModel
 {
@@ -12,22 +10,20 @@ namespace DataMigration.ViewModel
     /// TransferStatusChangedEvent. (The service has its own, different class of this name in
     /// dmService.exe.)
     /// </summary>
-    public class TransferViewModel : ViewModelBase
+    public class TransferViewModel : ProgressViewModelBase<TransferStatus>
     {
         private static readonly object _lock = new object();
         private static TransferViewModel _instance;
 
-        private TransferStatus _status = TransferStatus.Init;
         private TransferStatus _preStatus = TransferStatus.Init;
-        private string _timeRemaining = string.Empty;
-        private string _timeRemainingNarrator = string.Empty;
-        private int _transferPercent;
-        private string _transferSize = string.Empty;
-        private string _transferSpeed = string.Empty;
-        private string _transferItemName = string.Empty;
         private string _oldPcUserName = string.Empty;
         private string _newPcUserName = string.Empty;
         private RelayCommand _initData;
+
+        public TransferViewModel()
+            : base(TransferStatus.Init)
+        {
+        }
 
         public static TransferViewModel GetInstance()
         {
@@ -36,8 +32,6 @@ namespace DataMigration.ViewModel
                 return _instance ?? (_instance = new TransferViewModel());
             }
         }
-
-        public event Action<TransferStatus> TransferStatusChangedEvent;
 
         /// <summary>
         /// Clears the progress texts for a new transfer; the status goes back to Init without
@@ -49,27 +43,10 @@ namespace DataMigration.ViewModel
             {
                 return _initData ?? (_initData = new RelayCommand(() =>
                 {
-                    Set(() => Status, ref _status, TransferStatus.Init);
+                    ResetStatus(TransferStatus.Init);
                     PreStatus = TransferStatus.Init;
-                    TimeRemaining = string.Empty;
-                    TimeRemainingNarrator = string.Empty;
-                    TransferPercent = 0;
-                    TransferSize = string.Empty;
-                    TransferSpeed = string.Empty;
-                    TransferItemName = string.Empty;
+                    ClearProgress();
                 }));
-            }
-        }
-
-        public TransferStatus Status
-        {
-            get { return _status; }
-            set
-            {
-                if (Set(() => Status, ref _status, value))
-                {
-                    TransferStatusChangedEvent?.Invoke(value);
-                }
             }
         }
 
@@ -78,45 +55,6 @@ namespace DataMigration.ViewModel
         {
             get { return _preStatus; }
             set { Set(() => PreStatus, ref _preStatus, value); }
-        }
-
-        public string TimeRemaining
-        {
-            get { return _timeRemaining; }
-            set { Set(() => TimeRemaining, ref _timeRemaining, value); }
-        }
-
-        /// <summary>Spoken form of TimeRemaining for screen readers.</summary>
-        public string TimeRemainingNarrator
-        {
-            get { return _timeRemainingNarrator; }
-            set { Set(() => TimeRemainingNarrator, ref _timeRemainingNarrator, value); }
-        }
-
-        /// <summary>0..100.</summary>
-        public int TransferPercent
-        {
-            get { return _transferPercent; }
-            set { Set(() => TransferPercent, ref _transferPercent, value); }
-        }
-
-        /// <summary>"done / total" text.</summary>
-        public string TransferSize
-        {
-            get { return _transferSize; }
-            set { Set(() => TransferSize, ref _transferSize, value); }
-        }
-
-        public string TransferSpeed
-        {
-            get { return _transferSpeed; }
-            set { Set(() => TransferSpeed, ref _transferSpeed, value); }
-        }
-
-        public string TransferItemName
-        {
-            get { return _transferItemName; }
-            set { Set(() => TransferItemName, ref _transferItemName, value); }
         }
 
         public string OldPcUserName

@@ -1,29 +1,23 @@
 using DataMigration.Model;
 using DMigration.NamedPipeProtocol;
-using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
-using System;
 
 namespace DataMigration.ViewModel
 {
     /// <summary>
-    /// State of a USB transfer as its progress page shows it: status, drive and user names and
-    /// the progress texts. Setting Status to a new value raises TransferStatusChangedEvent.
+    /// State of a USB transfer as its progress page shows it: the status and progress texts of
+    /// ProgressViewModelBase, and the drive and user names.
     /// </summary>
-    public abstract class USBProgressViewModelBase : ViewModelBase
+    public abstract class USBProgressViewModelBase : ProgressViewModelBase<USBTransferStatus>
     {
-        private USBTransferStatus _status;
         private string _usbName = string.Empty;
         private string _pcUserName = string.Empty;
-        private int _transferPercent;
-        private string _transferSize = string.Empty;
-        private string _transferSpeed = string.Empty;
-        private string _transferItemName = string.Empty;
-        private string _timeRemaining = string.Empty;
-        private string _timeRemainingNarrator = string.Empty;
         private RelayCommand _initData;
 
-        public event Action<USBTransferStatus> TransferStatusChangedEvent;
+        protected USBProgressViewModelBase()
+            : base(USBTransferStatus.Init)
+        {
+        }
 
         /// <summary>
         /// Clears the progress for a new transfer and takes the drive name from the selected USB
@@ -37,25 +31,8 @@ namespace DataMigration.ViewModel
                 {
                     var usb = PublicData.Instance.currentSelectedUSBDeviceInfo;
                     USBName = usb == null ? string.Empty : (string.IsNullOrEmpty(usb.VolumeLabel) ? usb.Name : usb.VolumeLabel);
-                    TransferPercent = 0;
-                    TransferSize = string.Empty;
-                    TransferSpeed = string.Empty;
-                    TransferItemName = string.Empty;
-                    TimeRemaining = string.Empty;
-                    TimeRemainingNarrator = string.Empty;
+                    ClearProgress();
                 }));
-            }
-        }
-
-        public USBTransferStatus Status
-        {
-            get { return _status; }
-            set
-            {
-                if (Set(() => Status, ref _status, value))
-                {
-                    TransferStatusChangedEvent?.Invoke(value);
-                }
             }
         }
 
@@ -69,43 +46,6 @@ namespace DataMigration.ViewModel
         {
             get { return _pcUserName; }
             set { Set(() => PCUserName, ref _pcUserName, value); }
-        }
-
-        /// <summary>0..100.</summary>
-        public int TransferPercent
-        {
-            get { return _transferPercent; }
-            set { Set(() => TransferPercent, ref _transferPercent, value); }
-        }
-
-        public string TransferSize
-        {
-            get { return _transferSize; }
-            set { Set(() => TransferSize, ref _transferSize, value); }
-        }
-
-        public string TransferSpeed
-        {
-            get { return _transferSpeed; }
-            set { Set(() => TransferSpeed, ref _transferSpeed, value); }
-        }
-
-        public string TransferItemName
-        {
-            get { return _transferItemName; }
-            set { Set(() => TransferItemName, ref _transferItemName, value); }
-        }
-
-        public string TimeRemaining
-        {
-            get { return _timeRemaining; }
-            set { Set(() => TimeRemaining, ref _timeRemaining, value); }
-        }
-
-        public string TimeRemainingNarrator
-        {
-            get { return _timeRemainingNarrator; }
-            set { Set(() => TimeRemainingNarrator, ref _timeRemainingNarrator, value); }
         }
     }
 
