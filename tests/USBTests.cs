@@ -96,10 +96,10 @@ namespace DataMigration.Tests
         /// <summary>
         /// In the client's order: the drive chosen (Data_Select_USB_Device, the first USB message
         /// on a fresh service), the local files loaded (USBLoadLocalFiles), and a backup of the
-        /// test's folder begun by its mode and the items' ids (USBBeginMigrate); the first progress
-        /// and the end report.
+        /// test's folder begun by its mode and the items' ids (USBBeginMigrate), with a file picked
+        /// in a disk root's tree if given; the first progress and the end report.
         /// </summary>
-        private USBTransferReport Backup(ServiceProcess oldPc, Action beforeBegin = null)
+        private USBTransferReport Backup(ServiceProcess oldPc, Action beforeBegin = null, string fromDiskTree = null)
         {
             Assert.Contains(mount, oldPc.Ask(TransDataType.Data_Select_USB_Device, Drive(oldPc), TransDataType.USB_DEVICES_SELECT_EVENT));
             oldPc.Client.SendMessage(TransDataType.USBLoadLocalFiles, string.Empty);
@@ -108,6 +108,7 @@ namespace DataMigration.Tests
             all = items => items.SelectMany(item => new[] { item }.Concat(all(item.Children)));
             var chosen = all(roots).Where(f => f.CategoryType == CoreCategoryType.Documents && f.SrcPath.StartsWith(Folder(oldPc) + "/")).ToList();
             Assert.Equal(5, chosen.Count);
+            chosen.AddRange(all(roots).Where(f => f.CategoryType == CoreCategoryType.Disk && f.SrcPath == fromDiskTree).Take(1));
             oldPc.Client.SendMessage(TransDataType.Transfer_Usb_Mode_Change, (int)USBTransferMode.Backup);
             beforeBegin?.Invoke();
             oldPc.Client.SendMessage(TransDataType.USBBeginMigrate, chosen.Select(f => f.ID).ToList());
@@ -132,11 +133,14 @@ namespace DataMigration.Tests
         {
             ServiceProcess oldPc = StartOldPc();
             string note = Path.Combine(Folder(oldPc), "sub", "note.txt");
-            // The note is gone when the backup reaches it: that item fails.
-            USBTransferReport report = Backup(oldPc, () => File.Move(note, note + ".away"));
+            // A file picked in the disk root's tree gets no path in the backup: it fails, here and
+            // in the restore. The note is gone when the backup reaches it: that item fails too.
+            string loose = Path.Combine(oldPc.Home, "loose.txt");
+            File.WriteAllText(loose, "outside the libraries");
+            USBTransferReport report = Backup(oldPc, () => File.Move(note, note + ".away"), loose);
             Assert.True(report.IsBackup);
             Assert.StartsWith(Path.Combine(mount, "Evritra_migration_"), report.RootFolderPath);
-            Assert.Equal(new[] { "note.txt" }, report.Files.Where(f => f.FileStatus != USBFileStatus.Ok).Select(f => f.Name));
+            Assert.Equal(new[] { "loose.txt", "note.txt" }, report.Files.Where(f => f.FileStatus != USBFileStatus.Ok).Select(f => f.Name).OrderBy(n => n));
             oldPc.WaitFor(TransDataType.Transfer_Com_Handle);
 
             // A retry of the failed items (USBRetry) sends only them.
@@ -144,8 +148,8 @@ namespace DataMigration.Tests
             var begun = new List<int>();
             oldPc.Client.SendMessage(TransDataType.USBRetry, report.Files.Where(f => f.FileStatus != USBFileStatus.Ok).Select(f => f.ID).ToList());
             report = JsonConvert.DeserializeObject<USBTransferReport>(oldPc.WaitFor(TransDataType.TransferProgress, 60, type => begun.Add(type)));
-            Assert.Single(begun, (int)TransDataType.Trans_Begin_File);
-            Assert.All(report.Files, f => Assert.Equal(USBFileStatus.Ok, f.FileStatus));
+            Assert.Equal(2, begun.Count(type => type == (int)TransDataType.Trans_Begin_File));
+            Assert.Equal(new[] { "loose.txt" }, report.Files.Where(f => f.FileStatus != USBFileStatus.Ok).Select(f => f.Name));
 
             // The new PC checks its space for the backup (Data_CheckSpaceBackup), which maps each
             // item into its own documents, and restores the chosen task folder: its mode, then the
@@ -158,7 +162,8 @@ namespace DataMigration.Tests
             newPc.Client.SendMessage(TransDataType.Data_Select_User_Folder, guid);
             report = JsonConvert.DeserializeObject<USBTransferReport>(newPc.WaitFor(TransDataType.TransferProgress));
             Assert.False(report.IsBackup);
-            Assert.All(report.Files, f => Assert.Equal(USBFileStatus.Ok, f.FileStatus));
+            Assert.Equal(new[] { "loose.txt" }, report.Files.Where(f => f.FileStatus != USBFileStatus.Ok).Select(f => f.Name));
+            Assert.False(File.Exists(Path.Combine(newPc.Home, "loose.txt")));
             foreach (string file in new[] { "big.bin", Path.Combine("sub", "note.txt"), Path.Combine("sub", "zero.bin") })
             {
                 Assert.Equal(File.ReadAllBytes(Path.Combine(Folder(oldPc), file)), File.ReadAllBytes(Path.Combine(Folder(newPc), file)));

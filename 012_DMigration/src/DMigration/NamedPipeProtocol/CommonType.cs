@@ -70,7 +70,6 @@ namespace DMigration.NamedPipeProtocol
         Shortcut,
         AppSetting,
         MachineSetting,
-        FILE,
 
         UNKNOWN = Unknown,
         DOCUMENT = MyDocument,
@@ -97,6 +96,7 @@ namespace DMigration.NamedPipeProtocol
         Setting = MySetting,
         INSTALLED_PROGRAM = MyApplication,
         Disk = MyComputer,
+        FILE = MyComputer,
         RecentFiles = LastModified,
         RecentFile = LastModified,
         eBook = E_BOOK,
