@@ -118,6 +118,14 @@ namespace DataMigration.Tests
         }
 
         /// <summary>
+        /// The names of the report's files that did not go through, in order.
+        /// </summary>
+        private static IEnumerable<string> Failed(USBTransferReport report)
+        {
+            return report.Files.Where(f => f.FileStatus != USBFileStatus.Ok).Select(f => f.Name).OrderBy(name => name);
+        }
+
+        /// <summary>
         /// The new PC lists its drives and the task folders on them (Data_Update_Folders_List_Async);
         /// the test's, its guid.
         /// </summary>
@@ -140,7 +148,7 @@ namespace DataMigration.Tests
             USBTransferReport report = Backup(oldPc, () => File.Move(note, note + ".away"), loose);
             Assert.True(report.IsBackup);
             Assert.StartsWith(Path.Combine(mount, "Evritra_migration_"), report.RootFolderPath);
-            Assert.Equal(new[] { "loose.txt", "note.txt" }, report.Files.Where(f => f.FileStatus != USBFileStatus.Ok).Select(f => f.Name).OrderBy(n => n));
+            Assert.Equal(new[] { "loose.txt", "note.txt" }, Failed(report));
             oldPc.WaitFor(TransDataType.Transfer_Com_Handle);
 
             // A retry of the failed items (USBRetry) sends only them.
@@ -149,7 +157,7 @@ namespace DataMigration.Tests
             oldPc.Client.SendMessage(TransDataType.USBRetry, report.Files.Where(f => f.FileStatus != USBFileStatus.Ok).Select(f => f.ID).ToList());
             report = JsonConvert.DeserializeObject<USBTransferReport>(oldPc.WaitFor(TransDataType.TransferProgress, 60, type => begun.Add(type)));
             Assert.Equal(2, begun.Count(type => type == (int)TransDataType.Trans_Begin_File));
-            Assert.Equal(new[] { "loose.txt" }, report.Files.Where(f => f.FileStatus != USBFileStatus.Ok).Select(f => f.Name));
+            Assert.Equal(new[] { "loose.txt" }, Failed(report));
 
             // The new PC checks its space for the backup (Data_CheckSpaceBackup), which maps each
             // item into its own documents, and restores the chosen task folder: its mode, then the
@@ -162,7 +170,7 @@ namespace DataMigration.Tests
             newPc.Client.SendMessage(TransDataType.Data_Select_User_Folder, guid);
             report = JsonConvert.DeserializeObject<USBTransferReport>(newPc.WaitFor(TransDataType.TransferProgress));
             Assert.False(report.IsBackup);
-            Assert.Equal(new[] { "loose.txt" }, report.Files.Where(f => f.FileStatus != USBFileStatus.Ok).Select(f => f.Name));
+            Assert.Equal(new[] { "loose.txt" }, Failed(report));
             Assert.False(File.Exists(Path.Combine(newPc.Home, "loose.txt")));
             foreach (string file in new[] { "big.bin", Path.Combine("sub", "note.txt"), Path.Combine("sub", "zero.bin") })
             {
