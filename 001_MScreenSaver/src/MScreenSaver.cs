@@ -19,8 +19,8 @@ namespace MScreensaver
     {
         protected static readonly NLog.Logger Logger = LogManager.GetCurrentClassLogger();
         /// <summary>
-        /// The abort flag is set by Abort and reset at the start of each run, but no step checks
-        /// it.
+        /// The abort flag is set by Abort and reset at the start of each run, and is checked
+        /// before a run saves or restores settings.
         /// </summary>
         bool m_abort;
         private readonly string _moduleID = "MScreenSaver";
@@ -70,6 +70,8 @@ namespace MScreensaver
                 // elements of the same node, which Apply reads back from the same place.
                 ScreenSaverManager.Instance.BackupMainScreenSaverSettingsToXML(ref screenSaverNode);
                 ScreenSaverManager.Instance.BackupSaverDetailSettingsToXML(xml,screenSaverNode);
+                if (m_abort)
+                    return;
                 string configFilePath = System.IO.Path.Combine(savePath, "screensaver.xml");
                 xml.Save(configFilePath);
                 // The file is saved in plaintext first, then encrypted in place by the host
@@ -109,6 +111,8 @@ namespace MScreensaver
                     return;
                 XmlAttributeCollection attrs = screensaverNode.Attributes;
                 if (attrs == null)
+                    return;
+                if (m_abort)
                     return;
                 // Main values are restored before the detail trees. Both calls swallow or log
                 // their own failures, so progress 100 is reported even when they fail.
