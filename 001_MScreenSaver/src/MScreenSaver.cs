@@ -114,8 +114,8 @@ namespace MScreensaver
                     return;
                 if (m_abort)
                     return;
-                // Main values are restored before the detail trees. Both calls swallow or log
-                // their own failures, so progress 100 is reported even when they fail.
+                // Main values are restored before the detail trees. A failure in either call ends
+                // Apply in the catch below, so progress 100 is not reported.
                 ScreenSaverManager.Instance.RestoreMainScreenSaverSettingsFromXML(attrs);
                 ScreenSaverManager.Instance.RestoreSaverDetailSettingsFromXML(screensaverNode);
                 OnProgressUpdated(_moduleID, 100);

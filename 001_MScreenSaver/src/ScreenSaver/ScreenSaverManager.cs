@@ -86,6 +86,7 @@ namespace MScreenSaver.ScreenSaver
             catch(Exception)
             {
                 Logger.Info("RestoreMainScreenSaverSettingsFromXML exception");
+                throw;
             }
         }
 
@@ -120,7 +121,7 @@ namespace MScreenSaver.ScreenSaver
                 Logger.Error("CaptureElement::params cannot be null!");
                 return bResult;
             }
-            RegistryKey regKey = Registry.CurrentUser.OpenSubKey(regPath);
+            using(RegistryKey regKey = Registry.CurrentUser.OpenSubKey(regPath))
             if(regKey != null)
             {
                 string xmlSafeNodeName = ConvertToXmlStringFromRegString(elementName);
@@ -161,15 +162,15 @@ namespace MScreenSaver.ScreenSaver
                                     case RegistryValueKind.MultiString:
                                         {
                                             string[] m_res = (string[])value;
-                                            string strMulti = string.Empty;
+                                            string strMulti = null;
                                             // Items are joined with two tabs, and
-                                            // FromMultipleString splits on the same pair. An empty
-                                            // first item is dropped, because strMulti is still
-                                            // empty when the next item arrives. {"a","b"} becomes
+                                            // FromMultipleString splits on the same pair. Empty
+                                            // items are kept, because only the very first item
+                                            // starts the string. {"a","b"} becomes
                                             // "a\t\tb".
                                             foreach(string v in m_res)
                                             {
-                                                if(string.IsNullOrEmpty(strMulti))
+                                                if(strMulti == null)
                                                 {
                                                     strMulti = v;
                                                 }
@@ -267,10 +268,10 @@ namespace MScreenSaver.ScreenSaver
                             case RegistryValueKind.MultiString:
                                 {
                                     string[] m_res = (string[])value;
-                                    string strMulti = string.Empty;
+                                    string strMulti = null;
                                     foreach(string v in m_res)
                                     {
-                                        if(string.IsNullOrEmpty(strMulti))
+                                        if(strMulti == null)
                                         {
                                             strMulti = v;
                                         }
@@ -328,7 +329,7 @@ namespace MScreenSaver.ScreenSaver
         }
 
         /// <summary>
-        /// Returns null for an empty string, so an empty MultiString is passed to SetValue as null.
+        /// Returns null for an empty string; the caller then writes an empty array instead.
         /// </summary>
         private string[] FromMultipleString(string multipleString)
         {
@@ -396,7 +397,7 @@ namespace MScreenSaver.ScreenSaver
                                 case "MultiString:":
                                     {
                                         string[] res = this.FromMultipleString(regKeyValue);
-                                        regKey.SetValue(regName, res, RegistryValueKind.MultiString);
+                                        regKey.SetValue(regName, res ?? new string[0], RegistryValueKind.MultiString);
                                     }
                                     break;
                                 case "ExpandString:":
@@ -427,8 +428,14 @@ namespace MScreenSaver.ScreenSaver
                     }
                     if(subKey != null)
                     {
-                        this.RestoreParticularElement(subNode, subKey);
-                        subKey.Close();
+                        try
+                        {
+                            this.RestoreParticularElement(subNode, subKey);
+                        }
+                        finally
+                        {
+                            subKey.Close();
+                        }
                     }
                 }
             }
@@ -453,8 +460,14 @@ namespace MScreenSaver.ScreenSaver
                 }
                 if(regKey != null)
                 {
-                    this.RestoreParticularElement(screensaversNodes, regKey);
-                    regKey.Close();
+                    try
+                    {
+                        this.RestoreParticularElement(screensaversNodes, regKey);
+                    }
+                    finally
+                    {
+                        regKey.Close();
+                    }
                 }
             }
             var slideShowNodes = element.SelectSingleNode("RegPathSlideshowSetting");
@@ -467,8 +480,14 @@ namespace MScreenSaver.ScreenSaver
                 }
                 if(regKey != null)
                 {
-                    this.RestoreParticularElement(slideShowNodes, regKey);
-                    regKey.Close();
+                    try
+                    {
+                        this.RestoreParticularElement(slideShowNodes, regKey);
+                    }
+                    finally
+                    {
+                        regKey.Close();
+                    }
                 }
             }
             return bResult;
