@@ -79,7 +79,11 @@ namespace MInternetSettings
                 }
 
                 //  apply internet settings , proxy server, proxy enable, proxy overrides, and automatic configuration URL
-                ApplayInternetSettings(attrs);
+                if (!ApplayInternetSettings(attrs))
+                {
+                    Logger.Error("An error occur when Applying InternetSettings: registry keys could not be opened");
+                    return;
+                }
 
                 this.OnProgressUpdated(this._moduleID, 100);
 
@@ -119,6 +123,8 @@ namespace MInternetSettings
             // not even to the key that did open.
             RegistryKey hkeyInternetSetting = Registry.CurrentUser.OpenSubKey(RegkeyInternetSettings, true);
             RegistryKey hKeyConnection = Registry.CurrentUser.OpenSubKey(RegkeyConnection, true);
+            try
+            {
             if (hkeyInternetSetting == null || hKeyConnection == null)
             {
                 if (hkeyInternetSetting == null)
@@ -226,6 +232,12 @@ namespace MInternetSettings
                 // Reaching this point means both keys opened. It does not mean every attribute was
                 // present.
                 bRetVal = true;
+            }
+            }
+            finally
+            {
+                hkeyInternetSetting?.Close();
+                hKeyConnection?.Close();
             }
 
             return bRetVal;
