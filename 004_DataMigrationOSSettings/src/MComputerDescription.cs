@@ -101,6 +101,7 @@ namespace DataMigration.OSSettings
 
         public override void Apply(string lpszSavePath, string lpszConfigFilePath)
         {
+            bool bDecrypted = false;
             try
             {
                 Logger.Info("MComputerDescription::Apply enter.");
@@ -114,6 +115,7 @@ namespace DataMigration.OSSettings
                     // Decryption happens in place, so from here until the re-encrypt below the
                     // file at this path holds plain XML that Load can read.
                     OnAESCBCDecrypt(lpszConfigFilePath);
+                    bDecrypted = true;
                 }
                 else
                 {
@@ -164,6 +166,7 @@ namespace DataMigration.OSSettings
                 // Re-encrypts the same path so the settings file is left encrypted, as it was
                 // found.
                 OnAESCBCEncrypt(lpszConfigFilePath);
+                bDecrypted = false;
 
                 // The NetBIOS and DNS host names both get the captured name; SetComputerNameEx
                 // applies these physical names at the next restart.
@@ -177,6 +180,17 @@ namespace DataMigration.OSSettings
             catch (Exception ex)
             {
                 DataMigration.Utilities.LogHelper.LogError(DataMigration.Utilities.LogHelper.Logger, "Apply computer setting error! Exception message: " + ex.Message);
+                if (bDecrypted)
+                {
+                    try
+                    {
+                        OnAESCBCEncrypt(lpszConfigFilePath);
+                    }
+                    catch (Exception encEx)
+                    {
+                        DataMigration.Utilities.LogHelper.LogError(DataMigration.Utilities.LogHelper.Logger, "Apply computer setting encrypt error! Exception message: " + encEx.Message);
+                    }
+                }
             }
         }
 
