@@ -254,7 +254,12 @@ namespace DataMigration.OSSettings
                 OnProgress(this.GetModuleID(), 0);
 
                 //Apply All Drive List 
-                ApplyMappedDrivers(lpszConfigFilePath);
+                if (!ApplyMappedDrivers(lpszConfigFilePath))
+                {
+                    LogHelper.LogError(LogHelper.Logger,
+                        "CModuleMappedDrivers::Apply : applying mapped drivers failed.");
+                    return;
+                }
 
                 OnProgress(this.GetModuleID(), 100);
                 Logger.Info("CModuleMappedDrivers::Apply succeed.");
