@@ -52,7 +52,7 @@ namespace Evritra.DropboxUI
                 string strCheckChar = "[~`!@#$%^&*()_-+={}[\\|:;\"']\\<>,.?/]";
                 foreach(char item in value)
                 {
-                   if(strCheckChar.IndexOf(item) > 0)
+                   if(strCheckChar.IndexOf(item) >= 0)
                    {
                        return true;
                    }
