@@ -112,8 +112,8 @@ namespace DataMigration.OSSettings
         }
 
         /// <summary>
-        /// Leaves mids empty when settingTypes is null or empty, and callers read an empty list as
-        /// "all modules".
+        /// Leaves mids empty when settingTypes is null or empty, which callers read as "all
+        /// modules", and also when no loaded module has a listed type, which means none.
         /// </summary>
         void GetModuleIDsByTypes(List<MigrationType> settingTypes, ref List<string> mids)
         {
@@ -150,7 +150,8 @@ namespace DataMigration.OSSettings
                 }
 
                 List<string> moduleIDs = new List<string>();
-                    // An empty result here makes the worker thread capture every loaded module.
+                    // Only a null or empty type list makes the worker thread capture every loaded
+                    // module.
                     GetModuleIDsByTypes(moduleTypes, ref moduleIDs);
 
                     m_abort = false;
@@ -160,7 +161,7 @@ namespace DataMigration.OSSettings
                     {
                         try
                         {
-                            if (moduleIDs.Count > 0)
+                            if (moduleTypes != null && moduleTypes.Count > 0)
                             {
                                 foreach (var moduleID in moduleIDs)
                                 {
@@ -236,7 +237,7 @@ namespace DataMigration.OSSettings
             m_abort = false;
             try
             {
-                if (moduleIDs.Count > 0)
+                if (moduleTypes != null && moduleTypes.Count > 0)
                 {
                     foreach (var moduleID in moduleIDs)
                     {
@@ -303,6 +304,11 @@ namespace DataMigration.OSSettings
                 return false;
             }
             
+            // Selected types with no loaded module leave nothing to apply.
+            if (moduleTypes != null && moduleTypes.Count > 0 && moduleIDs.Count == 0)
+            {
+                xmlfiles = new string[0];
+            }
             // The first pass only counts, so listeners learn the total before any file is applied.
             FoundModuleConfig(savePath, xmlfiles, ref moduleIDs, ref sysSettingsCount);
             CountOfSystemSettingsToApplyObtained?.Invoke(sysSettingsCount);
@@ -347,11 +353,17 @@ namespace DataMigration.OSSettings
                     XmlDocument doc = new XmlDocument();
                     // With no resolver, loading never fetches external entities or DTDs.
                     doc.XmlResolver = null;
-                    // The file is decrypted on disk only for the load and then encrypted again; if
-                    // Load throws, the encrypt step is skipped and the file stays decrypted.
+                    // The file is decrypted on disk only for the load and then encrypted again,
+                    // even if Load throws.
                     OnAESCBCDecrypt(filepath);
-                    doc.Load(filepath);
-                    OnAESCBCEncrypt(filepath);
+                    try
+                    {
+                        doc.Load(filepath);
+                    }
+                    finally
+                    {
+                        OnAESCBCEncrypt(filepath);
+                    }
                     // The root element must be named exactly "migration"; anything else skips the
                     // file.
                     XmlNode root = doc.SelectSingleNode("migration");
