@@ -75,9 +75,8 @@ namespace DataMigration.OSSettings
                 Logger.Info(FormatMessage("Button swapped value captured."));
                 settings.Add(MouseConfig.XmlElementAttributeMouseKeys, mkString);
                 Logger.Info(FormatMessage("Mouse Keys value captured."));
-                // Completed is raised before the file is written, so a save failure reports Failed
-                // after Completed.
-                OnStatusUpdated(MouseConfig.ModuleId, MigrationStatus.Completed, 0, null);
+                // Completed is raised only after the file is written, so a save failure reports
+                // Failed alone.
                 OnProgressUpdated(MouseConfig.ModuleId, 90);
 
                 XmlHelper.SaveSettingsIntoXmlFile(settings,
@@ -85,6 +84,7 @@ namespace DataMigration.OSSettings
                     MouseConfig.ModuleName,
                     Path.Combine(savePath, MouseConfig.ModuleXmlFileName),
                     OnAESCBCEncrypt);
+                OnStatusUpdated(MouseConfig.ModuleId, MigrationStatus.Completed, 0, null);
                 OnProgressUpdated(MouseConfig.ModuleId, 100);
                 Logger.Info(FormatMessage("Capture successfully."));
             }
@@ -116,9 +116,8 @@ namespace DataMigration.OSSettings
                     throw new Exception("settings is null or empty.");
                 }
 
-                // Completed is raised here, before any setting has been written; a later failure
-                // follows it with Failed.
-                OnStatusUpdated(MouseConfig.ModuleId, MigrationStatus.Completed, 0, null);
+                // Completed is raised only after every setting has been written; a later failure
+                // reports Failed alone.
                 OnProgressUpdated(MouseConfig.ModuleId, 10);
 
                 // A missing key throws KeyNotFoundException and an unparsable or negative value
@@ -141,14 +140,16 @@ namespace DataMigration.OSSettings
                 // names must keep matching the field names of MOUSEKEYS.
                 MouseConfig.MOUSEKEYS mk = JsonConvert.DeserializeObject<MouseConfig.MOUSEKEYS>(settings[MouseConfig.XmlElementAttributeMouseKeys]);
                 uint size = (uint)Marshal.SizeOf(mk);
-                // Unlike the button swap, a failure here is only logged and Apply still reports
-                // 100 percent.
+                // As with the button swap, a failure here is logged and sends the module to
+                // Failed.
                 blnResult = MouseConfig.SystemParametersInfo(MouseConfig.SPI_SETMOUSEKEYS, size, ref mk, MouseConfig.SPIF_UPDATEINIFILE | MouseConfig.SPIF_SENDCHANGE);
                 if (!blnResult)
                 {
                     logger.Error("SystemParametersInfo SPI_SETMOUSEKEYS ERROR!");
+                    throw new Exception("Mouse keys value apply failed.");
                 }
 
+                OnStatusUpdated(MouseConfig.ModuleId, MigrationStatus.Completed, 0, null);
                 OnProgressUpdated(MouseConfig.ModuleId, 100);
                 Logger.Info(FormatMessage("Apply successfully."));
             }
