@@ -25,9 +25,12 @@ namespace DataMigration.Utilities.Helper
         public static string GetMD5HexString(byte[] inputString)
         {
             //建立 MD5
-            HashAlgorithm algorithm = MD5.Create();
-            //计算字节数组的哈希值
-            var bytes = algorithm.ComputeHash(inputString);
+            byte[] bytes;
+            using (HashAlgorithm algorithm = MD5.Create())
+            {
+                //计算字节数组的哈希值
+                bytes = algorithm.ComputeHash(inputString);
+            }
 
             //接着将byte[]转换成16进制字符串
             var md5String = new StringBuilder(); //返回
