@@ -52,7 +52,14 @@ namespace MKeyboard.Keyboard
                 {
                     // This value comes from the registry instead of an API call, so it is stored
                     // as a string and is not range-checked. If the key is missing it stays null.
-                    info.CursorBlinkRate = RegManager.GetKeyValueString(ATTR_CURSOR_BLINK_RATE, ref pCU);
+                    try
+                    {
+                        info.CursorBlinkRate = RegManager.GetKeyValueString(ATTR_CURSOR_BLINK_RATE, ref pCU);
+                    }
+                    finally
+                    {
+                        pCU.Close();
+                    }
                 }
             }
             catch (Exception ex)
