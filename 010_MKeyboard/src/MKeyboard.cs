@@ -117,10 +117,9 @@ namespace MKeyboard
                 }
 
                 m_abort = false;
-                // OnStatus and the encrypt/decrypt events are raised without a null check, so a
-                // host that does not subscribe gets a NullReferenceException, which the catch
-                // below logs.
-                OnStatus(this.GetModuleID(), MigrationStatus.Blue, 0, null, 0);
+                // The encrypt/decrypt events are raised without a null check, so a host that does
+                // not subscribe to them gets a NullReferenceException, which the catch below logs.
+                if (OnStatus != null) OnStatus(this.GetModuleID(), MigrationStatus.Blue, 0, null, 0);
                 //1.新建xml节点
 
                 //1.1 xml声明
@@ -178,7 +177,7 @@ namespace MKeyboard
                 Logger.Info(this.GetType().FullName + " :Apply enter.");
 
                 m_abort = false;
-                OnStatus(this.GetModuleID(), MigrationStatus.Blue, 0, null, 0);
+                if (OnStatus != null) OnStatus(this.GetModuleID(), MigrationStatus.Blue, 0, null, 0);
 
                 OnProgressUpdated(_moduleID, 0);
 
@@ -188,11 +187,16 @@ namespace MKeyboard
 
                 // 解密
                 OnAESCBCDecrypt(lpszConfigFilePath);
+                try
+                {
                 xmlDoc.Load(lpszConfigFilePath);                
-                // The file is decrypted in place, read, then encrypted again straight away, so it
-                // never stays decrypted on disk; if Load throws, the re-encrypt step is skipped
-                // and the file is left decrypted.
-                OnAESCBCEncrypt(lpszConfigFilePath);
+                }
+                finally
+                {
+                    // The file is decrypted in place, read, then encrypted again straight away, so it
+                    // never stays decrypted on disk, even if Load throws.
+                    OnAESCBCEncrypt(lpszConfigFilePath);
+                }
 
                 XmlNode root = xmlDoc.SelectSingleNode(SettingsCommonDef.NODE_MIGRATION);
                 if (root == null)
