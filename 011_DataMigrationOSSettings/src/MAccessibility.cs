@@ -145,17 +145,22 @@ namespace DataMigration.OSSettings
                 Marshal.WriteInt32(ptrOfHighContrast, 4, highContrast.Flags);
                 IntPtr ptrOfSchemeDefault = Marshal.StringToHGlobalUni(highContrast.DefaultScheme);
                 Marshal.WriteIntPtr(ptrOfHighContrast, 8, ptrOfSchemeDefault);
-                // The last argument is passed to the system as the winIni flags for the set call.
-                if (!AccessibilityConfig.SystemParametersInfo(AccessibilityConfig.SetHighContrastAction, highContrast.Size, ptrOfHighContrast,
-                                                             AccessibilityConfig.WindowsInitiaValue))
+                try
                 {
-                    throw new Exception("High contrast value apply failed.");
+                    // The last argument is passed to the system as the winIni flags for the set call.
+                    if (!AccessibilityConfig.SystemParametersInfo(AccessibilityConfig.SetHighContrastAction, highContrast.Size, ptrOfHighContrast,
+                                                                 AccessibilityConfig.WindowsInitiaValue))
+                    {
+                        throw new Exception("High contrast value apply failed.");
+                    }
+                    Logger.Info(FormatMessage("High contrast value applied."));
                 }
-                Logger.Info(FormatMessage("High contrast value applied."));
-                // Both buffers are freed only when the set call succeeds; a throw above skips
-                // these two lines.
-                Marshal.FreeHGlobal(ptrOfSchemeDefault);
-                Marshal.FreeHGlobal(ptrOfHighContrast);
+                finally
+                {
+                    // Both buffers are freed whether or not the set call succeeds.
+                    Marshal.FreeHGlobal(ptrOfSchemeDefault);
+                    Marshal.FreeHGlobal(ptrOfHighContrast);
+                }
 
                 OnProgressUpdated(AccessibilityConfig.ModuleId, 100);
                 Logger.Info(FormatMessage("Apply successfully."));
