@@ -133,6 +133,7 @@ namespace MPrinter
                 LogHelper.LogError(
                     LogHelper.Logger, "An error occur when Applying {0}:{1}",
                    GetType().FullName, ex.Message);
+                throw;
             }
 
         }
