@@ -108,6 +108,7 @@ namespace MPowerPlan.PowerPlan
             catch (Exception)
             {
                 Logger.Info("ReadActiveDisplayPowerOffTimeAC exception");
+                throw;
             }
 
             if (flag)
@@ -116,7 +117,7 @@ namespace MPowerPlan.PowerPlan
                 return result;
             }
             Logger.Info("ReadActiveDisplayPowerOffTimeAC end, " + result);
-            return 0u;
+            throw new InvalidOperationException("ReadActiveDisplayPowerOffTimeAC failed");
         }
 
         public uint ReadActiveDisplayPowerOffTimeDC()
@@ -132,6 +133,7 @@ namespace MPowerPlan.PowerPlan
             catch (Exception)
             {
                 Logger.Info("ReadActiveDisplayPowerOffTimeDC exception");
+                throw;
             }
 
             if (flag)
@@ -140,7 +142,7 @@ namespace MPowerPlan.PowerPlan
                 return result;
             }
             Logger.Info("ReadActiveDisplayPowerOffTimeDC end, " + result);
-            return 0u;
+            throw new InvalidOperationException("ReadActiveDisplayPowerOffTimeDC failed");
         }
 
         public uint ReadActiveSystemS3TimeAC()
@@ -156,6 +158,7 @@ namespace MPowerPlan.PowerPlan
             catch (Exception)
             {
                 Logger.Info("ReadActiveSystemS3TimeAC exception");
+                throw;
             }
 
             if (flag)
@@ -180,6 +183,7 @@ namespace MPowerPlan.PowerPlan
             catch (Exception)
             {
                 Logger.Info("ReadActiveSystemS3TimeDC exception");
+                throw;
             }
 
             if (flag)
