@@ -182,6 +182,7 @@ namespace DataMigration
                 NeedEncrypt = bEncrypt;
                 if (MigrationMgr != null)
                 {
+                    _migrationMgr.CountOfSystemSettingsToApplyObtained -= OnCountOfSysSettingsObtained;
                     _migrationMgr.CountOfSystemSettingsToApplyObtained += OnCountOfSysSettingsObtained;
                     _migrationMgr.Apply(applyFilePath, migrationItems);
                 }
@@ -368,7 +369,8 @@ namespace DataMigration
                 migrationList.Add(MigrationType.TimeZone);
                 migrationList.Add(MigrationType.ScreenSaver);
 
-                CaptureSync(PublicData.Instance.CaptureSettingsPath, migrationList);
+                NeedEncrypt = false;
+                MigrationMgr.CaptureSync(PublicData.Instance.CaptureSettingsPath, migrationList, 0);
                 // Must be stored before packing, because the file selection below reads
                 // PublicData.Settings.
                 PublicData.Settings = Settings;
