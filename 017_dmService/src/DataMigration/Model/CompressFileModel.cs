@@ -223,6 +223,7 @@ namespace DataMigration.Model
                 GZipStream zipStream = null;
                 try
                 {
+                    inFile.Position = 0;
                     zipStream = new GZipStream(inFile, CompressionMode.Decompress, true);
                     while (DecompressFile(sDir, zipStream, progress)) ;
                     iTryCount = 100;
@@ -230,8 +231,14 @@ namespace DataMigration.Model
                 catch (Exception ex)
                 {
                     LogHelper.LogError(LogHelper.Logger, "Catch Exception when decompress {0}!!! e.Message={1}", sCompressedFile, ex.Message);
-                    System.Threading.Thread.Sleep(500);
                     iTryCount++;
+                    if (iTryCount >= 20)
+                    {
+                        // The callers take a missing folder for a failed decompression.
+                        Directory.Delete(sDir, true);
+                        break;
+                    }
+                    System.Threading.Thread.Sleep(500);
                 }
                 finally
                 {
