@@ -109,26 +109,26 @@ namespace DataMigration.ViewModel
         private void StartSearch(bool isNewComputer)
         {
             LANDiscovery landis = LANDiscovery.Instance;
+            landis.PinCodeError -= new Action(Discovery_PinCodeError);
             landis.PinCodeError += new Action(Discovery_PinCodeError);
+            landis.CannotFindOldPC -= new Action(Discovery_CannotFindOldPC);
             landis.CannotFindOldPC += new Action(Discovery_CannotFindOldPC);
+            landis.ProtocolIncompatible -= new Action(Discovery_ProtocolIncompatible);
             landis.ProtocolIncompatible += new Action(Discovery_ProtocolIncompatible);
             landis.Init("LDM_9D1C1645-88B4-4961-89E6-438D4915DD97", isNewComputer);
             // Removing before adding keeps one handler even when search is started more than once
-            // on the shared LANDiscovery instance. The three error handlers above are added
-            // without this step, so repeated starts attach them again.
+            // on the shared LANDiscovery instance. The three error handlers above use the same step.
             landis.DeviceStatusChanged -= new Action<CoreDevice, CoreDeviceStatus>(OnDeviceStatusChanged);
             landis.DeviceStatusChanged += new Action<CoreDevice, CoreDeviceStatus>(OnDeviceStatusChanged);
-            // PeerFoundInList uses the same remove-then-add step. Stop does not unsubscribe it, so
-            // the handler stays attached after stopping.
+            // PeerFoundInList uses the same remove-then-add step. Stop unsubscribes it.
             landis.PeerFoundInList -= new Action<bool>(OnPeerFoundInList);
             landis.PeerFoundInList += new Action<bool>(OnPeerFoundInList);
-            landis.StartListen();
-            landis.StartSearch();
 
             // Resets the cloud-discovery flag so the next PeerFoundInList result can be recorded.
-            // This runs after StartSearch, so a result raised during that call is overwritten
-            // here.
+            // This runs before StartSearch, so a result raised during that call is kept.
             IsCloudDiscovery = null;
+            landis.StartListen();
+            landis.StartSearch();
 
         }
 
@@ -163,6 +163,7 @@ namespace DataMigration.ViewModel
             landis.DeviceStatusChanged -= new Action<CoreDevice, CoreDeviceStatus>(OnDeviceStatusChanged);
             landis.PinCodeError -= new Action(Discovery_PinCodeError);
             landis.ProtocolIncompatible -= new Action(Discovery_ProtocolIncompatible);
+            landis.PeerFoundInList -= new Action<bool>(OnPeerFoundInList);
             // Clears the list only after the discovery events are detached.
             Devices.Clear();
         }
