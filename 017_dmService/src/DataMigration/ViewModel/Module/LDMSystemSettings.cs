@@ -90,6 +90,8 @@ namespace DataMigration.ViewModel.Module
         public override void Reset()
         {
             m_CoreItemInfos.Clear();
+            m_AppliedSettingsCount = 0;
+            m_SettingsCount = -1;
             Status = CoreItemStatus.NONE;
             base.Reset();
             ItemCount = m_SystemSettings.Count;
@@ -321,6 +323,7 @@ namespace DataMigration.ViewModel.Module
             catch (Exception ex)
             {
                 LogHelper.LogError(LogHelper.Logger, "An error ocurr when applying settings old pc ready page: {0}", ex.Message);
+                OnTransferFinish();
             }
         }
 
