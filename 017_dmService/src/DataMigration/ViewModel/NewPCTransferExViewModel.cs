@@ -232,7 +232,7 @@ namespace DataMigration.ViewModel
                                     break;
                                 }
                                 RaisePropertyChanged("NewPCDropboxInstallFailed");
-                                break;
+                                return;
                             }
                         }
                     }
@@ -386,6 +386,8 @@ namespace DataMigration.ViewModel
         public override void Cleanup()
         {
             UnregisterMessages();
+            GlobalEvents.Instance.PipeDisconnected -= new GlobalEvents.PipeDisconnectedHandler(Instance_PipeDisconnected);
+            DownloadManager.Instance.OnTransferSessionFinish -= OnTransferSessionFinish;
             base.Cleanup();
         }
 
