@@ -485,8 +485,9 @@ namespace DataMigration.ViewModel
                 else
                     Logger.Debug("Start send RecentDocs info, but GetRecentFilesInfo cmd not received!");
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                LogHelper.LogError(LogHelper.Logger, "SendRootDrivesSelectedFilesInfo() Exception: {0}", ex.Message);
             }
         }
 
@@ -1337,12 +1338,14 @@ namespace DataMigration.ViewModel
                     this.ProcessGetBatteryLeftTimeRequest();
                     break;
                 case TransferCmd.Continue_Sending_Request:
-                    if (mOutgoingCompressionHelper != null)
-                        mOutgoingCompressionHelper.HandleCompressRequest(param);
+                    OutGoingCompressionHelper requestHelper = mOutgoingCompressionHelper;
+                    if (requestHelper != null)
+                        requestHelper.HandleCompressRequest(param);
                     break;
                 case TransferCmd.Continue_Sending_Response_Ack:
-                    if (mOutgoingCompressionHelper != null)
-                        mOutgoingCompressionHelper.HandleCompressionResponseAck(param);
+                    OutGoingCompressionHelper ackHelper = mOutgoingCompressionHelper;
+                    if (ackHelper != null)
+                        ackHelper.HandleCompressionResponseAck(param);
                     break;
                 case TransferCmd.RetrySession:
                     CreateRetrySession(param);
