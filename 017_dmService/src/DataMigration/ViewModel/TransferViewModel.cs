@@ -80,9 +80,11 @@ namespace DataMigration.ViewModel
         /// </summary>
         public override void Cleanup()
         {
-            // Only the shared transfer events are detached here. Handlers on CurrentContext stay
-            // attached until the property is set to null.
+            // The shared transfer events are detached here, and clearing CurrentContext detaches
+            // its handlers.
             this.Reset();
+            this.CurrentContext = null;
+            base.Cleanup();
         }
 
         #region View bind propertis and commands
