@@ -118,7 +118,13 @@ namespace dmService.Pages.New
             // One immediate fetch so the status is sent without waiting for the first poll.
             transferViewModel.FetchOldPCDropboxInstallStatus();
             // RunWorkerAsync throws if the worker is still running, for example when shown again
-            // before a cancelled loop has ended.
+            // before a cancelled loop has ended; a cancelled worker still running is left to end and
+            // a fresh one takes over.
+            if (this.checkDropboxStatusWorker.IsBusy && this.checkDropboxStatusWorker.CancellationPending)
+            {
+                this.checkDropboxStatusWorker = new BackgroundWorker() { WorkerSupportsCancellation = true };
+                this.checkDropboxStatusWorker.DoWork += CheckDropboxStatusWorker_DoWork;
+            }
             if (!this.checkDropboxStatusWorker.IsBusy)
             {
                 this.checkDropboxStatusWorker.RunWorkerAsync();
