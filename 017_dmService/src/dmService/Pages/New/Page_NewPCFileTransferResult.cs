@@ -48,6 +48,7 @@ namespace dmService.Pages.New
 
         private Page_NewPCFileTransferResult()
         {
+            loadWork.WorkerSupportsCancellation = true;
             loadWork.DoWork += loadWork_DoWork;
         }
 
@@ -56,7 +57,10 @@ namespace dmService.Pages.New
             base.ShowPage();
             ChangeProgressStatus(PageProgressStatus.Completed);
             // The report is built only once; later shows reuse the cached result until ResetPage
-            // clears finishLoad.
+            // clears finishLoad. A build cancelled by ResetPage and still running is waited for, so
+            // a fresh one starts.
+            while (!finishLoad && loadWork.IsBusy && loadWork.CancellationPending)
+                System.Threading.Thread.Sleep(100);
             if(!finishLoad && !loadWork.IsBusy)
             loadWork.RunWorkerAsync();
         }
@@ -70,8 +74,8 @@ namespace dmService.Pages.New
         {
             try
             {
-                // Cancellation only sets a flag, and loadWork_DoWork never checks it, so a running
-                // build may still finish and store a report.
+                // Cancellation only sets a flag; loadWork_DoWork checks it before publishing, so a
+                // cancelled build stores no report.
                 if (!finishLoad && loadWork.IsBusy)
                 {
                     loadWork.CancelAsync();
@@ -415,6 +419,12 @@ namespace dmService.Pages.New
             // matching the request handlers.
             lock (operation_lock)
             {
+                if (loadWork.CancellationPending)
+                {
+                    e.Cancel = true;
+                    return;
+                }
+
                 this.finishLoad = true;
 
                 this.transferReportDetail = detail;
@@ -476,9 +486,8 @@ namespace dmService.Pages.New
 
             if (item.RemoteLocalPath != null)
             {
-                // Replace removes every occurrence of the name, not only the trailing one, so a
-                // folder with the same name inside the path is stripped too.
-                report.filePath_Old = item.RemoteLocalPath.Replace(item.Name, "");
+                // Only the trailing name is removed, leaving the containing folder path.
+                report.filePath_Old = RemoveTrailingName(item.RemoteLocalPath, item.Name);
             }
 
             // Overwrites the item's category with that of its top-level category, which retry
@@ -490,7 +499,7 @@ namespace dmService.Pages.New
 
             if (item.FullName != null)
             {
-                report.filePath_New = item.FullName.Replace(item.Name, "");
+                report.filePath_New = RemoveTrailingName(item.FullName, item.Name);
             }
 
             report.filePath_Full = item.FullName;
@@ -523,6 +532,16 @@ namespace dmService.Pages.New
                 this.failedItemList.Add(item);
                 reportDetail.FileItemsFailed.Add(report);
             }
+        }
+
+        private static string RemoveTrailingName(string path, string name)
+        {
+            if (path.EndsWith(name, StringComparison.Ordinal))
+            {
+                return path.Substring(0, path.Length - name.Length);
+            }
+
+            return path;
         }
 
         private void ChangeProgressStatus(PageProgressStatus paramStatus)
