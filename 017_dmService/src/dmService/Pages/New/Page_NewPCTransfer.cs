@@ -427,6 +427,7 @@ namespace dmService.Pages.New
                 }
 
                 MvvmLightHelper.UnRegisterUniqueMessageHandler<DataMigration.Model.TransferItemEx>(ViewModelLocator.Messenger, this, "Token_NewPCTransferViewModel_TransferringItem", NewPCTransferViewModel_TransferringItem);
+                MvvmLightHelper.UnRegisterUniqueMessageHandler<string>(ViewModelLocator.Messenger, this, "Token_NewPCTransferViewModel_MappedDrivers_Finish", NewPCTransferViewModel_MappedDriversFinish);
 
                 // CancelAsync only raises CancellationPending. The worker loops stop at their next
                 // check, after the current half-second pass.
