@@ -93,6 +93,11 @@ namespace dmService
                     s.Start();
                     // In interactive mode the process blocks here until exitSem is released. The
                     // semaphore starts at 0 with a maximum of 1, so one Release lets Stop run.
+                    // Only the first Ctrl+C is held back for Stop; a second one ends the process.
+                    Console.CancelKeyPress += (sender, e) =>
+                    {
+                        try { exitSem.Release(); e.Cancel = true; } catch (SemaphoreFullException) { }
+                    };
                     exitSem.WaitOne();
                     s.Stop();
                 }
