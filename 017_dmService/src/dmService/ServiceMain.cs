@@ -168,8 +168,8 @@ namespace dmService
 
         public void Start()
         {
-            // Each call adds another UnhandledException handler, so a second Start through
-            // Data_StartService logs every exception twice.
+            // Each call adds another UnhandledException handler; Data_StartService calls Start only
+            // while no pipe server exists.
             System.AppDomain.CurrentDomain.UnhandledException += new System.UnhandledExceptionEventHandler(APP_Domain_UnHandledException);
             // A second Start replaces this static reference with a new server; the earlier server
             // object is not stopped here.
@@ -235,7 +235,7 @@ namespace dmService
                 || receivedType == TransDataType.Data_USBEncryptKeyAndSalt
                 || receivedType == TransDataType.Data_Discovery_PinCode
                 || receivedType == TransDataType.Data_CheckPassword;
-            Logger.Debug("maService received pipe command; type: {0}, args:{1}", receivedType, isSecretArgs ? "***" : args.ToString());
+            Logger.Debug("maService received pipe command; type: {0}, args:{1}", receivedType, isSecretArgs ? "***" : args?.ToString());
             switch ((TransDataType)type)
             {
                 case TransDataType.Data_MigrateAssisantVersion:
@@ -285,7 +285,10 @@ namespace dmService
                     }
                     break;
                 case TransDataType.Data_StartService:
-                    Start();
+                    if (namedPipeServerPort == null)
+                    {
+                        Start();
+                    }
                     break;
                 case TransDataType.Data_MigrateMode:
                     {
