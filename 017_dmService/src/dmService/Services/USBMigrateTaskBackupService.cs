@@ -199,7 +199,7 @@ namespace dmService.Services
                             }
                             catch (Exception readException)
                             {
-                                Logger.Error("got exception when", readException.Message);
+                                Logger.Error("got exception when reading session header: {0}", readException.Message);
                             }
                         }
                     }
@@ -445,7 +445,7 @@ namespace dmService.Services
 
                                     // This reader runs after the content reader has been disposed,
                                     // which SQLite needs on a shared connection.
-                                    var usbFile = sessionHeaderCommand.ExecuteReader();
+                                    using (var usbFile = sessionHeaderCommand.ExecuteReader())
                                     if(usbFile.Read())
                                     {
                                         usbName = usbFile.GetString(0);
