@@ -88,7 +88,7 @@ namespace dmService.Update
             ThreadPool.QueueUserWorkItem(delegate(object state)
             {
                 UpdateCheckResult result = UpdateChecker.Instance.IsUpdationRequired();
-                // Unlike CheckUpdateFromServerAndSave, result is not checked for null here.
+                // IsUpdationRequired always returns a result, so it is not checked for null here.
                 LogHelper.LogDebug("CheckUpdateFromServer - IsUpdationRequired:" + result.IsUpdationRequired.ToString());
                 if(result.IsUpdationRequired)
                 {
@@ -139,6 +139,7 @@ namespace dmService.Update
             {
                 // The handler unsubscribes itself once the download succeeds, so it fires only for
                 // this download.
+                UpdateChecker.Instance.PackageDownloadSuccess -= OnPackageDownloadSuccess;
                 UpdateChecker.Instance.PackageDownloadSuccess += OnPackageDownloadSuccess;
                 DownloadUpdatePackage(downloadUrl, fileFullPath);
             }
@@ -220,7 +221,7 @@ namespace dmService.Update
 				psi.FileName = fileFullName;
 				// The installer starts with a hidden window.
 				psi.WindowStyle = ProcessWindowStyle.Hidden;
-				Process.Start(psi);
+				using (Process.Start(psi)) { }
 			});			
         }
 
