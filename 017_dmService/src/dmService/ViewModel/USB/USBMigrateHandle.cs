@@ -147,9 +147,10 @@ namespace dmService.ViewModel.USB
                 WIN32_FIND_DATA itemData;
                 if (!CoreLongPathHelper.FindFile(settingFile, out itemData))
                 {
-                    // If the captured file cannot be found, a bare item with only its name is
-                    // returned and is still added to the transfer.
-                    return fileItem;
+                    // If the captured file cannot be found, no settings item is added to the
+                    // transfer.
+                    DataMigration.Utilities.LogHelper.Logger.Error("USBMigrateHandle:GetSettingsFileItem can not find the settings file");
+                    return null;
                 }
                 fileItem.Name = itemData.cFileName;
                 fileItem.SrcPath = settingFile;
