@@ -323,6 +323,7 @@ namespace dmService.ViewModel.USB
             // Waits for the save with no timeout; the callback result is not checked, so a failed
             // save still returns true.
             waitSignal.WaitOne();
+            waitSignal.Close();
 
             return true;
         }
@@ -451,7 +452,7 @@ namespace dmService.ViewModel.USB
                     usbConfigManager.usbJsonConfig.BackupInfomation.FileCount = count;
                     usbConfigManager.usbJsonConfig.BackupInfomation.IfEndBackup = 1;
                     usbConfigManager.usbJsonConfig.BackupInfomation.EndBackup =
-                        DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss");
+                        DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                     if (!usbConfigManager.SaveUSBJsonConfig())
                         Logger.Debug("USB transfer save USB json config failed. json:" +
                                      JsonHelper.ToJson(usbConfigManager.usbJsonConfig));
