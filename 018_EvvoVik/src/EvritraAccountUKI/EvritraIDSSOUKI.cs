@@ -44,6 +44,7 @@ namespace EvvoVik.EvritraAccountUKI
             catch (Exception ex)
             {
                 Logger.Error("Init EvritraIDSSOUKI failed with info:" + ex.Message);
+                ssoClsType = null;
             }
         }
 
@@ -62,7 +63,7 @@ namespace EvvoVik.EvritraAccountUKI
                 {
                     //未知原因 此处的参数 SSO帮将其解释为两个参数  第一次如果只传一个参数会要求第二次传三个参数
                     Object[] parameters = new Object[]{ _UADToken, appdataStr };
-                    Object response = ssoClsType.GetMethod("SetUserAppdataProfile")?.Invoke(ssoAngent, parameters);
+                    Object response = ssoClsType?.GetMethod("SetUserAppdataProfile")?.Invoke(ssoAngent, parameters);
                     if(IsGetUserProfileSuccess(response))
                     {
                         bRet = true;
@@ -77,7 +78,7 @@ namespace EvvoVik.EvritraAccountUKI
         {
 
             Object[] parameters = new Object[] { _UADToken };
-            Object response = ssoClsType.GetMethod("GetUserProfile")?.Invoke(ssoAngent, parameters);
+            Object response = ssoClsType?.GetMethod("GetUserProfile")?.Invoke(ssoAngent, parameters);
             // Returns false only when the call fails. A success with no list keeps the empty list
             // the caller passed in, so the caller sees "no data" rather than an error.
             if(!IsGetUserProfileSuccess(response))
@@ -228,7 +229,7 @@ namespace EvvoVik.EvritraAccountUKI
                 if (!String.IsNullOrEmpty(ukiDataStr))
                 {
                     Object[] parameters = new Object[] { _UADToken, ukiDataStr };
-                    Object response = ssoClsType.GetMethod("SetUserProfile")?.Invoke(ssoAngent, parameters);
+                    Object response = ssoClsType?.GetMethod("SetUserProfile")?.Invoke(ssoAngent, parameters);
                     if (IsGetUserProfileSuccess(response))
                     {
                         bRet = true;
@@ -242,7 +243,7 @@ namespace EvvoVik.EvritraAccountUKI
         public EvritraUKIData  GetUKIData()
         {
             Object[] parameters = new Object[] { _UADToken };
-            Object response = ssoClsType.GetMethod("GetUserProfile")?.Invoke(ssoAngent, parameters);
+            Object response = ssoClsType?.GetMethod("GetUserProfile")?.Invoke(ssoAngent, parameters);
             if (IsGetUserProfileSuccess(response))
             {
                 return JsonConvert.DeserializeObject<EvritraUKIData>((String)response.GetType().GetProperty("jsonResponse").GetValue(response, null));
