@@ -207,9 +207,8 @@ namespace EvvoVik.EvritraAccountUKI
                 if (item.key == uki_key_pc_status)
                 {
                     PCParingStatus tmp = item.value.FromJson<PCParingStatus>();
-                    // Unlike the pin code read, a null deserialization result is not checked here,
-                    // so an unreadable entry can throw.
-                    if (result == null || result.UpdatedTime < tmp.UpdatedTime)
+                    // As in the pin code read, an entry that fails to deserialize is skipped.
+                    if (tmp != null && (result == null || result.UpdatedTime < tmp.UpdatedTime))
                         result = tmp;
                 }
             }
