@@ -218,14 +218,14 @@ namespace EvvoVik.EvritraID
 
                 // An '@' that is not the first character makes the name an email address; anything
                 // else is sent as a phone number (msisdn). The name goes into the query string
-                // exactly as given.
+                // percent-encoded.
                 if (name.IndexOf('@') > 0)
                 {
-                    url += "email=" + name;
+                    url += "email=" + Uri.EscapeDataString(name);
                 }
                 else
                 {
-                    url += "msisdn=" + name;
+                    url += "msisdn=" + Uri.EscapeDataString(name);
 
                 }
                 String response = http.PostSynchronously(url, param);
@@ -556,7 +556,7 @@ namespace EvvoVik.EvritraID
                 {
                     //Create URL
                     String url = "https://passport.evritra.com/interserver/authen/1.2/resetpassword?";
-                    url += "email=" + email;
+                    url += "email=" + Uri.EscapeDataString(email);
 
                     //Create param
                     Dictionary<String, String> param = new Dictionary<String, String>();
@@ -799,7 +799,7 @@ namespace EvvoVik.EvritraID
 
                 if (email.IndexOf('@') > 0)
                 {
-                    url += "email=" + email;
+                    url += "email=" + Uri.EscapeDataString(email);
                 }
                 else
                 {
