@@ -605,7 +605,7 @@ namespace EvvoVik.Utils
             {
                 if (isCredential)
                 {
-                    dataMap.Clear();
+                    dataMap.Remove(key);
                 }
                 else
                 {
