@@ -214,9 +214,16 @@ namespace EvvoVik.View.Controls.SSO
             int optionLength = sizeof(int);
             IntPtr optionPointer = Marshal.AllocHGlobal(optionLength);
 
-            byte[] OptionValue = new byte[4] { 3, 0, 0, 0 };
-            Marshal.Copy(OptionValue, 0, optionPointer, 4);
-            InternetSetOption(0, 81, optionPointer, 4);
+            try
+            {
+                byte[] OptionValue = new byte[4] { 3, 0, 0, 0 };
+                Marshal.Copy(OptionValue, 0, optionPointer, 4);
+                InternetSetOption(0, 81, optionPointer, 4);
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(optionPointer);
+            }
         }
 
 
