@@ -62,7 +62,9 @@ namespace DataMigration.NativeAPI
             if (SHGetKnownFolderPath( new Guid( _knownFolderGuids[(int)knownFolder] ),
                 (uint)flags, new IntPtr( defaultUser ? -1 : 0 ), out outPath ) >= 0)
             {
-                return Marshal.PtrToStringUni( outPath );
+                string path = Marshal.PtrToStringUni( outPath );
+                Marshal.FreeCoTaskMem( outPath );
+                return path;
             }
             else
             {
@@ -90,6 +92,7 @@ namespace DataMigration.NativeAPI
                 DirectoryInfo dir = new DirectoryInfo( folderPath );
                 foreach (FileInfo fi in dir.GetFiles())
                 {
+                    fi.Attributes = FileAttributes.Normal;
                     fi.Delete();
                 }
                 foreach (DirectoryInfo di in dir.GetDirectories())
@@ -157,19 +160,21 @@ namespace DataMigration.NativeAPI
             try
             {
                 string trimDir = dir.TrimEnd( '\\' );//The trailing '\' will make icacls fail, because \" is taken as escape sequence
-                System.Diagnostics.Process p = new System.Diagnostics.Process();
-                System.Diagnostics.ProcessStartInfo psi = new System.Diagnostics.ProcessStartInfo();
-                psi.FileName = System.IO.Path.Combine( Environment.GetFolderPath( Environment.SpecialFolder.System ), "icacls.exe" );
-                psi.Arguments = "\"" + trimDir + "\" /setowner SYSTEM";
-                psi.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
+                using (System.Diagnostics.Process p = new System.Diagnostics.Process())
+                {
+                    System.Diagnostics.ProcessStartInfo psi = new System.Diagnostics.ProcessStartInfo();
+                    psi.FileName = System.IO.Path.Combine( Environment.GetFolderPath( Environment.SpecialFolder.System ), "icacls.exe" );
+                    psi.Arguments = "\"" + trimDir + "\" /setowner SYSTEM";
+                    psi.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
 
-                p.StartInfo = psi;
-                p.Start();
-                p.WaitForExit();
-                if (p.ExitCode == 0)
-                    return true;
-                else
-                    return false;
+                    p.StartInfo = psi;
+                    p.Start();
+                    p.WaitForExit();
+                    if (p.ExitCode == 0)
+                        return true;
+                    else
+                        return false;
+                }
             }
             catch { }
             return false;
