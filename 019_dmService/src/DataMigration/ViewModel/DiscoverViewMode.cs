@@ -99,8 +99,9 @@ namespace DataMigration.ViewModel
             LANDiscovery d = LANDiscovery.Instance;
             d.Init("LDM_9D1C1645-88B4-4961-89E6-438D4915DD97");
 
-            // Subscribed here and removed in Stop; each StartSearch without a Stop adds one more
-            // handler, so every status change is handled that many times.
+            // Subscribed here and removed in Stop; any earlier subscription is removed first so
+            // repeated StartSearch calls keep a single handler.
+            d.DeviceStatusChanged -= OnDeviceStatusChanged;
             d.DeviceStatusChanged += OnDeviceStatusChanged;
             d.StartListen();
             d.StartSearch();
