@@ -203,6 +203,10 @@ namespace DataMigration.ViewModel
                             }
                         }
                     }
+                    foreach (var process in processes)
+                    {
+                        process.Dispose();
+                    }
                 }
                 Thread.Sleep(1500);
             }
