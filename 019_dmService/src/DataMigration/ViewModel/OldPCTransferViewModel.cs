@@ -111,6 +111,10 @@ namespace DataMigration.ViewModel
                             }
                         }
                     }
+                    foreach (Process p in ps)
+                    {
+                        p.Dispose();
+                    }
                 }
                 Thread.Sleep(1500);
             }
@@ -134,6 +138,7 @@ namespace DataMigration.ViewModel
         public override void Cleanup()
         {
             Stop();
+            dmService.Model.GlobalEvents.Instance.PipeDisconnected -= Instance_PipeDisconnected;
             base.Cleanup();
         }
 
@@ -509,9 +514,9 @@ namespace DataMigration.ViewModel
                     Logger.Debug("Start send RecentDocs info, but GetRecentFilesInfo cmd not received!");
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
-
+                LogHelper.LogError(LogHelper.Logger, "An error occur when sending root drives selected files info :{0}", e.Message);
             }
         }
 
@@ -974,7 +979,11 @@ namespace DataMigration.ViewModel
             long totalFileCount = 0;
             int batteryLeftTime = 0;
             var filesList = new List<CoreItemInfo>();
-            m_CaptureMgr.GetFilesInfo(ref filesList);
+            var captureMgr = m_CaptureMgr;
+            if (captureMgr != null)
+            {
+                captureMgr.GetFilesInfo(ref filesList);
+            }
             foreach (var item in filesList)
             {
                 totalSize += GetItemTotalSize(item);
@@ -989,7 +998,11 @@ namespace DataMigration.ViewModel
 
         private void ProcessUnCheckAll()
         {
-            m_CaptureMgr.UncheckAll();
+            var captureMgr = m_CaptureMgr;
+            if (captureMgr != null)
+            {
+                captureMgr.UncheckAll();
+            }
         }
 
         private void SendOldPCInfo()
