@@ -162,6 +162,7 @@ namespace DataMigration.ViewModel
         public override void Cleanup()
         {
             Reset();
+            CurrentContext = null;
         }
 
         /// <summary>
@@ -219,6 +220,7 @@ namespace DataMigration.ViewModel
                         CurrentContext = null;
                         TargetDevice = null;
                         break;
+                    case CoreContextStatus.CCS_TransmitConnectFailed:
                     case CoreContextStatus.CCS_TransmitFinished:
                         CurrentContext = null;
                         TargetDevice = null;
