@@ -155,7 +155,10 @@ namespace dmService.Pages.New
                         if (discoveryViewModel4 != null)
                         {
                             Thread.Sleep(2000);
-                            discoveryViewModel4.StartSearchCommand.Execute(null);
+                            if (isPageVisable)
+                            {
+                                discoveryViewModel4.StartSearchCommand.Execute(null);
+                            }
                         }
                         namePipeSend("Failed");
                         break;
