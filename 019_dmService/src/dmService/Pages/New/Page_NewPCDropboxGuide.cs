@@ -106,6 +106,13 @@ namespace dmService.Pages.New
                 return;
             transferViewModel.FetchOldPCDropboxInstallStatus();
 
+            // A worker still winding down after a hide cannot be resumed, so a fresh one takes over.
+            if (checkDropboxStatusWorker.IsBusy && checkDropboxStatusWorker.CancellationPending)
+            {
+                checkDropboxStatusWorker = new BackgroundWorker() { WorkerSupportsCancellation = true };
+                checkDropboxStatusWorker.DoWork += CheckDropboxStatusWorker_DoWork;
+            }
+
             // The IsBusy check stops a second worker run, which would otherwise throw.
             if (checkDropboxStatusWorker.IsBusy == false)
                 checkDropboxStatusWorker.RunWorkerAsync();
