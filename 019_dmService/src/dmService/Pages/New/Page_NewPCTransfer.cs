@@ -113,12 +113,13 @@ namespace dmService.Pages.New
             }
 
 
-            filesListForUI.Clear();
+            var files = new ObservableCollection<RecentFileTransferItemEx>();
             foreach (var file in newPCTransferViewModel.RecentFilesMgr.RecentFiles)
             {
                 if (!file.IsChecked) continue;
-                filesListForUI.Add(file);
+                files.Add(file);
             }
+            filesListForUI = files;
         }
 
         /// <summary>
@@ -244,8 +245,8 @@ namespace dmService.Pages.New
                         
 
 
-                        // Unlike the system folder check, this decides on the first
-                        // SelectedRecentFiles item alone, whether it is Completed or not.
+                        // Like the system folder check, every SelectedRecentFiles item must be
+                        // Completed; the first one that is not stops the scan.
                         if (!selectedRecentFilesHasFinished)
                         {
                             foreach (var hashMap in filesListForUI)
@@ -255,7 +256,6 @@ namespace dmService.Pages.New
                                     if (hashMap.Status == CoreItemStatus.Completed)
                                     {
                                         selectedRecentFilesHasFinished = true;
-                                        break;
                                     }
                                     else
                                     {
@@ -541,8 +541,7 @@ namespace dmService.Pages.New
         }
         private void FilesTransferFinish()
         {
-            // response is never changed from Success, so this message always sends -1 and
-            // failCount is not used.
+            // The message sends -1 when every file succeeded, otherwise the failure count.
             ResultStatus response = ResultStatus.Success;
             int failCount = 0;
             foreach (var file in ViewModelLocator.NewPCTransferEx.RecentFilesMgr.RecentFiles)
@@ -550,6 +549,7 @@ namespace dmService.Pages.New
                 if (!file.IsAllSuccessful)
                 {
                     failCount += 1;
+                    response = ResultStatus.Fail;
                 }
             }
             ServiceMain.namedPipeServerPort.SendMessage(
