@@ -175,7 +175,10 @@ namespace dmService
 
                 case TransDataType.Start:
                     {
-                        Start();
+                        if (namedPipeServerPort == null)
+                        {
+                            Start();
+                        }
                         break;
                     }
                 case TransDataType.OldNewMode:
