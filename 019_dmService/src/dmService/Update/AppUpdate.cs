@@ -117,8 +117,9 @@ namespace dmService.Update
         {
             if (!CoreLongPathHelper.Instance.FileExists(fileFullPath))
             {
-                // The handler removes itself once it has run, so each download adds exactly one
-                // subscription.
+                // The handler removes itself once it has run, and any earlier subscription is
+                // removed first, so at most one subscription is held.
+                UpdateChecker.Instance.PackageDownloadSuccess -= OnPackageDownloadSuccess;
                 UpdateChecker.Instance.PackageDownloadSuccess += OnPackageDownloadSuccess;
                 DownloadUpdatePackage(downloadUrl, fileFullPath);
             }
