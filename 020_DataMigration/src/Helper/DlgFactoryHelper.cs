@@ -48,13 +48,13 @@ namespace DataMigration.Helper
                     break;
                 case DMigration.NamedPipeProtocol.TransferStatuses.SearchingPC:
                     title = @"Unconnect";
-                    // Only the searching state fills the app name into the format; the default
-                    // case passes the resource text unformatted.
+                    // The searching state and the default case both fill the app name into the
+                    // format.
                     msg = String.Format(Properties.Resources.MainWindowCloseTip4, Properties.Resources.AppName);
                     break;
                 default:
                     title = @"Unconnect";
-                    msg = Properties.Resources.MainWindowCloseTip4;
+                    msg = String.Format(Properties.Resources.MainWindowCloseTip4, Properties.Resources.AppName);
                     break;
             }
             return new PCMsgDlg(msg, title, type);
