@@ -135,11 +135,11 @@ namespace DataMigration.Pages
         {
             switch (type)
             {
-                // A finished pause moves the status to uninit rather than paused; any status but
+                // A finished pause keeps the status at paused; any status but
                 // started stops the timer.
                 case (int)TransDataType.PauseCompleted:
                     //pause completed
-                    transferViewModel.Status = USBTransferStatus.uninit;
+                    transferViewModel.Status = USBTransferStatus.paused;
                     break;
                 case (int)TransDataType.ResumeCompleted:
                     //resume completed
