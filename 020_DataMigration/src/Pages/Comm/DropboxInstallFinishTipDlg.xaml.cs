@@ -7,6 +7,7 @@ using DataMigration.Properties;
 using DataMigration.Utilities;
 using Evritra.DropboxUI;
 using System.Windows;
+using System.Windows.Documents;
 using System.Windows.Input;
 
 namespace DataMigration.Pages.Comm
@@ -25,6 +26,8 @@ namespace DataMigration.Pages.Comm
             labContent.FontSize = 14.0;
             // The message is appended as inline text, after any inlines already defined in XAML.
             labContent.Inlines.Add(message);
+            if (!string.IsNullOrEmpty(boldMessage))
+                labContent.Inlines.Add(new Bold(new Run(boldMessage)));
             btnOk.Content = buttonText;
             // The Closing handler is attached in code, so it also runs when the window closes
             // through DialogResult.
