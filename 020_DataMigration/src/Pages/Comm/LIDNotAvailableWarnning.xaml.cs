@@ -29,7 +29,7 @@ namespace DataMigration.Pages.Comm
         public static readonly DependencyProperty WarningProperty = 
             DependencyProperty.Register("Warning",
                 typeof(string),
-                typeof(TextBlock),
+                typeof(LIDNotAvailableWarnning),
                 new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.AffectsRender));
 
         public string Warning
