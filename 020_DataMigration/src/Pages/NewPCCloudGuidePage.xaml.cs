@@ -102,6 +102,8 @@ namespace DataMigration.Pages
             MediaPlayer.Play();
             // Restarts the 1-second progress refresh that the mouse-down handler stopped.
             dispatcherTimer.Start();
+            Play.Visibility = Visibility.Hidden;
+            Pause.Visibility = Visibility.Visible;
         }
 
         private void Slider_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
@@ -166,6 +168,7 @@ namespace DataMigration.Pages
             Play.Visibility = Visibility.Hidden;
             Pause.Visibility = Visibility.Visible;
             Rewind.Visibility = Visibility.Hidden;
+            isPlayEnded = false;
             if (!MediaPlayer.HasVideo)
             {
                 MediaPlayer.Source = new Uri(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DropboxGuideVideo.mp4"));
