@@ -600,6 +600,7 @@ namespace DataMigration.Pages
                 }
                 else
                 {
+                    isCloudPairTimerRunning = false;
                     this.ShowPagePairingStatus(PairingStatus.Default);
                     PinCode.clearInput();
                     MetricsData.Instance.Send("OldPCVersionIncompatibleErrorOK", "Pages.NewPCDiscoveryPage", "");
@@ -666,6 +667,8 @@ namespace DataMigration.Pages
                     // example, "Connected,user1" gives "user1".
                     PublicData.Instance.OldPcUserName = connectStatus.Split(new char[] { ',' })[1];
                     Connected = true;
+                    this.cloudPairTimer.Stop();
+                    isCloudPairTimerRunning = false;
                     // When a backup session exists, this handler moves nothing forward;
                     // OnReceiveSessionValidateResult moves the page on instead.
                     if (PublicData.Instance.CurrentSession.BackupSessionInfo == null)
