@@ -198,7 +198,7 @@ namespace DataMigration.Pages
             PageBase.Logger.Debug("DebugMark GUI ScanPage startTransfer entry: selection:  [{0}]", message);
             // The selection is sent as three yes/no fields joined by '|', for example "yes|no|yes"
             // for recent files and settings without system folders. Settings comes from the
-            // session value, which this page never assigns.
+            // session value, which fastMigration_Click assigns from the checkbox.
             PublicData.Instance.namedPipeClient.SendMessage((int)TransDataToServiceType.FAST_MIGRATION, message);
 
             // The space check is requested before TRANSFER_START; its answer comes back as
@@ -224,6 +224,7 @@ namespace DataMigration.Pages
             PublicData.Instance.CurrentSession.IsCustomizeMigration = false;
             PublicData.Instance.CurrentSession.RecentFilesChosen = blSelectedRecentfiles;
             PublicData.Instance.CurrentSession.SystemFolderFiles = blSelectedSystemfolders;
+            PublicData.Instance.CurrentSession.SystemSettings = blSelectedSettings;
             // Before a scan has finished the service is only asked to prepare a scan; the fast
             // migration request then goes out from OnScanFinish when TRANSFER_FILE_COUNT arrives.
             // Once Scanned is true the request is sent at once.
