@@ -69,9 +69,9 @@ namespace DataMigration.Pages
             // reply sent before the next line runs does not reach this page.
             PublicData.Instance.namedPipeClient.SendMessage((int)TransDataType.CALLTRANS, "NewPCTransferPage_Show");
             // The handler is attached each time the page is shown and removed in HidePage only for
-            // a non-customized migration; in the customized case it stays attached, and showing
-            // the page again adds it once more, so each pipe message would then reach this handler
-            // more than once.
+            // a non-customized migration; in the customized case it stays attached, so it is
+            // removed here first and each pipe message reaches this handler only once.
+            PublicData.Instance.namedPipeClient.OnReceiveMessage -= namedPipeClient_CallBackTOUI;
             PublicData.Instance.namedPipeClient.OnReceiveMessage += namedPipeClient_CallBackTOUI;
         }
 
