@@ -144,8 +144,8 @@ namespace DataMigration.Pages
                 }
 
                 // Cycles are reset before the fail border's visibility is chosen, so
-                // SetBigCycleStyle picks margins from the previous visibility. Checking
-                // Button_Fail afterwards recomputes them with the current state.
+                // SetBigCycleStyle picks margins from the previous visibility. Each branch below
+                // recomputes them with the current state.
                 InitCycles();
                 if (failedFile > 0)
                 {
@@ -167,6 +167,7 @@ namespace DataMigration.Pages
                     metricsBusinessResult = "success";
                     btnRetry.Visibility = Visibility.Collapsed;
                     border_fail.Visibility = Visibility.Collapsed;
+                    SetBigCycleStyle();
                     // With no successes and no failures the size label is blanked instead of
                     // showing a zero size.
                     if (successedFile <= 0)
@@ -358,7 +359,7 @@ namespace DataMigration.Pages
             if (e.Key == Key.Enter || e.Key == Key.Space)
             {
                 // With no selection the first item is selected. If the list is empty, current
-                // stays -1 and indexing Items throws.
+                // stays -1 and no item is toggled.
                 var current = listView_Fail.SelectedIndex;
                 // when press space or enter, set first item focused
                 if (listView_Fail.Items.Count != 0 && current == -1)
@@ -366,7 +367,7 @@ namespace DataMigration.Pages
                     listView_Fail.SelectedIndex = 0;
                     current = 0;
                 }
-                var Item = listView_Fail.Items[current] as ui_FileTransferReportItem;
+                var Item = current >= 0 ? listView_Fail.Items[current] as ui_FileTransferReportItem : null;
                 if (Item != null)
                 {
                     Item.IsChecked = !Item.IsChecked;
