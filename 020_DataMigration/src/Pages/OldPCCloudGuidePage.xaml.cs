@@ -61,6 +61,8 @@ namespace DataMigration.Pages
             MediaPlayer.Position = new TimeSpan(0, 0, (int)Progress.Value);
             MediaPlayer.Play();
             dispatcherTimer.Start();
+            Play.Visibility = Visibility.Hidden;
+            Pause.Visibility = Visibility.Visible;
         }
 
         void Slider_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
