@@ -127,6 +127,7 @@ namespace DataMigration.Pages
             PublicData.Instance.namedPipeClient.OnReceiveMessage -= new MessageReceivedHandler(namedPipeClient_CallBackTOUI);
             SignInCtl.SignInEvent -= new SignInUserControl.SignInEventHandler(SignInEventHandler);
             SignInCtl.SignUpEvent -= new SignInUserControl.EventHandler(SignUpEventHandler);
+            SignInCtl.SignInClickEvent -= new SignInUserControl.SignInClickEventhandler(SignInCtl_SignInClickEvent);
             SignInCtl.SignInStartEvent -= new SignInUserControl.EventHandler(SignInCtl_SignInStartEvent);
             SignInCtl.SecurityText = null;
             base.HidePage();
