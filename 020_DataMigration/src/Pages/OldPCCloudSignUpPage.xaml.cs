@@ -128,6 +128,7 @@ namespace DataMigration.Pages
             SignUpCtl.SignInEvent -= new SignUpUserControl.EventHandler(SignInEventHandler);
             SignUpCtl.SignUpEvent -= new SignUpUserControl.SignUpEventHandler(SignUpEventHandler);
             SignUpCtl.SignUpStartEvent -= new SignUpUserControl.EventHandler(SignUpCtl_SignUpStartEvent);
+            SignUpCtl.SignUpClickEvent -= new SignUpUserControl.SignUpClickEventHandler(SignUpCtl_SignUpClickEvent);
             SignUpCtl.Email = "";
             SignUpCtl.SecurityText = null;
             base.HidePage();
