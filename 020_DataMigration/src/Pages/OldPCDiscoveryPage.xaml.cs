@@ -463,6 +463,7 @@ namespace DataMigration.Pages
         {
             //stop timer
             this.networkCheckTimer.Stop();
+            this.delayNextPageTimer.Stop();
 
             // send stop status
             PublicData.Instance.namedPipeClient.SendMessage((int)DMigration.NamedPipeProtocol.TransDataType.WizardStatus, @"OldPCDiscoveryPage_Hide");
