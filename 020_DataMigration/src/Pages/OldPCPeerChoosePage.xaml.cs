@@ -157,6 +157,8 @@ namespace DataMigration.Pages
 
                             _isDropboxInstalling = true;
                             UpdateCloudButtonStatus();
+                            if (!timer.IsEnabled)
+                                timer.Start();
                         }));
                 }
                 else if (args.ToString() == "Installed") {
