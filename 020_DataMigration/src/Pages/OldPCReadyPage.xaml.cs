@@ -36,9 +36,9 @@ namespace DataMigration.Pages
 
         public OldPCReadyPage()
         {
-            // The property is registered each time the constructor runs, into a static field; the
+            // The property is registered on the first constructor run only, into a static field; the
             // value is set before InitializeComponent so bindings read true on first load.
-            isEnableSignoutProperty = DependencyProperty.Register("IsEnableSignout", typeof(bool),typeof(OldPCReadyPage));
+            isEnableSignoutProperty = isEnableSignoutProperty ?? DependencyProperty.Register("IsEnableSignout", typeof(bool),typeof(OldPCReadyPage));
             IsEnableSignout = true;
             InitializeComponent();
 
