@@ -178,7 +178,7 @@ namespace DataMigration.Pages
             var data = new
             {
                 DriveQuantity = driveCount,
-                FolderSize = restoreSelectVM.SelectedFolder.FileTotalSize + "B",
+                FolderSize = restoreSelectVM.SelectedFolder?.FileTotalSize + "B",
                 FreeSpace = checkRestoreSpaceVM.TotalLocalFreeSize + "B"
 
             };
