@@ -352,7 +352,7 @@ namespace DataMigration.Pages
                                     }
                                     break;
                                 default:
-                                    PageBase.Logger.Debug("USB restore transfer error:" + error.errType + "," + error.errMsg.ToString());
+                                    PageBase.Logger.Debug("USB restore transfer error:" + error.errType + "," + error.errMsg);
                                     break;
                             }
                         }));
@@ -402,6 +402,7 @@ namespace DataMigration.Pages
             // Dialogs are closed first so none stays open over the next page.
             cancelDlg?.Close();
             usbDisconnectDlg?.Close();
+            newUSBDetectedDlg?.Close();
 
             // Leaving the page before completion cancels the transfer on the other end of the
             // pipe.
