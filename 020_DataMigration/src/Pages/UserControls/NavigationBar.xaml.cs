@@ -30,7 +30,7 @@ namespace DataMigration.Pages.UserControls
         /// Has no change callback, and the bar is drawn only from the Loaded handler. The value
         /// must therefore be set before the control loads, or a reload must follow any change.
         /// </summary>
-        public static readonly DependencyProperty NaviBarTypeProperty = DependencyProperty.Register("NaviBarType", typeof(NavigationBarType), typeof(NavigationBar), new PropertyMetadata(null));
+        public static readonly DependencyProperty NaviBarTypeProperty = DependencyProperty.Register("NaviBarType", typeof(NavigationBarType), typeof(NavigationBar), new PropertyMetadata(default(NavigationBarType)));
 
         /// <summary>
         /// The brushes and images below are null until NavigationBar_Loaded fills them. A missing
