@@ -43,6 +43,12 @@ namespace DataMigration.Pages.UserControls
             // Removing the handler before adding it keeps this instance subscribed exactly once.
             PublicData.Instance.namedPipeClient.OnReceiveMessage -= namedPipeClient_CallBackTOUI;
             PublicData.Instance.namedPipeClient.OnReceiveMessage += namedPipeClient_CallBackTOUI;
+            Unloaded += (s, e) => PublicData.Instance.namedPipeClient.OnReceiveMessage -= namedPipeClient_CallBackTOUI;
+            Loaded += (s, e) =>
+            {
+                PublicData.Instance.namedPipeClient.OnReceiveMessage -= namedPipeClient_CallBackTOUI;
+                PublicData.Instance.namedPipeClient.OnReceiveMessage += namedPipeClient_CallBackTOUI;
+            };
             PublicData.Instance.namedPipeClient.SendMessage((int)TransDataType.CMD_UI_APP_UPLOG_UsedCount, viewModel.EvritraIDAccountPlainText);
             // If no reply arrives within 5000 ms, construction continues with UseCount still
             // empty. A reply that arrives later still updates the view model.
