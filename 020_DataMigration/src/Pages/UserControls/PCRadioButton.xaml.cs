@@ -50,7 +50,7 @@ namespace DataMigration.Pages.UserControls
             get { return (bool)GetValue(IsCheckedProperty); }
             set { SetValue(IsCheckedProperty, value); }
         }
-        public static readonly DependencyProperty IsCheckedProperty = DependencyProperty.Register("IsChecked", typeof(bool), typeof(PCRadioButton), new PropertyMetadata(null));
+        public static readonly DependencyProperty IsCheckedProperty = DependencyProperty.Register("IsChecked", typeof(bool), typeof(PCRadioButton), new PropertyMetadata(false));
         public PCRadioButton()
         {
             InitializeComponent();
