@@ -43,7 +43,7 @@ namespace DataMigration.Pages.UserControls
             get { return (bool)GetValue(IsCheckedProperty); }
             set { SetValue(IsCheckedProperty, value); }
         }
-        public static readonly DependencyProperty IsCheckedProperty = DependencyProperty.Register("IsChecked", typeof(bool), typeof(RestoreFolderCheckBox), new PropertyMetadata(null));
+        public static readonly DependencyProperty IsCheckedProperty = DependencyProperty.Register("IsChecked", typeof(bool), typeof(RestoreFolderCheckBox), new PropertyMetadata(false));
         public RestoreFolderCheckBox()
         {
             InitializeComponent();
