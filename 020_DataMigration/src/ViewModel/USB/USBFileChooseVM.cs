@@ -111,8 +111,10 @@ namespace DataMigration.ViewModel.USB
 
                 // Each call gets a fresh 16-byte random salt, so the same password yields a
                 // different key every time.
-                RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider();
-                rng.GetBytes(bSalt);
+                using (RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider())
+                {
+                    rng.GetBytes(bSalt);
+                }
 
                 key = WebRfc2898DeriveBytes.DeriveKey(srcKey, bSalt);
                 // The 16-byte salt becomes 24 characters.
