@@ -52,6 +52,8 @@ namespace DataMigration.ViewModel.USB
             {
                 _report = value;
                 OnPropertyChanged("Report");
+                OnPropertyChanged("FailedAllChecked");
+                OnPropertyChanged("CanRetry");
             }
         }
 
