@@ -44,6 +44,7 @@ namespace MigrationTool.Transfer.Channels
         private State state;
 
         private readonly AutoResetEvent signal = new AutoResetEvent(false);
+        private readonly object closeLock = new object();
 
         #endregion Fields
 
@@ -83,14 +84,12 @@ namespace MigrationTool.Transfer.Channels
                                  WorkerSupportsCancellation = true
                              };
             readWorker.DoWork += ReceiveMessage;
-            readWorker.RunWorkerAsync();
 
             sendWorker = new BackgroundWorker
                              {
                                  WorkerSupportsCancellation = true
                              };
             sendWorker.DoWork += SendMessage;
-            sendWorker.RunWorkerAsync();
 
             heartbeatTimer = new Timer(HeartbeatInterval);
             heartbeatTimer.Elapsed += SendHeartbeat;
@@ -100,6 +99,9 @@ namespace MigrationTool.Transfer.Channels
             timeoutTimer.Elapsed += OnTimeout;
 
             state = State.Running;
+
+            readWorker.RunWorkerAsync();
+            sendWorker.RunWorkerAsync();
         }
 
         #endregion Constructors
@@ -201,7 +203,7 @@ namespace MigrationTool.Transfer.Channels
 
             while (!worker.CancellationPending)
             {
-                while (sendQueue.Count > 0 || highPrioritySendQueue.Count > 0)
+                while (!worker.CancellationPending && (sendQueue.Count > 0 || highPrioritySendQueue.Count > 0))
                 {
                     Helper.Tuple<PacketBase, Action> nextItem = null;
                     bool forHighPriority = false;
@@ -241,7 +243,11 @@ namespace MigrationTool.Transfer.Channels
                         byte[] data = packet.ToBytes();
                         Logger.Trace("SendMessage: Next: {0}, Callback? {1}", data.Length > 500 ? "big package" : packet.ToString(), callback != null);
                         AESEncryptor.Encrypt(data, 0, data.Length, data, 0);
-                        int sent = client.Client.Send(data);
+                        int sent = 0;
+                        while (sent < data.Length)
+                        {
+                            sent += client.Client.Send(data, sent, data.Length - sent, SocketFlags.None);
+                        }
                         Logger.Trace("SendMessage: finished");
                         if (sent == data.Length)
                         {
@@ -382,7 +388,8 @@ namespace MigrationTool.Transfer.Channels
                 try
                 {
                     SocketError error;
-                    received += socket.Receive(buffer, received, buffer.Length - received, SocketFlags.None, out error);
+                    int count = socket.Receive(buffer, received, buffer.Length - received, SocketFlags.None, out error);
+                    received += count;
                     if (timeoutTimer != null)
                     {
                         timeoutTimer.Restart();
@@ -390,6 +397,12 @@ namespace MigrationTool.Transfer.Channels
                     if (error != SocketError.Success)
                     {
                         Logger.Error("Receive({0}): error: {1}", received, error);
+                        return null;
+                    }
+                    if (count == 0)
+                    {
+                        Logger.Warn("Receive({0}): connection closed by remote peer.", received);
+                        OnFaulted();
                         return null;
                     }
                 }
@@ -420,8 +433,7 @@ namespace MigrationTool.Transfer.Channels
 
         private void OnFaulted()
         {
-            EventHandler faulted = this.Faulted;
-            Faulted = null;
+            EventHandler faulted = Interlocked.Exchange(ref Faulted, null);
 
             Close();
 
@@ -440,13 +452,17 @@ namespace MigrationTool.Transfer.Channels
 
         internal void Close()
         {
-            if (state != State.Running)
+            lock (closeLock)
             {
-                return;
-            }
+                if (state != State.Running)
+                {
+                    return;
+                }
 
-            state = State.Closing;
+                state = State.Closing;
+            }
             sendQueue.Clear();
+            highPrioritySendQueue.Clear();
             if (timeoutTimer != null)
             {
                 timeoutTimer.Stop();
