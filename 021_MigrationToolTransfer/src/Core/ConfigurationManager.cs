@@ -28,9 +28,11 @@ namespace MigrationTool.Transfer.Core
         {
             get
             {
-                // Lazily created on first read and not locked, so two first readers can each build
-                // a separate instance.
-                return configuration ?? (configuration = Load());
+                // Lazily created on first read under the lock, so all readers share one instance.
+                lock (Lock)
+                {
+                    return configuration ?? (configuration = Load());
+                }
             }
         }
 
