@@ -35,10 +35,10 @@ namespace MigrationTool.Transfer.Core
         private static readonly NLog.Logger Logger = NLog.LogManager.GetCurrentClassLogger();
         
         /// <summary>
-        /// Static, so every context shares one timer field; a newer DelayedDisconnect call replaces
-        /// the reference without stopping the earlier timer, which can still fire.
+        /// Each context has its own timer; a newer DelayedDisconnect call stops the earlier timer
+        /// before replacing the reference.
         /// </summary>
-        static Timer delayedDisconnectTimer = null;
+        Timer delayedDisconnectTimer = null;
 
         public CoreContext()
         {
@@ -190,6 +190,11 @@ namespace MigrationTool.Transfer.Core
         /// </summary>
         private void DelayedDisconnect(double interval)
         {
+            if (delayedDisconnectTimer != null)
+            {
+                delayedDisconnectTimer.Stop();
+                delayedDisconnectTimer.Dispose();
+            }
             delayedDisconnectTimer = new Timer(interval);
             delayedDisconnectTimer.Elapsed += (o, eventArgs) =>
             {
