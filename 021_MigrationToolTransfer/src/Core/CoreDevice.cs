@@ -115,12 +115,12 @@ namespace MigrationTool.Transfer.Core
                 case "phone":
                     if (device.DeviceType == CoreDeviceType.Unknown)
                     {
-                        if (device.Model.ToLowerInvariant().Contains("iphone"))
+                        if (device.Model != null && device.Model.ToLowerInvariant().Contains("iphone"))
                         {
                             device.DeviceType = CoreDeviceType.Iphone;
                             break;
                         }
-                        if (device.OSType.Equals("android", StringComparison.InvariantCultureIgnoreCase))
+                        if (string.Equals(device.OSType, "android", StringComparison.InvariantCultureIgnoreCase))
                         {
                             device.DeviceType = CoreDeviceType.Android;
                             break;
