@@ -231,7 +231,7 @@ namespace MigrationTool.Transfer.Core
                 // A leaf folder keeps its own flag. Otherwise the state is true when all children
                 // are true, false when all are false, and null when mixed; a single null child
                 // makes the result null at once.
-                if (ChildrenCount() == 0)
+                if (children == null || ChildrenCount() == 0)
                 {
                     return base.Checked;
                 }
@@ -336,6 +336,10 @@ namespace MigrationTool.Transfer.Core
 
         public override bool IsAllSuccessful()
         {
+            if ((children == null || children.Count == 0) && this.Status == CoreItemStatus.Error)
+            {
+                return false;
+            }
             foreach (CoreItemInfo child in Children)
             {
                 if (!child.IsAllSuccessful())
