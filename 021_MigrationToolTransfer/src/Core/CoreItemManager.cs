@@ -321,6 +321,7 @@ namespace MigrationTool.Transfer.Core
                     if (item.Key.Length < minPathLength)
                     {
                         rootItem = item.Value;
+                        minPathLength = item.Key.Length;
                     }
                 });
 
