@@ -60,6 +60,7 @@ namespace MigrationTool.Transfer.Core
             set
             {
                 lastWriteTime = value;
+                lastWriteTimeUtc = TimeZone.CurrentTimeZone.ToUniversalTime(lastWriteTime);
                 // The flag selects write time; access time passes false.
                 CoreLongPathHelper.SetFileTimes(fullName, lastWriteTime, true);
             }
