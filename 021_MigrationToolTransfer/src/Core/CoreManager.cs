@@ -1164,6 +1164,7 @@ namespace MigrationTool.Transfer.Core
             MvvmLightHelper.UnRegisterUniqueMessageHandler<PropertyChangedMessage<long>>(Messenger.Default, this, "ItemTransferRateToken", new Action<PropertyChangedMessage<long>>(OnItemTransferRateChanged));
             MvvmLightHelper.UnRegisterUniqueMessageHandler<CoreContext>(Messenger.Default, this, "PeerRequestToken", new Action<CoreContext>(OnPeerRequested));
             MvvmLightHelper.UnRegisterUniqueMessageHandler<CoreContext>(Messenger.Default, this, "RemoteViewRequestToken", new Action<CoreContext>(OnRemoteViewRequested));
+            MvvmLightHelper.UnRegisterUniqueMessageHandler<CoreContext>(Messenger.Default, this, "RemoteViewPhoneCancelToken", new Action<CoreContext>(OnRemoteViewPhoneCancel));
             MvvmLightHelper.UnRegisterUniqueMessageHandler<bool>(Messenger.Default, this, "BrowseImagesRequestedToken", new Action<bool>(OnBrowseImagesRequested));
             MvvmLightHelper.UnRegisterUniqueMessageHandler<PropertyChangedMessage<CoreFileInfo>>(Messenger.Default, this, "BrowseImagesIndexChangedToken", new Action<PropertyChangedMessage<CoreFileInfo>>(OnBrowseImagesIndexChanged));
             MvvmLightHelper.UnRegisterUniqueMessageHandler<CoreContext>(Messenger.Default, this, "CryptoAcceptDirectly", new Action<CoreContext>(OnCryptoAcceptDirectly));
