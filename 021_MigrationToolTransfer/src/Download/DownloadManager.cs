@@ -399,7 +399,10 @@ namespace MigrationTool.Transfer.Download
                             {
                                 LogHelper.LogInfo("compression item completed:file{0}", file.FullName);
                             }
-                            s.FileInfo.Status = Core.CoreItemStatus.Transferred;
+                            if (file.Status != Core.CoreItemStatus.Error)
+                            {
+                                s.FileInfo.Status = Core.CoreItemStatus.Transferred;
+                            }
                         };
                         mCurrentDownloadTask.DownloadFailed += s => {
                             // A full disk pauses the whole manager rather than retrying. The item
@@ -461,7 +464,7 @@ namespace MigrationTool.Transfer.Download
                             break;
                         }
 
-                        if (file.Status == Core.CoreItemStatus.Transferred)
+                        if (file.Status == Core.CoreItemStatus.Transferred || file.Status == Core.CoreItemStatus.Error)
                         {
                             break;
                         }
@@ -519,12 +522,14 @@ namespace MigrationTool.Transfer.Download
                 newName = FileNamingHelper.GetNewName(newName);
             }
 
+            bool isMoved = false;
             for (int attempt = 0; attempt < 3; attempt++)
             {
                 try
                 {
                     if (Core.CoreLongPathHelper.Instance.MoveTheFile(state.TempFile, newName))
                     {
+                        isMoved = true;
                         break;
                     }
                 }
@@ -534,6 +539,13 @@ namespace MigrationTool.Transfer.Download
                 }
 
                 Thread.Sleep(5000);
+            }
+
+            if (!isMoved)
+            {
+                LogHelper.LogError(LogHelper.Logger, "ManageFileName: Could not move temp file to: {0}", newName);
+                file.Status = Core.CoreItemStatus.Error;
+                return;
             }
 
             if (isRenamed)
@@ -816,8 +828,9 @@ namespace MigrationTool.Transfer.Download
                 // portion IDs, before it is handed to the session.
                 Core.CoreManager.Instance.SendCmd(Context, 32, JsonHelper.ToJson(ackProfile), null, null);
             }
-            catch
+            catch (Exception ex)
             {
+                LogHelper.Logger.Error("Error in sending compression response ack: {0}", ex.Message);
             }
             
             TransferSession _transferSession = mCurrentTransferSession;
