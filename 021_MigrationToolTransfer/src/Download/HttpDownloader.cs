@@ -100,6 +100,10 @@ namespace MigrationTool.Transfer.Download
         {
             Buffer = new byte[BlockSize];
             abort = false;
+            mShutdown = false;
+            mTimeout = false;
+            mReadEnd = false;
+            mWriteError = false;
             InitializeTaskWorker();
             InitializeTimer();
             BeginDownload(key);
@@ -148,6 +152,8 @@ namespace MigrationTool.Transfer.Download
         private bool mReadEnd;
 
         private bool mTimeout;
+
+        private bool mWriteError;
 
         public bool speedTestMode;
 
@@ -234,6 +240,7 @@ namespace MigrationTool.Transfer.Download
                 }
                 catch (Exception e)
                 {
+                    mWriteError = true;
                     // A disk-full failure is recorded as its own error type. Failures during an
                     // abort are only logged, and all others are recorded with their message.
                     if (IsDiskFull(e))
@@ -262,9 +269,11 @@ namespace MigrationTool.Transfer.Download
                         {
                             DestinationWriter.Flush();
                         }
-                        catch (Exception)
+                        catch (Exception e)
                         {
-
+                            mWriteError = true;
+                            state.FileInfo.TransferError = IsDiskFull(e) ? CoreTransferErrorType.DiskFull : CoreTransferErrorType.Other;
+                            state.FileInfo.TransferErrorStr = e.Message;
                         }
                         try
                         {
@@ -433,9 +442,9 @@ namespace MigrationTool.Transfer.Download
 
             // DOWNLOAD SUCCESSFUL???
             long contentLength = GetExpectedContentLength();
-            // Success needs the expected bytes, a known length (not -1), no timeout and no
-            // remaining package items. Otherwise the download is reported as failed.
-            if (BytesTransferred >= contentLength && contentLength != -1 && !mTimeout && isFileOfEmptyItem)
+            // Success needs the expected bytes, a known length (not -1), no timeout, no write
+            // error and no remaining package items. Otherwise the download is reported as failed.
+            if (BytesTransferred >= contentLength && contentLength != -1 && !mTimeout && !mWriteError && isFileOfEmptyItem)
             {
                 DownloadCompleted?.Invoke(DownloadState);
             }
@@ -616,6 +625,7 @@ namespace MigrationTool.Transfer.Download
                     }
                     else
                     {
+                        mWriteError = true;
                         Logger.Error("GetResponseAsyncCallback::stream cannot be null");
                     }
                     currentReadSize = 0;
