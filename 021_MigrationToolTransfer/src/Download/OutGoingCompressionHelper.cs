@@ -354,7 +354,9 @@ namespace MigrationTool.Transfer.Download
                                 using (var fileStream = new FileStream(fileInfo.FullName, FileMode.Open, FileAccess.Read, FileShare.Read))
                                 {
                                     byte[] fileBuf = new byte[fileStream.Length];
-                                    fileStream.Read(fileBuf, 0, (int)fileStream.Length);
+                                    int readTotal = 0, readCount;
+                                    while (readTotal < fileBuf.Length && (readCount = fileStream.Read(fileBuf, readTotal, fileBuf.Length - readTotal)) > 0) readTotal += readCount;
+                                    if (readTotal < fileBuf.Length) throw new IOException("Incomplete read: " + fileInfo.FullName);
                                     streamProfile.ContentStream.Write(fileBuf, 0, (int)fileStream.Length);
                                     //Pack information
                                     var item = new CompressionItem()
@@ -395,6 +397,10 @@ namespace MigrationTool.Transfer.Download
                 bool setLastIdx = umCompressionProfile.umCompressionItem.Count == 0;
                 SetupCompressionPackage(ref streamProfile, ref compressionProfile, ref tarFileLen, ref idx, compressionProfileList, coreSession, setLastIdx
                     , false);
+            }
+            else if (streamProfile != null && !streamProfile.IsMemory)
+            {
+                streamProfile.ContentStream.Close();
             }
 
             //Uncompressed package sent separately
@@ -546,8 +552,9 @@ namespace MigrationTool.Transfer.Download
                                 SendCmd?.Invoke((int)DMigration.NamedPipeProtocol.TransferCmd.CompressFileResponse, JsonHelper.ToJson(profile));
                             });
                         }
-                        catch
+                        catch (Exception ex)
                         {
+                            LogHelper.LogError("An error occur when resend compression profile: {0}", ex.Message);
                         }
                         maxRetryCount++;
                         if (maxRetryCount >= 10)
