@@ -115,7 +115,7 @@ namespace MigrationTool.Transfer.HttpServer
             if (string.IsNullOrEmpty(queries))
                 return null;
             var nameValueCollection = new NameValueCollection();
-            foreach (var collection in queries.Split('&').Select(query => query.Split('=')))
+            foreach (var collection in queries.Split('&').Select(query => query.Split(new[] { '=' }, 2)))
             {
                 nameValueCollection.Add(collection[0], (collection.Length == 2) ? Uri.UnescapeDataString(collection[1]) : string.Empty);
             }
@@ -266,7 +266,11 @@ namespace MigrationTool.Transfer.HttpServer
                 var memoryStream = new MemoryStream(capacity);
                 var binaryReader = new BinaryReader(stream);
                 var buffer = new byte[capacity];
-                if (binaryReader.Read(buffer, 0, capacity) == capacity)
+                var total = 0;
+                int count;
+                while (total < capacity && (count = binaryReader.Read(buffer, total, capacity - total)) > 0)
+                    total += count;
+                if (total == capacity)
                 {
                     memoryStream.Write(buffer, 0, capacity);
                     request.InputStream = memoryStream;
