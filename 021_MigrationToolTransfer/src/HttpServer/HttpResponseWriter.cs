@@ -42,35 +42,49 @@ namespace MigrationTool.Transfer.HttpServer
             var blockSize = response.BlockSize;
             var dataQueue = new DataQueue(250);
             var readDataTask = new BackgroundWorker { WorkerSupportsCancellation = true};
+            Exception readError = null;
             readDataTask.DoWork += (send, args) =>
             {
                 var bw = (BackgroundWorker)send;
-                using (var fs = response.OutputStream)
+                try
                 {
-                    var sw = new Stopwatch();
-                    var length = fs.Position + response.ContentLength64;
-                    sw.Start();
-                    while (length > fs.Position && !bw.CancellationPending)
+                    using (var fs = response.OutputStream)
                     {
-                        if (dataQueue.IsFill)
+                        var sw = new Stopwatch();
+                        var length = fs.Position + response.ContentLength64;
+                        sw.Start();
+                        while (length > fs.Position && !bw.CancellationPending)
                         {
-                            Thread.Sleep(10);
-                            continue;
+                            if (dataQueue.IsFill)
+                            {
+                                Thread.Sleep(10);
+                                continue;
+                            }
+                            var dataLen = length - fs.Position;
+                            var content = new byte[Math.Min(blockSize, dataLen)];
+                            var read = fs.Read(content, 0, content.Length);
+                            if (read == 0)
+                            {
+                                break;
+                            }
+                            if (read < content.Length)
+                                Array.Resize(ref content, read);
+                            dataQueue.Enqueue(content);
                         }
-                        var dataLen = length - fs.Position;
-                        var content = new byte[Math.Min(blockSize, dataLen)];
-                        if (fs.Read(content, 0, content.Length) == 0)
-                        {
-                            break;
-                        }
-                        dataQueue.Enqueue(content);
+                        sw.Stop();
+                        Logger.Trace("total reading time is:{0}", sw.ElapsedMilliseconds / 1000);
                     }
-                    sw.Stop();
-                    Logger.Trace("total reading time is:{0}", sw.ElapsedMilliseconds / 1000);
+                }
+                catch (Exception ex)
+                {
+                    readError = ex;
+                    throw;
                 }
             };
             readDataTask.RunWorkerAsync();
             Write(response, dataQueue, readDataTask);
+            if (readError != null)
+                throw new IOException("Reading the response content failed.", readError);
         }
 
         private static void Write(HttpResponse response, DataQueue queue, BackgroundWorker readDataTask)
@@ -83,6 +97,7 @@ namespace MigrationTool.Transfer.HttpServer
                 while (true)
                 {
                     byte[] buffer;
+                    var readerBusy = readDataTask.IsBusy;
                     if (queue.TryDequeue(out buffer))
                     {
                         try
@@ -98,7 +113,7 @@ namespace MigrationTool.Transfer.HttpServer
                         if (response.ContentTransferredChanged != null)
                             response.ContentTransferredChanged(buffer.Length);
                     }
-                    else if (readDataTask.IsBusy)
+                    else if (readerBusy)
                         Thread.Sleep(10);
                     else
                         break;
