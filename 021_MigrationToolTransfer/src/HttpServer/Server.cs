@@ -96,7 +96,14 @@ namespace MigrationTool.Transfer.HttpServer
             finally
             {
                 // 3 Calls this method just before the callback code finished executing
-                tcpListener.BeginAcceptTcpClient(AcceptTcpClient, tcpListener);
+                try
+                {
+                    tcpListener.BeginAcceptTcpClient(AcceptTcpClient, tcpListener);
+                }
+                catch
+                {
+                    // The listener has been stopped, so no further clients are accepted
+                }
             }
         }
 
