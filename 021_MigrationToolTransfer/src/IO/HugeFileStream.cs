@@ -62,13 +62,15 @@ namespace MigrationTool.Transfer.IO
             get
             {
                 var position = this.SourceStream.Position;
+                if (this.readBuffer == null) return position;
                 //CanRead时，优先使用buffer中记录的已读取部分
                 return position - (this.readBuffer.Length - this.readBuffer.Position);
             }
             set
             {
                 // Moving the source invalidates both buffers, so they are emptied; bytes still
-                // waiting in the write buffer are dropped, not written.
+                // waiting in the write buffer are written out first.
+                if (this.writeBuffer != null) this.Flush();
                 this.SourceStream.Position = value;
                 if (this.readBuffer != null) this.readBuffer.Clear();
                 if (this.writeBuffer != null) this.writeBuffer.Clear();
@@ -163,6 +165,13 @@ namespace MigrationTool.Transfer.IO
 
         public override void Write(byte[] buffer, int offset, int count)
         {
+            this.WriteBuffered(buffer, offset, count);
+        }
+
+        // Not virtual, so the leftover of a long write is not passed through a subclass's Write
+        // (SecureStream's) a second time.
+        private void WriteBuffered(byte[] buffer, int offset, int count)
+        {
             if (!this.CanWrite) throw new IOException("Can not Write SourceStream");
             if (this.SourceStream == null) throw new IOException("Write SourceStream");
 
@@ -182,7 +191,7 @@ namespace MigrationTool.Transfer.IO
             }
             int rightLength = count - length;
             if (rightLength > 0)
-                this.writeBuffer.CopyFrom(buffer, length + offset, rightLength);
+                this.WriteBuffered(buffer, length + offset, rightLength);
         }
 
         public int ReadRaw(byte[] buffer, int offset, int count)
