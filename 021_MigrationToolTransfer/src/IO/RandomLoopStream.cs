@@ -24,6 +24,7 @@ namespace MigrationTool.Transfer.IO
                 curOffset = num;
             } else {
                 Buffer.BlockCopy(randomBuffer, curOffset, buffer, offset, count);
+                curOffset += count;
             }
             return count;
         }
