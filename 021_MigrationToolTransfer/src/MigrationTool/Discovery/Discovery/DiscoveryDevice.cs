@@ -59,7 +59,9 @@ namespace MigrationTool.Discovery.Discovery
             {
                 coreDevice.OSType = secInfo.OSType;
                 coreDevice.OSVersion = secInfo.OSVersion;
-                coreDevice.Version = new Version(secInfo.AppVersion);
+                Version appVersion;
+                if (Version.TryParse(secInfo.AppVersion, out appVersion))
+                    coreDevice.Version = appVersion;
                 try
                 {
                     // Matching ignores case, so "iphone" and "IPhone" both parse; any failure,
@@ -126,10 +128,9 @@ namespace MigrationTool.Discovery.Discovery
         {
             if (coreDevice.DeviceType == CoreDeviceType.Unknown)
             {
-                // Throws if Model or OSType is null when the type is Unknown.
-                if (coreDevice.Model.ToLowerInvariant().Contains("iphone"))
+                if (coreDevice.Model != null && coreDevice.Model.ToLowerInvariant().Contains("iphone"))
                     coreDevice.DeviceType = CoreDeviceType.Iphone;
-                else if (coreDevice.OSType.Equals("android", StringComparison.InvariantCultureIgnoreCase))
+                else if (string.Equals(coreDevice.OSType, "android", StringComparison.InvariantCultureIgnoreCase))
                     coreDevice.DeviceType = CoreDeviceType.Android;
                 else
                     coreDevice.DeviceType = CoreDeviceType.Unknown;
