@@ -131,29 +131,33 @@ namespace MigrationTool.Discovery.Discovery
         /// SecureString that CoreManager holds.
         /// </summary>
         private SymmetricKey mCryptoKey = null;
+        private readonly object cryptoKeyLock = new object();
         private SymmetricKey CryptoKey
         {
             get
             {
-                // SecureString has no == overload, so this is a reference comparison: a new
-                // SecureString object from CoreManager triggers a new derivation.
-                if (SecureShareKeyForDiscovery == MigrationTool.Transfer.Core.CoreManager.Instance.SecureShareKeyForDiscovery)
+                lock (cryptoKeyLock)
                 {
+                    // SecureString has no == overload, so this is a reference comparison: a new
+                    // SecureString object from CoreManager triggers a new derivation.
+                    if (SecureShareKeyForDiscovery == MigrationTool.Transfer.Core.CoreManager.Instance.SecureShareKeyForDiscovery)
+                    {
+                        return this.mCryptoKey;
+                    }
+
+                    SecureShareKeyForDiscovery = MigrationTool.Transfer.Core.CoreManager.Instance.SecureShareKeyForDiscovery;
+
+                    // The plain text exists only long enough to derive the key and is then passed to
+                    // DestroyPlainString.
+                    var tmpCryptoKeyPlainText = SecureStringHelper.GetPlainStringFromSecureString(SecureShareKeyForDiscovery);
+                    // A missing or empty shared key gives a null key, and each loop treats null as
+                    // "wait 200 ms and try again". Otherwise the key comes from the plain text and
+                    // appID with size 16.
+                    this.mCryptoKey = string.IsNullOrEmpty(tmpCryptoKeyPlainText) ? null : new SymmetricKey(tmpCryptoKeyPlainText, appID, 16);
+                    SecureStringHelper.DestroyPlainString(tmpCryptoKeyPlainText);
+
                     return this.mCryptoKey;
                 }
-
-                SecureShareKeyForDiscovery = MigrationTool.Transfer.Core.CoreManager.Instance.SecureShareKeyForDiscovery;
-
-                // The plain text exists only long enough to derive the key and is then passed to
-                // DestroyPlainString.
-                var tmpCryptoKeyPlainText = SecureStringHelper.GetPlainStringFromSecureString(SecureShareKeyForDiscovery);
-                // A missing or empty shared key gives a null key, and each loop treats null as
-                // "wait 200 ms and try again". Otherwise the key comes from the plain text and
-                // appID with size 16.
-                this.mCryptoKey = string.IsNullOrEmpty(tmpCryptoKeyPlainText) ? null : new SymmetricKey(tmpCryptoKeyPlainText, appID, 16);
-                SecureStringHelper.DestroyPlainString(tmpCryptoKeyPlainText);
-
-                return this.mCryptoKey;
             }
         }
 
@@ -346,6 +350,7 @@ namespace MigrationTool.Discovery.Discovery
                     // Besides cancellation, the loop also ends once both flags are cleared.
                     if (!advertising && !searching)
                     {
+                        clients.ForEach(c => c.Close());
                         break;
                     }
 
@@ -355,6 +360,7 @@ namespace MigrationTool.Discovery.Discovery
                     if (tmpCryptoKey == null)
                     {
                         //CryptoKey is null, there may be some new key
+                        clients.ForEach(c => c.Close());
                         Thread.Sleep(200);
                         continue;
                     }
@@ -386,6 +392,7 @@ namespace MigrationTool.Discovery.Discovery
                     }
                     // Send errors on any interface were swallowed above, so one bad adapter skips
                     // the rest of that round but never stops the loop.
+                    clients.ForEach(c => c.Close());
                     Thread.Sleep(BroadcastIntervals[0]);
                 }
             });
@@ -409,11 +416,12 @@ namespace MigrationTool.Discovery.Discovery
             // calling thread.
             advertiseBroadcaster.CancelAsync();
 
+            List<UdpClient> clients = null;
             try
             {
                 // Fresh clients carry the Offline message so that peers remove this machine at
                 // once instead of waiting for their cleaner timeout.
-                List<UdpClient> clients = GetNetworkInformation().Select(e => new UdpClient(e)
+                clients = GetNetworkInformation().Select(e => new UdpClient(e)
                 {
                     EnableBroadcast = true
                 }).ToList();
@@ -444,6 +452,10 @@ namespace MigrationTool.Discovery.Discovery
             catch (Exception ex)
             {
                 DataMigration.Utilities.LogHelper.LogError(DataMigration.Utilities.LogHelper.Logger, "StopBroadcast: Caught unexpected exception:{0}", ex.Message);
+            }
+            finally
+            {
+                clients?.ForEach(c => c.Close());
             }
         }
         #region Searching
@@ -539,26 +551,28 @@ namespace MigrationTool.Discovery.Discovery
 
 
                     List<IPEndPoint> endpoints = GetNetworkInformation();
-                    List<UdpClient> clients = null;
+                    List<UdpClient> clients = new List<UdpClient>();
                     try
                     {
                         // If any single client fails to build, the whole round is skipped and
                         // retried 500 ms later.
-                        clients = endpoints.Select(e => new UdpClient(e)
+                        endpoints.ForEach(e => clients.Add(new UdpClient(e)
                         {
                             EnableBroadcast = true,
                             MulticastLoopback = false
-                        }).ToList();
+                        }));
                     }
                     catch 
                     { 
                         //ignore all exeception during set UdpClient
+                        clients.ForEach(c => c.Close());
                         System.Threading.Thread.Sleep(500);
                         continue;
                     }
                     // Besides cancellation, the loop also ends once both flags are cleared.
                     if (!advertising && !searching)
                     {
+                        clients.ForEach(c => c.Close());
                         break;
                     }
 
@@ -566,6 +580,7 @@ namespace MigrationTool.Discovery.Discovery
                     if (tmpCryptoKey == null)
                     {
                         Logger.Trace("tmpCryptoKey is null");
+                        clients.ForEach(c => c.Close());
                         Thread.Sleep(200);
 
                         continue;
@@ -654,6 +669,7 @@ namespace MigrationTool.Discovery.Discovery
                         }
 
                     }
+                    clients.ForEach(c => c.Close());
                     System.Threading.Thread.Sleep(BroadcastIntervals[0]);
                 }
             });
