@@ -64,6 +64,7 @@ namespace MigrationTool.Transfer.Security
                 }
                 catch
                 {
+                    mCompressItem = null;
                 }
 
                 if (mCompressItem == null)
@@ -101,12 +102,16 @@ namespace MigrationTool.Transfer.Security
             {
                 fullname = FileNamingHelper.GetNewName(fullname);
             }
+            bool moved = false;
             for (int i = 0; i < 3; i++)
             {
                 try
                 {
                     if (CoreLongPathHelper.Instance.MoveTheFile(tempFile, fullname))
+                    {
+                        moved = true;
                         break;
+                    }
                 }
 
                 catch (Exception e)
@@ -115,13 +120,26 @@ namespace MigrationTool.Transfer.Security
                 }
                 Thread.Sleep(5 * 1000);
             }
+            if (!moved)
+                throw new IOException("ManageFileName: failed to move file " + tempFile);
             newName = fullname;
         }
         public static void CreateEmptyFile(CompressionItem compressItem)
         {
             SetupTempName(compressItem.StorePath == null ? compressItem.Path : compressItem.StorePath, out string tempFile);
             CoreLongPathHelper.Instance.CreateEmptyFile(tempFile);
-            ManageFileRenaming(tempFile, compressItem.StorePath == null ? compressItem.Path : compressItem.StorePath, out string newName);
+            string newName;
+            try
+            {
+                ManageFileRenaming(tempFile, compressItem.StorePath == null ? compressItem.Path : compressItem.StorePath, out newName);
+            }
+            catch (IOException e)
+            {
+                // The item is still reported, as failed, so the rest of the package goes on.
+                compressItem.Success = false;
+                LogHelper.LogError("CreateEmptyFile failed. {0}", e.Message);
+                return;
+            }
             if (compressItem.Path != newName)
                 compressItem.StorePath = newName;
         }
@@ -186,6 +204,7 @@ namespace MigrationTool.Transfer.Security
                 catch (Exception e)
                 {
                     LogHelper.LogError("WriteToCompressedItem got exception:{0}", e.Message);
+                    throw;
                 }
                 ManageFileRenaming(tempFile, mCompressItem.StorePath == null ? mCompressItem.Path : mCompressItem.StorePath, out string newName);
                 if (mCompressItem.Path != newName)
