@@ -27,7 +27,7 @@ namespace MigrationTool.Transfer.Security
             }
             catch
             {
-                return -1;
+                throw;
             }
         }
 
