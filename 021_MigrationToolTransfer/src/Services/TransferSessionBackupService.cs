@@ -178,7 +178,11 @@ namespace MigrationTool.Transfer.Services
                 // still run all three tasks.
                 while (taskQueue.Count > 0) // this thread will only service the queue till it becomes empty
                 {
-                    Helper.Tuple<object, Action<object>> taskAction = taskQueue.Dequeue() as Helper.Tuple<object, Action<object>>;
+                    Helper.Tuple<object, Action<object>> taskAction;
+                    lock (taskQueue.SyncRoot)
+                    {
+                        taskAction = taskQueue.Count > 0 ? taskQueue.Dequeue() as Helper.Tuple<object, Action<object>> : null;
+                    }
                     if (taskAction != null)
                     {
                         try
@@ -343,7 +347,7 @@ namespace MigrationTool.Transfer.Services
                 if (backgroundWorker.CancellationPending || asyncController.cancel)
                 {
                     transaction.Rollback();
-                    break;
+                    return;
                 }
 
                 try
@@ -608,8 +612,9 @@ namespace MigrationTool.Transfer.Services
                 }
                 catch (Exception exception)
                 {
-                    // Open or query failures are logged only, so the callback still receives
-                    // success with an empty BackupSessionInfo.
+                    // Open or query failures are logged and the callback receives the error
+                    // status.
+                    loadResult = ResultStatus.error;
                     Logger.Error("Pos2:an error ocurr when searching backup session header: {0}", exception.Message);
                 }
                 finally
@@ -712,6 +717,12 @@ namespace MigrationTool.Transfer.Services
                             Logger.Error("an error ocurr when loading backup session content: {0}", exception.Message);
                         }
                     }
+                }
+                catch (Exception exception)
+                {
+                    loadResult = ResultStatus.error;
+                    sessionContent = null;
+                    Logger.Error("an error ocurr when loading backup session content: {0}", exception.Message);
                 }
                 finally
                 {
