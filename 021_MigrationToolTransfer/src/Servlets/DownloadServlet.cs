@@ -249,7 +249,7 @@ namespace MigrationTool.Transfer.Servlets
                     // from the current length.
                     if (fileInfo.LastWriteTimeUtc != fileItem.LastWriteTime)
                     {
-                        fileItem.LastWriteTime = fileInfo.LastWriteTime;
+                        fileItem.LastWriteTime = fileInfo.LastWriteTimeUtc;
                         fileItem.Length = fileInfo.Length;
                         isexpired = true;
                     }
@@ -471,7 +471,7 @@ namespace MigrationTool.Transfer.Servlets
         /// Treats transferred as a byte count over the session's files in order and marks each file
         /// whose running total fits within it as Transferred. With lengths 100, 200 and 300,
         /// position 300 marks the first two: 100 &lt; 300, then 300 == 300 stops the loop. Position
-        /// 250 marks none, because the method returns as soon as a total passes the position. A
+        /// 250 marks the first, because the walk stops as soon as a total passes the position. A
         /// position beyond the sum marks all files.
         /// </summary>
         private void ManageItemsStatusWith(CoreSession session, long transferred)
@@ -500,11 +500,10 @@ namespace MigrationTool.Transfer.Servlets
                 }
                 else
                 {
-                    return;
+                    break;
                 }
             }
-            // Files are marked only after the walk ends, so a return from inside the loop leaves
-            // every file untouched.
+            // Files are marked only after the walk ends.
             transferrdfilelist.ForEach(file =>
             {
                 file.BytesTransferred = file.Length;
