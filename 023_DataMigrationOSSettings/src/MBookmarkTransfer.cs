@@ -26,11 +26,13 @@ namespace DataMigration.OSSettings
             {
                 using (RegistryKey key = Registry.LocalMachine)
                 {
-                    RegistryKey soft = key.OpenSubKey(@"SOFTWARE\Google\Chrome");
-                    if (soft == null)
-                        return false;
-                    else
-                        return true;
+                    using (RegistryKey soft = key.OpenSubKey(@"SOFTWARE\Google\Chrome"))
+                    {
+                        if (soft == null)
+                            return false;
+                        else
+                            return true;
+                    }
                 }
             }
         }
@@ -253,6 +255,12 @@ namespace DataMigration.OSSettings
 
         private void MergeChromeBookmarks(string p1, string p2)
         {
+            if (!File.Exists(p1))
+            {
+                Directory.CreateDirectory(System.IO.Path.GetDirectoryName(p1));
+                File.Copy(p2, p1);
+                return;
+            }
             StreamReader file1 = new StreamReader(p1);
             StreamReader file2 = new StreamReader(p2);
             string sJson1 = file1.ReadToEnd();
