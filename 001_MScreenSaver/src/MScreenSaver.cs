@@ -55,7 +55,7 @@ namespace MScreensaver
                 if (savePath == null)
                     return;
                 m_abort = false;
-                OnStatus(GetModuleID(), MigrationStatus.MigrationStatus_Info, 0, null, 0);
+                OnStatus?.Invoke(GetModuleID(), MigrationStatus.MigrationStatus_Info, 0, null, 0);
                 XmlDocument xml = new XmlDocument();
                 XmlDeclaration head = xml.CreateXmlDeclaration("1.0", "utf-8", null);
                 xml.AppendChild(head);
@@ -91,7 +91,7 @@ namespace MScreensaver
             {
                 Logger.Info(GetType().FullName + " :Apply enter.");
                 m_abort = false;
-                OnStatus(GetModuleID(), MigrationStatus.MigrationStatus_Info, 0, null, 0);
+                OnStatus?.Invoke(GetModuleID(), MigrationStatus.MigrationStatus_Info, 0, null, 0);
                 OnProgressUpdated(_moduleID, 0);
 
                 XmlDocument xml = new XmlDocument();
@@ -99,10 +99,16 @@ namespace MScreensaver
                 // the file.
                 xml.XmlResolver = null;
                 // The file is decrypted in place only for the Load call and re-encrypted right
-                // away. If Load throws, the re-encrypt is skipped and the file stays decrypted.
+                // away, even if Load throws.
                 OnAESCBCDecrypt(lpszConfigFilePath);
-                xml.Load(lpszConfigFilePath);
-                OnAESCBCEncrypt(lpszConfigFilePath);
+                try
+                {
+                    xml.Load(lpszConfigFilePath);
+                }
+                finally
+                {
+                    OnAESCBCEncrypt(lpszConfigFilePath);
+                }
                 XmlNode screensaverRoot = xml.SelectSingleNode(SettingsCommonDef.NODE_MIGRATION);
                 if (screensaverRoot == null)
                     return;

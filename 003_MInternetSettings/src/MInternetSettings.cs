@@ -46,15 +46,21 @@ namespace MInternetSettings
             {
                 Logger.Info("CModuleInternetSettings::Apply enter.");
                 this.m_abort = false; //reset cancel flag
-                this.OnStatus(this.GetModuleID(), DataMigration.OSSettings.MigrationStatus.MIGRATION_STRATED, 0, null, 0);
+                this.OnStatus?.Invoke(this.GetModuleID(), DataMigration.OSSettings.MigrationStatus.MIGRATION_STRATED, 0, null, 0);
                 this.OnProgressUpdated(this._moduleID, 0);
 
                 XmlDocument document = new XmlDocument();
                 // The config file is decrypted in place, loaded into memory, and then encrypted
-                // again, so the copy on disk stays encrypted once loading has succeeded.
+                // again, so the copy on disk stays encrypted even when loading fails.
                 OnAESCBCDecrypt(lpszConfigFilePath);
-                document.Load(lpszConfigFilePath);
-                OnAESCBCEncrypt(lpszConfigFilePath);
+                try
+                {
+                    document.Load(lpszConfigFilePath);
+                }
+                finally
+                {
+                    OnAESCBCEncrypt(lpszConfigFilePath);
+                }
 
                 // The root element must be named "migration", matching what Capture writes. Any
                 // other layout ends Apply quietly, with no final progress update.
@@ -257,7 +263,7 @@ namespace MInternetSettings
             }
 
             this.m_abort = false;
-            this.OnStatus(this.GetModuleID(), DataMigration.OSSettings.MigrationStatus.MIGRATION_STRATED, 0, null, 0);
+            this.OnStatus?.Invoke(this.GetModuleID(), DataMigration.OSSettings.MigrationStatus.MIGRATION_STRATED, 0, null, 0);
 
             XmlDocument doc = new XmlDocument();
             XmlDeclaration xmldecl = doc.CreateXmlDeclaration("1.0", "utf-8", null);

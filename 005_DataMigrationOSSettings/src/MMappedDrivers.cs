@@ -64,7 +64,7 @@ namespace DataMigration.OSSettings
                 }
 
                 //send Verify status to UI for UI displaying
-                OnStatus(this.GetModuleID(), MigrationStatus.MIG_RUNNING, 0, null, 0);
+                OnStatus?.Invoke(this.GetModuleID(), MigrationStatus.MIG_RUNNING, 0, null, 0);
                 OnProgress(this.GetModuleID(), 0);
                 
                 //capture all mapped drivers and save config
@@ -250,7 +250,7 @@ namespace DataMigration.OSSettings
                 }
 
                 //send Verify status to UI for UI displaying
-                OnStatus(this.GetModuleID(), MigrationStatus.MIG_RUNNING, 0, null, 0);
+                OnStatus?.Invoke(this.GetModuleID(), MigrationStatus.MIG_RUNNING, 0, null, 0);
                 OnProgress(this.GetModuleID(), 0);
 
                 //Apply All Drive List 
@@ -292,10 +292,15 @@ namespace DataMigration.OSSettings
             // No resolver is set, so external entities and DTDs named in the loaded file are not
             // fetched.
             doc.XmlResolver = null;
-            doc.Load(lpszConfigFilePath);
-            
-            //need to encrypt config file after Load
-            this.OnAESCBCEncrypt(lpszConfigFilePath);
+            try
+            {
+                doc.Load(lpszConfigFilePath);
+            }
+            finally
+            {
+                //need to encrypt config file after Load
+                this.OnAESCBCEncrypt(lpszConfigFilePath);
+            }
 
             XmlNode nodeModule = doc.SelectSingleNode(SettingsCommonDef.NODE_MIGRATION);
             if (null == nodeModule)

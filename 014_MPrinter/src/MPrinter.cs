@@ -65,9 +65,7 @@ namespace MPrinter
             }
 
             m_abort = false;
-            // OnStatus is invoked without a null check, so a subscriber must be attached before
-            // Capture or Apply runs.
-            OnStatus(GetModuleID(), MigrationStatus.STATUS_PROGRESSUPDATED, 0, null, 0);
+            OnStatus?.Invoke(GetModuleID(), MigrationStatus.STATUS_PROGRESSUPDATED, 0, null, 0);
 
             XmlDocument doc = new XmlDocument();
             XmlDeclaration xmlDeclaration = doc.CreateXmlDeclaration("1.0", "utf-8", null);
@@ -107,17 +105,23 @@ namespace MPrinter
             {
                 Logger.Info(GetType().FullName + " :Apply enter.");
                 m_abort = false;
-                OnStatus(GetModuleID(), MigrationStatus.STATUS_PROGRESSUPDATED, 0, null, 0);
+                OnStatus?.Invoke(GetModuleID(), MigrationStatus.STATUS_PROGRESSUPDATED, 0, null, 0);
                 OnProgressUpdated(_moduleID, 0);
 
                 XmlDocument doc = new XmlDocument();
                 //解密配置文件信息
                 OnAESCBCDecrypt(lpszConfigFilePath);
                 //加载配置文件
-                doc.Load(lpszConfigFilePath);
-                // The config file is encrypted again right after loading, so it is left on disk in
-                // the same encrypted form Capture produced.
-                OnAESCBCEncrypt(lpszConfigFilePath);
+                try
+                {
+                    doc.Load(lpszConfigFilePath);
+                }
+                finally
+                {
+                    // The config file is encrypted again right after loading, even if loading
+                    // fails, so it is left on disk in the same encrypted form Capture produced.
+                    OnAESCBCEncrypt(lpszConfigFilePath);
+                }
 
                 String fileName = Path.Combine(Environment.GetEnvironmentVariable("windir"), "System32\\spool\\tools\\PrintBrm.exe");
                 String backPath = Path.Combine(lpszSavePath, PrinterBackupFileRelativePath);
