@@ -75,14 +75,14 @@ namespace DataMigration.OSSettings
                 settings.Add(AccessibilityConfig.XmlElementAttributeHighContrast, highContrast.Format());
                 Logger.Info(FormatMessage("High Contrast value captured."));
 
-                // Completed is reported before the file is written; a failure while saving still
-                // sends Failed from the catch block.
-                OnStatusUpdated(AccessibilityConfig.ModuleId, MigrationStatus.MigrationStatus_Completed, 0, null);
+                // Completed is reported only after the file is written, so a failure while saving
+                // sends Failed alone.
                 OnProgressUpdated(AccessibilityConfig.ModuleId, 90);
 
                 string xmlFilePath = Path.Combine(savePath, AccessibilityConfig.ModuleXmlFileName);
                 XmlHelper.SaveSettingsIntoXmlFile(settings, AccessibilityConfig.ModuleId, AccessibilityConfig.ModuleName, xmlFilePath, OnAESCBCEncrypt);
 
+                OnStatusUpdated(AccessibilityConfig.ModuleId, MigrationStatus.MigrationStatus_Completed, 0, null);
                 OnProgressUpdated(AccessibilityConfig.ModuleId, 100);
                 Logger.Info(FormatMessage("Capture successfully."));
             }
@@ -117,7 +117,6 @@ namespace DataMigration.OSSettings
                     throw new Exception("settings is null or empty.");
                 }
 
-                OnStatusUpdated(AccessibilityConfig.ModuleId, MigrationStatus.MigrationStatus_Completed, 0, null);
                 OnProgressUpdated(AccessibilityConfig.ModuleId, 10);
 
                 AccessibilityConfig.HighContrast highContrast = new AccessibilityConfig.HighContrast();
@@ -162,6 +161,7 @@ namespace DataMigration.OSSettings
                     Marshal.FreeHGlobal(ptrOfHighContrast);
                 }
 
+                OnStatusUpdated(AccessibilityConfig.ModuleId, MigrationStatus.MigrationStatus_Completed, 0, null);
                 OnProgressUpdated(AccessibilityConfig.ModuleId, 100);
                 Logger.Info(FormatMessage("Apply successfully."));
             }
