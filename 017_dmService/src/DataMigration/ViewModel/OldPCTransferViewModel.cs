@@ -98,6 +98,10 @@ namespace DataMigration.ViewModel
                             }
                         }
                     }
+                    foreach (Process p in dropboxInstallers)
+                    {
+                        p.Dispose();
+                    }
                 }
                 Thread.Sleep(1500);
             }
@@ -116,6 +120,7 @@ namespace DataMigration.ViewModel
         public override void Cleanup()
         {
             Stop();
+            dmService.Model.GlobalEvents.Instance.PipeDisconnected -= Instance_PipeDisconnected;
             base.Cleanup();
         }
         #endregion
@@ -979,7 +984,11 @@ namespace DataMigration.ViewModel
             long totalFileCount = 0;
             int batteryLeftTime = 0;
             List<CoreItemInfo> retItems = new List<CoreItemInfo>();
-            m_CaptureMgr.GetFilesInfo(ref retItems);
+            var captureMgr = m_CaptureMgr;
+            if (captureMgr != null)
+            {
+                captureMgr.GetFilesInfo(ref retItems);
+            }
             foreach (var item in retItems)
             {
                 totalSize += this.GetItemTotalSize(item);
@@ -1127,7 +1136,11 @@ namespace DataMigration.ViewModel
         #region UnCheckAll
         private void ProcessUnCheckAll()
         {
-            m_CaptureMgr.UncheckAll();
+            var captureMgr = m_CaptureMgr;
+            if (captureMgr != null)
+            {
+                captureMgr.UncheckAll();
+            }
         }
         #endregion
         #region SendOldPCInfo
