@@ -1142,16 +1142,18 @@ namespace DataMigration.ViewModel
                     break;
                 case TransferCmd.CompressionReq:
                     {
-                        if (mOutgoingCompressionHelper != null) {
-                            mOutgoingCompressionHelper.HandleCompressRequest(param);
+                        OutGoingCompressionHelper requestHelper = mOutgoingCompressionHelper;
+                        if (requestHelper != null) {
+                            requestHelper.HandleCompressRequest(param);
                         }
                         break;
                     }
                 case TransferCmd.CompressionResAck:
                     {
-                        if (mOutgoingCompressionHelper != null)
+                        OutGoingCompressionHelper ackHelper = mOutgoingCompressionHelper;
+                        if (ackHelper != null)
                         {
-                            mOutgoingCompressionHelper.HandleCompressionResponseAck(param);
+                            ackHelper.HandleCompressionResponseAck(param);
                         }
                         break;
                     }
