@@ -157,9 +157,9 @@ namespace DataMigration.ViewModel
 
         BackgroundWorker dropboxInstallStatusMonitor = new BackgroundWorker();
         /// <summary>
-        /// Polls the local installer every 1.5 s until Success, Canceled, or cancellation. While
-        /// Installing, if exactly one DropboxInstaller process exists, it waits on that process in
-        /// 800 ms slices so cancellation is still checked.
+        /// Polls the local installer every 1.5 s until Success, Canceled, a failed install or
+        /// cancellation. While Installing, if exactly one DropboxInstaller process exists, it waits
+        /// on that process in 800 ms slices so cancellation is still checked.
         /// </summary>
         void DropboxInstallStatusMonitor_DoWork(object sender, DoWorkEventArgs e)
         {
@@ -198,7 +198,7 @@ namespace DataMigration.ViewModel
                                 else
                                 {
                                     RaisePropertyChanged("NewPCDropboxInstallFailed");
-                                    break;
+                                    return;
                                 }
                             }
                         }
@@ -348,6 +348,8 @@ namespace DataMigration.ViewModel
         public override void Cleanup()
         {
             UnregisterMessages();
+            dmService.Model.GlobalEvents.Instance.PipeDisconnected -= Instance_PipeDisconnected;
+            DownloadManager.Instance.OnTransferSessionFinish -= this.OnTransferSessionFinish;
             base.Cleanup();
         }
         public RelayCommand<DeviceInfo> ConnectCommand { private set; get; }
