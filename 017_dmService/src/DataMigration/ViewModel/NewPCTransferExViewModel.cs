@@ -236,6 +236,10 @@ namespace DataMigration.ViewModel
                             }
                         }
                     }
+                    foreach (var process in processForInstaller)
+                    {
+                        process.Dispose();
+                    }
                 }
                 Thread.Sleep(1500);
             }
