@@ -163,6 +163,7 @@ namespace DataMigration.ViewModel
         {
             Reset();
             CurrentContext = null;
+            base.Cleanup();
         }
 
         /// <summary>
