@@ -236,6 +236,10 @@ namespace DataMigration.Pages
                             cloudTips.Inlines.Add(string.Format(Properties.Resources.DropboxInstallingTip, Properties.Resources.Cloud));
                             _isDropboxInstalling = true;
                             UpdateCloudButtonStatus();
+                            if (!timer.IsEnabled)
+                            {
+                                timer.Start();
+                            }
                         }));
                     }
                     else if (args.ToString() == InstallPhase.kPahseToken3.ToString() ||
