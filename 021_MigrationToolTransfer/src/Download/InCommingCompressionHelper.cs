@@ -200,7 +200,10 @@ namespace MigrationTool.Transfer.Download
                                     CoreManager.Instance.SendCmd(this.mContext, (int)TransferCmd.CompressFileRequest, JsonHelper.ToJson(requestItem), null, null);
                                 });
                             }
-                            catch { }
+                            catch (Exception ex)
+                            {
+                                LogHelper.LogError("An error occur when resend compression request: {0}", ex.Message);
+                            }
 
                             count++;
                             // After the tenth timed-out wait the watcher gives up, whether or not
