@@ -542,6 +542,7 @@ namespace DataMigration.Pages
 
             DataMigration.Utilities.Helper.RegisterHelper.IsChinaGeo();
             this.networkCheckTimer.Stop();
+            this.delayNextPagetimer.Stop();
             base.HidePage();
 
             Connected = true;
