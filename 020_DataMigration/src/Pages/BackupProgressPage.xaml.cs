@@ -432,6 +432,7 @@ namespace DataMigration.Pages
             // Dialogs left open are closed so they do not outlive the page.
             cancelDlg?.Close();
             usbDisconnectDlg?.Close();
+            newUSBDetectedDlg?.Close();
             FileOccupiedTip?.Close();
             //If current transferring isn't finished, cancel it automatically
             if (transferViewModel.Status != USBTransferStatus.finished)
