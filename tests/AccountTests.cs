@@ -94,6 +94,8 @@ namespace DataMigration.Tests
             Assert.Equal(EErrorType.E_ErrorType_NoAccount, unknown.Errortype);
             Assert.Null(unknown.SecureToken);
 
+            Assert.Equal(EErrorType.E_ErrorType_NoError, SignIn("user+tag@example.com", Password).Errortype);
+
             LoginResult signedIn = SignIn(Account, Password);
             Assert.Equal(EErrorType.E_ErrorType_NoError, signedIn.Errortype);
             Assert.False(string.IsNullOrEmpty(Plain(signedIn.SecureToken)));
@@ -105,6 +107,10 @@ namespace DataMigration.Tests
         public void OnlyATokenTheServiceGaveOpensTheAccountDataAndTheSignInRefreshesIt()
         {
             Assert.Null(UKIHelper.GetUKI(LoginType.EvritraID, "forged").GetUKIData());
+            // No SSO library is in bin/: its account data is missing, not a crash.
+            IUKI sso = UKIHelper.GetUKI(LoginType.EvritraSSO, "token");
+            Assert.Null(sso.GetUKIData());
+            Assert.False(sso.SetPinCode(new PinCode { Code = "0472" }));
             Assert.Equal(EErrorType.E_ErrorType_InvalidTGT,
                 EvritraIdMgr.GetInstance().GetEErrorTypeFromDictionary(EvritraIdMgr.GetInstance().GetAuthUST("forged")));
 
@@ -177,6 +183,10 @@ namespace DataMigration.Tests
             Assert.True(wrongPin.WaitOne(30000));
             otherPC.Cancel();
             oldPC.Cancel();
+
+            var status = new UKIAppData { key = "migration_pc_status", value = new PCParingStatus { Status = 1, UpdatedTime = 5 }.ToJson() };
+            var cleared = new UKIAppData { key = "migration_pc_status", value = "" };
+            Assert.Equal(1, new EvritraUKIData { appDataList = new List<UKIAppData> { status, cleared } }.GetOnlineStatus().Status);
         }
 
         [Fact]

@@ -130,5 +130,14 @@ namespace DataMigration.Tests
                 ? new byte[done].Concat(File.ReadAllBytes(source + file).Skip(done)).ToArray()
                 : File.ReadAllBytes(source + file));
         }
+
+        [Fact]
+        public void AFolderNotYetListedKeepsItsFlagAndFailsWhenItsTransferFailed()
+        {
+            var folder = new MigrationTool.Transfer.Core.CoreDirectoryInfo(Path.Combine(source, "sub", "deeper"), "id") { Status = MigrationTool.Transfer.Core.CoreItemStatus.Error };
+
+            Assert.False(folder.Checked);
+            Assert.False(folder.IsAllSuccessful());
+        }
     }
 }
