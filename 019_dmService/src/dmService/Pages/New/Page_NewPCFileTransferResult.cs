@@ -64,6 +64,7 @@ namespace dmService.Pages.New
 
         private Page_NewPCFileTransferResult()
         {
+            loadWork.WorkerSupportsCancellation = true;
             loadWork.DoWork += loadWork_DoWork;
         }
 
@@ -74,6 +75,9 @@ namespace dmService.Pages.New
             ChangeProgressStatus(PageProgressStatus.DataTransferred);
 
             //进入此页面时在后台完成 TransferReport
+            // A build cancelled by ResetPage and still running is waited for, so a fresh one starts.
+            while (!finishLoad && loadWork.IsBusy && loadWork.CancellationPending)
+                System.Threading.Thread.Sleep(100);
             if (!finishLoad && !loadWork.IsBusy)
             {
                 loadWork.RunWorkerAsync();
@@ -90,8 +94,8 @@ namespace dmService.Pages.New
         {
             try
             {
-                // The worker is not created with WorkerSupportsCancellation, so CancelAsync throws
-                // here; the empty catch swallows it and the build keeps running.
+                // Cancellation only sets a flag; loadWork_DoWork checks it before publishing, so a
+                // cancelled build stores no report.
                 if (!finishLoad && loadWork.IsBusy)
                 {
                     loadWork.CancelAsync();
@@ -386,6 +390,12 @@ namespace dmService.Pages.New
             // is lost or sent twice.
             lock (operation_lock)
             {
+                if (loadWork.CancellationPending)
+                {
+                    e.Cancel = true;
+                    return;
+                }
+
                 finishLoad = true;
                 transferReportDetail = reportDetail;
                 transferReportSummary = reportSummary;
@@ -438,9 +448,8 @@ namespace dmService.Pages.New
             FileTransferReportItem m = new FileTransferReportItem();
             if (item.RemoteLocalPath != null)
             {
-                // Removes the name wherever it appears in the path, not just at the end, so a
-                // folder with the same name is also removed.
-                m.filePath_Old = item.RemoteLocalPath.Replace(item.Name, "");
+                // Only the trailing name is removed, leaving the containing folder path.
+                m.filePath_Old = RemoveTrailingName(item.RemoteLocalPath, item.Name);
             }
             // Writes the category back onto the item itself, not only onto the report entry.
             item.Category = category;
@@ -450,7 +459,7 @@ namespace dmService.Pages.New
             m.Category = item.Category;
             if (item.FullName != null)
             {
-                m.filePath_New = item.FullName.Replace(item.Name, "");
+                m.filePath_New = RemoveTrailingName(item.FullName, item.Name);
             }
             m.filePath_Full = item.FullName;
             m.fileName = item.Name;
@@ -481,6 +490,16 @@ namespace dmService.Pages.New
                 failedItemList.Add(item);
                 reportDetail.FileItemsFailed.Add(m);
             }
+        }
+
+        private static string RemoveTrailingName(string path, string name)
+        {
+            if (path.EndsWith(name, StringComparison.Ordinal))
+            {
+                return path.Substring(0, path.Length - name.Length);
+            }
+
+            return path;
         }
 
         private void ChangeProgressStatus(PageProgressStatus paramStatus)
