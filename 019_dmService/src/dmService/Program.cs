@@ -28,6 +28,11 @@ namespace dmService
                 if (Environment.UserInteractive)//Debug within the console
                 {
                     s.Start();
+                    // Ctrl+C releases the wait so Stop runs; a second Ctrl+C ends the process.
+                    Console.CancelKeyPress += (sender, e) =>
+                    {
+                        try { exitSem.Release(); e.Cancel = true; } catch (SemaphoreFullException) { }
+                    };
                     exitSem.WaitOne();
                     s.Stop();
                     return;
