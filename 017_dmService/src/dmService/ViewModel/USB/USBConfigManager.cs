@@ -73,7 +73,7 @@ namespace dmService.ViewModel.USB
             usbJsonConfig = new USBJsonConfig();
             var info = usbJsonConfig.BackupInfomation;
             info.TaskName = Guid.NewGuid().ToString();
-            info.StartBackup = DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss");
+            info.StartBackup = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             return usbJsonConfig;
         }
 
