@@ -177,6 +177,7 @@ namespace dmService.Update
                 updaterProcess.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
 
                 updaterProcess.Start();
+                updaterProcess.Dispose();
             });
         }
         private void DownloadUpdatePackage(string downloadUrl, string fileFullPath)
