@@ -114,15 +114,16 @@ namespace dmService.Pages.New
                 }
             }
 
-            filesListForUI.Clear();
+            var files = new ObservableCollection<RecentFileTransferItemEx>();
 
             foreach (RecentFileTransferItemEx item in transferViewModel.RecentFilesMgr.RecentFiles)
             {
                 if (item.IsChecked)
                 {
-                    filesListForUI.Add(item);
+                    files.Add(item);
                 }
             }
+            filesListForUI = files;
         }
 
         private bool m_bFinished = false;
@@ -247,8 +248,8 @@ namespace dmService.Pages.New
 
                         if (!this.selectedRecentFilesHasFinished)
                         {  
-                            // Only the first RecentFile item in the list decides this flag,
-                            // because both branches break.
+                            // Like the system folder check, every RecentFile item must have
+                            // succeeded; the first one that has not stops the scan.
                             foreach (var item in this.filesListForUI)
                             {
                                 if (item.Category == CoreCategoryType.RecentFile)
@@ -257,7 +258,6 @@ namespace dmService.Pages.New
                                     if (item.Status == CoreItemStatus.TransferSuccessful)
                                     {
                                         this.selectedRecentFilesHasFinished = true;
-                                        break;
                                     }
                                     else
                                     {
