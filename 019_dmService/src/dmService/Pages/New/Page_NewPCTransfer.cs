@@ -403,11 +403,12 @@ namespace dmService.Pages.New
                     newPCTransferViewModel.PropertyChanged -= TransferViewModel_PropertyChanged;
                 }
 
-                // Only the TransferringItem handler is unregistered here. The MappedDrivers
-                // handler stays registered.
                 ViewModelLocator.Messenger.UnRegisterUniqueMessageHandler<TransferItemEx>(this,
                   "Token_NewPCTransferViewModel_TransferringItem",
                   NewPCTransferViewModel_TransferringItem);
+                ViewModelLocator.Messenger.UnRegisterUniqueMessageHandler<string>(this,
+                  "Token_NewPCTransferViewModel_MappedDrivers_Finish",
+                  NewPCTransferViewModel_MappedDriversFinish);
 
 
                 // CancelAsync only sets CancellationPending. The worker loop ends at its next
