@@ -149,7 +149,7 @@ namespace dmService
         private void NamedPipeServerPort_callbackToService(int type, object args)
         {
             bool isSecretArgs = (TransDataType)type == TransDataType.GetShareKey || (TransDataType)type == TransDataType.SharedKeyForDiscovery;
-            Logger.Debug("maService received pipe command; type: {0}, args:{1}", (TransDataType)type, isSecretArgs ? "******" : args.ToString());
+            Logger.Debug("maService received pipe command; type: {0}, args:{1}", (TransDataType)type, isSecretArgs ? "******" : args?.ToString());
 
             TransDataType pipeType = (TransDataType)type;
             switch (pipeType)
