@@ -121,6 +121,11 @@ namespace dmService.Pages.Old
 
         public override void ShowPage()
         {
+            if (checkDropboxStatusWorker.IsBusy && checkDropboxStatusWorker.CancellationPending)
+            {
+                checkDropboxStatusWorker = new BackgroundWorker() { WorkerSupportsCancellation = true };
+                checkDropboxStatusWorker.DoWork += new DoWorkEventHandler(CheckDropboxStatus);
+            }
             if (!checkDropboxStatusWorker.IsBusy)
             {
                 checkDropboxStatusWorker.RunWorkerAsync();
