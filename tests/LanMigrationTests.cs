@@ -54,7 +54,7 @@ namespace DataMigration.Tests
             return Path.Combine(service.Home, ".mono", "registry", "CurrentUser", "control panel", "desktop", "values.xml");
         }
 
-        private static readonly string[] Files = { Path.Combine("Documents", "letters", "to-ann.txt"), Path.Combine("Documents", "report.bin"), Path.Combine("Pictures", "beach.jpg") };
+        private static readonly string[] Files = { Path.Combine("Documents", "letters", "to-ann.txt"), Path.Combine("Documents", "report.bin"), Path.Combine("Pictures", "beach.jpg"), Path.Combine("Documents", "letters", "letters") };
 
         [Fact]
         public void NewPcTakesTheChosenFilesAndSettingAsItsPagesAsk()
@@ -132,6 +132,7 @@ namespace DataMigration.Tests
             {
                 fragment = JsonConvert.DeserializeObject<TransferReportFragment>(newPc.WaitFor(TransDataType.TRANSDATA_GET_TRANSFERREPORT_DETAIL_REPLY));
                 reported.AddRange(fragment.FileItems.Where(item => fragment.IsSuccess && !item.isFolder).Select(item => item.fileName));
+                Assert.All(fragment.FileItems, item => Assert.Equal(item.filePath_Full, item.filePath_New + item.fileName));
             }
             while (!fragment.IsEndPackage);
             Assert.Equal(Files.Select(Path.GetFileName).OrderBy(name => name), reported.OrderBy(name => name));

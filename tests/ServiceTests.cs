@@ -82,6 +82,9 @@ namespace DataMigration.Tests
             Assert.Equal((before + 1).ToString(), service.Ask(TransDataType.Data_GetUseCount, "someone", TransDataType.Data_UseCount));
             // A page's push: the old PC's ready page tells the client what it knows of the new PC.
             service.Ask(TransDataType.Data_PageStateChanged, "OldPCReadyPage_Show", (TransDataType)eNamedMessage.NewPCInfoReceived);
+            // The start command to a running service leaves it and its pipe as they are.
+            service.Client.SendMessage(TransDataType.Data_StartService);
+            Assert.Equal(user, service.Ask(TransDataType.Data_RequestUserName, string.Empty, TransDataType.Data_RequestUserName));
 
             // A second start is refused while the first runs.
             Process second = service.Run(null, string.Format(ServiceProcess.StartCommand, Path.Combine(service.Folder, "lock")));
