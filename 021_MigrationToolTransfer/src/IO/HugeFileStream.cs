@@ -81,7 +81,7 @@ namespace MigrationTool.Transfer.IO
         {
             if (this.SourceStream == null) throw new IOException("BeginRead SourceStream");
             // Runs the buffered Read on a thread-pool thread through the delegate captured in the
-            // constructor; EndRead returns that result, including -1 on failure.
+            // constructor; EndRead returns that result or rethrows its exception.
             return _read.BeginInvoke(buffer, offset, count, callback, state);
         }
 
@@ -157,9 +157,7 @@ namespace MigrationTool.Transfer.IO
             }
             catch
             {
-                // Any failure, including a missing buffer, is reported as -1 instead of an
-                // exception, so callers must treat negative results as errors.
-                return -1;
+                throw;
             }
         }
 
