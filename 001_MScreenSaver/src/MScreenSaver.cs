@@ -19,8 +19,8 @@ namespace MScreensaver
     {
         protected static readonly NLog.Logger Logger = LogManager.GetCurrentClassLogger();
         /// <summary>
-        /// The abort flag is set by Abort and reset at the start of each run, but no step checks
-        /// it.
+        /// The abort flag is set by Abort and reset at the start of each run, and is checked
+        /// before a run saves or restores settings.
         /// </summary>
         bool m_abort;
         private readonly string _moduleID = "MScreenSaver";
@@ -55,7 +55,7 @@ namespace MScreensaver
                 if (savePath == null)
                     return;
                 m_abort = false;
-                OnStatus(GetModuleID(), MigrationStatus.MigrationStatus_Info, 0, null, 0);
+                OnStatus?.Invoke(GetModuleID(), MigrationStatus.MigrationStatus_Info, 0, null, 0);
                 XmlDocument xml = new XmlDocument();
                 XmlDeclaration head = xml.CreateXmlDeclaration("1.0", "utf-8", null);
                 xml.AppendChild(head);
@@ -70,6 +70,8 @@ namespace MScreensaver
                 // elements of the same node, which Apply reads back from the same place.
                 ScreenSaverManager.Instance.BackupMainScreenSaverSettingsToXML(ref screenSaverNode);
                 ScreenSaverManager.Instance.BackupSaverDetailSettingsToXML(xml,screenSaverNode);
+                if (m_abort)
+                    return;
                 string configFilePath = System.IO.Path.Combine(savePath, "screensaver.xml");
                 xml.Save(configFilePath);
                 // The file is saved in plaintext first, then encrypted in place by the host
@@ -89,7 +91,7 @@ namespace MScreensaver
             {
                 Logger.Info(GetType().FullName + " :Apply enter.");
                 m_abort = false;
-                OnStatus(GetModuleID(), MigrationStatus.MigrationStatus_Info, 0, null, 0);
+                OnStatus?.Invoke(GetModuleID(), MigrationStatus.MigrationStatus_Info, 0, null, 0);
                 OnProgressUpdated(_moduleID, 0);
 
                 XmlDocument xml = new XmlDocument();
@@ -97,10 +99,16 @@ namespace MScreensaver
                 // the file.
                 xml.XmlResolver = null;
                 // The file is decrypted in place only for the Load call and re-encrypted right
-                // away. If Load throws, the re-encrypt is skipped and the file stays decrypted.
+                // away, even if Load throws.
                 OnAESCBCDecrypt(lpszConfigFilePath);
-                xml.Load(lpszConfigFilePath);
-                OnAESCBCEncrypt(lpszConfigFilePath);
+                try
+                {
+                    xml.Load(lpszConfigFilePath);
+                }
+                finally
+                {
+                    OnAESCBCEncrypt(lpszConfigFilePath);
+                }
                 XmlNode screensaverRoot = xml.SelectSingleNode(SettingsCommonDef.NODE_MIGRATION);
                 if (screensaverRoot == null)
                     return;
@@ -110,8 +118,10 @@ namespace MScreensaver
                 XmlAttributeCollection attrs = screensaverNode.Attributes;
                 if (attrs == null)
                     return;
-                // Main values are restored before the detail trees. Both calls swallow or log
-                // their own failures, so progress 100 is reported even when they fail.
+                if (m_abort)
+                    return;
+                // Main values are restored before the detail trees. A failure in either call ends
+                // Apply in the catch below, so progress 100 is not reported.
                 ScreenSaverManager.Instance.RestoreMainScreenSaverSettingsFromXML(attrs);
                 ScreenSaverManager.Instance.RestoreSaverDetailSettingsFromXML(screensaverNode);
                 OnProgressUpdated(_moduleID, 100);

@@ -46,15 +46,21 @@ namespace MInternetSettings
             {
                 Logger.Info("CModuleInternetSettings::Apply enter.");
                 this.m_abort = false; //reset cancel flag
-                this.OnStatus(this.GetModuleID(), DataMigration.OSSettings.MigrationStatus.MIGRATION_STRATED, 0, null, 0);
+                this.OnStatus?.Invoke(this.GetModuleID(), DataMigration.OSSettings.MigrationStatus.MIGRATION_STRATED, 0, null, 0);
                 this.OnProgressUpdated(this._moduleID, 0);
 
                 XmlDocument document = new XmlDocument();
                 // The config file is decrypted in place, loaded into memory, and then encrypted
-                // again, so the copy on disk stays encrypted once loading has succeeded.
+                // again, so the copy on disk stays encrypted even when loading fails.
                 OnAESCBCDecrypt(lpszConfigFilePath);
-                document.Load(lpszConfigFilePath);
-                OnAESCBCEncrypt(lpszConfigFilePath);
+                try
+                {
+                    document.Load(lpszConfigFilePath);
+                }
+                finally
+                {
+                    OnAESCBCEncrypt(lpszConfigFilePath);
+                }
 
                 // The root element must be named "migration", matching what Capture writes. Any
                 // other layout ends Apply quietly, with no final progress update.
@@ -79,7 +85,11 @@ namespace MInternetSettings
                 }
 
                 //  apply internet settings , proxy server, proxy enable, proxy overrides, and automatic configuration URL
-                ApplayInternetSettings(attrs);
+                if (!ApplayInternetSettings(attrs))
+                {
+                    Logger.Error("An error occur when Applying InternetSettings: registry keys could not be opened");
+                    return;
+                }
 
                 this.OnProgressUpdated(this._moduleID, 100);
 
@@ -119,6 +129,8 @@ namespace MInternetSettings
             // not even to the key that did open.
             RegistryKey hkeyInternetSetting = Registry.CurrentUser.OpenSubKey(RegkeyInternetSettings, true);
             RegistryKey hKeyConnection = Registry.CurrentUser.OpenSubKey(RegkeyConnection, true);
+            try
+            {
             if (hkeyInternetSetting == null || hKeyConnection == null)
             {
                 if (hkeyInternetSetting == null)
@@ -227,6 +239,12 @@ namespace MInternetSettings
                 // present.
                 bRetVal = true;
             }
+            }
+            finally
+            {
+                hkeyInternetSetting?.Close();
+                hKeyConnection?.Close();
+            }
 
             return bRetVal;
         }
@@ -245,7 +263,7 @@ namespace MInternetSettings
             }
 
             this.m_abort = false;
-            this.OnStatus(this.GetModuleID(), DataMigration.OSSettings.MigrationStatus.MIGRATION_STRATED, 0, null, 0);
+            this.OnStatus?.Invoke(this.GetModuleID(), DataMigration.OSSettings.MigrationStatus.MIGRATION_STRATED, 0, null, 0);
 
             XmlDocument doc = new XmlDocument();
             XmlDeclaration xmldecl = doc.CreateXmlDeclaration("1.0", "utf-8", null);

@@ -232,9 +232,13 @@ namespace DataMigration.ViewModel
                                     break;
                                 }
                                 RaisePropertyChanged("NewPCDropboxInstallFailed");
-                                break;
+                                return;
                             }
                         }
+                    }
+                    foreach (var process in processForInstaller)
+                    {
+                        process.Dispose();
                     }
                 }
                 Thread.Sleep(1500);
@@ -386,6 +390,8 @@ namespace DataMigration.ViewModel
         public override void Cleanup()
         {
             UnregisterMessages();
+            GlobalEvents.Instance.PipeDisconnected -= new GlobalEvents.PipeDisconnectedHandler(Instance_PipeDisconnected);
+            DownloadManager.Instance.OnTransferSessionFinish -= OnTransferSessionFinish;
             base.Cleanup();
         }
 

@@ -98,6 +98,10 @@ namespace DataMigration.ViewModel
                             }
                         }
                     }
+                    foreach (Process p in dropboxInstallers)
+                    {
+                        p.Dispose();
+                    }
                 }
                 Thread.Sleep(1500);
             }
@@ -116,6 +120,7 @@ namespace DataMigration.ViewModel
         public override void Cleanup()
         {
             Stop();
+            dmService.Model.GlobalEvents.Instance.PipeDisconnected -= Instance_PipeDisconnected;
             base.Cleanup();
         }
         #endregion
@@ -485,8 +490,9 @@ namespace DataMigration.ViewModel
                 else
                     Logger.Debug("Start send RecentDocs info, but GetRecentFilesInfo cmd not received!");
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                LogHelper.LogError(LogHelper.Logger, "SendRootDrivesSelectedFilesInfo() Exception: {0}", ex.Message);
             }
         }
 
@@ -978,7 +984,11 @@ namespace DataMigration.ViewModel
             long totalFileCount = 0;
             int batteryLeftTime = 0;
             List<CoreItemInfo> retItems = new List<CoreItemInfo>();
-            m_CaptureMgr.GetFilesInfo(ref retItems);
+            var captureMgr = m_CaptureMgr;
+            if (captureMgr != null)
+            {
+                captureMgr.GetFilesInfo(ref retItems);
+            }
             foreach (var item in retItems)
             {
                 totalSize += this.GetItemTotalSize(item);
@@ -1126,7 +1136,11 @@ namespace DataMigration.ViewModel
         #region UnCheckAll
         private void ProcessUnCheckAll()
         {
-            m_CaptureMgr.UncheckAll();
+            var captureMgr = m_CaptureMgr;
+            if (captureMgr != null)
+            {
+                captureMgr.UncheckAll();
+            }
         }
         #endregion
         #region SendOldPCInfo
@@ -1337,12 +1351,14 @@ namespace DataMigration.ViewModel
                     this.ProcessGetBatteryLeftTimeRequest();
                     break;
                 case TransferCmd.Continue_Sending_Request:
-                    if (mOutgoingCompressionHelper != null)
-                        mOutgoingCompressionHelper.HandleCompressRequest(param);
+                    OutGoingCompressionHelper requestHelper = mOutgoingCompressionHelper;
+                    if (requestHelper != null)
+                        requestHelper.HandleCompressRequest(param);
                     break;
                 case TransferCmd.Continue_Sending_Response_Ack:
-                    if (mOutgoingCompressionHelper != null)
-                        mOutgoingCompressionHelper.HandleCompressionResponseAck(param);
+                    OutGoingCompressionHelper ackHelper = mOutgoingCompressionHelper;
+                    if (ackHelper != null)
+                        ackHelper.HandleCompressionResponseAck(param);
                     break;
                 case TransferCmd.RetrySession:
                     CreateRetrySession(param);

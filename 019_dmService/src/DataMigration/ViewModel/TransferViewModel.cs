@@ -162,6 +162,8 @@ namespace DataMigration.ViewModel
         public override void Cleanup()
         {
             Reset();
+            CurrentContext = null;
+            base.Cleanup();
         }
 
         /// <summary>
@@ -219,6 +221,7 @@ namespace DataMigration.ViewModel
                         CurrentContext = null;
                         TargetDevice = null;
                         break;
+                    case CoreContextStatus.CCS_TransmitConnectFailed:
                     case CoreContextStatus.CCS_TransmitFinished:
                         CurrentContext = null;
                         TargetDevice = null;
