@@ -595,7 +595,6 @@ namespace MigrationTool.Transfer.Core
             TcpClient tcpClient = null;
             try
             {
-                int num = 0;
                 int systemErrcode = 0;
                 // systemErrcode carries the last socket error out of ConnectSocket, or 0 once a
                 // client was obtained. It is sent as the second ConnectFailed argument.
@@ -606,7 +605,6 @@ namespace MigrationTool.Transfer.Core
 
                     if (!isRecovery)
                     {
-                        num = 1;
                         ConnectFailed?.Invoke((int)ConnectCustomizedErrcode.connect_error, systemErrcode);
                     }
                 }
@@ -619,8 +617,7 @@ namespace MigrationTool.Transfer.Core
                     LogHelper.LogError("ConnectUnsecure: tcp client is not Connected");
                     if (!isRecovery)
                     {
-                        num = 1;
-                        ConnectFailed?.Invoke(num, systemErrcode);
+                        ConnectFailed?.Invoke((int)ConnectCustomizedErrcode.connect_error, systemErrcode);
                     }
                 }
 
@@ -663,9 +660,8 @@ namespace MigrationTool.Transfer.Core
                     if (!isRecovery)
                     {
                         LogHelper.LogError("Connect failed: jpeke key negotiation failed.");
-                        num = 2;
                         systemErrcode = 0;
-                        ConnectFailed?.Invoke(num, systemErrcode);
+                        ConnectFailed?.Invoke((int)ConnectCustomizedErrcode.jpake_error, systemErrcode);
                     }
                     if (context.Status != CoreContextStatus.LosingConnection)
                     {
