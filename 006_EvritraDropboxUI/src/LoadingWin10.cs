@@ -19,14 +19,14 @@ namespace Evritra.DropboxUI
             // and the control would render with no template.
             FrameworkElement.DefaultStyleKeyProperty.OverrideMetadata(typeof(LoadingWin10), new FrameworkPropertyMetadata(typeof(LoadingWin10)));
             FillColorProperty = DependencyProperty.Register("FillColor", typeof(Color), typeof(LoadingWin10),
-                new UIPropertyMetadata(Colors.DarkBlue, new PropertyChangedCallback(OnUriChanged)));
+                new UIPropertyMetadata(Colors.DarkBlue, new PropertyChangedCallback(OnFillColorChanged)));
         }
 
         /// <summary>
         /// This callback has no body, so any visual update must come from template bindings to
         /// FillColor.
         /// </summary>
-        private static void OnUriChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        private static void OnFillColorChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             
         }

@@ -33,7 +33,7 @@ namespace Evritra.DropboxUI
         /// re-reads the system high-contrast setting, so each change of its value on any element
         /// only acts as a trigger to reload the theme.
         /// </summary>
-        public static readonly DependencyProperty HighContrastProperty = DependencyProperty.RegisterAttached("HighContrast", typeof(bool), typeof(SignInUserControl), new PropertyMetadata(false, OnAngleChanged));
+        public static readonly DependencyProperty HighContrastProperty = DependencyProperty.RegisterAttached("HighContrast", typeof(bool), typeof(SignInUserControl), new PropertyMetadata(false, OnHighContrastChanged));
         public delegate void EventHandler();
         public delegate void SignInEventHandler(DropboxAPI.DropboxAgent.SignInResult result);
         /// <summary>
@@ -77,7 +77,7 @@ namespace Evritra.DropboxUI
         /// Runs only once the control has loaded, because before that UserControl_Loaded applies
         /// the same theme choice itself.
         /// </summary>
-        static void OnAngleChanged(DependencyObject obj, DependencyPropertyChangedEventArgs e)
+        static void OnHighContrastChanged(DependencyObject obj, DependencyPropertyChangedEventArgs e)
         {
             if (instance != null && instance.IsLoaded)
             {
