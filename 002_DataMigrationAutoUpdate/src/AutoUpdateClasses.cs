@@ -379,7 +379,7 @@ namespace DataMigration.AutoUpdate
                         CoreLongPathHelper.Instance.DeleteTheFile(originFilePath);
                     }
 
-                    //give "3 chances" for this move operation - #12213
+                    //give "3 chances" for this move operation
                     for (int i = 0; i < 3; i++)
                     {
                         if(CoreLongPathHelper.Instance.MoveTheFile(correntTmpDownloadedFile, originFilePath))
