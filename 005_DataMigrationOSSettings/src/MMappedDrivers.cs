@@ -468,7 +468,7 @@ namespace DataMigration.OSSettings
                     string strLabel = driverInfo.strLabel;//Driver Label
                     // Only the first character of the subkey name is used as the drive letter, so
                     // a key named "Z" (or "z") gives 'Z' = 90.
-                    int dwDriveLetter = (int)char.ToUpperInvariant(strLabel.ToCharArray()[0]);//駆動子
+                    int dwDriveLetter = char.ToUpperInvariant(strLabel.ToCharArray()[0]);//駆動子
                     // GetLogicalDrives returns a bitmask with bit 0 for A and bit 25 for Z, so 'Z'
                     // (90) - 65 = 25 tests 1 << 25. Only drive letters not in use on this machine
                     // are restored.

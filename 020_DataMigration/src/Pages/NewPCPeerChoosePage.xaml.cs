@@ -49,7 +49,7 @@ namespace DataMigration.Pages
             if(result != null && (bool)result)
             {
                 PublicData.Instance.namedPipeClient.SendMessage(TransDataType.CPNC_DisConnectDevice, -1, null);
-                GoToPage((MainWindow as MainWindow).pcRecognitionPage);
+                GoToPage(MainWindow.pcRecognitionPage);
                 // Cleared so recognition scans again after the disconnect.
                 PublicData.Instance.Scanned = false;
             }
@@ -297,7 +297,7 @@ namespace DataMigration.Pages
                             var messageBox = DlgFactoryHelper.GetPopupDlg(new LoseConnectionWarningDlgFactory());
                             messageBox.Owner = MainWindow;
                             messageBox.ShowDialog();
-                            GoToPage((MainWindow as MainWindow).newPCDiscoveryPage);
+                            GoToPage(MainWindow.newPCDiscoveryPage);
                         }));
 
                     }
@@ -307,7 +307,7 @@ namespace DataMigration.Pages
                         {
                             PublicData.Instance.IsConnected = false;
                             PublicData.Instance.Scanned = false;
-                            GoToPage((MainWindow as MainWindow).newPCDiscoveryPage);
+                            GoToPage(MainWindow.newPCDiscoveryPage);
                         }));
                     }
                     break;

@@ -127,7 +127,7 @@ namespace DataMigration.Pages
                 PrePage();
                 return;
             }
-            PCMsgDlg dlg = new PCMsgDlg(Properties.Resources.NewPCGoBackWarn, MsgDialogType.YesNo, null, false) { Owner = this.MainWindow as Window };
+            PCMsgDlg dlg = new PCMsgDlg(Properties.Resources.NewPCGoBackWarn, MsgDialogType.YesNo, null, false) { Owner = this.MainWindow };
             var result = dlg.ShowDialog();
             if (result.HasValue ? result.Value : false)
             {
@@ -164,7 +164,7 @@ namespace DataMigration.Pages
                             PublicData.Instance.IsConnected = false;
                             PublicData.Instance.Scanned = false;
                             PCMsgDlg dlg = DlgFactoryHelper.GetPopupDlg(new LoseConnectionWarningDlgFactory());
-                            dlg.Owner = this.MainWindow as Window;
+                            dlg.Owner = this.MainWindow;
                             dlg.ShowDialog();
                             this.GoToPage((this.MainWindow as MainWindow).newPCDiscoveryPage);
                         }));

@@ -295,8 +295,8 @@ namespace DataMigration.Pages
                 if (this.IsVisible)
                 {
                     PublicData.MessageBox(Properties.Resources.UKI_RefreshTokenFailed, MsgDialogType.Ok, this.MainWindow);
-                    this.GoToPage(((MainWindow)((System.Windows.Window)this.MainWindow)).pcRecognitionPage);
-                    ((MainWindow)((System.Windows.Window)this.MainWindow)).ReloadLogin();
+                    this.GoToPage(((MainWindow)this.MainWindow).pcRecognitionPage);
+                    ((MainWindow)this.MainWindow).ReloadLogin();
                 }
             }));
         }

@@ -487,7 +487,7 @@ namespace DataMigration.Pages
         private void OnCheckFileOccupiedFinish(object args)
         {
             // args is a JSON array of file paths, and it is sent back unchanged in the reply.
-            List<string> occupiedFileList = (List<string>)JsonHelper.FromJson<List<string>>(args.ToString());
+            List<string> occupiedFileList = JsonHelper.FromJson<List<string>>(args.ToString());
             // The dialog is shown only for more than one entry. With one or zero entries,
             // SkipOccupiedFile is sent right away with no prompt.
             if (occupiedFileList.Count > 1)

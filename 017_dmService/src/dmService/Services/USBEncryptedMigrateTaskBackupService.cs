@@ -172,7 +172,7 @@ namespace dmService.Services
         public void CheckIfExistUnfinishedTaskAsync(Action<bool> action)
         {
             Logger.Debug("task queue length:{0}", this.taskQueue.Count);
-            this.taskQueue.Enqueue(new Tuple<object, Action<object>>((object)action, this.CheckIfExistUnfinishedTask));
+            this.taskQueue.Enqueue(new Tuple<object, Action<object>>(action, this.CheckIfExistUnfinishedTask));
             this.taskSignal.Set();
         }
 

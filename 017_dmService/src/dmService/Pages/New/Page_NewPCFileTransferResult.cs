@@ -507,7 +507,7 @@ namespace dmService.Pages.New
           
             report.fileName = item.Name;
 
-            report.size = (long)item.Length;
+            report.size = item.Length;
             report.lastWriteTime = item.LastWriteTime;
             report.isFolder = item.Type == CoreItemType.Directory;
             // Green marks an item whose folder changed between the old and new computer; gray
