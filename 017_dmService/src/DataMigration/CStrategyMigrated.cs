@@ -10,8 +10,7 @@ namespace DataMigration
     {        
         public MIGRATE_MODE GetResult()
         {
-            MIGRATE_MODE migrateMode = MIGRATE_MODE.kMigrateModeBackup;
-            return migrateMode;
+            return MIGRATE_MODE.kMigrateModeBackup;
         }
     }
 }

@@ -32,8 +32,7 @@ namespace DataMigration.Helper
             if(hourAll == 0 && minute == 0 && second == 0 && filesize > 0) {
                 second = 1;
             }
-            var retValue = String.Format(Properties.Resources.NewPCFileChoose_EstimatedTimeFormatter, hourAll, minute, second);
-            return retValue;
+            return String.Format(Properties.Resources.NewPCFileChoose_EstimatedTimeFormatter, hourAll, minute, second);
         }
 
         /// <summary>

@@ -157,8 +157,7 @@ namespace MigrationTool.Transfer.Channels.UnsecureProtocol
             {
                 // Unlike the other message types, the contents list is a real JSON property here,
                 // so a single deserialization fills it.
-                FolderMessage folderPacket = JsonConvert.DeserializeObject<FolderMessage>(message.Source);
-                return folderPacket;
+                return JsonConvert.DeserializeObject<FolderMessage>(message.Source);
             }
             catch (Exception ex)
             {

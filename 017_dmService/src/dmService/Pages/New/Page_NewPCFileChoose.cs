@@ -254,8 +254,7 @@ namespace dmService.Pages.New
             SpaceChecker spaceCheker = SpaceChecker.Instance;
             if (spaceCheker != null)
             {
-                string spaceResult = spaceCheker.PerformCheck(infoList) == SpaceCheckResult.Sufficient ? "yes" : "no";
-                return spaceResult;
+                return spaceCheker.PerformCheck(infoList) == SpaceCheckResult.Sufficient ? "yes" : "no";
             }
             // With no SpaceChecker the check counts as passed.
             return "yes";
