@@ -236,14 +236,14 @@ namespace MigrationTool.Transfer.Core
         /// </summary>
         private SecureString SetupConnection(NetworkStream stream, BoolDelegate IsCancel)
         {
-            string text = null;
+            string sharedKey = null;
             JPAKEManager jPAKEManager = null;
             try
             {
-                text = SecureStringHelper.GetPlainStringFromSecureString(SecureShareKeyForDiscovery);
-                jPAKEManager = new JPAKEManager(Guid.NewGuid().ToString(), text);
-                SecureStringHelper.DestroyPlainString(text);
-                text = null;
+                sharedKey = SecureStringHelper.GetPlainStringFromSecureString(SecureShareKeyForDiscovery);
+                jPAKEManager = new JPAKEManager(Guid.NewGuid().ToString(), sharedKey);
+                SecureStringHelper.DestroyPlainString(sharedKey);
+                sharedKey = null;
             }
             catch (Exception ex)
             {
@@ -255,18 +255,18 @@ namespace MigrationTool.Transfer.Core
                 // One reply is read per round into a 64 KiB buffer. A reply longer than 65536
                 // bytes, or split across reads, reaches GetNextPayload only as the bytes of this
                 // single Read.
-                byte[] array = new byte[65536];
-                byte[] array2 = jPAKEManager.GetFirstPayload();
+                byte[] replyBuffer = new byte[65536];
+                byte[] payload = jPAKEManager.GetFirstPayload();
                 // The exchange ends when GetNextPayload returns null; only then is GetSymmetricKey
                 // called. Any exception from the manager or the stream lands in the catch below
                 // and yields null.
-                while (array2 != null)
+                while (payload != null)
                 {
                     if (IsCancel != null && IsCancel())
                     {
                         return null;
                     }
-                    stream.Write(array2, 0, array2.Length);
+                    stream.Write(payload, 0, payload.Length);
                     stream.Flush();
                     if (stream.CanRead == false)
                     {
@@ -274,22 +274,22 @@ namespace MigrationTool.Transfer.Core
                         return null;
                     }
 
-                    int num = stream.Read(array, 0, 65536);
+                    int bytesRead = stream.Read(replyBuffer, 0, 65536);
                     // A zero-byte read gets exactly one second chance after a one-second pause.
                     // For example, 0 bytes, then 0 bytes again, returns null and the caller closes
                     // the socket.
-                    if (num == 0)
+                    if (bytesRead == 0)
                     {
                         Thread.Sleep(1000);
-                        num = stream.Read(array, 0, 65536);
+                        bytesRead = stream.Read(replyBuffer, 0, 65536);
                     }
 
-                    if (num == 0)
+                    if (bytesRead == 0)
                     {
                         LogHelper.LogError(LogHelper.Logger, "An error occur when Setting up jpake manager: no data was received");
                         return null;
                     }
-                    array2 = jPAKEManager.GetNextPayload(array, 0, num);
+                    payload = jPAKEManager.GetNextPayload(replyBuffer, 0, bytesRead);
                 }
                 return Convert.ToBase64String(jPAKEManager.GetSymmetricKey()).ToSecureString();
             }
@@ -729,41 +729,41 @@ namespace MigrationTool.Transfer.Core
         /// <summary>
         /// Makes up to three counted attempts, each waiting 5000 ms for the connect to complete,
         /// and stops early when the context is cancelled or marked UnableToConnect. For example, if
-        /// attempt one times out, num becomes 1 and the error becomes 10060; if attempt two then
-        /// completes, flag is set and the loop breaks. The finally block keeps that client, and the
+        /// attempt one times out, attempts becomes 1 and the error becomes 10060; if attempt two then
+        /// completes, waitCompleted is set and the loop breaks. The finally block keeps that client, and the
         /// error is reset to 0 on return.
         /// </summary>
         private TcpClient ConnectSocket(CoreContext context, int port, ref int SystemErrcode)
         {
-            int num = 0;
+            int attempts = 0;
             TcpClient result = null;
-            bool flag = false;
-            string text = context.TargetDevice.RemoteAddress;
-            if (text == null)
+            bool waitCompleted = false;
+            string remoteAddress = context.TargetDevice.RemoteAddress;
+            if (remoteAddress == null)
             {
                 LogHelper.LogInfo("ConnectSocket: context.TargetDevice.RemoteAddress is null, connect failed.");
                 return result;
             }
 
-            while (num < 3 && context.Status != CoreContextStatus.CancelingConnection && context.Status != CoreContextStatus.UnableToConnect)
+            while (attempts < 3 && context.Status != CoreContextStatus.CancelingConnection && context.Status != CoreContextStatus.UnableToConnect)
             {
                 IAsyncResult asyncResult = null;
                 try
                 {
                     result = new TcpClient();
-                    asyncResult = result.BeginConnect(text, port, null, null);
+                    asyncResult = result.BeginConnect(remoteAddress, port, null, null);
                     if (asyncResult.AsyncWaitHandle == null)
                     {
                         LogHelper.LogError(Logger, "result.AsyncWaitHandle is null");
                         continue;
                     }
 
-                    // A completed wait sets flag even when the client ended up unconnected. Such a
+                    // A completed wait sets waitCompleted even when the client ended up unconnected. Such a
                     // client is still returned, and ConnectUnsecure reports it through its
                     // not-Connected branch.
                     if (asyncResult.AsyncWaitHandle.WaitOne(5000))
                     {
-                        flag = true;
+                        waitCompleted = true;
                         if (result.Connected)
                         {
                             Logger.Info("ConnectSocket: tcp client connected!{0}：{1}", result.SendTimeout, result.ReceiveTimeout);
@@ -777,7 +777,7 @@ namespace MigrationTool.Transfer.Core
                     else
                     {
                         LogHelper.LogInfo("ConnectSocket: Timed out...");
-                        num++;
+                        attempts++;
                         SystemErrcode = 10060;
                         continue;
                     }
@@ -791,16 +791,16 @@ namespace MigrationTool.Transfer.Core
                     {
                         case SocketError.NetworkUnreachable:
                             Thread.Sleep(5000);
-                            num++;
+                            attempts++;
                             break;
                         case SocketError.IsConnected:
-                            flag = true;
+                            waitCompleted = true;
                             break;
                         default:
-                            num++;
+                            attempts++;
                             break;
                     }
-                    if (flag)
+                    if (waitCompleted)
                     {
                         break;
                     }
@@ -810,7 +810,7 @@ namespace MigrationTool.Transfer.Core
                 }
                 catch (Exception)
                 {
-                    if (!flag)
+                    if (!waitCompleted)
                     {
                         continue;
                     }
@@ -819,13 +819,13 @@ namespace MigrationTool.Transfer.Core
                 finally
                 {
                     // Every attempt releases its wait handle. A client from an attempt that did
-                    // not set flag is closed and cleared here, so only a successful attempt's
+                    // not set waitCompleted is closed and cleared here, so only a successful attempt's
                     // client survives the loop.
                     if (asyncResult != null)
                     {
                         asyncResult.AsyncWaitHandle.Close();
                     }
-                    if (!flag && result != null)
+                    if (!waitCompleted && result != null)
                     {
                         result.Close();
                         result = null;
@@ -996,20 +996,20 @@ namespace MigrationTool.Transfer.Core
                 var controlMessage = new SessionMessage(context.TargetDevice, sessionMessageContent);
                 context.CommandChannel.SendAsync(controlMessage, null, false);
 
-                var list2 = list.Where(item => item.Type == CoreItemType.File).Select(item => item as CoreFileInfo).ToList<CoreFileInfo>();
-                if (list2.Count > 0)
+                var files = list.Where(item => item.Type == CoreItemType.File).Select(item => item as CoreFileInfo).ToList<CoreFileInfo>();
+                if (files.Count > 0)
                 {
-                    list2.ForEach(new Action<CoreFileInfo>(session.AddTopItem));
+                    files.ForEach(new Action<CoreFileInfo>(session.AddTopItem));
                     var deviceName = context.TargetDevice.Name;
-                    IEnumerable<FilesMessageContent> filesMessageContentList = list2.Select(file => CoreItemManager.ToFilesMessageContent(file, session.ID, deviceName));
+                    IEnumerable<FilesMessageContent> filesMessageContentList = files.Select(file => CoreItemManager.ToFilesMessageContent(file, session.ID, deviceName));
                     var filesMessage = new FilesMessage(context.TargetDevice, filesMessageContentList);
                     context.CommandChannel.SendAsync(filesMessage, null, false);
                 }
-                var list3 = list.Where(item => item.Type == CoreItemType.Folder).Select(item => item as CoreDirectoryInfo).ToList<CoreDirectoryInfo>();
-                if (list3.Count > 0)
+                var folders = list.Where(item => item.Type == CoreItemType.Folder).Select(item => item as CoreDirectoryInfo).ToList<CoreDirectoryInfo>();
+                if (folders.Count > 0)
                 {
-                    list3.ForEach(new Action<CoreDirectoryInfo>(session.AddTopItem));
-                    list3.ForEach(delegate (CoreDirectoryInfo folder)
+                    folders.ForEach(new Action<CoreDirectoryInfo>(session.AddTopItem));
+                    folders.ForEach(delegate (CoreDirectoryInfo folder)
                     {
                         // SendInSmallFragement invokes the callback once per fragment, and each
                         // fragment becomes its own FolderMessage queued on the channel.
@@ -1268,7 +1268,7 @@ namespace MigrationTool.Transfer.Core
                 return;
             }
             Logger.Trace("OnRecoverCommandChannelToken: Recovering command channel...");
-            double num = 15000.0;
+            double recoverTimeoutMs = 15000.0;
             var now = DateTime.Now;
             while (true)
             {
@@ -1295,7 +1295,7 @@ namespace MigrationTool.Transfer.Core
                 }
                 if (!context.IsTransferring)
                 {
-                    if ((DateTime.Now - now).TotalMilliseconds > num)
+                    if ((DateTime.Now - now).TotalMilliseconds > recoverTimeoutMs)
                     {
                         context.Status = CoreContextStatus.DisconnectingConnection;
                     }
