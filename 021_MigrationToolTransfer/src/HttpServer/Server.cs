@@ -42,7 +42,7 @@ namespace MigrationTool.Transfer.HttpServer
             }
             catch (Exception ex)
             {
-                GalaSoft.MvvmLight.Messaging.Messenger.Default.Send(EndPoint.Port, (object)"TCPListenerPortOccupiedToken");
+                GalaSoft.MvvmLight.Messaging.Messenger.Default.Send(EndPoint.Port, "TCPListenerPortOccupiedToken");
                 DataMigration.Utilities.LogHelper.LogError(DataMigration.Utilities.LogHelper.Logger, "An error ocurr when Starting http server: {0}", ex.Message);
             }
         }
