@@ -141,35 +141,34 @@ namespace MigrationTool.Transfer.HttpServer
             if (index == -1)
                 throw new HttpParseException(HttpStatusCode.BadRequest, "The header line doesn't have a delimiter.");
             var name = headerline.Substring(0, index);
-            var str2 = headerline.Substring(index + 1).Trim();
+            var value = headerline.Substring(index + 1).Trim();
             if (string.IsNullOrEmpty(request.Headers.Get(name)))
-                request.Headers.Add(name, str2);
-            var str3 = name.ToLowerInvariant();
-            switch (str3)
+                request.Headers.Add(name, value);
+            switch (name.ToLowerInvariant())
             {
                 case "accept":
-                    ParseAccept(str2, request);
+                    ParseAccept(value, request);
                     return;
                 case "connection":
-                    ParseConnection(str2, request);
+                    ParseConnection(value, request);
                     return;
                 case "content-length":
-                    ParseContentLength(str2, request);
+                    ParseContentLength(value, request);
                     return;
                 case "content-type":
-                    ParseContentType(str2, request);
+                    ParseContentType(value, request);
                     return;
                 case "cookie":
-                    ParseCookie(str2, request);
+                    ParseCookie(value, request);
                     return;
                 case "host":
-                    ParseHost(str2, request);
+                    ParseHost(value, request);
                     return;
                 case "referer":
-                    ParseReferer(str2, request);
+                    ParseReferer(value, request);
                     return;
                 case "user-agent":
-                    ParseUserAgent(str2, request);
+                    ParseUserAgent(value, request);
                     return;
             }
         }
