@@ -50,10 +50,10 @@ namespace MPowerPlan.PowerPlan
             Logger.Info("ReadActivePowerPlanBrightnessAC start");
             Guid guid = PowerPlanHelper.GetActiveScheme();
             uint value = 0;
-            bool flag = false;
+            bool succeeded = false;
             try
             {
-                flag = PowerPlanHelper.ReadDisplayBrightness(guid, PowerPlanHelper.READ_POWER_TYPE.ACONLY_R, out value);
+                succeeded = PowerPlanHelper.ReadDisplayBrightness(guid, PowerPlanHelper.READ_POWER_TYPE.ACONLY_R, out value);
             }
             catch (Exception)
             {
@@ -62,7 +62,7 @@ namespace MPowerPlan.PowerPlan
 
             // On failure the logged value is whatever the helper left in the out parameter, not
             // necessarily 0.
-            if (flag)
+            if (succeeded)
             {
                 Logger.Info("ReadActivePowerPlanBrightnessAC end, " + value);
                 return (int)value;
@@ -76,17 +76,17 @@ namespace MPowerPlan.PowerPlan
             Logger.Info("ReadActivePowerPlanBrightnessDC start");
             Guid guid = PowerPlanHelper.GetActiveScheme();
             uint value = 0;
-            bool flag = false;
+            bool succeeded = false;
             try
             {
-                flag = PowerPlanHelper.ReadDisplayBrightness(guid, PowerPlanHelper.READ_POWER_TYPE.DCONLY_R, out value);
+                succeeded = PowerPlanHelper.ReadDisplayBrightness(guid, PowerPlanHelper.READ_POWER_TYPE.DCONLY_R, out value);
             }
             catch (Exception)
             {
                 Logger.Info("ReadActivePowerPlanBrightnessDC exception");
             }
 
-            if (flag)
+            if (succeeded)
             {
                 Logger.Info("ReadActivePowerPlanBrightnessDC end, " + value);
                 return (int)value;
@@ -100,10 +100,10 @@ namespace MPowerPlan.PowerPlan
             Logger.Info("ReadActiveDisplayPowerOffTimeAC start");
             Guid guid = PowerPlanHelper.GetActiveScheme();
             uint result = 0;
-            bool flag = false;
+            bool succeeded = false;
             try
             {
-                flag = PowerPlanHelper.ReadDisplayPowerOffTime(guid, out result, PowerPlanHelper.READ_POWER_TYPE.ACONLY_R);
+                succeeded = PowerPlanHelper.ReadDisplayPowerOffTime(guid, out result, PowerPlanHelper.READ_POWER_TYPE.ACONLY_R);
             }
             catch (Exception)
             {
@@ -111,7 +111,7 @@ namespace MPowerPlan.PowerPlan
                 throw;
             }
 
-            if (flag)
+            if (succeeded)
             {
                 Logger.Info("ReadActiveDisplayPowerOffTimeAC end, " + result);
                 return result;
@@ -125,10 +125,10 @@ namespace MPowerPlan.PowerPlan
             Logger.Info("ReadActiveDisplayPowerOffTimeDC start");
             Guid guid = PowerPlanHelper.GetActiveScheme();
             uint result = 0u;
-            bool flag = false;
+            bool succeeded = false;
             try
             {
-                flag = PowerPlanHelper.ReadDisplayPowerOffTime(guid, out result, PowerPlanHelper.READ_POWER_TYPE.DCONLY_R);
+                succeeded = PowerPlanHelper.ReadDisplayPowerOffTime(guid, out result, PowerPlanHelper.READ_POWER_TYPE.DCONLY_R);
             }
             catch (Exception)
             {
@@ -136,7 +136,7 @@ namespace MPowerPlan.PowerPlan
                 throw;
             }
 
-            if (flag)
+            if (succeeded)
             {
                 Logger.Info("ReadActiveDisplayPowerOffTimeDC end, " + result);
                 return result;
@@ -150,10 +150,10 @@ namespace MPowerPlan.PowerPlan
             Logger.Info("ReadActiveSystemS3TimeAC start");
             Guid guid = PowerPlanHelper.GetActiveScheme();
             uint result = 0;
-            bool flag = false;
+            bool succeeded = false;
             try
             {
-                flag = PowerPlanHelper.ReadSystemS3Time(guid, out result, PowerPlanHelper.READ_POWER_TYPE.ACONLY_R);
+                succeeded = PowerPlanHelper.ReadSystemS3Time(guid, out result, PowerPlanHelper.READ_POWER_TYPE.ACONLY_R);
             }
             catch (Exception)
             {
@@ -161,7 +161,7 @@ namespace MPowerPlan.PowerPlan
                 throw;
             }
 
-            if (flag)
+            if (succeeded)
             {
                 Logger.Info("ReadActiveSystemS3TimeAC end, " + result);
                 return result;
@@ -175,10 +175,10 @@ namespace MPowerPlan.PowerPlan
             Logger.Info("ReadActiveSystemS3TimeDC start");
             Guid guid = PowerPlanHelper.GetActiveScheme();
             uint result = 0;
-            bool flag = false;
+            bool succeeded = false;
             try
             {
-                flag = PowerPlanHelper.ReadSystemS3Time(guid, out result, PowerPlanHelper.READ_POWER_TYPE.DCONLY_R);
+                succeeded = PowerPlanHelper.ReadSystemS3Time(guid, out result, PowerPlanHelper.READ_POWER_TYPE.DCONLY_R);
             }
             catch (Exception)
             {
@@ -186,7 +186,7 @@ namespace MPowerPlan.PowerPlan
                 throw;
             }
 
-            if (flag)
+            if (succeeded)
             {
                 Logger.Info("ReadActiveSystemS3TimeDC end, " + result);
                 return result;
@@ -227,31 +227,31 @@ namespace MPowerPlan.PowerPlan
 
         public bool SetPowerSchemeSettingsByGuid(Guid guid, PowerSchemeSettings settings)
         {
-            bool flag = false;
+            bool succeeded = false;
             // Brightness values are cast to int before writing; the helper takes int here but
             // reads them back as uint.
-            flag = PowerPlanHelper.WriteDisplayBrightness(guid, PowerPlanHelper.WRITE_POWER_TYPE.ACONLY_W, (int)settings.BrightnessAC);
-            if (flag)
+            succeeded = PowerPlanHelper.WriteDisplayBrightness(guid, PowerPlanHelper.WRITE_POWER_TYPE.ACONLY_W, (int)settings.BrightnessAC);
+            if (succeeded)
             {
-                flag = PowerPlanHelper.WriteDisplayBrightness(guid, PowerPlanHelper.WRITE_POWER_TYPE.DCONLY_W, (int)settings.BrightnessDC);
+                succeeded = PowerPlanHelper.WriteDisplayBrightness(guid, PowerPlanHelper.WRITE_POWER_TYPE.DCONLY_W, (int)settings.BrightnessDC);
             }
-            if (flag)
+            if (succeeded)
             {
-                flag = PowerPlanHelper.WriteDisplayPowerOffTime(guid, settings.DisplayPowerOffTimeAC, PowerPlanHelper.WRITE_POWER_TYPE.ACONLY_W);
+                succeeded = PowerPlanHelper.WriteDisplayPowerOffTime(guid, settings.DisplayPowerOffTimeAC, PowerPlanHelper.WRITE_POWER_TYPE.ACONLY_W);
             }
-            if (flag)
+            if (succeeded)
             {
-                flag = PowerPlanHelper.WriteDisplayPowerOffTime(guid, settings.DisplayPowerOffTimeDC, PowerPlanHelper.WRITE_POWER_TYPE.DCONLY_W);
+                succeeded = PowerPlanHelper.WriteDisplayPowerOffTime(guid, settings.DisplayPowerOffTimeDC, PowerPlanHelper.WRITE_POWER_TYPE.DCONLY_W);
             }
-            if (flag)
+            if (succeeded)
             {
-                flag = PowerPlanHelper.WriteSystemS3Time(guid, settings.SystemS3TimeAC, PowerPlanHelper.WRITE_POWER_TYPE.ACONLY_W);
+                succeeded = PowerPlanHelper.WriteSystemS3Time(guid, settings.SystemS3TimeAC, PowerPlanHelper.WRITE_POWER_TYPE.ACONLY_W);
             }
-            if (flag)
+            if (succeeded)
             {
-                flag = PowerPlanHelper.WriteSystemS3Time(guid, settings.SystemS3TimeDC, PowerPlanHelper.WRITE_POWER_TYPE.DCONLY_W);
+                succeeded = PowerPlanHelper.WriteSystemS3Time(guid, settings.SystemS3TimeDC, PowerPlanHelper.WRITE_POWER_TYPE.DCONLY_W);
             }
-            return flag;
+            return succeeded;
         }
 
         public Guid CreateNewPowerScheme()
