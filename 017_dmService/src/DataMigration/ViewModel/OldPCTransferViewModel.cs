@@ -984,11 +984,7 @@ namespace DataMigration.ViewModel
             long totalFileCount = 0;
             int batteryLeftTime = 0;
             List<CoreItemInfo> retItems = new List<CoreItemInfo>();
-            var captureMgr = m_CaptureMgr;
-            if (captureMgr != null)
-            {
-                captureMgr.GetFilesInfo(ref retItems);
-            }
+            m_CaptureMgr?.GetFilesInfo(ref retItems);
             foreach (var item in retItems)
             {
                 totalSize += this.GetItemTotalSize(item);
@@ -1136,11 +1132,7 @@ namespace DataMigration.ViewModel
         #region UnCheckAll
         private void ProcessUnCheckAll()
         {
-            var captureMgr = m_CaptureMgr;
-            if (captureMgr != null)
-            {
-                captureMgr.UncheckAll();
-            }
+            m_CaptureMgr?.UncheckAll();
         }
         #endregion
         #region SendOldPCInfo
@@ -1351,14 +1343,10 @@ namespace DataMigration.ViewModel
                     this.ProcessGetBatteryLeftTimeRequest();
                     break;
                 case TransferCmd.Continue_Sending_Request:
-                    OutGoingCompressionHelper requestHelper = mOutgoingCompressionHelper;
-                    if (requestHelper != null)
-                        requestHelper.HandleCompressRequest(param);
+                    mOutgoingCompressionHelper?.HandleCompressRequest(param);
                     break;
                 case TransferCmd.Continue_Sending_Response_Ack:
-                    OutGoingCompressionHelper ackHelper = mOutgoingCompressionHelper;
-                    if (ackHelper != null)
-                        ackHelper.HandleCompressionResponseAck(param);
+                    mOutgoingCompressionHelper?.HandleCompressionResponseAck(param);
                     break;
                 case TransferCmd.RetrySession:
                     CreateRetrySession(param);

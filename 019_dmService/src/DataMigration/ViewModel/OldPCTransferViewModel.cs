@@ -979,11 +979,7 @@ namespace DataMigration.ViewModel
             long totalFileCount = 0;
             int batteryLeftTime = 0;
             var filesList = new List<CoreItemInfo>();
-            var captureMgr = m_CaptureMgr;
-            if (captureMgr != null)
-            {
-                captureMgr.GetFilesInfo(ref filesList);
-            }
+            m_CaptureMgr?.GetFilesInfo(ref filesList);
             foreach (var item in filesList)
             {
                 totalSize += GetItemTotalSize(item);
@@ -998,11 +994,7 @@ namespace DataMigration.ViewModel
 
         private void ProcessUnCheckAll()
         {
-            var captureMgr = m_CaptureMgr;
-            if (captureMgr != null)
-            {
-                captureMgr.UncheckAll();
-            }
+            m_CaptureMgr?.UncheckAll();
         }
 
         private void SendOldPCInfo()
@@ -1142,19 +1134,12 @@ namespace DataMigration.ViewModel
                     break;
                 case TransferCmd.CompressionReq:
                     {
-                        OutGoingCompressionHelper requestHelper = mOutgoingCompressionHelper;
-                        if (requestHelper != null) {
-                            requestHelper.HandleCompressRequest(param);
-                        }
+                        mOutgoingCompressionHelper?.HandleCompressRequest(param);
                         break;
                     }
                 case TransferCmd.CompressionResAck:
                     {
-                        OutGoingCompressionHelper ackHelper = mOutgoingCompressionHelper;
-                        if (ackHelper != null)
-                        {
-                            ackHelper.HandleCompressionResponseAck(param);
-                        }
+                        mOutgoingCompressionHelper?.HandleCompressionResponseAck(param);
                         break;
                     }
                 case TransferCmd.CreateRetrySession_Request:
