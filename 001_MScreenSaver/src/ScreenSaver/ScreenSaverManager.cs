@@ -428,13 +428,9 @@ namespace MScreenSaver.ScreenSaver
                     }
                     if(subKey != null)
                     {
-                        try
+                        using(subKey)
                         {
                             this.RestoreParticularElement(subNode, subKey);
-                        }
-                        finally
-                        {
-                            subKey.Close();
                         }
                     }
                 }
@@ -460,13 +456,9 @@ namespace MScreenSaver.ScreenSaver
                 }
                 if(regKey != null)
                 {
-                    try
+                    using(regKey)
                     {
                         this.RestoreParticularElement(screensaversNodes, regKey);
-                    }
-                    finally
-                    {
-                        regKey.Close();
                     }
                 }
             }
@@ -480,13 +472,9 @@ namespace MScreenSaver.ScreenSaver
                 }
                 if(regKey != null)
                 {
-                    try
+                    using(regKey)
                     {
                         this.RestoreParticularElement(slideShowNodes, regKey);
-                    }
-                    finally
-                    {
-                        regKey.Close();
                     }
                 }
             }
