@@ -101,7 +101,6 @@ namespace DataMigration.OSSettings
 
         public override void Apply(string lpszSavePath, string lpszConfigFilePath)
         {
-            bool bDecrypted = false;
             try
             {
                 Logger.Info("MComputerDescription::Apply enter.");
@@ -115,7 +114,6 @@ namespace DataMigration.OSSettings
                     // Decryption happens in place, so from here until the re-encrypt below the
                     // file at this path holds plain XML that Load can read.
                     OnAESCBCDecrypt(lpszConfigFilePath);
-                    bDecrypted = true;
                 }
                 else
                 {
@@ -134,7 +132,16 @@ namespace DataMigration.OSSettings
                 // Clearing the resolver stops Load from fetching any external DTD or entity named
                 // in the decrypted file.
                 XMLDoc.XmlResolver = null;
-                XMLDoc.Load(lpszConfigFilePath);
+                try
+                {
+                    XMLDoc.Load(lpszConfigFilePath);
+                }
+                finally
+                {
+                    // Re-encrypts the same path so the settings file is left encrypted, as it was
+                    // found, even if Load throws.
+                    OnAESCBCEncrypt(lpszConfigFilePath);
+                }
                 XmlElement xmlele1 = (XmlElement)XMLDoc.SelectSingleNode("/migration/description");
 
                 if (xmlele1 != null)
@@ -163,11 +170,6 @@ namespace DataMigration.OSSettings
                     DataMigration.Utilities.LogHelper.LogError(DataMigration.Utilities.LogHelper.Logger, "xml element \"/migration/description\" is null!");
                 }
 
-                // Re-encrypts the same path so the settings file is left encrypted, as it was
-                // found.
-                OnAESCBCEncrypt(lpszConfigFilePath);
-                bDecrypted = false;
-
                 // The NetBIOS and DNS host names both get the captured name; SetComputerNameEx
                 // applies these physical names at the next restart.
                 InvokeHelper.SetComputerNameEx(InvokeHelper.COMPUTER_NAME_FORMAT.ComputerNamePhysicalNetBIOS, sPCName);
@@ -180,17 +182,6 @@ namespace DataMigration.OSSettings
             catch (Exception ex)
             {
                 DataMigration.Utilities.LogHelper.LogError(DataMigration.Utilities.LogHelper.Logger, "Apply computer setting error! Exception message: " + ex.Message);
-                if (bDecrypted)
-                {
-                    try
-                    {
-                        OnAESCBCEncrypt(lpszConfigFilePath);
-                    }
-                    catch (Exception encEx)
-                    {
-                        DataMigration.Utilities.LogHelper.LogError(DataMigration.Utilities.LogHelper.Logger, "Apply computer setting encrypt error! Exception message: " + encEx.Message);
-                    }
-                }
             }
         }
 
