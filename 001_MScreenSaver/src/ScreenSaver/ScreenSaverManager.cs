@@ -81,7 +81,7 @@ namespace MScreenSaver.ScreenSaver
                 RegManager.SetKeyValue(Registry.CurrentUser, SubKey_OtherOS, SubValue_SaverActive, attrs, RegManager.RegValueType.DWORD);
                 RegManager.SetKeyValue(Registry.CurrentUser, SubKey_OtherOS, SubValue_IsSecure, attrs, RegManager.RegValueType.DWORD);
                 RegManager.SetKeyValue(Registry.CurrentUser, SubKey_OtherOS, SubValue_TimeOut, attrs, RegManager.RegValueType.DWORD);
-                RegManager.SetKeyValue(Registry.CurrentUser, SubKey_OtherOS, SubValue_SCRNSAVE, attrs, RegManager.RegValueType.DWORD);
+                RegManager.SetKeyValue(Registry.CurrentUser, SubKey_OtherOS, SubValue_SCRNSAVE, attrs, RegManager.RegValueType.SZ);
             }
             catch(Exception)
             {
