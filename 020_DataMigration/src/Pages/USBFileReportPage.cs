@@ -47,8 +47,8 @@ namespace DataMigration.Pages
         /// </summary>
         private LoadingDlg waitForDlg;
         /// <summary>
-        /// Set at the end of ShowPage; the completion handler closes the loading dialog only when
-        /// this is true.
+        /// Set in ShowPage before the modal loading dialog opens; the completion handler closes the
+        /// loading dialog only when this is true.
         /// </summary>
         private bool isShow = false;
         /// <summary>
@@ -169,13 +169,12 @@ namespace DataMigration.Pages
             }
             
             base.ShowPage();
+            isShow = true;
 
             if (!VM.IsLoaded)
             {
                 ShowWaitingDlg(true);
             }
-
-            isShow = true;
         }
 
         /// <summary>
