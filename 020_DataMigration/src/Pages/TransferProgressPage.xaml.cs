@@ -326,7 +326,7 @@ namespace DataMigration.Pages
                 }
 
                 MetricsData.Instance.Send("NewPCTransferProcess", "1", "", "complete");
-                if (((MainWindow)MainWindow).tbSignOut.Visibility == Visibility.Visible)
+                if (Dispatcher.Invoke(() => ((MainWindow)MainWindow).tbSignOut.Visibility == Visibility.Visible))
                 {
                     PublicData.Instance.namedPipeClient.SendMessage((int)TransDataType.SAVET_LENOVOID_FOR_AUTOLOGIN, LoginOutDlgViewModel.Instance.EvritraIDAccountPlainText);
                 }
