@@ -881,6 +881,7 @@ namespace dmService.Services
                                 }
                             }
                         }
+                        isSavedSucceed = true;
                     }
                     catch (Exception ex)
                     {
