@@ -303,8 +303,8 @@ namespace dmService.Services
                             var sql = "select SessionID,ID,Name,SourcePath,Size,FileStatus,ErrorType,Type, LastWriteTime, CategoryType, DstPath from tb_session_content where SessionID = @SessionId";
                             var dbConnection = new SQLiteConnection(this.machineDatabaseConnectString);
                             var sqliteCmd = new SQLiteCommand(sql, dbConnection);
-                            // The session id is bound here as given.
-                            sqliteCmd.Parameters.AddWithValue("@SessionId", sessionId);
+                            // The session id is bound encrypted, as it is stored.
+                            sqliteCmd.Parameters.AddWithValue("@SessionId", Convert.ToBase64String(CryptoHelper.Encrypt(Encoding.UTF8.GetBytes(sessionId), this.CryptoKey)));
                             dbConnection.Open();
 
                             SQLiteDataReader reader = sqliteCmd.ExecuteReader();
@@ -312,10 +312,10 @@ namespace dmService.Services
                             {
                                 FileItem unfinishedItem = new FileItem(null);
 
-                                unfinishedItem.SessionId = reader.GetString(0);
-                                unfinishedItem.ID = reader.GetString(1);
-                                unfinishedItem.Name = reader.GetString(2);
-                                unfinishedItem.SrcPath = reader.GetString(3);
+                                unfinishedItem.SessionId = Encoding.UTF8.GetString(CryptoHelper.Decrypt(Convert.FromBase64String(reader.GetString(0)), this.CryptoKey));
+                                unfinishedItem.ID = Encoding.UTF8.GetString(CryptoHelper.Decrypt(Convert.FromBase64String(reader.GetString(1)), this.CryptoKey));
+                                unfinishedItem.Name = Encoding.UTF8.GetString(CryptoHelper.Decrypt(Convert.FromBase64String(reader.GetString(2)), this.CryptoKey));
+                                unfinishedItem.SrcPath = Encoding.UTF8.GetString(CryptoHelper.Decrypt(Convert.FromBase64String(reader.GetString(3)), this.CryptoKey));
 
                                 unfinishedItem.Size = reader.GetInt64(4);
                                 unfinishedItem.FileStatus = (USBFileStatus)reader.GetInt64(5);
@@ -327,7 +327,7 @@ namespace dmService.Services
                                 // GetDateTime.
                                 unfinishedItem.LastWriteTime = reader.GetDateTime(8);
                                 unfinishedItem.CategoryType = (CoreCategoryType)reader.GetInt64(9);
-                                unfinishedItem.DstPath = reader.GetString(10);
+                                unfinishedItem.DstPath = Encoding.UTF8.GetString(CryptoHelper.Decrypt(Convert.FromBase64String(reader.GetString(10)), this.CryptoKey));
 
                                 unFinishedTasks.Add(unfinishedItem);
                             }
