@@ -206,15 +206,14 @@ namespace DataMigration.Tests
             Assert.Equal(0, new FileInfo(Path.Combine(task, ".lma", "USBEncryptedMigrateTaskSessionContent")).Length);
 
             // The new PC: the password check opens that database with the key, its password, and
-            // answers false; the space check reads it too and never answers, so the restore goes
-            // no further.
+            // answers false; the space check reads it too, finds no record and answers for none.
             ServiceProcess newPc = StartService("new");
             string guid = FindTaskFolder(newPc);
             newPc.Client.SendMessage(TransDataType.Data_USBEncryptKeyAndSalt, keyAndSalt);
             Assert.Equal("false", newPc.Ask(TransDataType.Data_CheckPassword, Convert.ToBase64String(key) + "|" + task, TransDataType.Data_CheckPassword_Return));
             newPc.Client.SendMessage(TransDataType.Transfer_Usb_Mode_Change, (int)USBTransferMode.Restore);
             newPc.Client.SendMessage(TransDataType.Data_CheckSpaceBackup, guid);
-            Assert.Throws<TimeoutException>(() => newPc.WaitFor(TransDataType.USB_BACKUP_SPACE_CHECK_END, 10));
+            Assert.True((bool)JObject.Parse(newPc.WaitFor(TransDataType.USB_BACKUP_SPACE_CHECK_END, 10))["SpaceEnough"]);
         }
     }
 }

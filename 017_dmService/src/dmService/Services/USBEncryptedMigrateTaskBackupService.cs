@@ -361,7 +361,8 @@ namespace dmService.Services
         /// <summary>
         /// Reads every row of the content database on the drive and decrypts each one, using dbKey
         /// to open the file and CryptoKey for the fields. It also returns the user folder from the
-        /// first header row. Missing folders or files give an empty list and an empty user folder.
+        /// first header row. Missing folders or files give an empty list and an empty user folder;
+        /// a read that fails (a wrong key, a locked file, a bad row) gives an empty list too.
         /// </summary>
         public void LoadSessionContentByTaskFolder(object obj)
         {
@@ -381,67 +382,75 @@ namespace dmService.Services
                 {
                     var dbFilePath = Path.Combine(task_folder, ".lma\\" + usbDatabaseFileName);
 
-                    if (File.Exists(dbFilePath))
+                    try
                     {
-                        string connStr = string.Format("Data Source ={0}; Version = 3; Password ={1}; ", dbFilePath, dbKey.GetPlainStringFromSecureString());
-
-                        var getUserFolderSql = "select UserFolder from tb_session_header limit 1";
-                        var loadItemsSql = "select SessionID,ID,Name,SourcePath,Size,FileStatus,ErrorType,Type, LastWriteTime, CategoryType, DstPath, SegmentList from tb_session_content";
-                        var dbConnection = new SQLiteConnection(connStr);
-                        var sqliteCmd = new SQLiteCommand(loadItemsSql, dbConnection);
-                        var getUserFolderCmd = new SQLiteCommand(getUserFolderSql, dbConnection);
-
-                        dbConnection.Open();
-
-                        var reader = sqliteCmd.ExecuteReader();
-                        while (reader.Read())
+                        if (File.Exists(dbFilePath))
                         {
-                            var sessionIdBytes = CryptoHelper.Decrypt(Convert.FromBase64String(reader.GetString(0)), this.CryptoKey);
-                            var sessionId = Encoding.UTF8.GetString(sessionIdBytes);
-                            var idBytes = CryptoHelper.Decrypt(Convert.FromBase64String(reader.GetString(1)), this.CryptoKey);
-                            var id = Encoding.UTF8.GetString(idBytes);
-                            var nameBytes = CryptoHelper.Decrypt(Convert.FromBase64String(reader.GetString(2)), this.CryptoKey);
-                            var name = Encoding.UTF8.GetString(nameBytes);
-                            var srcPathBytes = CryptoHelper.Decrypt(Convert.FromBase64String(reader.GetString(3)), this.CryptoKey);
-                            var srcPath = Encoding.UTF8.GetString(srcPathBytes);
-                            var dstPathBytes = CryptoHelper.Decrypt(Convert.FromBase64String(reader.GetString(10)), this.CryptoKey);
-                            var dstPath = Encoding.UTF8.GetString(dstPathBytes);
-                            var segmentListBytes = CryptoHelper.Decrypt(Convert.FromBase64String(reader.GetString(11)), this.CryptoKey);
-                            // SegmentList holds the encrypted JSON of each item's segment list, as
-                            // written by AppendSessionContent and BatchUpdate. It is needed to
-                            // resume a file part-way.
-                            var segmentList = JsonConvert.DeserializeObject<List<FileSegment>>(Encoding.UTF8.GetString(segmentListBytes));
+                            string connStr = string.Format("Data Source ={0}; Version = 3; Password ={1}; ", dbFilePath, dbKey.GetPlainStringFromSecureString());
 
-                            EncryptedFileItem unfinishedItem = new EncryptedFileItem(new FileItem(null) {
-                                SessionId = sessionId,
-                                ID = id,
-                                Name = name,
-                                SrcPath = srcPath,
-                                Size = reader.GetInt64(4),
-                                FileStatus = (USBFileStatus)reader.GetInt64(5),
-                                ErrorType = (USBFileErrorType)reader.GetInt64(6),
-                                Type = (CoreItemType)reader.GetInt64(7),
-                                LastWriteTime = reader.GetDateTime(8),
-                                CategoryType = (CoreCategoryType)reader.GetInt64(9),
-                                DstPath = dstPath
-                            }, segmentList);
+                            var getUserFolderSql = "select UserFolder from tb_session_header limit 1";
+                            var loadItemsSql = "select SessionID,ID,Name,SourcePath,Size,FileStatus,ErrorType,Type, LastWriteTime, CategoryType, DstPath, SegmentList from tb_session_content";
+                            var dbConnection = new SQLiteConnection(connStr);
+                            var sqliteCmd = new SQLiteCommand(loadItemsSql, dbConnection);
+                            var getUserFolderCmd = new SQLiteCommand(getUserFolderSql, dbConnection);
 
-                            unFinishedTasks.Add(unfinishedItem);
+                            dbConnection.Open();
+
+                            var reader = sqliteCmd.ExecuteReader();
+                            while (reader.Read())
+                            {
+                                var sessionIdBytes = CryptoHelper.Decrypt(Convert.FromBase64String(reader.GetString(0)), this.CryptoKey);
+                                var sessionId = Encoding.UTF8.GetString(sessionIdBytes);
+                                var idBytes = CryptoHelper.Decrypt(Convert.FromBase64String(reader.GetString(1)), this.CryptoKey);
+                                var id = Encoding.UTF8.GetString(idBytes);
+                                var nameBytes = CryptoHelper.Decrypt(Convert.FromBase64String(reader.GetString(2)), this.CryptoKey);
+                                var name = Encoding.UTF8.GetString(nameBytes);
+                                var srcPathBytes = CryptoHelper.Decrypt(Convert.FromBase64String(reader.GetString(3)), this.CryptoKey);
+                                var srcPath = Encoding.UTF8.GetString(srcPathBytes);
+                                var dstPathBytes = CryptoHelper.Decrypt(Convert.FromBase64String(reader.GetString(10)), this.CryptoKey);
+                                var dstPath = Encoding.UTF8.GetString(dstPathBytes);
+                                var segmentListBytes = CryptoHelper.Decrypt(Convert.FromBase64String(reader.GetString(11)), this.CryptoKey);
+                                // SegmentList holds the encrypted JSON of each item's segment list,
+                                // as written by AppendSessionContent and BatchUpdate. It is needed
+                                // to resume a file part-way.
+                                var segmentList = JsonConvert.DeserializeObject<List<FileSegment>>(Encoding.UTF8.GetString(segmentListBytes));
+
+                                EncryptedFileItem unfinishedItem = new EncryptedFileItem(new FileItem(null) {
+                                    SessionId = sessionId,
+                                    ID = id,
+                                    Name = name,
+                                    SrcPath = srcPath,
+                                    Size = reader.GetInt64(4),
+                                    FileStatus = (USBFileStatus)reader.GetInt64(5),
+                                    ErrorType = (USBFileErrorType)reader.GetInt64(6),
+                                    Type = (CoreItemType)reader.GetInt64(7),
+                                    LastWriteTime = reader.GetDateTime(8),
+                                    CategoryType = (CoreCategoryType)reader.GetInt64(9),
+                                    DstPath = dstPath
+                                }, segmentList);
+
+                                unFinishedTasks.Add(unfinishedItem);
+                            }
+
+                            // This runs on the same open connection after the item rows are read.
+                            // If the header table is empty, the user folder stays an empty string.
+                            var userFolderReader = getUserFolderCmd.ExecuteReader();
+
+                            if (userFolderReader.Read())
+                            {
+                                var userFolderBytes = CryptoHelper.Decrypt(Convert.FromBase64String(userFolderReader.GetString(0)), this.CryptoKey);
+                                userFolder = Encoding.UTF8.GetString(userFolderBytes);
+                            }
+
+                            getUserFolderCmd.Dispose();
+                            sqliteCmd.Dispose();
+                            dbConnection.Close();
                         }
-
-                        // This runs on the same open connection after the item rows are read. If
-                        // the header table is empty, the user folder stays an empty string.
-                        var userFolderReader = getUserFolderCmd.ExecuteReader();
-
-                        if (userFolderReader.Read())
-                        {
-                            var userFolderBytes = CryptoHelper.Decrypt(Convert.FromBase64String(userFolderReader.GetString(0)), this.CryptoKey);
-                            userFolder = Encoding.UTF8.GetString(userFolderBytes);
-                        }
-
-                        getUserFolderCmd.Dispose();
-                        sqliteCmd.Dispose();
-                        dbConnection.Close();
+                    }
+                    catch (Exception ex)
+                    {
+                        unFinishedTasks.Clear();
+                        Logger.Error("USBMigrateTaskBackupService::LoadSessionContentByTaskFolder got exception: {0}", ex.Message);
                     }
                 }
             }

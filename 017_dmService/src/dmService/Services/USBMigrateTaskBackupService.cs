@@ -413,45 +413,52 @@ namespace dmService.Services
                         string usbConnectString = string.Format(@"Data Source ={0}; Version = 3;", backupDBPath);
                         string querySessionHeaderSQL = "select UserFolder from tb_session_header limit 1";
                         string queryContentSQL = "select SessionID,ID,Name,SourcePath,Size,FileStatus,ErrorType,Type, LastWriteTime, CategoryType, DstPath from tb_session_content";
-                        // Unlike the other readers, database errors here are not caught. They
-                        // propagate to the worker loop, which logs them, and the callback is then
-                        // never invoked.
-                        using (SQLiteConnection dbConnection = new SQLiteConnection(usbConnectString))
+                        // A database error (a locked file, a bad row) is logged and the callback
+                        // gets an empty list.
+                        try
                         {
-                            using (var sessionContentCommand = new SQLiteCommand(queryContentSQL, dbConnection))
+                            using (SQLiteConnection dbConnection = new SQLiteConnection(usbConnectString))
                             {
-                                using (var sessionHeaderCommand = new SQLiteCommand(querySessionHeaderSQL, dbConnection))
-                                    {
-                                    dbConnection.Open();
-                                    using (var reader = sessionContentCommand.ExecuteReader())
-                                    {
-                                        while (reader.Read())
+                                using (var sessionContentCommand = new SQLiteCommand(queryContentSQL, dbConnection))
+                                {
+                                    using (var sessionHeaderCommand = new SQLiteCommand(querySessionHeaderSQL, dbConnection))
                                         {
-                                            FileItem fileItem = new FileItem(null);
-                                            fileItem.SessionId = reader.GetString(0);
-                                            fileItem.ID = reader.GetString(1);
-                                            fileItem.Name = reader.GetString(2);
-                                            fileItem.SrcPath = reader.GetString(3);
-                                            fileItem.Size = reader.GetInt64(4);
-                                            fileItem.FileStatus = (USBFileStatus)reader.GetInt64(5);
-                                            fileItem.ErrorType = (USBFileErrorType)reader.GetInt64(6);
-                                            fileItem.Type = (CoreItemType)reader.GetInt64(7);
-                                            fileItem.LastWriteTime = reader.GetDateTime(8);
-                                            fileItem.CategoryType = (CoreCategoryType)reader.GetInt64(9);
-                                            fileItem.DstPath = reader.GetString(10);
-                                            lFileItem.Add(fileItem);
+                                        dbConnection.Open();
+                                        using (var reader = sessionContentCommand.ExecuteReader())
+                                        {
+                                            while (reader.Read())
+                                            {
+                                                FileItem fileItem = new FileItem(null);
+                                                fileItem.SessionId = reader.GetString(0);
+                                                fileItem.ID = reader.GetString(1);
+                                                fileItem.Name = reader.GetString(2);
+                                                fileItem.SrcPath = reader.GetString(3);
+                                                fileItem.Size = reader.GetInt64(4);
+                                                fileItem.FileStatus = (USBFileStatus)reader.GetInt64(5);
+                                                fileItem.ErrorType = (USBFileErrorType)reader.GetInt64(6);
+                                                fileItem.Type = (CoreItemType)reader.GetInt64(7);
+                                                fileItem.LastWriteTime = reader.GetDateTime(8);
+                                                fileItem.CategoryType = (CoreCategoryType)reader.GetInt64(9);
+                                                fileItem.DstPath = reader.GetString(10);
+                                                lFileItem.Add(fileItem);
+                                            }
                                         }
-                                    }
 
-                                    // This reader runs after the content reader has been disposed,
-                                    // which SQLite needs on a shared connection.
-                                    using (var usbFile = sessionHeaderCommand.ExecuteReader())
-                                    if(usbFile.Read())
-                                    {
-                                        usbName = usbFile.GetString(0);
+                                        // This reader runs after the content reader has been
+                                        // disposed, which SQLite needs on a shared connection.
+                                        using (var usbFile = sessionHeaderCommand.ExecuteReader())
+                                        if(usbFile.Read())
+                                        {
+                                            usbName = usbFile.GetString(0);
+                                        }
                                     }
                                 }
                             }
+                        }
+                        catch (Exception ex)
+                        {
+                            lFileItem.Clear();
+                            Logger.Error("USBMigrateTaskBackupService::LoadSessionContentByTaskFolder got exception: {0}", ex.Message);
                         }
                     }
                 }
