@@ -943,10 +943,10 @@ namespace dmService.Services
         /// </summary>
         private void BatchUpdate()
         {
+            var tempList = new List<Dictionary<string, object>>();
+            var updated = new List<Dictionary<string, object>>();
             try
             {
-
-                var tempList = new List<Dictionary<string, object>>();
                 for (int i = 0; i <= batchLength && fileItemsToUpdate.Count > 0; i++)
                 {
                     var dicParam = fileItemsToUpdate.Dequeue() as Dictionary<string, object>;
@@ -1001,6 +1001,7 @@ namespace dmService.Services
                             sqliteCmd.Parameters.AddWithValue("@item_id", encryptedItemId);
                             sqliteCmd.ExecuteNonQuery();
                         }
+                        updated.Add(dicParam);
                     }
 
                     transaction.Commit();
@@ -1008,8 +1009,12 @@ namespace dmService.Services
             }
             catch (Exception ex)
             {
+                updated.Clear();
                 Logger.Error("USBMigrateTaskBackupService::UpdateTaskItemStatus got exception: {0}", ex.Message);
             }
+            // Each update's callback hears whether its row was written; the batch is one
+            // transaction, so after an exception none was.
+            tempList.ForEach(dicParam => ((Action<bool>)dicParam["callback"])?.BeginInvoke(updated.Contains(dicParam), null, null));
         }
 
         public void OnFinishedTransferAsync(Action callback)
