@@ -256,7 +256,7 @@ namespace DataMigration
 
         /// <summary>
         /// The manager calls this for each file path it wants encrypted. It does nothing unless the
-        /// latest call asked for encryption, and failures are only logged.
+        /// latest call asked for encryption; a failure is logged and thrown back to whoever raised it.
         /// </summary>
         public void OnAESCBCEncrypt(string strPath)
         {
@@ -269,6 +269,7 @@ namespace DataMigration
                 catch (Exception ex)
                 {
                     LogHelper.LogError(LogHelper.Logger, "An error ocurr in migration manager AESCBC encrypt: {0}", ex.Message);
+                    throw;
                 }
             }
         }
@@ -287,6 +288,7 @@ namespace DataMigration
                 catch (Exception ex)
                 {
                     LogHelper.LogError(LogHelper.Logger, "An error ocurr in migration manager AESCBC decrypt: {0}", ex.Message);
+                    throw;
                 }
             }
         }
