@@ -139,5 +139,16 @@ namespace DataMigration.Tests
             Assert.False(folder.Checked);
             Assert.False(folder.IsAllSuccessful());
         }
+
+        [Fact]
+        public void AFileThatDoesNotDecryptKeepsItsContent()
+        {
+            string file = Path.Combine(source, "sub", "small1.txt");
+            byte[] content = File.ReadAllBytes(file);
+
+            Assert.ThrowsAny<Exception>(() => MigrationTool.Transfer.Security.CryptoHelper.Decrypt(file, new MigrationTool.Transfer.Security.SymmetricKey(Pin, "appid")));
+
+            Assert.Equal(content, File.ReadAllBytes(file));
+        }
     }
 }

@@ -27,9 +27,9 @@ namespace MigrationTool.Transfer.Security
             using (FileStream fs = new FileStream(filePath, FileMode.Open)) {
                 byte[] data = new byte[fs.Length];
                 fs.Read(data, 0, data.Length);
-                fs.SetLength(0); // clear the content of the file
 
                 byte[] encrypt = Encrypt(data, 0, data.Length, key);
+                fs.SetLength(0); // clear the content of the file
                 fs.Write(encrypt, 0, encrypt.Length);
             }
         }
@@ -63,9 +63,9 @@ namespace MigrationTool.Transfer.Security
             using (FileStream fs = new FileStream(filePath, FileMode.Open)) {
                 byte[] data = new byte[fs.Length];
                 fs.Read(data, 0, data.Length);
-                fs.SetLength(0); // clear the content of the file
 
                 byte[] decrypt = Decrypt(data, 0, data.Length, key);
+                fs.SetLength(0); // clear the content of the file
                 fs.Write(decrypt, 0, decrypt.Length);
                 fs.Close();
             }
