@@ -150,5 +150,24 @@ namespace DataMigration.Tests
 
             Assert.Equal(content, File.ReadAllBytes(file));
         }
+
+        [Fact]
+        public void ARequestBodySentWithItsHeadersIsRead()
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            using (var client = new System.Net.Sockets.TcpClient("127.0.0.1", ((System.Net.IPEndPoint)listener.LocalEndpoint).Port))
+            using (var accepted = listener.AcceptTcpClient())
+            {
+                byte[] bytes = System.Text.Encoding.ASCII.GetBytes("POST /download HTTP/1.1\r\nContent-Length: 4\r\n\r\ntiny");
+                client.GetStream().Write(bytes, 0, bytes.Length);
+                client.Client.Shutdown(System.Net.Sockets.SocketShutdown.Send);
+
+                var request = new MigrationTool.Transfer.HttpServer.HttpContext(accepted).Request;
+
+                Assert.Equal("tiny", System.Text.Encoding.ASCII.GetString(((MemoryStream)request.InputStream).ToArray()));
+            }
+            listener.Stop();
+        }
     }
 }

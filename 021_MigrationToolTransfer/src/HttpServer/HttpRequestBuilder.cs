@@ -33,13 +33,34 @@ namespace MigrationTool.Transfer.HttpServer
             }
             if (!request.UnderlyingStream.CanRead)
                 throw new ArgumentException("The underlying stream of client does not support reading.", "client");
-            var reader = new StreamReader(request.UnderlyingStream, Encoding.UTF8);
+            var reader = new StreamReader(new MemoryStream(ReadHead(request.UnderlyingStream)), Encoding.UTF8);
             ParseIPEndPoint(client, request);
             ParseRequestLine(reader, request);
             ParseHeaders(reader, request);
             if (request.ContentLength64 > 0)
-                ReadContent(reader.BaseStream, request);
+                ReadContent(request.UnderlyingStream, request);
             return request;
+        }
+
+        // Reads the request line and headers a byte at a time up to the empty line that ends them,
+        // so the body's first bytes stay in the stream for ReadContent.
+        private static byte[] ReadHead(Stream stream)
+        {
+            var head = new MemoryStream();
+            int value, lineLength = 0;
+            while ((value = stream.ReadByte()) != -1)
+            {
+                head.WriteByte((byte)value);
+                if (value == '\n')
+                {
+                    if (lineLength == 0)
+                        break;
+                    lineLength = 0;
+                }
+                else if (value != '\r')
+                    lineLength++;
+            }
+            return head.ToArray();
         }
 
         private static void ParseIPEndPoint(TcpClient client, HttpRequest request)
