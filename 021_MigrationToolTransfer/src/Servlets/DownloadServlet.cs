@@ -619,8 +619,8 @@ namespace MigrationTool.Transfer.Servlets
         /// Chooses the source by item. A memory-compressed item is copied out of
         /// MemoryStreamBufferHelper's buffer keyed by FullName, the speed test reads a
         /// RandomLoopStream, and any other item opens its file for reading. Each source is wrapped
-        /// in a SecureStream with the request's AESCTR, and the method returns null when the file
-        /// can't be opened or FullName is null.
+        /// in a SecureStream with the request's AESCTR. A file that can't be opened raises its error,
+        /// and the method returns null when FullName is null.
         /// </summary>
         private Stream ManageOutputStream(CoreFileInfo file, AESCTR aesEncryptor)
         {   
@@ -666,14 +666,15 @@ namespace MigrationTool.Transfer.Servlets
                 try
                 {
                     // FileShare.ReadWrite lets the file open while another process has it open for
-                    // writing; any open failure is logged at trace level and yields null rather
-                    // than an error.
+                    // writing; an open failure is logged at trace level and raised, so the
+                    // starter's handler loop answers 500 rather than 200 with no body.
                     stream = CoreLongPathHelper.Instance.GetFileStream(file.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 }
                 catch (Exception ex)
                 {
                     stream = null;
                     Logger.Trace("ManageOutputStream got exception:{0}", ex.Message);
+                    throw;
                 }
                 if (stream != null)
                     return new SecureStream(stream, aesEncryptor);
