@@ -378,16 +378,21 @@ namespace MigrationTool.Transfer.Core
         private static string CombineWithinDirectory(string baseDirectory, string name)
         {
             string combined = Path.Combine(baseDirectory ?? string.Empty, name);
-            string fullBase = Path.GetFullPath(string.IsNullOrEmpty(baseDirectory) ? "." : baseDirectory)
-                .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-            string fullCombined = Path.GetFullPath(string.IsNullOrEmpty(combined) ? "." : combined)
-                .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-            if (!string.Equals(fullCombined, fullBase, StringComparison.OrdinalIgnoreCase) &&
-                !fullCombined.StartsWith(fullBase + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+            if (!IsWithinDirectory(baseDirectory, combined))
             {
                 throw new InvalidDataException(string.Format("Item name '{0}' resolves outside of '{1}'.", name, baseDirectory));
             }
             return combined;
+        }
+
+        internal static bool IsWithinDirectory(string baseDirectory, string combined)
+        {
+            string fullBase = Path.GetFullPath(string.IsNullOrEmpty(baseDirectory) ? "." : baseDirectory)
+                .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            string fullCombined = Path.GetFullPath(string.IsNullOrEmpty(combined) ? "." : combined)
+                .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            return string.Equals(fullCombined, fullBase, StringComparison.OrdinalIgnoreCase) ||
+                fullCombined.StartsWith(fullBase + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
         }
 
         static CoreFileType ToCoreFileType(this string value)

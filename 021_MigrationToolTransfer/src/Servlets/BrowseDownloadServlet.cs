@@ -25,21 +25,13 @@ namespace MigrationTool.Transfer.Servlets
             CoreFileInfo fileInfo = null;
             // Only a file inside the item this PC shares under the request's id is served.
             var sharedItem = Context.OutGoingSessionHelper.GetTopItemByID(String.IsNullOrEmpty(collectionShareId) ? msgId : collectionShareId);
-            if (sharedItem != null && CoreLongPathHelper.Instance.FileExists(filePath) && IsInside(filePath, sharedItem.FullName))
+            if (sharedItem != null && CoreLongPathHelper.Instance.FileExists(filePath) && CoreItemManager.IsWithinDirectory(sharedItem.FullName, filePath))
             {
                 fileInfo = new CoreFileInfo(filePath, new CoreDirectoryInfo(System.IO.Path.GetDirectoryName(filePath)));
                 fileInfo.Length = fileInfo.FileInfo.Length;
                 fileInfo.ShareType = CoreShareType.Send;
             }
             return fileInfo;
-        }
-
-        private static bool IsInside(string path, string folder)
-        {
-            string fullFolder = System.IO.Path.GetFullPath(folder).TrimEnd(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar);
-            string fullPath = System.IO.Path.GetFullPath(path);
-            return String.Equals(fullPath, fullFolder, StringComparison.OrdinalIgnoreCase)
-                || fullPath.StartsWith(fullFolder + System.IO.Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
         }
     }
 }
