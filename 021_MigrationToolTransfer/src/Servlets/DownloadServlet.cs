@@ -672,7 +672,6 @@ namespace MigrationTool.Transfer.Servlets
                 }
                 catch (Exception ex)
                 {
-                    stream = null;
                     Logger.Trace("ManageOutputStream got exception:{0}", ex.Message);
                     throw;
                 }
